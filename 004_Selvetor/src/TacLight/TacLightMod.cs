@@ -16,7 +16,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.XR;
 using Selvetor;
-using Selvetor.IxvaVel;
 namespace TacLight;
 
 /// <summary>

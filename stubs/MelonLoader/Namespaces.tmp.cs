@@ -1,0 +1,3 @@
+namespace MelonLoader { internal class NsPlaceholder0 { } }
+namespace MelonLoader.Preferences { internal class NsPlaceholder1 { } }
+namespace MelonLoader.Utils { internal class NsPlaceholder2 { } }

@@ -1,0 +1,406 @@
+// Stand-in for UnityEngine (engine): colliders, rigidbodies and scene queries. Bodies integrate velocity and
+// gravity each fixed step; rays and boxes are tested against box, sphere and capsule shapes. There is no solver.
+using System;
+using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+
+    public struct RaycastHit
+    {
+        public Collider collider { get; internal set; }
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float distance { get; internal set; }
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+        public Transform transform => collider?.transform;
+    }
+
+    public struct LayerMask
+    {
+        public int value;
+        public static implicit operator int(LayerMask m) => m.value;
+        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
+    }
+
+    public class Collision
+    {
+        public Collider collider { get; internal set; }
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+        public GameObject gameObject => collider?.gameObject;
+        public Vector3 relativeVelocity { get; internal set; }
+    }
+
+    public class Rigidbody : Component
+    {
+        Vector3 _velocity;
+        public float mass { get; set; } = 1f;
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public float drag { get; set; }
+        public float angularDrag { get; set; } = 0.05f;
+        public float maxAngularVelocity { get; set; } = 7f;
+        public Vector3 velocity { get => _velocity; set => _velocity = value; }
+        public Vector3 angularVelocity { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 worldCenterOfMass => transform.position;
+
+        public void MovePosition(Vector3 p) => position = p;
+        public void MoveRotation(Quaternion r) => rotation = r;
+        public Vector3 GetPointVelocity(Vector3 p) => _velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
+
+        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            float dt = Time.fixedDeltaTime;
+            _velocity += mode switch
+            {
+                ForceMode.Force => f * (dt / mass),
+                ForceMode.Acceleration => f * dt,
+                ForceMode.Impulse => f / mass,
+                _ => f,
+            };
+        }
+        public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(f, mode);
+            if (isKinematic) return;
+            var torque = Vector3.Cross(p - worldCenterOfMass, f);
+            float k = mode == ForceMode.Force ? Time.fixedDeltaTime / mass : mode == ForceMode.Impulse ? 1f / mass : mode == ForceMode.Acceleration ? Time.fixedDeltaTime : 1f;
+            angularVelocity += torque * k;
+        }
+        // Falls off linearly to nothing at the radius; the upward modifier lifts the apparent centre.
+        public void AddExplosionForce(float force, Vector3 at, float radius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            var from = at - Vector3.up * upwardsModifier;
+            var d = position - from;
+            float dist = d.magnitude;
+            if (radius > 0 && dist > radius) return;
+            float k = radius > 0 ? 1f - dist / radius : 1f;
+            AddForce((dist > 1e-4f ? d / dist : Vector3.up) * (force * k), mode);
+        }
+
+        internal void Step(float dt)
+        {
+            if (isKinematic || !gameObject.activeInHierarchy) return;
+            if (useGravity) _velocity += Physics.gravity * dt;
+            _velocity *= 1f / (1f + drag * dt);
+            angularVelocity *= 1f / (1f + angularDrag * dt);
+            if (angularVelocity.magnitude > maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
+            transform.position += _velocity * dt;
+            float w = angularVelocity.magnitude;
+            if (w > 1e-6f) transform.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) * transform.rotation;
+        }
+    }
+
+    public class PhysicMaterial : Object { }
+
+    public abstract class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public PhysicMaterial sharedMaterial { get; set; }
+        public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
+        public Bounds bounds
+        {
+            get
+            {
+                var (c, h) = LocalBox();
+                var b = new Bounds(transform.TransformPoint(c), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(transform.TransformPoint(c + Vector3.Scale(h, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+
+        // The shape's centre and half size in the object's own frame.
+        internal abstract (Vector3 centre, Vector3 half) LocalBox();
+
+        // Where the ray first enters the shape, as a distance along the unit direction.
+        internal virtual bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        {
+            var (c, h) = LocalBox();
+            var lo = transform.InverseTransformPoint(o) - c;
+            var ld = transform.InverseTransformVector(d);
+            t = 0f; normal = Vector3.zero;
+            float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+            int axis = -1; float sign = 0;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(ld[i]) < 1e-9f) { if (Mathf.Abs(lo[i]) > h[i]) return false; continue; }
+                float t1 = (-h[i] - lo[i]) / ld[i], t2 = (h[i] - lo[i]) / ld[i];
+                float s = -Mathf.Sign(ld[i]);
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
+                tmax = Mathf.Min(tmax, t2);
+                if (tmin > tmax) return false;
+            }
+            if (tmax < 0) return false;
+            t = Mathf.Max(tmin, 0f);
+            var n = Vector3.zero;
+            if (axis >= 0 && tmin >= 0) n[axis] = sign; else n = -ld;
+            normal = transform.TransformDirection(n).normalized;
+            return true;
+        }
+
+        public virtual Vector3 ClosestPoint(Vector3 p)
+        {
+            var (c, h) = LocalBox();
+            var l = transform.InverseTransformPoint(p) - c;
+            return transform.TransformPoint(c + new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z)));
+        }
+
+        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
+        {
+            hit = default;
+            var d = ray.direction.normalized;
+            if (!Hit(ray.origin, d, out float t, out var n) || t > maxDistance) return false;
+            hit = new RaycastHit { collider = this, point = ray.origin + d * t, normal = n, distance = t };
+            return true;
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override (Vector3, Vector3) LocalBox() => (center, size * 0.5f);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override (Vector3, Vector3) LocalBox() => (center, Vector3.one * radius);
+        float WorldRadius { get { var s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); } }
+
+        internal override bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 normal)
+            => Physics.RaySphere(o, d, transform.TransformPoint(center), WorldRadius, out t, out normal);
+
+        public override Vector3 ClosestPoint(Vector3 p)
+        {
+            var c = transform.TransformPoint(center);
+            var v = p - c;
+            return v.magnitude <= WorldRadius ? p : c + v.normalized * WorldRadius;
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+
+        internal override (Vector3, Vector3) LocalBox()
+        {
+            var h = Vector3.one * radius;
+            h[direction] = Mathf.Max(height * 0.5f, radius);
+            return (center, h);
+        }
+
+        // The capsule's core segment and radius in world space.
+        (Vector3 a, Vector3 b, float r) World()
+        {
+            var axis = Vector3.zero;
+            axis[direction] = Mathf.Max(height * 0.5f - radius, 0f);
+            var s = transform.lossyScale;
+            float r = radius * Mathf.Max(Mathf.Abs(s[(direction + 1) % 3]), Mathf.Abs(s[(direction + 2) % 3]));
+            return (transform.TransformPoint(center - axis), transform.TransformPoint(center + axis), r);
+        }
+
+        internal override bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        {
+            var (a, b, r) = World();
+            t = float.PositiveInfinity; normal = Vector3.zero;
+            bool any = false;
+            foreach (var end in new[] { a, b })
+                if (Physics.RaySphere(o, d, end, r, out float te, out var ne) && te < t) { t = te; normal = ne; any = true; }
+            // The side: solve in the plane across the axis.
+            var ab = b - a; float len = ab.magnitude;
+            if (len > 1e-6f)
+            {
+                var u = ab / len;
+                var oc = o - a;
+                var dp = d - u * Vector3.Dot(d, u);
+                var op = oc - u * Vector3.Dot(oc, u);
+                float A = dp.sqrMagnitude, B = 2f * Vector3.Dot(dp, op), C = op.sqrMagnitude - r * r;
+                float disc = B * B - 4 * A * C;
+                if (A > 1e-12f && disc >= 0)
+                {
+                    float tc = (-B - Mathf.Sqrt(disc)) / (2 * A);
+                    if (C <= 0) tc = 0f;
+                    float along = Vector3.Dot(oc + d * tc, u);
+                    if (tc >= 0 && along >= 0 && along <= len && tc < t)
+                    {
+                        t = tc; any = true;
+                        var p = o + d * tc;
+                        normal = (p - (a + u * along)).normalized;
+                    }
+                }
+            }
+            return any;
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        internal override (Vector3, Vector3) LocalBox()
+            => sharedMesh == null ? (Vector3.zero, Vector3.zero) : (sharedMesh.bounds.center, sharedMesh.bounds.extents);
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = -5;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        static readonly HashSet<(Collider, Collider)> _ignored = new HashSet<(Collider, Collider)>();
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
+        {
+            if (ignore) { _ignored.Add((a, b)); _ignored.Add((b, a)); }
+            else { _ignored.Remove((a, b)); _ignored.Remove((b, a)); }
+        }
+        internal static bool Ignored(Collider a, Collider b) => _ignored.Contains((a, b));
+
+        internal static bool RaySphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t, out Vector3 normal)
+        {
+            t = 0f; normal = Vector3.zero;
+            var oc = o - c;
+            float b = Vector3.Dot(oc, d), cc = oc.sqrMagnitude - r * r;
+            if (cc <= 0) { normal = -d; return true; }
+            float disc = b * b - cc;
+            if (b > 0 || disc < 0) return false;
+            t = -b - Mathf.Sqrt(disc);
+            normal = (o + d * t - c).normalized;
+            return true;
+        }
+
+        static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q)
+        {
+            foreach (var go in GameObject.All.ToArray())
+            {
+                if (!go.activeInHierarchy || (mask & (1 << go.layer)) == 0) continue;
+                foreach (var c in go.Components)
+                    if (c is Collider col && col.enabled && !col.Destroyed && (!col.isTrigger || q != QueryTriggerInteraction.Ignore))
+                        yield return col;
+            }
+        }
+
+        static List<RaycastHit> Cast(Vector3 o, Vector3 dir, float max, int mask, QueryTriggerInteraction q)
+        {
+            var hits = new List<RaycastHit>();
+            if (dir.sqrMagnitude < 1e-12f) return hits;
+            var d = dir.normalized;
+            foreach (var c in Colliders(mask, q))
+                if (c.Hit(o, d, out float t, out var n) && t <= max)
+                    hits.Add(new RaycastHit { collider = c, point = o + d * t, normal = n, distance = t });
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            // Like the engine, the results are not sorted by distance.
+            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            int n = Math.Min(hits.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = hits[i];
+            return n;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = new List<Collider>();
+            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
+            {
+                var p = c.ClosestPoint(position);
+                if ((p - position).sqrMagnitude <= radius * radius) found.Add(c);
+            }
+            return found.ToArray();
+        }
+
+        // A shape overlaps the box when its point nearest the box centre lies inside the box.
+        static IEnumerable<Collider> InBox(Vector3 centre, Vector3 half, Quaternion rot, int mask, QueryTriggerInteraction q)
+        {
+            var inv = Quaternion.Inverse(rot);
+            foreach (var c in Colliders(mask, q))
+            {
+                var l = inv * (c.ClosestPoint(centre) - centre);
+                if (Mathf.Abs(l.x) <= half.x && Mathf.Abs(l.y) <= half.y && Mathf.Abs(l.z) <= half.z) yield return c;
+            }
+        }
+
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Il2CppReferenceArray<Collider> results, Quaternion orientation,
+            int mask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 0;
+            foreach (var c in InBox(center, halfExtents, orientation, mask, queryTriggerInteraction))
+            {
+                if (n >= results.Length) break;
+                results[n++] = c;
+            }
+            return n;
+        }
+
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            foreach (var _ in InBox(center, halfExtents, orientation, layermask, queryTriggerInteraction)) return true;
+            return false;
+        }
+
+        // The box sweep is traced by rays from its centre and its eight corners.
+        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, Il2CppStructArray<RaycastHit> results,
+            Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var best = new Dictionary<Collider, RaycastHit>();
+            for (int i = -1; i < 8; i++)
+            {
+                var off = i < 0 ? Vector3.zero : orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                foreach (var h in Cast(center + off, direction, maxDistance, layerMask, queryTriggerInteraction))
+                    if (!best.TryGetValue(h.collider, out var b) || h.distance < b.distance) best[h.collider] = h;
+            }
+            int n = 0;
+            foreach (var h in best.Values) { if (n >= results.Length) break; results[n++] = h; }
+            return n;
+        }
+
+        // Called by the host every fixed step.
+        internal static void Simulate(float dt)
+        {
+            foreach (var go in GameObject.All.ToArray())
+                foreach (var c in go.Components.ToArray())
+                    if (c is Rigidbody rb && !rb.Destroyed) rb.Step(dt);
+        }
+    }
+}
