@@ -20,7 +20,7 @@ namespace BoneLib
         public static RigManager RigManager { get; internal set; }
         public static PhysicsRig PhysicsRig => RigManager?.physicsRig;
         public static RemapRig RemapRig => RigManager?.remapHeptaRig;
-        public static ControllerRig ControllerRig => RigManager?.ControllerRig;
+        public static OpenControllerRig ControllerRig => RigManager?.ControllerRig;
         public static GameObject UIRig => RigManager?.uiRig;
         public static Transform Head => RigManager?.physicsRig?.m_head;
         public static Hand LeftHand => RigManager?.physicsRig?.leftHand;
@@ -32,6 +32,14 @@ namespace BoneLib
 
     public static class Hooking
     {
+        // The game's own grab and death events reach BoneLib's hooks.
+        static Hooking()
+        {
+            Grip.Attached += GripAttached;
+            Grip.Detached += GripDetached;
+            Health.Died += h => { var rm = h.GetComponentInParent<RigManager>(); if (rm != null && rm == Player.RigManager) PlayerDeath(rm); };
+        }
+
         public static event Action<LevelInfo> OnLevelLoading;
         public static event Action<LevelInfo> OnLevelLoaded;
         public static event Action OnLevelUnloaded;
@@ -65,6 +73,8 @@ namespace BoneLib
             var go = AssetWarehouse.Spawn(crateReference.Barcode.ID, position, rotation);
             if (go == null) return;
             go.transform.localScale = scale;
+            var poolee = go.GetComponent<Il2CppSLZ.Marrow.Pool.Poolee>();
+            if (poolee != null && despawnAction != null) poolee.OnDespawn = despawnAction;
             spawnAction?.Invoke(go);
         }
     }
