@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine (engine): Color and Color32.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -29,45 +28,29 @@ namespace UnityEngine
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
 
-        public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-        public static Color operator *(Color a, float f) => new(a.r * f, a.g * f, a.b * f, a.a * f);
-        public static Color operator *(float f, Color a) => new(a.r * f, a.g * f, a.b * f, a.a * f);
-        public static Color operator /(Color a, float f) => new(a.r / f, a.g / f, a.b / f, a.a / f);
-        public static bool operator ==(Color a, Color b) =>
-            (a.r - b.r) * (a.r - b.r) + (a.g - b.g) * (a.g - b.g) + (a.b - b.b) * (a.b - b.b) + (a.a - b.a) * (a.a - b.a) < 1e-10f;
-        public static bool operator !=(Color a, Color b) => !(a == b);
+        public static Color operator *(Color c, float f) => new(c.r * f, c.g * f, c.b * f, c.a * f);
 
-        public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
+        public static bool operator ==(Color l, Color o)
+        {
+            float dr = l.r - o.r, dg = l.g - o.g, db = l.b - o.b, da = l.a - o.a;
+            return dr * dr + dg * dg + db * db + da * da < 1e-10f;
+        }
 
-        public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
+        public static bool operator !=(Color l, Color o) => !(l == o);
+
+        public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => ToString(null);
-        public string ToString(string format)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F3";
-            var c = CultureInfo.InvariantCulture;
-            return $"RGBA({r.ToString(format, c)}, {g.ToString(format, c)}, {b.ToString(format, c)}, {a.ToString(format, c)})";
-        }
     }
 
-    public struct Color32 : IEquatable<Color32>
+    public struct Color32
     {
         public byte r, g, b, a;
 
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
         public static implicit operator Color32(Color c) => new(To8(c.r), To8(c.g), To8(c.b), To8(c.a));
-        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
         private static byte To8(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-
-        public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
-        public override bool Equals(object o) => o is Color32 c && Equals(c);
-        public override int GetHashCode() => r | g << 8 | b << 16 | a << 24;
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 }

@@ -1,42 +1,28 @@
-// Stand-in for UnityEngine (engine): Matrix4x4.
+// Stand-in for UnityEngine (engine): Matrix4x4 (column-major, mRowColumn).
 using System;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-        public float this[int row, int column]
+        private Vector4 Row(int r) => r switch
         {
-            get => this[row + column * 4];
-            set => this[row + column * 4] = value;
-        }
+            0 => new(m00, m01, m02, m03),
+            1 => new(m10, m11, m12, m13),
+            2 => new(m20, m21, m22, m23),
+            _ => new(m30, m31, m32, m33)
+        };
 
-        public float this[int index]
+        public Vector4 GetColumn(int i) => i switch
         {
-            get => index switch
-            {
-                0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
-                8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33,
-                _ => throw new IndexOutOfRangeException("Invalid matrix index!")
-            };
-            set
-            {
-                switch (index)
-                {
-                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
-                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
-                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
-                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-        }
-
-        public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
-        public Vector4 GetColumn(int i) => new(this[0, i], this[1, i], this[2, i], this[3, i]);
+            0 => new(m00, m10, m20, m30),
+            1 => new(m01, m11, m21, m31),
+            2 => new(m02, m12, m22, m32),
+            3 => new(m03, m13, m23, m33),
+            _ => throw new IndexOutOfRangeException("Invalid column index!")
+        };
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -50,68 +36,61 @@ namespace UnityEngine
             };
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return MultiplyPoint3x4(p) / w;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            Vector4 r0 = a.Row(0), r1 = a.Row(1), r2 = a.Row(2), r3 = a.Row(3);
+            Vector4 c0 = b.GetColumn(0), c1 = b.GetColumn(1), c2 = b.GetColumn(2), c3 = b.GetColumn(3);
+            return new Matrix4x4
+            {
+                m00 = Dot(r0, c0), m01 = Dot(r0, c1), m02 = Dot(r0, c2), m03 = Dot(r0, c3),
+                m10 = Dot(r1, c0), m11 = Dot(r1, c1), m12 = Dot(r1, c2), m13 = Dot(r1, c3),
+                m20 = Dot(r2, c0), m21 = Dot(r2, c1), m22 = Dot(r2, c2), m23 = Dot(r2, c3),
+                m30 = Dot(r3, c0), m31 = Dot(r3, c1), m32 = Dot(r3, c2), m33 = Dot(r3, c3)
+            };
+        }
 
+        // Gauss-Jordan with partial pivoting; a singular matrix gives the zero matrix, as in Unity.
         public Matrix4x4 inverse
         {
             get
             {
-                var a = new double[16];
-                for (int i = 0; i < 16; i++) a[i] = this[i];
-                var inv = new double[16];
-                inv[0] = a[5] * a[10] * a[15] - a[5] * a[11] * a[14] - a[9] * a[6] * a[15] + a[9] * a[7] * a[14] + a[13] * a[6] * a[11] - a[13] * a[7] * a[10];
-                inv[4] = -a[4] * a[10] * a[15] + a[4] * a[11] * a[14] + a[8] * a[6] * a[15] - a[8] * a[7] * a[14] - a[12] * a[6] * a[11] + a[12] * a[7] * a[10];
-                inv[8] = a[4] * a[9] * a[15] - a[4] * a[11] * a[13] - a[8] * a[5] * a[15] + a[8] * a[7] * a[13] + a[12] * a[5] * a[11] - a[12] * a[7] * a[9];
-                inv[12] = -a[4] * a[9] * a[14] + a[4] * a[10] * a[13] + a[8] * a[5] * a[14] - a[8] * a[6] * a[13] - a[12] * a[5] * a[10] + a[12] * a[6] * a[9];
-                inv[1] = -a[1] * a[10] * a[15] + a[1] * a[11] * a[14] + a[9] * a[2] * a[15] - a[9] * a[3] * a[14] - a[13] * a[2] * a[11] + a[13] * a[3] * a[10];
-                inv[5] = a[0] * a[10] * a[15] - a[0] * a[11] * a[14] - a[8] * a[2] * a[15] + a[8] * a[3] * a[14] + a[12] * a[2] * a[11] - a[12] * a[3] * a[10];
-                inv[9] = -a[0] * a[9] * a[15] + a[0] * a[11] * a[13] + a[8] * a[1] * a[15] - a[8] * a[3] * a[13] - a[12] * a[1] * a[11] + a[12] * a[3] * a[9];
-                inv[13] = a[0] * a[9] * a[14] - a[0] * a[10] * a[13] - a[8] * a[1] * a[14] + a[8] * a[2] * a[13] + a[12] * a[1] * a[10] - a[12] * a[2] * a[9];
-                inv[2] = a[1] * a[6] * a[15] - a[1] * a[7] * a[14] - a[5] * a[2] * a[15] + a[5] * a[3] * a[14] + a[13] * a[2] * a[7] - a[13] * a[3] * a[6];
-                inv[6] = -a[0] * a[6] * a[15] + a[0] * a[7] * a[14] + a[4] * a[2] * a[15] - a[4] * a[3] * a[14] - a[12] * a[2] * a[7] + a[12] * a[3] * a[6];
-                inv[10] = a[0] * a[5] * a[15] - a[0] * a[7] * a[13] - a[4] * a[1] * a[15] + a[4] * a[3] * a[13] + a[12] * a[1] * a[7] - a[12] * a[3] * a[5];
-                inv[14] = -a[0] * a[5] * a[14] + a[0] * a[6] * a[13] + a[4] * a[1] * a[14] - a[4] * a[2] * a[13] - a[12] * a[1] * a[6] + a[12] * a[2] * a[5];
-                inv[3] = -a[1] * a[6] * a[11] + a[1] * a[7] * a[10] + a[5] * a[2] * a[11] - a[5] * a[3] * a[10] - a[9] * a[2] * a[7] + a[9] * a[3] * a[6];
-                inv[7] = a[0] * a[6] * a[11] - a[0] * a[7] * a[10] - a[4] * a[2] * a[11] + a[4] * a[3] * a[10] + a[8] * a[2] * a[7] - a[8] * a[3] * a[6];
-                inv[11] = -a[0] * a[5] * a[11] + a[0] * a[7] * a[9] + a[4] * a[1] * a[11] - a[4] * a[3] * a[9] - a[8] * a[1] * a[7] + a[8] * a[3] * a[5];
-                inv[15] = a[0] * a[5] * a[10] - a[0] * a[6] * a[9] - a[4] * a[1] * a[10] + a[4] * a[2] * a[9] + a[8] * a[1] * a[6] - a[8] * a[2] * a[5];
-                double det = a[0] * inv[0] + a[1] * inv[4] + a[2] * inv[8] + a[3] * inv[12];
-                var r = new Matrix4x4();
-                if (Math.Abs(det) < 1e-30) return r;
-                for (int i = 0; i < 16; i++) r[i] = (float)(inv[i] / det);
-                return r;
+                var a = new double[4, 8];
+                for (int r = 0; r < 4; r++)
+                {
+                    Vector4 row = Row(r);
+                    a[r, 0] = row.x; a[r, 1] = row.y; a[r, 2] = row.z; a[r, 3] = row.w; a[r, 4 + r] = 1.0;
+                }
+                for (int c = 0; c < 4; c++)
+                {
+                    int p = c;
+                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+                    if (Math.Abs(a[p, c]) < 1e-12) return default;
+                    for (int k = 0; k < 8; k++) (a[c, k], a[p, k]) = (a[p, k], a[c, k]);
+                    double d = a[c, c];
+                    for (int k = 0; k < 8; k++) a[c, k] /= d;
+                    for (int r = 0; r < 4; r++)
+                    {
+                        if (r == c || a[r, c] == 0.0) continue;
+                        double f = a[r, c];
+                        for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+                    }
+                }
+                float At(int r, int c) => (float)a[r, 4 + c];
+                return new Matrix4x4
+                {
+                    m00 = At(0, 0), m01 = At(0, 1), m02 = At(0, 2), m03 = At(0, 3),
+                    m10 = At(1, 0), m11 = At(1, 1), m12 = At(1, 2), m13 = At(1, 3),
+                    m20 = At(2, 0), m21 = At(2, 1), m22 = At(2, 2), m23 = At(2, 3),
+                    m30 = At(3, 0), m31 = At(3, 1), m32 = At(3, 2), m33 = At(3, 3)
+                };
             }
         }
 
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            var r = new Matrix4x4();
-            for (int row = 0; row < 4; row++)
-                for (int col = 0; col < 4; col++)
-                    r[row, col] = a[row, 0] * b[0, col] + a[row, 1] * b[1, col] + a[row, 2] * b[2, col] + a[row, 3] * b[3, col];
-            return r;
-        }
-
-        public bool Equals(Matrix4x4 o)
-        {
-            for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false;
-            return true;
-        }
-        public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() => HashCode.Combine(m00, m11, m22, m33, m03, m13, m23);
+        private static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     }
 }

@@ -20,11 +20,11 @@ namespace UnityEngine
         {
             get
             {
-                float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(1f - z * z);
-                return new Vector3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), z);
+                double z = 2.0 * _rng.NextDouble() - 1.0, a = 2.0 * Math.PI * _rng.NextDouble(), r = Math.Sqrt(1.0 - z * z);
+                return new Vector3((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)), (float)z);
             }
         }
 
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Cbrt(value);
+        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Cbrt(_rng.NextDouble());
     }
 }

@@ -1,20 +1,24 @@
 // Stand-in for UnityEngine (engine): Vector3.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
-        public const float kEpsilon = 1e-5f;
+        internal const float Eps = 1e-5f;
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
         public float this[int i]
         {
-            get => i switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
+            get => i switch
+            {
+                0 => x,
+                1 => y,
+                2 => z,
+                _ => throw new IndexOutOfRangeException("Invalid Vector3 index!")
+            };
             set
             {
                 switch (i)
@@ -38,44 +42,37 @@ namespace UnityEngine
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
-        public Vector3 normalized => Normalize(this);
 
-        public void Normalize() => this = Normalize(this);
-        public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
-
-        public static Vector3 Normalize(Vector3 v)
+        public Vector3 normalized
         {
-            float m = v.magnitude;
-            return m > kEpsilon ? v / m : zero;
+            get
+            {
+                float m = magnitude;
+                return m > Eps ? this / m : zero;
+            }
         }
+
+        public void Normalize() => this = normalized;
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float SqrDistance(Vector3 a, Vector3 b) => (a - b).sqrMagnitude;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) =>
-            new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-
-        public static Vector3 Project(Vector3 v, Vector3 onNormal)
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
         {
-            float sq = Dot(onNormal, onNormal);
-            return sq < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / sq);
+            t = Mathf.Clamp01(t);
+            return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
 
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal)
         {
             float sq = Dot(planeNormal, planeNormal);
-            return sq < Mathf.Epsilon ? v : v - planeNormal * (Dot(v, planeNormal) / sq);
+            return sq < float.Epsilon ? v : v - planeNormal * (Dot(v, planeNormal) / sq);
         }
-
-        public static Vector3 Reflect(Vector3 dir, Vector3 normal) => dir - 2f * Dot(normal, dir) * normal;
 
         public static float Angle(Vector3 from, Vector3 to)
         {
@@ -91,9 +88,7 @@ namespace UnityEngine
         public static Vector3 ClampMagnitude(Vector3 v, float maxLength)
         {
             float sq = v.sqrMagnitude;
-            if (sq <= maxLength * maxLength) return v;
-            float m = (float)Math.Sqrt(sq);
-            return v / m * maxLength;
+            return sq > maxLength * maxLength ? v / (float)Math.Sqrt(sq) * maxLength : v;
         }
 
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
@@ -107,37 +102,14 @@ namespace UnityEngine
         public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
         {
             float cm = current.magnitude, tm = target.magnitude;
-            if (cm <= kEpsilon || tm <= kEpsilon) return MoveTowards(current, target, maxMagnitudeDelta);
+            if (cm <= Eps || tm <= Eps) return MoveTowards(current, target, maxMagnitudeDelta);
             Vector3 cd = current / cm, td = target / tm;
             float mag = Mathf.MoveTowards(cm, tm, maxMagnitudeDelta);
-            float angle = (float)Math.Acos(Math.Clamp(Dot(cd, td), -1f, 1f));
+            double angle = Math.Acos(Math.Clamp(Dot(cd, td), -1f, 1f));
             if (angle <= maxRadiansDelta) return td * mag;
             Vector3 axis = Cross(cd, td);
-            if (axis.sqrMagnitude < 1e-12f)
-            {
-                axis = Cross(cd, right);
-                if (axis.sqrMagnitude < 1e-12f) axis = Cross(cd, up);
-            }
+            if (axis.sqrMagnitude < 1e-12f) axis = Math.Abs(cd.x) < 0.9f ? Cross(cd, right) : Cross(cd, up);
             return Quaternion.AngleAxis(maxRadiansDelta * Mathf.Rad2Deg, axis) * cd * mag;
-        }
-
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            smoothTime = Math.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime, k = omega * deltaTime;
-            float exp = 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
-            Vector3 change = current - target, original = target;
-            change = ClampMagnitude(change, maxSpeed * smoothTime);
-            target = current - change;
-            Vector3 temp = (currentVelocity + omega * change) * deltaTime;
-            currentVelocity = (currentVelocity - omega * temp) * exp;
-            Vector3 output = target + (change + temp) * exp;
-            if (Dot(original - current, output - original) > 0f)
-            {
-                output = original;
-                currentVelocity = (output - original) / deltaTime;
-            }
-            return output;
         }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -146,18 +118,5 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
-        public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
-        public override bool Equals(object o) => o is Vector3 v && Equals(v);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        public override string ToString() => ToString(null);
-        public string ToString(string format)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F2";
-            var c = CultureInfo.InvariantCulture;
-            return $"({x.ToString(format, c)}, {y.ToString(format, c)}, {z.ToString(format, c)})";
-        }
     }
 }
