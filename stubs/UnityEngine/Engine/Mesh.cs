@@ -30,7 +30,6 @@ namespace UnityEngine
         public Il2CppStructArray<Color> colors { get => Copy<Color>(_colors); set => _colors = Copy(value); }
         public Il2CppStructArray<Color32> colors32 { get => Array.ConvertAll(_colors, c => (Color32)c); set => _colors = Array.ConvertAll(Copy(value), c => (Color)c); }
         public Il2CppStructArray<Vector4> tangents { get => Copy<Vector4>(_tangents); set => _tangents = Copy(value); }
-        public int vertexCount => _vertices.Length;
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
 

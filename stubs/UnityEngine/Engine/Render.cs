@@ -12,8 +12,6 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum StereoTargetEyeMask { None, Left, Right, Both }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
@@ -21,17 +19,12 @@ namespace UnityEngine
     public struct LightBakingOutput
     {
         public LightmapBakeType lightmapBakeType;
-        public bool isBaked;
     }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> _found = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
-        static readonly List<string> _names = new List<string>();
-
-        // The properties the shader declares; null for a shader found by name, which takes any property.
-        internal HashSet<string> Declares;
 
         public static Shader Find(string name)
         {
@@ -40,9 +33,8 @@ namespace UnityEngine
 
         public static int PropertyToID(string name)
         {
-            lock (_ids) { if (!_ids.TryGetValue(name, out var id)) { _ids[name] = id = _names.Count; _names.Add(name); } return id; }
+            lock (_ids) { if (!_ids.TryGetValue(name, out var id)) _ids[name] = id = _ids.Count; return id; }
         }
-        internal static string NameOf(int id) { lock (_ids) return _names[id]; }
     }
 
     // Values per property id; a material keeps its values in one too.
@@ -51,7 +43,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, object> Values = new Dictionary<int, object>();
         internal T Get<T>(int id, T unset) => Values.TryGetValue(id, out var v) && v is T t ? t : unset;
 
-        public bool isEmpty => Values.Count == 0;
         public void Clear() => Values.Clear();
         internal void CopyTo(MaterialPropertyBlock dest) { foreach (var kv in Values) dest.Values[kv.Key] = kv.Value; }
 
@@ -61,17 +52,13 @@ namespace UnityEngine
         public void SetInt(int id, int value) => SetFloat(id, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => Values[id] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => Values[id] = (Color)value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => Values[id] = value;
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => Get(id, 0f);
-        public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => Get(id, Color.white);
-        public Vector4 GetVector(string name) => GetColor(name);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id, null);
     }
@@ -80,7 +67,6 @@ namespace UnityEngine
     {
         readonly MaterialPropertyBlock _p = new MaterialPropertyBlock();
         readonly HashSet<string> _keywords = new HashSet<string>();
-        readonly Dictionary<string, string> _tags = new Dictionary<string, string>();
         int _queue = -1;
 
         public Material(Shader shader) { this.shader = shader; }
@@ -88,21 +74,22 @@ namespace UnityEngine
         {
             shader = source.shader;
             name = source.name;
-            CopyPropertiesFromMaterial(source);
+            source._p.CopyTo(_p);
+            _keywords.UnionWith(source._keywords);
+            _queue = source._queue;
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get => _queue; set => _queue = value; }
+        public int renderQueue { get => _queue >= 0 ? _queue : (int)RenderQueue.Geometry; set => _queue = value; }
         public bool enableInstancing { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public Vector2 mainTextureScale { get { var v = ST("_MainTex"); return new Vector2(v.x, v.y); } set => SetTextureScale("_MainTex", value); }
+        public Vector2 mainTextureOffset { get { var v = ST("_MainTex"); return new Vector2(v.z, v.w); } set => SetTextureOffset("_MainTex", value); }
 
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => shader?.Declares == null || shader.Declares.Contains(Shader.NameOf(id)) || _p.Values.ContainsKey(id);
+        // Shaders here have no source to read their property list from: every shader takes any property.
+        public bool HasProperty(string name) => shader != null;
 
         public void SetFloat(string name, float value) => _p.SetFloat(name, value);
         public void SetFloat(int id, float value) => _p.SetFloat(id, value);
@@ -110,77 +97,39 @@ namespace UnityEngine
         public void SetInt(int id, int value) => _p.SetInt(id, value);
         public void SetColor(string name, Color value) => _p.SetColor(name, value);
         public void SetColor(int id, Color value) => _p.SetColor(id, value);
-        public void SetVector(string name, Vector4 value) => _p.SetVector(name, value);
-        public void SetVector(int id, Vector4 value) => _p.SetVector(id, value);
         public void SetTexture(string name, Texture value) => _p.SetTexture(name, value);
         public void SetTexture(int id, Texture value) => _p.SetTexture(id, value);
         public float GetFloat(string name) => _p.GetFloat(name);
         public float GetFloat(int id) => _p.GetFloat(id);
-        public int GetInt(string name) => _p.GetInt(name);
         public Color GetColor(string name) => _p.GetColor(name);
         public Color GetColor(int id) => _p.GetColor(id);
-        public Vector4 GetVector(string name) => _p.GetVector(name);
         public Texture GetTexture(string name) => _p.GetTexture(name);
         public Texture GetTexture(int id) => _p.GetTexture(id);
 
         // Scale and offset live in the texture's "_ST" vector (scale xy, offset zw).
         Vector4 ST(string name) => _p.Get(Shader.PropertyToID(name + "_ST"), new Color(1f, 1f, 0f, 0f));
-        public Vector2 GetTextureScale(string name) { var v = ST(name); return new Vector2(v.x, v.y); }
-        public Vector2 GetTextureOffset(string name) { var v = ST(name); return new Vector2(v.z, v.w); }
-        public void SetTextureScale(string name, Vector2 s) { var v = ST(name); _p.SetVector(name + "_ST", new Vector4(s.x, s.y, v.z, v.w)); }
-        public void SetTextureOffset(string name, Vector2 o) { var v = ST(name); _p.SetVector(name + "_ST", new Vector4(v.x, v.y, o.x, o.y)); }
+        void ST(string name, Vector4 v) => _p.SetColor(name + "_ST", v);
+        public void SetTextureScale(string name, Vector2 s) { var v = ST(name); ST(name, new Vector4(s.x, s.y, v.z, v.w)); }
+        public void SetTextureOffset(string name, Vector2 o) { var v = ST(name); ST(name, new Vector4(v.x, v.y, o.x, o.y)); }
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : "";
-
-        public void CopyPropertiesFromMaterial(Material source)
-        {
-            source._p.CopyTo(_p);
-            foreach (var k in source._keywords) _keywords.Add(k);
-            foreach (var kv in source._tags) _tags[kv.Key] = kv.Value;
-            _queue = source._queue;
-        }
     }
-
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public class Renderer : Component
     {
         Material[] _mats = new Material[0];
-        bool _instanced;
-        readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
+        MaterialPropertyBlock _block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public bool isVisible => false;
 
-        public Material sharedMaterial { get => _mats.Length > 0 ? _mats[0] : null; set { if (_mats.Length == 0) _mats = new Material[1]; _mats[0] = value; _instanced = false; } }
-        public Il2CppReferenceArray<Material> sharedMaterials { get => (Material[])_mats.Clone(); set { _mats = (Material[])((Material[])value).Clone(); _instanced = false; } }
-
-        // The first read of .material(s) gives this renderer its own copies, as the engine does.
-        public Material material { get => Own()[0]; set => sharedMaterial = value; }
-        public Il2CppReferenceArray<Material> materials { get => (Material[])Own().Clone(); set => sharedMaterials = value; }
-        Material[] Own()
-        {
-            if (_mats.Length == 0) _mats = new Material[1];
-            if (!_instanced)
-            {
-                for (int i = 0; i < _mats.Length; i++)
-                    if (_mats[i] != null) _mats[i] = new Material(_mats[i]) { name = _mats[i].name + " (Instance)" };
-                _instanced = true;
-            }
-            return _mats;
-        }
+        public Material sharedMaterial { get => _mats.Length > 0 ? _mats[0] : null; set { if (_mats.Length == 0) _mats = new Material[1]; _mats[0] = value; } }
+        public Il2CppReferenceArray<Material> sharedMaterials { get => (Material[])_mats.Clone(); set => _mats = (Material[])((Material[])value).Clone(); }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) { _block.Clear(); properties?.CopyTo(_block); }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); _block.CopyTo(dest); }
 
         // Bounds in the renderer's own space; empty when there is nothing to draw.
         internal virtual Bounds? LocalBox => GetComponent<MeshFilter>()?.sharedMesh?.bounds;
@@ -206,7 +155,8 @@ namespace UnityEngine
         {
             var c = (Renderer)base.CopyForClone();
             c._mats = (Material[])_mats.Clone();
-            c._instanced = false;
+            c._block = new MaterialPropertyBlock();
+            _block.CopyTo(c._block);
             return c;
         }
     }
@@ -216,13 +166,11 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
         public Il2CppReferenceArray<Transform> bones { get; set; } = new Transform[0];
         public bool updateWhenOffscreen { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
         public SkinQuality quality { get; set; }
         internal override Bounds? LocalBox => sharedMesh?.bounds;
-
     }
 
     public class LineRenderer : Renderer
@@ -231,20 +179,13 @@ namespace UnityEngine
 
         public int positionCount { get => _points.Length; set => Array.Resize(ref _points, Math.Max(0, value)); }
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
 
         public void SetPosition(int index, Vector3 position) => _points[index] = position;
-        public Vector3 GetPosition(int index) => _points[index];
-        public void SetPositions(Il2CppStructArray<Vector3> positions) { var p = (Vector3[])positions; Array.Copy(p, _points, Math.Min(p.Length, _points.Length)); }
         public int GetPositions(Il2CppStructArray<Vector3> positions) { var p = (Vector3[])positions; int n = Math.Min(p.Length, _points.Length); Array.Copy(_points, p, n); return n; }
 
         internal override bool WorldSpace => useWorldSpace;
@@ -267,17 +208,10 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public void Clear() { }
     }
 
     public class Camera : Behaviour
@@ -290,8 +224,6 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float aspect { get; set; } = 16f / 9f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public int cullingMask { get; set; } = -1;
@@ -303,9 +235,6 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; } = true;
         float[] _cull = new float[32];
         public Il2CppStructArray<float> layerCullDistances { get => (float[])_cull.Clone(); set { var v = (float[])value; if (v.Length != 32) throw new ArgumentException("Array needs to contain exactly 32 floats for layerCullDistances."); _cull = (float[])v.Clone(); } }
-
-        // Nothing draws: a render leaves the target as it was.
-        public void Render() { }
     }
 
     public class Light : Behaviour
@@ -318,7 +247,6 @@ namespace UnityEngine
         public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
         public LightBakingOutput bakingOutput { get; set; } = new LightBakingOutput { lightmapBakeType = LightmapBakeType.Realtime };
@@ -326,37 +254,33 @@ namespace UnityEngine
 
     public class LOD : Il2CppSystem.Object
     {
-        public float screenRelativeTransitionHeight;
         public Il2CppReferenceArray<Renderer> renderers;
-        public LOD(float screenRelativeTransitionHeight, Il2CppReferenceArray<Renderer> renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public class LODGroup : Component
     {
-        LOD[] _lods = new LOD[0];
-        public int lodCount => _lods.Length;
-        public bool enabled { get; set; } = true;
+        internal LOD[] Lods = new LOD[0];
         internal int Forced = -1;
-        public Il2CppReferenceArray<LOD> GetLODs() => _lods.Select(l => new LOD(l.screenRelativeTransitionHeight, l.renderers)).ToArray();
-        public void SetLODs(Il2CppReferenceArray<LOD> lods) => _lods = ((LOD[])lods).ToArray();
+        public Il2CppReferenceArray<LOD> GetLODs() => Lods.Select(l => new LOD { renderers = l.renderers }).ToArray();
         public void ForceLOD(int index) => Forced = index;
     }
 
     public class LightmapData : Il2CppSystem.Object
     {
         public Texture2D lightmapColor { get; set; }
-        public Texture2D lightmapDir { get; set; }
-        public Texture2D shadowMask { get; set; }
     }
 
     public static class LightmapSettings
     {
         static LightmapData[] _maps = new LightmapData[0];
         public static Il2CppReferenceArray<LightmapData> lightmaps { get => (LightmapData[])_maps.Clone(); set => _maps = ((LightmapData[])value ?? new LightmapData[0]).ToArray(); }
+    }
+
+    public static class LightProbes
+    {
+        // The level's ambient light; there are no baked probes to blend, so every point gets it.
+        internal static SphericalHarmonicsL2 Ambient;
+        public static void GetInterpolatedProbe(Vector3 position, Renderer renderer, out SphericalHarmonicsL2 probe) => probe = Ambient;
     }
 
     public static class QualitySettings

@@ -61,7 +61,6 @@ namespace UnityEngine
             internal ParticleSystemSimulationSpace Space;
             internal bool Loop = true, PlayOnAwake = true, Emission = true;
             internal int MaxParticles = 1000;
-            internal float Duration = 5f;
             internal MinMaxCurve Lifetime = 5f, Size = 1f, Speed = 5f, Gravity = 0f;
             internal MinMaxGradient Color = UnityEngine.Color.white;
             internal Settings Copy() => (Settings)MemberwiseClone();
@@ -76,7 +75,6 @@ namespace UnityEngine
             public bool loop { get => s.Loop; set => s.Loop = value; }
             public bool playOnAwake { get => s.PlayOnAwake; set => s.PlayOnAwake = value; }
             public int maxParticles { get => s.MaxParticles; set => s.MaxParticles = value; }
-            public float duration { get => s.Duration; set => s.Duration = value; }
             public MinMaxCurve startLifetime { get => s.Lifetime; set => s.Lifetime = value; }
             public MinMaxCurve startSize { get => s.Size; set => s.Size = value; }
             public MinMaxCurve startSpeed { get => s.Speed; set => s.Speed = value; }
@@ -98,7 +96,7 @@ namespace UnityEngine
         public MainModule main { get { Own(); return new MainModule(_s); } }
         public EmissionModule emission { get { Own(); return new EmissionModule(_s); } }
         public bool isPlaying => _playing;
-        public int particleCount { get { _deaths.RemoveAll(t => t <= Time.time); return _deaths.Count; } }
+        internal int Alive { get { _deaths.RemoveAll(t => t <= Time.time); return _deaths.Count; } }
 
         public void Play() { Own(); _playing = true; }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -113,7 +111,7 @@ namespace UnityEngine
         public void Emit(EmitParams emitParams, int count)
         {
             Own();
-            for (int i = 0; i < count && particleCount < _s.MaxParticles; i++)
+            for (int i = 0; i < count && Alive < _s.MaxParticles; i++)
                 _deaths.Add(Time.time + (emitParams.HasLifetime ? emitParams.startLifetime : _s.Lifetime.Pick()));
         }
 

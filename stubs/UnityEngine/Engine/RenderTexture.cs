@@ -36,13 +36,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             Alloc(width, height);
-            format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Log2(Math.Max(1, Math.Max(width, height))) : 1;
         }
-
-        public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
-        public bool isReadable { get; private set; } = true;
 
         static Texture2D _white;
         public static Texture2D whiteTexture
@@ -56,8 +50,6 @@ namespace UnityEngine
 
         public Il2CppStructArray<Color32> GetPixels32() => (Color32[])Px.Clone();
         public Il2CppStructArray<Color32> GetPixels32(int miplevel) => GetPixels32();
-        public Il2CppStructArray<Color> GetPixels() => Array.ConvertAll(Px, c => (Color)c);
-        public Color GetPixel(int x, int y) => Px[Math.Clamp(y, 0, H - 1) * W + Math.Clamp(x, 0, W - 1)];
 
         public void SetPixels32(Il2CppStructArray<Color32> colors) => SetPixels32(colors, 0);
         public void SetPixels32(Il2CppStructArray<Color32> colors, int miplevel)
@@ -66,17 +58,11 @@ namespace UnityEngine
             if (c.Length != Px.Length) throw new ArgumentException($"Texture '{name}': SetPixels32 needs {Px.Length} pixels, got {c.Length}");
             Array.Copy(c, Px, c.Length);
         }
-        public void SetPixels(Il2CppStructArray<Color> colors)
-        {
-            var c = (Color[])colors;
-            if (c.Length != Px.Length) throw new ArgumentException($"Texture '{name}': SetPixels needs {Px.Length} pixels, got {c.Length}");
-            for (int i = 0; i < c.Length; i++) Px[i] = c[i];
-        }
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < W && y < H) Px[y * W + x] = color; }
 
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+        // Mipmaps and the GPU copy don't exist here; the pixels stay readable.
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         public bool Reinitialize(int width, int height) { Alloc(width, height); return true; }
 
@@ -92,7 +78,6 @@ namespace UnityEngine
                     if (sx < src.W && sy < src.H && dx < W && dy < H) Px[dy * W + dx] = src.Px[sy * src.W + sx];
                 }
         }
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
 
         // Raw data in the RGBA32 layout: four bytes a pixel.
         public void LoadRawTextureData(IntPtr data, int size)
@@ -114,21 +99,13 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             Alloc(width, height);
-            this.depth = depth;
-            this.format = format;
         }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool IsCreated() => _created;
-        bool _created;
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
+        internal bool Created;
+        public bool Create() => Created = true;
+        public void Release() => Created = false;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
             => new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };

@@ -11,6 +11,18 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off, Front, Back }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 
+    // Three colour channels of nine coefficients each.
+    public struct SphericalHarmonicsL2
+    {
+        [System.Runtime.CompilerServices.InlineArray(27)] struct Coefficients { float _e; }
+        Coefficients _c;
+        public float this[int rgb, int coefficient]
+        {
+            get => _c[rgb * 9 + coefficient];
+            set => _c[rgb * 9 + coefficient] = value;
+        }
+    }
+
     public class VolumeParameter : Il2CppSystem.Object
     {
         public bool overrideState { get; set; }
