@@ -1,7 +1,7 @@
 using LabFusion.Network;
 using LabFusion.SDK.Modules;
 using LabFusion.Player;
-using IxvaVel;
+using static Selvetor.IxvaVel;
 
 namespace Selvetor;
 

@@ -328,7 +328,7 @@ namespace QuestGraphics
                 _bloom.skipIterations.value = 2;
                 _bloom.skipIterations.overrideState = true;
 
-                _tonemap.active = on && mode != ToneMap.Off;
+                _tonemap.active = on && mode != ToneMap.None;
                 _tonemap.mode.value = mode == ToneMap.ACES ? TonemappingMode.ACES : TonemappingMode.Neutral;
                 _tonemap.mode.overrideState = true;
 

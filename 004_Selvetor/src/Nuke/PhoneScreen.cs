@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Nuke.AC130;
+using AC130;
 using UnityEngine;
 
 namespace Nuke;

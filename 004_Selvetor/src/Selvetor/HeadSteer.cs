@@ -127,6 +127,13 @@ namespace Selvetor
             return false;
         }
 
+        static bool Logged(XRNode node)
+        {
+            ref bool done = ref node == XRNode.Head ? ref _loggedHead : ref _loggedHand;
+            if (!done) { done = true; IxvaVel.Log.Msg("Head steering reads the XR device at " + node + "."); }
+            return true;
+        }
+
         private static bool Sane(ref Quaternion q)
         {
             float s = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;

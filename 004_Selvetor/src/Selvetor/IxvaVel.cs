@@ -118,6 +118,7 @@ namespace Selvetor
 
             foreach (var item in Create())
             {
+                if (CrashGuard.SafeMode.Value) break;
                 var make = item.make;
                 var melon = item.melon;
                 // Missing side parts stop all module creation, but _disabled stays false, so the
@@ -199,6 +200,13 @@ namespace Selvetor
             CrashGuard.Stage("loading");
             Step("ready");
             Diagnostics.CreatePage(Menu);
+            try
+            {
+                Menu.CreateBool("Safe Mode (next launch)", new Color(1f, 0.5f, 0.3f), CrashGuard.SafeMode.Value, CrashGuard.SetSafeMode);
+                if (CrashGuard.AnyOff || CrashGuard.SafeMode.Value)
+                    Menu.CreateFunction("Turn Everything Back On (next launch)", Color.Lerp(Color.white, Color.green, 0.5f), CrashGuard.TurnEverythingBackOn);
+            }
+            catch { }
             if (_oldDlls.Count > 0)
             {
                 try
