@@ -100,7 +100,7 @@ public class NightVisionRecorder : ObjectRecorder
     private const int FaceSamples = 20;
     private bool _faceKnown;
     private int _samples;
-    private GoggleModel _model = GoggleModel.Vanilla;
+    private GoggleModel _model = GoggleModel.Dual;
     internal ushort RigId;
     private NightGoggles _goggles;
     private Il2CppSLZ.VRMK.Avatar _avatar;
@@ -258,7 +258,7 @@ public class NightVisionRecorder : ObjectRecorder
         {
             n = -n - 1;
             // Older saves carry no model byte, so `_model` keeps its current value, which is
-            // Vanilla on a fresh instance.
+            // Dual on a fresh instance.
             _model = (GoggleModel)s.ReadByte();
         }
         for (int i = 0; i < n; i++)

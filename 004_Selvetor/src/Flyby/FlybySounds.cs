@@ -242,4 +242,6 @@ namespace Flyby
             for (int i = 0; i < d.Length; i++) d[i] *= k;
         }
     }
+
+    internal enum Kind { Rifle, Pistol, Heavy }
 }

@@ -547,3 +547,6 @@ public class NightVisionMod : SelvetorModule
         return false;
     }
 }
+
+/// <summary>Goggle builds; the value travels as a byte and indexes three-slot caches.</summary>
+internal enum GoggleModel { Single, Dual, Quad }

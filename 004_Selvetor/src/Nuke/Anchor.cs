@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Heli;
 using Grapple;
 using BoneLib;
@@ -275,11 +276,11 @@ internal static class Anchor
    private static Mesh BodyMesh()
    {
       var mb = new Mb(8);
-      mb.Tube(2, new() { new(0, 0, 0), new(0, 0.04f, 0) }, 0.55f, 32);   // round foot
-      mb.Tube(4, new() { new(0, 0.04f, 0), new(0, 0.13f, 0) }, 0.22f, 24); // base collar
-      mb.Tube(3, new() { new(0, 0.12f, 0), new(0, 0.74f, 0) }, 0.17f, 24); // post
-      mb.Tube(4, new() { new(0, 0.72f, 0), new(0, 0.77f, 0) }, 0.18f, 24); // top collar
-      mb.Tube(5, new() { new(0, 0.42f, 0), new(0, 0.47f, 0) }, 0.176f, 24); // steel ring
+      mb.Tube(2, new List<Vector3>() { new(0, 0, 0), new(0, 0.04f, 0) }, 0.55f, 32);   // round foot
+      mb.Tube(4, new List<Vector3>() { new(0, 0.04f, 0), new(0, 0.13f, 0) }, 0.22f, 24); // base collar
+      mb.Tube(3, new List<Vector3>() { new(0, 0.12f, 0), new(0, 0.74f, 0) }, 0.17f, 24); // post
+      mb.Tube(4, new List<Vector3>() { new(0, 0.72f, 0), new(0, 0.77f, 0) }, 0.18f, 24); // top collar
+      mb.Tube(5, new List<Vector3>() { new(0, 0.42f, 0), new(0, 0.47f, 0) }, 0.176f, 24); // steel ring
       for (int i = 0; i < 4; i++)   // four upright ribs round the post
       {
          var d = Quaternion.Euler(0, i * 90 + 45, 0);
@@ -291,15 +292,15 @@ internal static class Anchor
          mb.Box(4, new(Mathf.Cos(ang) * 0.47f, 0.05f, Mathf.Sin(ang) * 0.47f), new Vector3(0.035f, 0.022f, 0.035f), Quaternion.identity);
       }
       for (int s = -1; s <= 1; s += 2)   // a tie-down loop on either side of the foot
-         mb.Tube(4, new() { new(s * 0.4f, 0.04f, -0.09f), new(s * 0.47f, 0.11f, -0.07f), new(s * 0.47f, 0.11f, 0.07f), new(s * 0.4f, 0.04f, 0.09f) }, 0.012f, 6);
-      mb.Tube(2, new() { new(-0.03f, 0.76f, 0), new(-0.03f, 0.81f, 0), new(0.03f, 0.81f, 0), new(0.03f, 0.76f, 0) }, 0.009f, 6); // cable bridle on top
+         mb.Tube(4, new List<Vector3>() { new(s * 0.4f, 0.04f, -0.09f), new(s * 0.47f, 0.11f, -0.07f), new(s * 0.47f, 0.11f, 0.07f), new(s * 0.4f, 0.04f, 0.09f) }, 0.012f, 6);
+      mb.Tube(2, new List<Vector3>() { new(-0.03f, 0.76f, 0), new(-0.03f, 0.81f, 0), new(0.03f, 0.81f, 0), new(0.03f, 0.76f, 0) }, 0.009f, 6); // cable bridle on top
       return mb.Build("Nuke_Anchor");
    }
 
    private static Mesh BinerMesh()
    {
       var mb = new Mb(8);
-      mb.Tube(2, new()
+      mb.Tube(2, new List<Vector3>()
       {
          new Vector3(0, 0, 0), new(0, -0.09f, 0), new(0.03f, -0.095f, 0), new(0.05f, -0.075f, 0),
          new(0.055f, -0.045f, 0), new(0.05f, -0.015f, 0), new(0.03f, 0.003f, 0), new(0, 0, 0),

@@ -308,7 +308,7 @@ internal static class Exfil
 
     private static void Displace(RigManager rm, Vector3 delta)
     {
-        if (!IxvaVel.Safe.Finite(delta)) return;
+        if (!Selvetor.Safe.Finite(delta)) return;
         SimpleTransform st = SimpleTransform.Create(delta, NoTurn);
         rm.physicsRig.Teleport(st);
         var remap = rm.remapRigs;
@@ -321,7 +321,7 @@ internal static class Exfil
     private static void SetSpeed(Sling.V3 v)
     {
         Vector3 vec = v;
-        if (_rigBodies == null || !IxvaVel.Safe.Finite(vec)) return;
+        if (_rigBodies == null || !Selvetor.Safe.Finite(vec)) return;
         // Kinematic bodies are skipped, since the physics solver doesn't move them by velocity.
         foreach (var b in _rigBodies) if (b != null && !b.isKinematic) b.velocity = vec;
     }
@@ -549,7 +549,7 @@ internal static class Exfil
         _windGo = new GameObject("Nuke_Wind");
         // Survives scene loads; StopWind is what destroys it.
         UnityEngine.Object.DontDestroyOnLoad(_windGo);
-        _wind = NukeAudio.Source(_windGo, AC130.PlaneAudio.Wind(), 0f, 1f, 50f);
+        _wind = NukeAudio.Source(_windGo, AC130.PlaneAudio.Wind(), 0f, 1f, 50f, true);
         _wind.volume = 0f;
         _wind.Play();
     }

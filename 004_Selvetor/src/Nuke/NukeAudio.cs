@@ -69,7 +69,7 @@ internal static class NukeAudio
     }
 
     internal static AudioSource Source(GameObject go, AudioClip clip, float spatial, float minDist,
-        float maxDist, bool loop, bool loud)
+        float maxDist, bool loop = false, bool loud = false)
     {
         var s = go.AddComponent<AudioSource>();
         s.clip = clip;

@@ -120,7 +120,8 @@ internal static class NukeFx
         _ring = Child(rg);
         _ring.position = gz + Vector3.up * 0.6f;
 
-        _light = _root.AddComponent<Light>();
+        _light = Child(new GameObject("Nuke_Light")).gameObject.AddComponent<Light>();
+        _light.transform.position = gz;
         _light.type = LightType.Point;
         _light.range = _s * 12f;
         _light.intensity = 14f;

@@ -188,9 +188,10 @@ namespace Nuke
             }
 
             // Keeps ticking while any effect, flight, remote ghost or unsent flight-end is
-            // pending, so a final exfil-stop message still goes out after Off.
+            // pending, so a final exfil-stop message still goes out after Off, and while an anchor
+            // stands, so a replayed one still draws its lines.
             if (_stage == Stage.Off && !NukeFx.Busy && !Exfil.Busy && !NukeRemote.Busy
-                && !_sentExfil) return;
+                && !_sentExfil && !Anchor.Out) return;
 
             try
             {

@@ -22,7 +22,7 @@ internal static class NukeVoice
         => _user != null ? _user : Selvetor.Sounds.Get("nuke_voice.wav");
 
     internal static string Folder
-        => Path.Combine(Utils.MelonEnvironment.UserDataDirectory, "IxvaVel", "NukeVoice");
+        => Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "IxvaVel", "NukeVoice");
 
     // How long the line plays: from VoiceStart to VoiceEnd (0 is the end of the clip).
     internal static float Length
@@ -187,7 +187,7 @@ internal static class NukeVoice
         _tidied = true;
         try
         {
-            var cache = Path.Combine(Utils.MelonEnvironment.UserDataDirectory, "IxvaVel", "cache");
+            var cache = Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "IxvaVel", "cache");
             var copy = Path.Combine(cache, "NukeVoice_builtin.mp3");
             if (File.Exists(copy)) File.Delete(copy);
         }
