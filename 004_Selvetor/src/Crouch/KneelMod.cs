@@ -52,7 +52,7 @@ namespace Crouch
 
             CrashGuard.Track("kneeling", Kneeling);
 
-            Patches.Prefix("crouch-legs",
+            Selvetor.Patches.Prefix("crouch-legs",
                 AccessTools.Method(typeof(Il2CppSLZ.Marrow.HeptaRig), nameof(Il2CppSLZ.Marrow.HeptaRig.SolveLegs)),
                 typeof(KneelMod), nameof(SolveLegsPrefix), () => Enabled.Value);
         }

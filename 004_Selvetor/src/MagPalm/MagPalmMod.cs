@@ -58,7 +58,7 @@ namespace MagPalm
                 Reach.Value = 0.3f;
             }
 
-            Patches.Postfix("magpalm-eject", AccessTools.Method(typeof(Magazine), "OnEject"),
+            Selvetor.Patches.Postfix("magpalm-eject", AccessTools.Method(typeof(Magazine), "OnEject"),
                 typeof(MagPalmMod), nameof(AfterEject));
             // Stored mags, hands and colliders belong to the old scene, so all three lists are
             // emptied on every level load.
