@@ -81,6 +81,7 @@ namespace UnityEngine
             var q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = _lr * q; else rotation = q * rotation;
         }
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
             var q = Quaternion.AngleAxis(angle, axis);
