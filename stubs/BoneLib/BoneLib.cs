@@ -21,7 +21,7 @@ namespace BoneLib
         public static PhysicsRig PhysicsRig => RigManager?.physicsRig;
         public static RemapRig RemapRig => RigManager?.remapHeptaRig;
         public static OpenControllerRig ControllerRig => RigManager?.ControllerRig;
-        public static GameObject UIRig => RigManager?.uiRig;
+        public static Il2CppSLZ.Bonelab.UIRig UIRig => RigManager?.uiRig;
         public static Transform Head => RigManager?.physicsRig?.m_head;
         public static Hand LeftHand => RigManager?.physicsRig?.leftHand;
         public static Hand RightHand => RigManager?.physicsRig?.rightHand;

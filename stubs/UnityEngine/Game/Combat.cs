@@ -1,6 +1,7 @@
 // Stand-in for the game (Il2CppSLZ.Marrow): health, NPC brains and puppets, attacks and impact surfaces.
 using System;
 using Il2CppSLZ.Marrow.AI;
+using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -56,7 +57,7 @@ namespace Il2CppSLZ.Marrow
     }
 }
 
-namespace Il2CppSLZ.Marrow.Data
+namespace Il2CppSLZ.Marrow.Combat
 {
     [Flags]
     public enum AttackType { None = 0, Piercing = 1, Blunt = 2, Slicing = 4, Explosive = 8, Fire = 16 }
@@ -67,7 +68,10 @@ namespace Il2CppSLZ.Marrow.Data
         public Vector3 origin, normal, direction;
         public AttackType attackType;
     }
+}
 
+namespace Il2CppSLZ.Marrow.Data
+{
     public class Spawnable
     {
         public SpawnableCrateReference crateRef;
@@ -114,14 +118,13 @@ namespace Il2CppSLZ.Marrow.PuppetMasta
     {
         internal bool Dead;
 
-        // The puppet goes limp: its muscles stop and every body falls under gravity.
+        // The puppet dies: its muscles stop and its brain's hit points are gone.
         public void Kill()
         {
             if (Dead) return;
             Dead = true;
             var brain = GetComponentInParent<AIBrain>();
             if (brain != null && brain.behaviour != null) brain.behaviour.health.cur_hp = 0f;
-            foreach (var rb in GetComponentsInChildren<Rigidbody>(true)) { rb.isKinematic = false; rb.useGravity = true; }
         }
     }
 }

@@ -27,13 +27,22 @@ namespace Il2CppSLZ.Marrow
         internal static event Action<Grip, Hand> Attached, Detached;
 
         public InteractableHost Host => GetComponentInParent<InteractableHost>();
+        public bool HasAttachedHands() => Hands.Count > 0;
 
         public void OnHandHoverBegin(Hand hand, bool forceHover) { if (hand != null) hand.Hovered = this; }
 
-        // The hand takes hold of this grip if it hovers it and is free to grab.
+        // The hand takes hold of this grip if it hovers it and is free to grab: the item comes to the palm
+        // and moves with the hand.
         public void OnGrabConfirm(Hand hand, bool isInstant)
         {
             if (hand == null || hand.GrabLock || hand.m_CurrentAttachedGO != null || (!isInstant && hand.Hovered != this)) return;
+            var host = Host;
+            var item = host != null ? host.transform : transform;
+            var palm = hand.palmPositionTransform != null ? hand.palmPositionTransform : hand.transform;
+            item.rotation = palm.rotation * Quaternion.Inverse(Quaternion.Inverse(item.rotation) * transform.rotation);
+            item.position += palm.position - transform.position;
+            item.SetParent(hand.transform, true);
+            if (host != null && host.Rb != null) host.Rb.isKinematic = true;
             hand.m_CurrentAttachedGO = gameObject;
             hand.AttachedReceiver = this;
             hand.Hovered = null;
@@ -44,6 +53,8 @@ namespace Il2CppSLZ.Marrow
         public void ForceDetach(Hand hand)
         {
             if (hand == null || !Hands.Remove(hand)) return;
+            var item = Host != null ? Host.transform : transform;
+            if (item.parent == hand.transform) item.SetParent(null, true);
             hand.m_CurrentAttachedGO = null;
             hand.AttachedReceiver = null;
             Detached?.Invoke(this, hand);
@@ -91,7 +102,6 @@ namespace Il2CppSLZ.Marrow
     public class MagazineData
     {
         public string platform = "";
-        public int rounds = 15;
     }
 
     public class MagazineState

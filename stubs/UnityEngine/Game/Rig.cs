@@ -12,7 +12,7 @@ namespace Il2CppSLZ.Marrow
         public PhysicsRig physicsRig;
         public RemapRig remapHeptaRig;
         public OpenControllerRig ControllerRig;
-        public GameObject uiRig;
+        public Bonelab.UIRig uiRig;
         public Il2CppReferenceArray<Rig> remapRigs;
         public VRMK.Avatar avatar;
         public Health health;
@@ -88,7 +88,6 @@ namespace Il2CppSLZ.Marrow
         {
             Ragdolled = true;
             torso.shutdown = true;
-            SetBodies(false);
         }
 
         public void UnRagdollRig()
@@ -98,18 +97,11 @@ namespace Il2CppSLZ.Marrow
             legLf.shutdown = legRt.shutdown = false;
             PhysicalLegsOn = false;
             ballLocoEnabled = true;
-            SetBodies(true);
         }
 
         public void TurnOnRig() => shutdown = false;
         public void DisableBallLoco() => ballLocoEnabled = false;
         public void PhysicalLegs() => PhysicalLegsOn = true;
-
-        // A ragdoll's bodies fall under gravity; a standing rig's bodies follow the tracked pose.
-        void SetBodies(bool driven)
-        {
-            foreach (var rb in GetComponentsInChildren<Rigidbody>(true)) { rb.isKinematic = driven; rb.useGravity = !driven; }
-        }
     }
 
     public class HeptaRig : Rig
@@ -237,5 +229,19 @@ namespace Il2CppSLZ.VRMK
         public Animator animator;
         public float height = 1.76f;
         public float ChestEllipseNegZ = 0.1f;
+    }
+}
+
+namespace Il2CppSLZ.Bonelab
+{
+    public class PopUpMenuView : MonoBehaviour
+    {
+        public bool m_IsActivated;
+        public void Deactivate() => m_IsActivated = false;
+    }
+
+    public class UIRig : MonoBehaviour
+    {
+        public PopUpMenuView popUpMenu;
     }
 }
