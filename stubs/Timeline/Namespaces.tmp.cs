@@ -1,9 +1,0 @@
-namespace Timeline { internal class NsPlaceholder0 { } }
-namespace Timeline.Helpers { internal class NsPlaceholder1 { } }
-namespace Timeline.Pathing { internal class NsPlaceholder2 { } }
-namespace Timeline.Serialization { internal class NsPlaceholder3 { } }
-namespace Timeline.Serialization.Binary { internal class NsPlaceholder4 { } }
-namespace Timeline.Serialization.Registry { internal class NsPlaceholder5 { } }
-namespace Timeline.WorldRecording { internal class NsPlaceholder6 { } }
-namespace Timeline.WorldRecording.Events.BuiltIn { internal class NsPlaceholder7 { } }
-namespace Timeline.WorldRecording.Recorders { internal class NsPlaceholder8 { } }
