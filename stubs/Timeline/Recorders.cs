@@ -234,8 +234,8 @@ namespace Timeline.WorldRecording.Recorders
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayGunSFX()
         {
-            var src = playbackObject != null ? playbackObject.GetComponentInChildren<AudioSource>() : null;
-            if (src != null) src.Play();
+            var sfx = playbackObject != null ? playbackObject.GetComponentInChildren<GunSFX>() : null;
+            if (sfx != null) sfx.GunShot();
         }
 
         public override int GetSize() => base.GetSize() + 4 + _shots.Count * 4;
@@ -258,7 +258,7 @@ namespace Timeline.WorldRecording.Recorders
 
 namespace Timeline.WorldRecording.Events.BuiltIn
 {
-    // A recorded shot: on playback it sounds and fires the recorder's playback gun.
+    // A recorded shot: on playback the recorder's playback gun fires, or with no round chambered just sounds.
     public class GunEvent
     {
         public float time;
@@ -269,8 +269,8 @@ namespace Timeline.WorldRecording.Events.BuiltIn
             if (!(recorder is Recorders.GunRecorder g)) return;
             var gun = g.PlaybackGun;
             if (gun == null) return;
-            g.PlayGunSFX();
-            gun.Fire();
+            if (gun.cartridgeState == Gun.CartridgeStates.UNSPENT) gun.Fire();
+            else g.PlayGunSFX();
         }
     }
 }
