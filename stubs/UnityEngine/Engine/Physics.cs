@@ -28,12 +28,25 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
 
+    public struct ContactPoint
+    {
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float separation { get; internal set; }
+        public Collider thisCollider { get; internal set; }
+        public Collider otherCollider { get; internal set; }
+    }
+
     public class Collision
     {
+        internal ContactPoint[] Contacts = new ContactPoint[0];
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider?.attachedRigidbody;
         public GameObject gameObject => collider?.gameObject;
+        public Transform transform => collider?.transform;
         public Vector3 relativeVelocity { get; internal set; }
+        public int contactCount => Contacts.Length;
+        public ContactPoint GetContact(int index) => Contacts[index];
     }
 
     public class Rigidbody : Component
