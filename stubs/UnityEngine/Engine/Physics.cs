@@ -116,6 +116,22 @@ namespace UnityEngine
 
     public class PhysicMaterial : Object { }
 
+    // Pushes the rigidbody on its object every fixed step.
+    public class ConstantForce : Behaviour
+    {
+        public Vector3 force { get; set; }
+        public Vector3 relativeForce { get; set; }
+        public Vector3 torque { get; set; }
+        public Vector3 relativeTorque { get; set; }
+
+        internal void Apply(Rigidbody rb, float dt)
+        {
+            if (!enabled || rb.isKinematic) return;
+            rb.velocity += (force + transform.TransformDirection(relativeForce)) * (dt / rb.mass);
+            rb.angularVelocity += (torque + transform.TransformDirection(relativeTorque)) * (dt / rb.mass);
+        }
+    }
+
     public abstract class Collider : Component
     {
         public bool enabled { get; set; } = true;
@@ -413,7 +429,12 @@ namespace UnityEngine
         {
             foreach (var go in GameObject.All.ToArray())
                 foreach (var c in go.Components.ToArray())
-                    if (c is Rigidbody rb && !rb.Destroyed) rb.Step(dt);
+                    if (c is Rigidbody rb && !rb.Destroyed)
+                    {
+                        if (go.activeInHierarchy)
+                            foreach (var cf in go.GetComponents<ConstantForce>()) cf.Apply(rb, dt);
+                        rb.Step(dt);
+                    }
         }
     }
 }

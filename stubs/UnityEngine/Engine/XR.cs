@@ -38,6 +38,14 @@ namespace UnityEngine.XR
         public bool isValid => InputDevices.State(Node) != null;
         public string name => isValid ? Node.ToString() : null;
 
+        // Controllers take the pulse (the host can read it back); the headset has no motor.
+        public bool SendHapticImpulse(uint channel, float amplitude, float duration = 1f)
+        {
+            if (channel != 0 || Node is not (XRNode.LeftHand or XRNode.RightHand)) return false;
+            InputDevices.Haptics[Node] = (Mathf.Clamp01(amplitude), duration, Time.time);
+            return true;
+        }
+
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) => InputDevices.TryGet(Node, usage.name, out value);
         public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value) => InputDevices.TryGet(Node, usage.name, out value);
         public bool TryGetFeatureValue(InputFeatureUsage<Vector2> usage, out Vector2 value) => InputDevices.TryGet(Node, usage.name, out value);
@@ -75,6 +83,8 @@ namespace UnityEngine.XR
             _ => null,
         };
 
+        internal static readonly Dictionary<XRNode, (float amplitude, float duration, float at)> Haptics = new Dictionary<XRNode, (float, float, float)>();
+
         public static InputDevice GetDeviceAtXRNode(XRNode node) => new InputDevice(node);
 
         internal static bool TryGet<T>(XRNode node, string usage, out T value)
@@ -106,5 +116,10 @@ namespace UnityEngine.XR
                 Set(node, CommonUsages.rightEyePosition, position + rotation * new Vector3(Ipd / 2f, 0f, 0f));
             }
         }
+    }
+
+    public static class XRDevice
+    {
+        public static float refreshRate { get; internal set; } = 90f;
     }
 }
