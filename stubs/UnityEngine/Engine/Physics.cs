@@ -28,12 +28,25 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
 
+    public struct ContactPoint
+    {
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float separation { get; internal set; }
+        public Collider thisCollider { get; internal set; }
+        public Collider otherCollider { get; internal set; }
+    }
+
     public class Collision
     {
+        internal ContactPoint[] Contacts = new ContactPoint[0];
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider?.attachedRigidbody;
         public GameObject gameObject => collider?.gameObject;
+        public Transform transform => collider?.transform;
         public Vector3 relativeVelocity { get; internal set; }
+        public int contactCount => Contacts.Length;
+        public ContactPoint GetContact(int index) => Contacts[index];
     }
 
     public class Rigidbody : Component
@@ -102,6 +115,22 @@ namespace UnityEngine
     }
 
     public class PhysicMaterial : Object { }
+
+    // Pushes the rigidbody on its object every fixed step.
+    public class ConstantForce : Behaviour
+    {
+        public Vector3 force { get; set; }
+        public Vector3 relativeForce { get; set; }
+        public Vector3 torque { get; set; }
+        public Vector3 relativeTorque { get; set; }
+
+        internal void Apply(Rigidbody rb, float dt)
+        {
+            if (!enabled || rb.isKinematic) return;
+            rb.velocity += (force + transform.TransformDirection(relativeForce)) * (dt / rb.mass);
+            rb.angularVelocity += (torque + transform.TransformDirection(relativeTorque)) * (dt / rb.mass);
+        }
+    }
 
     public abstract class Collider : Component
     {
@@ -400,7 +429,12 @@ namespace UnityEngine
         {
             foreach (var go in GameObject.All.ToArray())
                 foreach (var c in go.Components.ToArray())
-                    if (c is Rigidbody rb && !rb.Destroyed) rb.Step(dt);
+                    if (c is Rigidbody rb && !rb.Destroyed)
+                    {
+                        if (go.activeInHierarchy)
+                            foreach (var cf in go.GetComponents<ConstantForce>()) cf.Apply(rb, dt);
+                        rb.Step(dt);
+                    }
         }
     }
 }
