@@ -85,6 +85,7 @@ namespace Host
             gun.ammoSocket = Part<AmmoSocket>(go.transform, "AmmoSocket", new Vector3(0f, -0.1f, -0.04f));
             gun.ammoSocket.gun = gun;
             gun.ammoSocket.platform = Platform;
+            SetLayer(go.transform, DynamicLayer);
             return go;
         }
 
@@ -100,6 +101,7 @@ namespace Host
             mag.grip = GripAt(go.transform, "Grip", new Vector3(0f, -0.02f, 0f), new Vector3(0.03f, 0.07f, 0.04f));
             mag.magazinePlug = Part<AlignPlug>(go.transform, "Plug", Vector3.zero);
             mag.magazineState = new MagazineState { magazineData = new MagazineData { platform = Platform }, AmmoCount = Rounds };
+            SetLayer(go.transform, DynamicLayer);
             return go;
         }
 

@@ -24,7 +24,7 @@ namespace Host
             brain.behaviour = go.AddComponent<BehaviourBaseNav>();
             brain.behaviour.health.Brain = brain;
             brain.puppetMaster = Part<PuppetMaster>(go.transform, "PuppetMaster", Vector3.zero);
-            Humanoid.Build(go.transform, bodies: true);
+            SetLayer(Humanoid.Build(go.transform, bodies: true).transform, EnemyLayer);
             return go;
         }
     }

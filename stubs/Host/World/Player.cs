@@ -12,6 +12,8 @@ namespace Host
     internal static partial class World
     {
         const float EyeHeight = 1.64f, WalkSpeed = 3f, CrouchRate = 2f;
+        // The game's layers: the player's body, loose items, NPC bodies.
+        const int PlayerLayer = 8, DynamicLayer = 10, EnemyLayer = 12;
 
         // The local player's rig, standing at the point: it becomes BoneLib's rig, its headset the main camera,
         // and the XR devices report its head and hands.
@@ -60,7 +62,9 @@ namespace Host
             remap.m_kneeRt = Child(remap.transform, "KneeRt", new Vector3(0.09f, 0.5f, 0.01f));
             remap.m_footLf = Child(remap.transform, "FootLf", new Vector3(-0.09f, 0.08f, 0f));
             remap.m_footRt = Child(remap.transform, "FootRt", new Vector3(0.09f, 0.08f, 0f));
+            remap.SolveLegs(Foot(remap.m_footLf), Foot(remap.m_footRt), Foot(remap.m_footLf), Foot(remap.m_footRt), remap.m_footLf.position + Vector3.forward * 0.13f, remap.m_footRt.position + Vector3.forward * 0.13f);
 
+            SetLayer(phys.transform, PlayerLayer);
             foreach (var rig in new Rig[] { ctrl, phys, remap }) { rig.manager = rm; rig.centerOfPressure ??= phys.centerOfPressure; }
             rm.ControllerRig = ctrl;
             rm.physicsRig = phys;
@@ -153,7 +157,17 @@ namespace Host
             var rt = SimpleTransform.Create(ground + yaw * new Vector3(0.09f, 0.08f, 0f), yaw);
             var step = yaw * Vector3.forward * 0.13f;
             r.SolveLegs(lf, rt, lf, rt, lf.position + step, rt.position + step);
+            foreach (var hand in new[] { p.leftHand, p.rightHand })
+                if (hand.AttachedReceiver != null) hand.AttachedReceiver.FollowHand(hand);
         }
+
+        static void SetLayer(Transform t, int layer)
+        {
+            t.gameObject.layer = layer;
+            for (int i = 0; i < t.childCount; i++) SetLayer(t.GetChild(i), layer);
+        }
+
+        static SimpleTransform Foot(Transform t) => SimpleTransform.Create(t.position, t.rotation);
 
         static T Part<T>(Transform parent, string name, Vector3 local) where T : Component
             => Child(parent, name, local).gameObject.AddComponent<T>();

@@ -31,30 +31,32 @@ namespace Il2CppSLZ.Marrow
 
         public void OnHandHoverBegin(Hand hand, bool forceHover) { if (hand != null) hand.Hovered = this; }
 
-        // The hand takes hold of this grip if it hovers it and is free to grab: the item comes to the palm
-        // and moves with the hand.
+        // The hand takes hold of this grip if it hovers it and is free to grab: the item comes to the palm.
         public void OnGrabConfirm(Hand hand, bool isInstant)
         {
             if (hand == null || hand.GrabLock || hand.m_CurrentAttachedGO != null || (!isInstant && hand.Hovered != this)) return;
             var host = Host;
-            var item = host != null ? host.transform : transform;
-            var palm = hand.palmPositionTransform != null ? hand.palmPositionTransform : hand.transform;
-            item.rotation = palm.rotation * Quaternion.Inverse(Quaternion.Inverse(item.rotation) * transform.rotation);
-            item.position += palm.position - transform.position;
-            item.SetParent(hand.transform, true);
             if (host != null && host.Rb != null) host.Rb.isKinematic = true;
             hand.m_CurrentAttachedGO = gameObject;
             hand.AttachedReceiver = this;
             hand.Hovered = null;
             Hands.Add(hand);
+            FollowHand(hand);
             Attached?.Invoke(this, hand);
+        }
+
+        // A held item keeps this grip in the palm, turned with it.
+        internal void FollowHand(Hand hand)
+        {
+            var item = Host != null ? Host.transform : transform;
+            var palm = hand.palmPositionTransform != null ? hand.palmPositionTransform : hand.transform;
+            item.rotation = palm.rotation * Quaternion.Inverse(Quaternion.Inverse(item.rotation) * transform.rotation);
+            item.position += palm.position - transform.position;
         }
 
         public void ForceDetach(Hand hand)
         {
             if (hand == null || !Hands.Remove(hand)) return;
-            var item = Host != null ? Host.transform : transform;
-            if (item.parent == hand.transform) item.SetParent(null, true);
             hand.m_CurrentAttachedGO = null;
             hand.AttachedReceiver = null;
             Detached?.Invoke(this, hand);

@@ -107,26 +107,29 @@ namespace Il2CppSLZ.Marrow
     public class HeptaRig : Rig
     {
         public Transform m_hipLf, m_hipRt, m_kneeLf, m_kneeRt, m_footLf, m_footRt;
+        float _thigh, _shin;
 
-        // Puts the feet at the ankle targets and bends each knee forward so thigh and shin keep their lengths.
+        // Puts the feet at the ankle targets and bends each knee toward the toes, thigh and shin keeping the
+        // lengths they had at the first solve.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SolveLegs(SimpleTransform footstepLf, SimpleTransform footstepRt, SimpleTransform ankleLf, SimpleTransform ankleRt, Vector3 toeLf, Vector3 toeRt)
         {
+            if (m_hipLf == null || m_kneeLf == null || m_footLf == null) return;
+            if (_thigh <= 0f) { _thigh = Vector3.Distance(m_hipLf.position, m_kneeLf.position); _shin = Vector3.Distance(m_kneeLf.position, m_footLf.position); }
             Leg(m_hipLf, m_kneeLf, m_footLf, ankleLf, toeLf);
             Leg(m_hipRt, m_kneeRt, m_footRt, ankleRt, toeRt);
         }
 
-        static void Leg(Transform hip, Transform knee, Transform foot, SimpleTransform ankle, Vector3 toe)
+        void Leg(Transform hip, Transform knee, Transform foot, SimpleTransform ankle, Vector3 toe)
         {
             if (hip == null || knee == null || foot == null) return;
-            float thigh = Vector3.Distance(hip.position, knee.position), shin = Vector3.Distance(knee.position, foot.position);
             var reach = ankle.position - hip.position;
-            float d = Mathf.Clamp(reach.magnitude, Mathf.Abs(thigh - shin) + 1e-4f, thigh + shin - 1e-4f);
+            float d = Mathf.Clamp(reach.magnitude, Mathf.Abs(_thigh - _shin) + 1e-4f, _thigh + _shin - 1e-4f);
             var dir = reach.sqrMagnitude > 1e-8f ? reach.normalized : Vector3.down;
-            float along = (thigh * thigh - shin * shin + d * d) / (2f * d);
+            float along = (_thigh * _thigh - _shin * _shin + d * d) / (2f * d);
             var bend = Vector3.ProjectOnPlane(toe - ankle.position, dir);
             if (bend.sqrMagnitude < 1e-8f) bend = Vector3.ProjectOnPlane(hip.forward, dir);
-            knee.position = hip.position + dir * along + bend.normalized * Mathf.Sqrt(Mathf.Max(thigh * thigh - along * along, 0f));
+            knee.position = hip.position + dir * along + bend.normalized * Mathf.Sqrt(Mathf.Max(_thigh * _thigh - along * along, 0f));
             foot.SetPositionAndRotation(hip.position + dir * d, ankle.rotation);
         }
     }
