@@ -87,8 +87,8 @@ namespace AC130
                 Ox = origin.x, Oy = origin.y, Oz = origin.z,
                 Dx = dir.x, Dy = dir.y, Dz = dir.z,
             };
-            // Minigun shots stay unreliable (high rate, losing is fine).
-            var route = w == Weapon.Minigun
+            // Cannon shots stay unreliable (high rate, losing is fine).
+            var route = w == Weapon.Cannon
                 ? global::LabFusion.Network.CommonMessageRoutes.UnreliableToOtherClients
                 : global::LabFusion.Network.CommonMessageRoutes.ReliableToOtherClients;
             SafeRelay.Send<PlaneShotMessage, PlaneShotData>(d, route);

@@ -97,12 +97,12 @@ public class AC130Recorder : ObjectRecorder
         if (time < _lastPlayback) _lastPlayback = float.MinValue;
 
         // shots between the previous and the current time fire once; a jump of a
-        // second or more fires none. bombs spawn their explosion directly.
+        // second or more fires none. plane booms spawn their explosion directly.
         if (_lastPlayback != float.MinValue && time - _lastPlayback < 1f)
             foreach (var s in _shots)
                 if (s.Time > _lastPlayback && s.Time <= time)
                 {
-                    if (s.Weapon == (byte)Weapon.Bomb) Explosions.Spawn(true, s.Origin);
+                    if (s.Weapon == (byte)Weapon.PlaneBoom) Explosions.Spawn(true, s.Origin);
                     else Weapons.Fire((Weapon)s.Weapon, s.Origin, s.Dir);
                 }
         _lastPlayback = time;

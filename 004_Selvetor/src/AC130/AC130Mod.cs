@@ -252,7 +252,7 @@ namespace AC130
 				if (!p.Crashing || !p.CrashDone) continue;
 				var c = p.Pos + Vector3.up * 2f;
 				Explosions.Spawn(big: true, c);
-				if (TimelineLoaded) { try { PlaneTimeline.OnShot(Weapon.PlaneCrash, c, Vector3.down); } catch { } }
+				if (TimelineLoaded) { try { PlaneTimeline.OnShot(Weapon.PlaneBoom, c, Vector3.down); } catch { } }
 				// Marks the owner as recently downed for 15 s after the explosion.
 				_downUntil[IdOf(p)] = Time.time + 15f;
 				if (p == Planes.Mine)

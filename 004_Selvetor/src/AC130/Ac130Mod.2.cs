@@ -4,8 +4,6 @@ using UnityEngine;
 using MelonLoader;
 using BoneLib;
 using BoneLib.BoneMenu;
-using PackCore;
-using PackCore.Extensions;
 using GameObject = UnityEngine.GameObject;
 using Time = UnityEngine.Time;
 using Quaternion = UnityEngine.Quaternion;
