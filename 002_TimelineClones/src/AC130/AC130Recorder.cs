@@ -164,7 +164,7 @@ public class AC130Recorder : ObjectRecorder
             // reused.
             if (spawned == null || spawned.Root == null)
             {
-                spawned = Plane.Create(Plane.Kind.Remote, kv.Key);
+                spawned = Plane.Create(Plane.Kind.Replay, kv.Key);
                 // Current, previous and replay values are set together so the new ghost does not
                 // interpolate from the origin on its first frame.
                 spawned.Pos = spawned.PrevPos = spawned.ReplayPos = pos;

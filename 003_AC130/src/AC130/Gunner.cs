@@ -57,6 +57,7 @@ internal static class Gunner
     internal static bool Active { get; private set; }
 
     internal static bool IsOn(Plane plane) => Active && ReferenceEquals(_plane, plane);
+    internal static Transform ViewCamera => Active && _cam != null ? _cam.transform : null;
 
     /// <summary>
     /// Syncs a cooldown started by a shot fired elsewhere. The cannon is skipped because its reload

@@ -35,6 +35,7 @@ namespace AC130
         internal Quaternion PrevRot = Quaternion.identity;
         internal Quaternion ReplayRot = Quaternion.identity;
         internal bool Hidden;
+        internal bool Driven;
         internal bool Crashing, CrashDone;
 
         float _crashT, _rollRate;
@@ -121,7 +122,7 @@ namespace AC130
             PrevPos = Pos;
             PrevRot = Rot;
 
-            if (Type == Kind.Replay)
+            if (Type == Kind.Replay || Driven)
             {
                 Pos = ReplayPos;
                 Rot = ReplayRot;

@@ -52,8 +52,12 @@ internal static class Planes
         if (rb == null) return false;
         // Matches only colliders whose attached rigidbody sits on a plane root; a collider on a
         // child body does not count.
-        foreach (var p in All)
+        // Reads the sources, not All, because callers may be iterating All.
+        if (Mine != null && Mine.Root != null && rb.transform == Mine.Root) return true;
+        foreach (var p in Remote.Values)
             if (p.Root != null && rb.transform == p.Root) return true;
+        foreach (var r in Replays)
+            if (r.Root != null && !r.Hidden && rb.transform == r.Root) return true;
         return false;
     }
 
