@@ -212,9 +212,13 @@ namespace AC130
             }
         }
 
+        private static int _lastFrame = -1;
+
         internal static void Update(float dt)
         {
-            if (_puffs.Count == 0) return;
+            // Both AC-130 and helicopter modules call this; only the first call in a frame advances.
+            if (_puffs.Count == 0 || Time.frameCount == _lastFrame) return;
+            _lastFrame = Time.frameCount;
             // Billboards face the viewer (the gunner's view camera when there is one, else the head).
             Transform cam = Gunner.ViewCamera ?? BoneLib.Player.Head;
             var face = cam != null ? cam.position : Vector3.zero;

@@ -29,6 +29,7 @@ static class Tracers
     static Il2CppStructArray<Vector3> _verts;
     static bool _wasAny;
     static Material _mat;
+    static int _lastFrame = -1;
 
     internal static void Fire(Vector3 from, Vector3 dir, float maxDist)
     {
@@ -41,6 +42,9 @@ static class Tracers
 
     internal static void Update(float dt)
     {
+        // Both C-RAM and helicopter modules call this; only the first call in a frame advances.
+        if (Time.frameCount == _lastFrame) return;
+        _lastFrame = Time.frameCount;
         UpdateBursts(dt);
         if (_mesh == null) return;
         var head = Player.Head;
