@@ -238,13 +238,13 @@ namespace FpvDrone
         {
             var d = received.ReadData<DroneEventData>();
             byte local = global::LabFusion.Player.PlayerIDManager.LocalSmallID;
-            if (d.Event == DroneMod.EventShot)
+            if (d.Event == DroneNet.EventHit)
             {
                 if (d.Owner == local) DroneMod.OnRemoteShot(d.Id);
                 return;
             }
             if (d.Owner == local) return;
-            if (d.Event == DroneMod.EventExplode)
+            if (d.Event == DroneNet.EventExplode)
                 RemoteDrones.OnExplode(d.Owner, d.Id, (DroneType)d.Type,
                     (WarBlast)d.Blast, new Vector3(d.Px, d.Py, d.Pz));
             else

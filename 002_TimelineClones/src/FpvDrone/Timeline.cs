@@ -191,8 +191,8 @@ public class DroneRecorder : Timeline.WorldRecording.Recorders.ObjectRecorder
         if (_visual != null) UnityEngine.Object.Destroy(_visual);
         _visual = new GameObject("Timeline_FpvDrone");
         _model = FpvDrone.DroneModel.Build((FpvDrone.DroneType)type, _visual.transform, size);
-        // Heavy drones get their own sound.
-        _audio = DroneAudio.Attach(_visual, type == (byte)FpvDrone.DroneType.Heavy);
+        // Missiles get the rocket sound.
+        _audio = DroneAudio.Attach(_visual, type == (byte)FpvDrone.DroneType.Missile);
         _visualType = type;
         _visualSize = size;
     }

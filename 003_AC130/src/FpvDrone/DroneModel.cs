@@ -38,13 +38,14 @@ namespace FpvDrone
         private static readonly List<Part>               _props = new List<Part>();
 
         /// <summary>
-        /// Entry point for every drone type. The wing takes its own path and never touches
-        /// drone.bin; the quad types load the shared meshes once and then only add GameObjects that
-        /// reference them.
+        /// Entry point for every drone type. The wing and the missile take their own paths and
+        /// never touch drone.bin; the quad types load the shared meshes once and then only add
+        /// GameObjects that reference them.
         /// </summary>
         internal static DroneModel Build(DroneType type, Transform parent, float scale)
         {
             if (type == DroneType.Wing) return BuildWing(parent, scale);
+            if (type == DroneType.Missile) return BuildMissile(parent, scale);
             EnsureLoaded();
             var m = new DroneModel();
             m.Root = new GameObject(type == DroneType.War ? "FPV_WarDrone_Model"
@@ -98,6 +99,21 @@ namespace FpvDrone
             cam.localPosition = WingModel.CameraLens * f;
             m.CameraMount = cam;
             AddLights(m, 0.03f * f);
+            return m;
+        }
+
+        private static DroneModel BuildMissile(Transform parent, float scale)
+        {
+            var m = new DroneModel();
+            m.Root = new GameObject("FPV_Missile_Model");
+            m.Root.transform.SetParent(parent, false);
+            m.Root.transform.localScale = Vector3.one * scale;
+            // No props: the camera sits at the sensor point MissileModel returns, scaled by hand
+            // like the other mounts.
+            var cam = new GameObject("FpvCameraPivot").transform;
+            cam.SetParent(parent, false);
+            cam.localPosition = MissileModel.Build(m.Root.transform) * scale;
+            m.CameraMount = cam;
             return m;
         }
 

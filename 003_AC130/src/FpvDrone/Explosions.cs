@@ -21,7 +21,7 @@ internal static class Explosions
     internal static string BarcodeFor(DroneType type, WarBlast blast)
     {
         // FPV drones always use the small crate, whatever the blast setting.
-        if (type == DroneType.Fpv) return Pack + "ExplosionSmallMedDamage";
+        if (type == DroneType.Normal) return Pack + "ExplosionSmallMedDamage";
         return blast switch
         {
             WarBlast.Missile => Pack + "ExplosionMissile",
@@ -59,12 +59,12 @@ internal static class Explosions
         if (!spawned) SpawnBuiltIn(type, position);
 
         // Gameplay effect regardless: damage nearby clones and helicopters, shove props.
-        float r = type == DroneType.Fpv ? 2.5f : 6f;
-        float force = type == DroneType.Fpv ? 300f : 1000f;
+        float r = type == DroneType.Normal ? 2.5f : 6f;
+        float force = type == DroneType.Normal ? 300f : 1000f;
         // Clones and helicopters get a reach of 1.5x the push radius: 3.75 m for an FPV drone, 9 m
         // for the others.
-        TimelineClones.CloneDamage.Blast(position, r * 1.5f, type == DroneType.Fpv ? 0.9f : 2f);
-        Heli.HeliMod.Blast(position, r * 1.5f, type == DroneType.Fpv ? 25f : 80f);
+        TimelineClones.CloneDamage.Blast(position, r * 1.5f, type == DroneType.Normal ? 0.9f : 2f);
+        Heli.HeliMod.Blast(position, r * 1.5f, type == DroneType.Normal ? 25f : 80f);
         // Layer 2 is masked out and triggers are ignored, so only solid colliders on other layers
         // get pushed.
         foreach (var col in Physics.OverlapSphere(position, r, ~(1 << 2), QueryTriggerInteraction.Ignore))
@@ -76,7 +76,7 @@ internal static class Explosions
         }
     }
 
-    private static bool CrateExists(string barcode)
+    internal static bool CrateExists(string barcode)
     {
         var warehouse = AssetWarehouse.Instance;
         if (warehouse == null) return false;
@@ -99,7 +99,7 @@ internal static class Explosions
 
     private static void SpawnBuiltIn(DroneType type, Vector3 position)
     {
-        float size = type == DroneType.Fpv ? 1.6f : 4f;
+        float size = type == DroneType.Normal ? 1.6f : 4f;
         var go = new GameObject("FPV_Explosion");
         go.transform.position = position;
 
@@ -128,12 +128,12 @@ internal static class Explosions
         AudioSource src = go.AddComponent<AudioSource>();
         src.clip = BoomClip();
         src.spatialBlend = 1f;
-        src.minDistance = type == DroneType.Fpv ? 4f : 8f;
+        src.minDistance = type == DroneType.Normal ? 4f : 8f;
         src.maxDistance = 200f;
-        src.volume = type == DroneType.Fpv ? 0.7f : 1f;
+        src.volume = type == DroneType.Normal ? 0.7f : 1f;
         // FPV blasts play higher and quieter, the others lower and louder, so one clip serves
         // both.
-        src.pitch = type == DroneType.Fpv ? 1.15f : 0.85f;
+        src.pitch = type == DroneType.Normal ? 1.15f : 0.85f;
         try
         {
             var group = Audio.Gunshot;  // BoneLib's audio mixers; fall back to default if absent
