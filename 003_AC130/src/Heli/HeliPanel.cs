@@ -70,7 +70,7 @@ namespace Heli
             _heli = heli;
             _root = new GameObject("Heli_Panel").transform;
             _root.SetParent(heli.T, false);
-            _root.localPosition = Heli.PanelPos;
+            _root.localPosition = heli.PanelPos;
             // Tilted back 35 degrees towards the pilot.
             _root.localRotation = Quaternion.Euler(-35f, 0f, 0f);
 

@@ -4,7 +4,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow.Data;
 using UnityEngine;
-using Selvetor.Fusion;
 
 namespace Heli;
 
@@ -239,8 +238,8 @@ internal class Heli
             var bearing = new Vector3(1.30f * side, 2f, 3f);
             var muzzle = new Vector3(0.88f * side, 2f, 3f);
 
-            tubes.Tube(2, new() { new(bearing.x, 0.97f, bearing.z), new(bearing.x, bearing.y - 0.10f, bearing.z) }, 0.032f, 12);
-            tubes.Box(3, new(bearing.x, 0.99f, bearing.z), new(0.20f, 0.03f, 0.20f));
+            tubes.Tube(2, new List<Vector3> { new(bearing.x, 0.97f, bearing.z), new(bearing.x, bearing.y - 0.10f, bearing.z) }, 0.032f, 12);
+            tubes.Box(3, new(bearing.x, 0.99f, bearing.z), new(0.20f, 0.03f, 0.20f), Quaternion.identity);
 
             //The whole gun turns on this pivot
             var pivot = new GameObject("Pivot_DoorGun").transform;
