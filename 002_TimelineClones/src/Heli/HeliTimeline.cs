@@ -208,7 +208,7 @@ namespace Heli {
                 }
                 if (ghost == null || ghost.Root == null) {
                     // Only the low byte of the key is passed.
-                    ghost = Heli.Create(Heli.Kind.Ghost, 255, (byte)(kv.Key & 0xFF), fr.Pos, fr.Rot.eulerAngles.y);
+                    ghost = Heli.Create(Heli.Kind.Replay, 255, (byte)(kv.Key & 0xFF), fr.Pos, fr.Rot.eulerAngles.y);
                     ghost.Pos = ghost.PrevPos = fr.Pos;
                     ghost.Rot = ghost.PrevRot = fr.Rot;
                     _ghosts[kv.Key] = ghost;

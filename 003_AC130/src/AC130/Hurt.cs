@@ -46,6 +46,23 @@ internal static class Hurt
         }
     }
 
+    /// <summary>
+    /// One round without splash: only the clone, NPC or other helicopter it struck is hurt.
+    /// </summary>
+    internal static void Bullet(Vector3 dir, Vector3 point, Collider hit, float amount)
+    {
+        TimelineClones.CloneDamage.ShotCollider(hit, dir, point, amount);
+        Npc(hit.GetComponentInParent<AIBrain>(), amount, point, dir);
+        foreach (Heli.Heli h in Heli.HeliMod.Helis.Values)
+        {
+            if (h.Root != null && h.IsPart(hit))
+            {
+                Heli.HeliMod.Damage(h, amount);
+                return;
+            }
+        }
+    }
+
     internal static void Blast(Vector3 at, float radius, float centerFraction)
     {
         Me(Splash(DistanceToMe(at), radius, centerFraction));

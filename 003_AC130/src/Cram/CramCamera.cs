@@ -1,3 +1,4 @@
+using AC130;
 using FpvDrone;
 using UnityEngine;
 

@@ -1,4 +1,5 @@
 using System;
+using AC130;
 using BoneLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;

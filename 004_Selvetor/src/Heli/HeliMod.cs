@@ -1001,4 +1001,7 @@ public override void OnLateUpdate() => HoldSeatHeight();
 
         #endregion
     }
+
+    /// <summary>Helicopter event codes; the values HeliNet sends.</summary>
+    internal enum HeliEv : byte { Despawn = 1, Explode = 2, Button = 3, Damage = 4 }
 }
