@@ -128,7 +128,7 @@ public class AC130Recorder : ObjectRecorder
         foreach (var kv in _tracks)
         {
             var list = kv.Value;
-            bool inRange = !_hidden && Sample(list, time, out var pos, out var rot);
+            bool inRange = Sample(list, time, out var pos, out var rot) && !_hidden;
 
             _ghosts.TryGetValue(kv.Key, out var spawned);
 
