@@ -20,7 +20,7 @@ internal static class PropCarry
     {
         _items.Clear();
         if (!AC130Mod.CarryItems.Value) return;
-        _hits ??= new Il2CppReferenceArray<Collider>(64);
+        _hits ??= new Il2CppReferenceArray<Collider>(128);
         Vector3 mid = (PlaneModel.CabinMin + PlaneModel.CabinMax) * 0.5f;
         Vector3 half = (PlaneModel.CabinMax - PlaneModel.CabinMin) * 0.5f;
         foreach (Plane p in Planes.All)
