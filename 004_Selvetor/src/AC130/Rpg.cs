@@ -538,7 +538,7 @@ namespace AC130
                 UnityEngine.ImageConversion.LoadImage(texture, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(Resource(textureFile)), false);
                 texture.filterMode = FilterMode.Trilinear;
                 // Mipmaps are built for trilinear filtering; the pixel copy is then freed.
-                texture.Apply(generateMipMaps: true, makeNoLongerReadable: true);
+                texture.Apply(updateMipmaps: true, makeNoLongerReadable: true);
                 if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", Color.white);
                 if (mat.HasProperty("_BaseMap")) mat.SetTexture("_BaseMap", texture);
                 if (mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", texture);
