@@ -97,12 +97,12 @@ public class AC130Recorder : ObjectRecorder
         if (time < _lastPlayback) _lastPlayback = float.MinValue;
 
         // shots between the previous and the current time fire once; a jump of a
-        // second or more fires none. bombs spawn their explosion directly.
+        // second or more fires none. plane booms spawn their explosion directly.
         if (_lastPlayback != float.MinValue && time - _lastPlayback < 1f)
             foreach (var s in _shots)
                 if (s.Time > _lastPlayback && s.Time <= time)
                 {
-                    if (s.Weapon == (byte)Weapon.Bomb) Explosions.Spawn(true, s.Origin);
+                    if (s.Weapon == (byte)Weapon.PlaneBoom) Explosions.Spawn(true, s.Origin);
                     else Weapons.Fire((Weapon)s.Weapon, s.Origin, s.Dir);
                 }
         _lastPlayback = time;
@@ -128,7 +128,7 @@ public class AC130Recorder : ObjectRecorder
         foreach (var kv in _tracks)
         {
             var list = kv.Value;
-            bool inRange = !_hidden && Sample(list, time, out var pos, out var rot);
+            bool inRange = Sample(list, time, out var pos, out var rot) && !_hidden;
 
             _ghosts.TryGetValue(kv.Key, out var spawned);
 
@@ -164,7 +164,7 @@ public class AC130Recorder : ObjectRecorder
             // reused.
             if (spawned == null || spawned.Root == null)
             {
-                spawned = Plane.Create(Plane.Kind.Remote, kv.Key);
+                spawned = Plane.Create(Plane.Kind.Replay, kv.Key);
                 // Current, previous and replay values are set together so the new ghost does not
                 // interpolate from the origin on its first frame.
                 spawned.Pos = spawned.PrevPos = spawned.ReplayPos = pos;
