@@ -70,7 +70,7 @@ namespace TimelineClones
                 h, nameof(SkipGunEvent));
             // Firing itself is blocked too, so replayed shots don't come from a weapon lying on
             // the floor.
-            Selvetor.Patches.BeforeGunFire(SkipFire);
+            Selvetor.Patches.BeforeGunFire(SkipFire, () => _dropped.Count > 0);
         }
 
         private static void Prefix(HarmonyLib.Harmony h, MethodInfo target,
@@ -83,6 +83,7 @@ namespace TimelineClones
         }
 
         static bool IsDropped(MarrowEntityRecorder r) => r != null && _dropped.Contains(r);
+        internal static bool WasDropped(GameObject obj) => obj != null && _dropped.Any(r => r.playbackObject == obj);
         static bool SkipEntity(MarrowEntityRecorder __instance) => !IsDropped(__instance);
         static bool SkipGun(GunRecorder __instance) => !IsDropped(__instance);
         /// <summary>

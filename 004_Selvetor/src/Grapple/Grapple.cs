@@ -4,8 +4,6 @@ using UnityEngine;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.Interaction;
-using PackCore;
-using PackCore.Extensions;
 
 namespace Grapple
 {

@@ -8,7 +8,6 @@ using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using Il2CppSLZ.Marrow.Interaction;
-using PackCore;
 
 namespace GunJam
 {

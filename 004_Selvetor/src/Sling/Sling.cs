@@ -7,8 +7,6 @@ using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
-using PackCore;
-using PackCore.Extensions;
 
 namespace Sling
 {

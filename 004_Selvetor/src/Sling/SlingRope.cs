@@ -238,7 +238,7 @@ namespace Sling
         private void GetWearAnchor(out bool onPelvis, out V3 local)
         {
             // Mirrors the x offsets for the chosen side.
-            float s = SlingMod.CurrentSide == Sides.Left ? 1f : -1f;
+            float s = SlingMod.CurrentSide == BodySide.Left ? 1f : -1f;
             float k = _scale;
             switch (SlingMod.CurrentWear)
             {

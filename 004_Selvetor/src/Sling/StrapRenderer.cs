@@ -70,7 +70,7 @@ internal class StrapRenderer
         // must not change.
         _mesh.triangles = tris;
         _go.SetActive(false);
-        _hardware.Create(name + "_Hardware");
+        _hardware.Create(name + "_Hardware", 0);
         _hardware.SetActive(false);
     }
 
