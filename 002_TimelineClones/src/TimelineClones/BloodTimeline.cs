@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Timeline;
 using Timeline.Serialization.Binary;
 using Timeline.Serialization.Registry;

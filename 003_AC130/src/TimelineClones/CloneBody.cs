@@ -295,9 +295,11 @@ internal class CloneBody
 
     private static readonly Dictionary<int, FixedJoint> _stuckBlades = new();
 
+    internal static bool IsBlade(Rigidbody rb) => rb.GetComponentInParent<StabSlash>() != null || rb.GetComponentInChildren<StabSlash>() != null;
+
     private static void TryStick(Rigidbody blade, CloneHitbox box)
     {
-        if (blade.GetComponentInParent<StabSlash>() == null && blade.GetComponentInChildren<StabSlash>() == null) return;
+        if (!IsBlade(blade)) return;
 
         var id = blade.GetInstanceID();
         // A blade already held by a live joint is not stuck again; destroyed joints compare as

@@ -31,6 +31,8 @@ namespace TimelineClones
         internal static MelonPreferences_Entry<float> BloodAmount;
         internal static MelonPreferences_Entry<float> StiffWhole, StiffHead, StiffSpine,
             StiffLeftArm, StiffRightArm, StiffLeftLeg, StiffRightLeg;
+        internal static MelonPreferences_Entry<bool> Gore, RegrowLimbs;
+        internal static MelonPreferences_Entry<float> RegrowSeconds;
 
         /// <summary>
         /// Keyed by the avatar's instance id, so each scan finds an avatar's existing body instead
@@ -83,6 +85,9 @@ namespace TimelineClones
             StiffRightArm = _prefs.CreateEntry("StiffRightArm", 0f, "Ragdoll stiffness, right arm (0-100%)");
             StiffLeftLeg = _prefs.CreateEntry("StiffLeftLeg", 0f, "Ragdoll stiffness, left leg (0-100%)");
             StiffRightLeg = _prefs.CreateEntry("StiffRightLeg", 0f, "Ragdoll stiffness, right leg (0-100%)");
+            Gore = _prefs.CreateEntry("Gore", true, "Limbs and heads can come off");
+            RegrowLimbs = _prefs.CreateEntry("RegrowLimbs", true, "Lost limbs grow back");
+            RegrowSeconds = _prefs.CreateEntry("RegrowSeconds", 30f, "Seconds until lost limbs grow back");
             // Must be registered before any CloneHitbox is added or looked up through Il2CppType.
             ClassInjector.RegisterTypeInIl2Cpp<CloneHitbox>();
 
@@ -113,7 +118,7 @@ namespace TimelineClones
                 Log.Warning("Timeline isn't installed — Timeline Clones does nothing without it.");
             else
             {
-                try { RagdollTimeline.Install(HarmonyInstance); }
+                try { RagdollTimeline.Install(HarmonyInstance); BloodTimeline.Register(); }
                 catch (System.Exception e) { Log.Warning("Ragdoll drag recording unavailable: " + e.Message); }
             }
             CreateMenu();
@@ -121,9 +126,19 @@ namespace TimelineClones
 
         static float _nextScan, _nextVehicleScan;
 
+        /// <summary>True exactly when OnUpdate runs the ragdoll drag for the clones' bodies.</summary>
+        internal static bool HasBodies => _timelineLoaded && Enabled.Value && _bodies.Count > 0;
+
+        /// <summary>A live blood event, recorded into the Timeline take.</summary>
+        internal static void OnBlood(Vector3 point, Vector3 dir, Vector3 normal, float amount)
+        {
+            if (_timelineLoaded) BloodTimeline.Record(point, dir, normal, amount);
+        }
+
         public override void OnUpdate()
         {
             if (!_timelineLoaded) return;
+            BloodTimeline.Tick();
 
             // Drag, fists and recording run every frame for responsiveness; the avatar scan below
             // is throttled.

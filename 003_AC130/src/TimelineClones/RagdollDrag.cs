@@ -47,7 +47,7 @@ internal static class RagdollDrag
     /// Parent bone index per entry of Bones; -1 marks the root. Every parent index is lower than
     /// its child, so a single forward pass can build rigidbodies before the joints that need them.
     /// </summary>
-    private static readonly int[] Parent = { -1, 0, 1, 1, 3, 1, 5, 0, 7, 0, 9 };
+    internal static readonly int[] Parent = { -1, 0, 1, 1, 3, 1, 5, 0, 7, 0, 9 };
     /// <summary>
     /// Mass in kilograms per entry of Bones; the spring and damper in ApplyStiffness scale with it.
     /// </summary>
@@ -162,7 +162,21 @@ internal static class RagdollDrag
         Rigidbody cr = bestBox.Col.attachedRigidbody;
         Rigidbody hr = hand.rb;
         if (cr == null || hr == null) return;
+        Join(g, hr, palm, cr, bestPoint);
+    }
 
+    // Hands a loose body (a torn-off piece) to the hand, held where it is now; the grip release frees it.
+    internal static void GiveToHand(Hand hand, Rigidbody body)
+    {
+        Grab g = hand == Player.LeftHand ? _left : _right;
+        if (g.Joint != null) UnityEngine.Object.Destroy(g.Joint);
+        Vector3 palm = hand.palmPositionTransform != null
+            ? hand.palmPositionTransform.position : hand.transform.position;
+        Join(g, hand.rb, palm, body, palm);
+    }
+
+    private static void Join(Grab g, Rigidbody hr, Vector3 palm, Rigidbody cr, Vector3 bestPoint)
+    {
         var cj = hr.gameObject.AddComponent<ConfigurableJoint>();
         cj.autoConfigureConnectedAnchor = false;
         // Both anchors are given by hand at the palm and at the closest point, so the limb is held
