@@ -55,7 +55,7 @@ namespace GunJam
             // State is keyed by instance id, so a new level drops every gun and remote jam from
             // the previous one.
             BoneLib.Hooking.OnLevelLoaded += level => { _guns.Clear(); _remoteStuck.Clear(); };
-            Patches.BeforeGunFire(BeforeFire, () => _problemYet);
+            Selvetor.Patches.BeforeGunFire(BeforeFire, () => _problemYet);
             BoneLib.Hooking.OnPostFireGun += AfterFireEvent;
             // The pull is a prefix so BeforeRack reads cartridgeState before the pull changes it.
             // The return is a postfix so the double-feed roll sees the gun after the slide is
@@ -73,8 +73,8 @@ namespace GunJam
         private void Patch(string method, Type holder, bool prefix)
         {
             MethodInfo m = AccessTools.Method(typeof(Gun), method);
-            if (prefix) Patches.Prefix("gunjam-" + method, m, holder, "Prefix", () => Enabled.Value);
-            else Patches.Postfix("gunjam-" + method, m, holder, "Postfix", () => Enabled.Value);
+            if (prefix) Selvetor.Patches.Prefix("gunjam-" + method, m, holder, "Prefix", () => Enabled.Value);
+            else Selvetor.Patches.Postfix("gunjam-" + method, m, holder, "Postfix", () => Enabled.Value);
         }
 
         public override void OnLateInitializeMelon()

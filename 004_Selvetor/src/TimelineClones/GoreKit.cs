@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Interaction;
 using UnityEngine;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
 using Object = UnityEngine.Object;
