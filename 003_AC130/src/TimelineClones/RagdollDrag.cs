@@ -168,6 +168,7 @@ internal static class RagdollDrag
     // Hands a loose body (a torn-off piece) to the hand, held where it is now; the grip release frees it.
     internal static void GiveToHand(Hand hand, Rigidbody body)
     {
+        if (hand.rb == null || body == null) return;
         Grab g = hand == Player.LeftHand ? _left : _right;
         if (g.Joint != null) UnityEngine.Object.Destroy(g.Joint);
         Vector3 palm = hand.palmPositionTransform != null

@@ -11,9 +11,9 @@ namespace TimelineClones;
 internal enum BonePart { LeftArm, RightArm, LeftLeg, RightLeg }
 
 /// <summary>
-/// Broken bones: the part's bone is kinked about its own x axis on top of whatever pose the
-/// animator and the rig give it, until it heals or is straightened. A kinematic sphere rides on
-/// the bent end so the limb still touches the world.
+/// Broken bones: the part's bone is kinked sideways, across its joint's hinge, on top of whatever
+/// pose the animator and the rig give it, until it heals or is straightened. A kinematic sphere
+/// rides on the bent end so the limb still touches the world.
 /// </summary>
 internal static class BrokenBones
 {
@@ -26,6 +26,8 @@ internal static class BrokenBones
         public int Part;
         public Transform Bone, End;
         public float Angle, HealAt;
+        /// <summary>The kink's axis in the bone's own frame.</summary>
+        public Vector3 Axis;
         public Rigidbody Tip;
         /// <summary>The pose before the kink, and the rotation written with it.</summary>
         public Quaternion Rest, Applied;
@@ -69,6 +71,9 @@ internal static class BrokenBones
         var bone = anim != null ? anim.GetBoneTransform(RagdollDrag.Bones[part]) : null;
         var end = anim != null ? anim.GetBoneTransform(GoreKit.EndOf[part]) : null;
         if (bone == null || end == null || end == bone) return;
+        var dir = end.position - bone.position;
+        var axis = Vector3.Cross(dir, anim.transform.right);
+        if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(dir, anim.transform.forward);
         var go = new GameObject("BrokenBone_" + bone.name);
         go.transform.position = end.position;
         var col = go.AddComponent<SphereCollider>();
@@ -80,7 +85,8 @@ internal static class BrokenBones
         _all.Add(new Break
         {
             Anim = anim, Part = part, Bone = bone, End = end, Tip = tip,
-            Angle = Kinks[variant % Kinks.Length], HealAt = Time.time + healSeconds,
+            Angle = Kinks[variant % Kinks.Length], Axis = Quaternion.Inverse(bone.rotation) * axis.normalized,
+            HealAt = Time.time + healSeconds,
             Rest = bone.localRotation, Applied = bone.localRotation,
         });
     }
@@ -113,7 +119,7 @@ internal static class BrokenBones
             if (b.Bone == null) continue;
             var now = b.Bone.localRotation;
             if (now != b.Applied) b.Rest = now;
-            b.Applied = b.Bone.localRotation = b.Rest * Quaternion.AngleAxis(b.Angle, Vector3.right);
+            b.Applied = b.Bone.localRotation = b.Rest * Quaternion.AngleAxis(b.Angle, b.Axis);
         }
     }
 

@@ -117,8 +117,8 @@ internal static class GoreKit
             if (!upper || !alreadyCut(part + 1)) add(Capsule(g.Child, joint.position, far, Radius[upper ? part + 1 : part] * s));
         }
 
-        go.AddComponent<InteractableHost>();
         g.Rb = go.AddComponent<Rigidbody>();
+        go.AddComponent<InteractableHost>();
         g.Rb.mass = Mass[part];
         g.Rb.interpolation = RigidbodyInterpolation.Interpolate;
         g.Rb.collisionDetectionMode = CollisionDetectionMode.ContinuousSpeculative;
