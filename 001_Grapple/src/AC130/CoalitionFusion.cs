@@ -87,8 +87,8 @@ namespace AC130
                 Ox = origin.x, Oy = origin.y, Oz = origin.z,
                 Dx = dir.x, Dy = dir.y, Dz = dir.z,
             };
-            // Minigun shots stay unreliable (high rate, losing is fine).
-            var route = w == Weapon.Minigun
+            // Cannon shots stay unreliable (high rate, losing is fine).
+            var route = w == Weapon.Cannon
                 ? global::LabFusion.Network.CommonMessageRoutes.UnreliableToOtherClients
                 : global::LabFusion.Network.CommonMessageRoutes.ReliableToOtherClients;
             SafeRelay.Send<PlaneShotMessage, PlaneShotData>(d, route);
@@ -238,13 +238,13 @@ namespace FpvDrone
         {
             var d = received.ReadData<DroneEventData>();
             byte local = global::LabFusion.Player.PlayerIDManager.LocalSmallID;
-            if (d.Event == DroneMod.EventShot)
+            if (d.Event == DroneNet.EventHit)
             {
                 if (d.Owner == local) DroneMod.OnRemoteShot(d.Id);
                 return;
             }
             if (d.Owner == local) return;
-            if (d.Event == DroneMod.EventExplode)
+            if (d.Event == DroneNet.EventExplode)
                 RemoteDrones.OnExplode(d.Owner, d.Id, (DroneType)d.Type,
                     (WarBlast)d.Blast, new Vector3(d.Px, d.Py, d.Pz));
             else
