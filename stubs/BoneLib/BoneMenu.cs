@@ -95,7 +95,8 @@ namespace BoneLib.BoneMenu
         // Pages split over several index pages only when they hold a maximum; none here does.
         public List<Page> IndexPages { get; } = new List<Page>();
 
-        T Add<T>(T e) where T : Element { _elements.Add(e); return e; }
+        T Put<T>(T e) where T : Element { _elements.Add(e); return e; }
+        public void Add(Element element) => _elements.Add(element);
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
@@ -103,14 +104,14 @@ namespace BoneLib.BoneMenu
             if (createLink) CreatePageLink(p);
             return p;
         }
-        public PageLinkElement CreatePageLink(Page page) => Add(new PageLinkElement(page));
-        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
-        public BoolElement CreateBool(string name, Color color, bool startingValue, Action<bool> callback) => Add(new BoolElement(name, color, startingValue, callback));
+        public PageLinkElement CreatePageLink(Page page) => Put(new PageLinkElement(page));
+        public FunctionElement CreateFunction(string name, Color color, Action callback) => Put(new FunctionElement(name, color, callback));
+        public BoolElement CreateBool(string name, Color color, bool startingValue, Action<bool> callback) => Put(new BoolElement(name, color, startingValue, callback));
         public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float minValue, float maxValue, Action<float> callback)
-            => Add(new FloatElement(name, color, startingValue, increment, minValue, maxValue, callback));
+            => Put(new FloatElement(name, color, startingValue, increment, minValue, maxValue, callback));
         public IntElement CreateInt(string name, Color color, int startingValue, int increment, int minValue, int maxValue, Action<int> callback)
-            => Add(new IntElement(name, color, startingValue, increment, minValue, maxValue, callback));
-        public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback) => Add(new EnumElement(name, color, startingValue, callback));
+            => Put(new IntElement(name, color, startingValue, increment, minValue, maxValue, callback));
+        public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback) => Put(new EnumElement(name, color, startingValue, callback));
 
         public void Remove(Element element) => _elements.Remove(element);
         public void RemoveAll() => _elements.Clear();

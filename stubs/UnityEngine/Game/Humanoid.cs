@@ -1,5 +1,4 @@
-// Stand-in for the game (Il2CppSLZ.VRMK avatars): builds a humanoid avatar, its skeleton mapped on an Animator,
-// for the player's rig, NPCs and the Timeline's replayed clones.
+// Stand-in for the game (Il2CppSLZ.VRMK): humanoid avatars for the player's rig, NPCs and the Timeline's clones.
 using System.Collections.Generic;
 using UnityEngine;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
@@ -65,8 +64,10 @@ namespace Il2CppSLZ.VRMK
 
             var skin = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
             skin.transform.SetParent(go.transform, false);
-            skin.sharedMesh = Box(new Vector3(0f, height / 2f, 0f), new Vector3(0.5f * s, height, 0.3f * s));
-            skin.bones = new List<Transform>(made.Values).ToArray();
+            var bones = new Transform[Skeleton.Length];
+            for (int i = 0; i < bones.Length; i++) bones[i] = made[Skeleton[i].bone];
+            skin.bones = bones;
+            skin.sharedMesh = Body(s);
 
             if (bodies) AddBodies(made, s);
             return avatar;
@@ -121,11 +122,26 @@ namespace Il2CppSLZ.VRMK
             rb.useGravity = false;
         }
 
-        internal static Mesh Box(Vector3 center, Vector3 size)
+        // The skin: a box around each bone's segment (from its parent), 8 corners each in skeleton order, so
+        // vertex 8k..8k+7 hangs from the parent of bone k (the head's box from the head).
+        static Mesh Body(float s)
         {
-            var v = new Vector3[8];
-            for (int i = 0; i < 8; i++) v[i] = center + Vector3.Scale(size / 2f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-            return new Mesh { name = "Box", vertices = v, triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
+            var v = new Vector3[Skeleton.Length * 8];
+            var tris = new List<int>();
+            int[] box = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            for (int k = 0; k < Skeleton.Length; k++)
+            {
+                var (bone, up, at) = Skeleton[k];
+                int p = System.Array.FindIndex(Skeleton, e => e.bone == up);
+                Vector3 a = (p < 0 ? at + Vector3.down * 0.1f : Skeleton[p].at) * s, b = at * s;
+                if (bone == HumanBodyBones.Head) { a = b; b += Vector3.up * 0.16f * s; }
+                var d = b - a;
+                var u = Vector3.Cross(d, Mathf.Abs(d.normalized.y) > 0.9f ? Vector3.forward : Vector3.up).normalized * 0.06f * s;
+                var w = Vector3.Cross(d, u).normalized * 0.06f * s;
+                for (int i = 0; i < 8; i++) v[k * 8 + i] = ((i & 4) == 0 ? a : b) + ((i & 1) == 0 ? -u : u) + ((i & 2) == 0 ? -w : w);
+                foreach (var t in box) tris.Add(k * 8 + t);
+            }
+            return new Mesh { name = "Body", vertices = v, triangles = tris.ToArray() };
         }
     }
 }

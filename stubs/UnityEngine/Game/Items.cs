@@ -63,6 +63,8 @@ namespace Il2CppSLZ.Marrow
         }
     }
 
+    public class GenericGrip : Grip { }
+
     public class AlignSocket : MonoBehaviour { }
 
     public class AmmoSocket : AlignSocket

@@ -206,10 +206,7 @@ namespace Il2CppSLZ.Marrow
         public BodyLocomotion locomotion = new BodyLocomotion();
     }
 
-    public class Seat : MonoBehaviour
-    {
-        public RigManager rigManager;
-    }
+    public class Seat : MonoBehaviour { }
 }
 
 namespace Il2CppSLZ.Marrow.Utilities
@@ -218,10 +215,8 @@ namespace Il2CppSLZ.Marrow.Utilities
     {
         public Vector3 position;
         public Quaternion rotation;
-        public Vector3 scale;
 
-        public static SimpleTransform Create(Vector3 position, Quaternion rotation) => new SimpleTransform { position = position, rotation = rotation, scale = Vector3.one };
-        public static SimpleTransform Create(Transform t) => Create(t.position, t.rotation);
+        public static SimpleTransform Create(Vector3 position, Quaternion rotation) => new SimpleTransform { position = position, rotation = rotation };
     }
 }
 

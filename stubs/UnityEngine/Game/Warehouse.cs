@@ -1,5 +1,4 @@
-// Stand-in for the game (Il2CppSLZ.Marrow.Warehouse, .Pool, .Utilities): crates and data cards named by barcode,
-// the spawner that makes them, and pooled spawns.
+// Stand-in for the game (Il2CppSLZ.Marrow.Warehouse, .Pool): crates and data cards by barcode, spawns and their pool.
 using System;
 using System.Collections.Generic;
 using Il2CppSLZ.Marrow.Data;
@@ -12,7 +11,6 @@ namespace Il2CppSLZ.Marrow.Warehouse
     {
         public Barcode(string id) { ID = id; }
         public string ID { get; }
-        public override string ToString() => ID;
     }
 
     public class Scannable : ScriptableObject
