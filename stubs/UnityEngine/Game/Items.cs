@@ -164,8 +164,8 @@ namespace Il2CppSLZ.Marrow
 
         public int AmmoCount() => MagazineState != null ? MagazineState.AmmoCount : 0;
 
-        // A chambered live round is spent and leaves the barrel; the slide cycles, ejecting the case and
-        // feeding the next round, or locks back on an empty magazine.
+        // A chambered live round is spent and leaves the barrel; the slide cycles on its own, ejecting the case
+        // and feeding the next round, or locks back on an empty magazine.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Fire()
         {
@@ -174,9 +174,8 @@ namespace Il2CppSLZ.Marrow
             ShotsFired++;
             var sfx = GetComponentInChildren<GunSFX>();
             if (sfx != null) sfx.GunShot();
-            CompleteSlidePull();
-            if (slideState != SlideStates.LOCKED) CompleteSlideReturn();
-            ShowChamber();
+            Eject();
+            if (slideState != SlideStates.LOCKED) Feed();
         }
 
         public void Charge()
@@ -187,9 +186,16 @@ namespace Il2CppSLZ.Marrow
             ShowChamber();
         }
 
-        // The slide all the way back: whatever is in the chamber is thrown out; an empty magazine holds the slide open.
+        // The slide pulled all the way back by hand.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CompleteSlidePull()
+        public void CompleteSlidePull() => Eject();
+
+        // The slide let home by hand.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CompleteSlideReturn() => Feed();
+
+        // Slide back: whatever is in the chamber is thrown out; an empty magazine holds the slide open.
+        void Eject()
         {
             cartridgeState = CartridgeStates.EMPTY;
             _slidePercent = 1f;
@@ -197,13 +203,13 @@ namespace Il2CppSLZ.Marrow
             ShowChamber();
         }
 
-        // The slide home again, stripping the next round into the chamber.
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CompleteSlideReturn()
+        // Slide home, stripping the next round into an empty chamber.
+        void Feed()
         {
             _slidePercent = 0f;
             slideState = SlideStates.RETURNED;
             if (cartridgeState == CartridgeStates.EMPTY) Charge();
+            ShowChamber();
         }
 
         public void SlideGrabbed() => _isSlideGrabbed = true;
