@@ -91,6 +91,7 @@ namespace Il2CppSystem
     {
         public Object() { }
         public Object(IntPtr pointer) : base(pointer) { }
+        public Type GetIl2CppType() => Type.From(GetType());
     }
 
     public class Type : Object

@@ -14,6 +14,12 @@ namespace UnityEngine
         public Matrix4x4 transform { get; set; }
     }
 
+    public struct BoneWeight
+    {
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0, weight1, weight2, weight3;
+    }
+
     public class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
@@ -30,6 +36,8 @@ namespace UnityEngine
         public Il2CppStructArray<Color> colors { get => Copy<Color>(_colors); set => _colors = Copy(value); }
         public Il2CppStructArray<Color32> colors32 { get => Array.ConvertAll(_colors, c => (Color32)c); set => _colors = Array.ConvertAll(Copy(value), c => (Color)c); }
         public Il2CppStructArray<Vector4> tangents { get => Copy<Vector4>(_tangents); set => _tangents = Copy(value); }
+        public Il2CppStructArray<BoneWeight> boneWeights { get; set; } = new BoneWeight[0];
+        public Il2CppStructArray<Matrix4x4> bindposes { get; set; } = new Matrix4x4[0];
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
 

@@ -187,6 +187,8 @@ namespace UnityEngine
             return transform.TransformPoint(c + new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z)));
         }
 
+        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
+
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
             hit = default;

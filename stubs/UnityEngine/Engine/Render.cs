@@ -171,6 +171,28 @@ namespace UnityEngine
         public bool skinnedMotionVectors { get; set; } = true;
         public SkinQuality quality { get; set; }
         internal override Bounds? LocalBox => sharedMesh?.bounds;
+
+        // The mesh as the bones pose it now, in this renderer's space.
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            var v = (Vector3[])sharedMesh.vertices;
+            var w = (BoneWeight[])sharedMesh.boneWeights;
+            var bind = (Matrix4x4[])sharedMesh.bindposes;
+            var b = (Transform[])bones;
+            if (w.Length == v.Length && bind.Length == b.Length && b.Length > 0)
+            {
+                var toLocal = useScale ? transform.worldToLocalMatrix : Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+                for (int i = 0; i < v.Length; i++)
+                {
+                    var bw = w[i]; var p = Vector3.zero;
+                    (int k, float f)[] parts = { (bw.boneIndex0, bw.weight0), (bw.boneIndex1, bw.weight1), (bw.boneIndex2, bw.weight2), (bw.boneIndex3, bw.weight3) };
+                    foreach (var (k, f) in parts) if (f > 0 && b[k] != null) p += (b[k].localToWorldMatrix * bind[k]).MultiplyPoint3x4(v[i]) * f;
+                    v[i] = toLocal.MultiplyPoint3x4(p);
+                }
+            }
+            mesh.vertices = v;
+            mesh.triangles = sharedMesh.triangles;
+        }
     }
 
     public class LineRenderer : Renderer
