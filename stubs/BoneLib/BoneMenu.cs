@@ -96,7 +96,6 @@ namespace BoneLib.BoneMenu
         public List<Page> IndexPages { get; } = new List<Page>();
 
         T Put<T>(T e) where T : Element { _elements.Add(e); return e; }
-        public void Add(Element element) => _elements.Add(element);
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {

@@ -67,7 +67,7 @@ namespace Il2CppSLZ.VRMK
             var bones = new Transform[Skeleton.Length];
             for (int i = 0; i < bones.Length; i++) bones[i] = made[Skeleton[i].bone];
             skin.bones = bones;
-            skin.sharedMesh = Body(s);
+            skin.sharedMesh = Body(s, bones, skin.transform);
 
             if (bodies) AddBodies(made, s);
             return avatar;
@@ -122,11 +122,12 @@ namespace Il2CppSLZ.VRMK
             rb.useGravity = false;
         }
 
-        // The skin: a box around each bone's segment (from its parent), 8 corners each in skeleton order, so
-        // vertex 8k..8k+7 hangs from the parent of bone k (the head's box from the head).
-        static Mesh Body(float s)
+        // The skin: a box around each bone's segment (from its parent), 8 corners each in skeleton order, weighted
+        // to the parent of bone k (the hips' and the head's boxes to themselves), bound in the pose they're built in.
+        static Mesh Body(float s, Transform[] bones, Transform skin)
         {
             var v = new Vector3[Skeleton.Length * 8];
+            var weights = new BoneWeight[v.Length];
             var tris = new List<int>();
             int[] box = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
             for (int k = 0; k < Skeleton.Length; k++)
@@ -138,10 +139,17 @@ namespace Il2CppSLZ.VRMK
                 var d = b - a;
                 var u = Vector3.Cross(d, Mathf.Abs(d.normalized.y) > 0.9f ? Vector3.forward : Vector3.up).normalized * 0.06f * s;
                 var w = Vector3.Cross(d, u).normalized * 0.06f * s;
-                for (int i = 0; i < 8; i++) v[k * 8 + i] = ((i & 4) == 0 ? a : b) + ((i & 1) == 0 ? -u : u) + ((i & 2) == 0 ? -w : w);
+                int hang = bone == HumanBodyBones.Head || p < 0 ? k : p;
+                for (int i = 0; i < 8; i++)
+                {
+                    v[k * 8 + i] = ((i & 4) == 0 ? a : b) + ((i & 1) == 0 ? -u : u) + ((i & 2) == 0 ? -w : w);
+                    weights[k * 8 + i] = new BoneWeight { boneIndex0 = hang, weight0 = 1f };
+                }
                 foreach (var t in box) tris.Add(k * 8 + t);
             }
-            return new Mesh { name = "Body", vertices = v, triangles = tris.ToArray() };
+            var bind = new Matrix4x4[bones.Length];
+            for (int i = 0; i < bones.Length; i++) bind[i] = bones[i].worldToLocalMatrix * skin.localToWorldMatrix;
+            return new Mesh { name = "Body", vertices = v, triangles = tris.ToArray(), boneWeights = weights, bindposes = bind };
         }
     }
 }
