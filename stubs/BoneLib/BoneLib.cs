@@ -49,14 +49,23 @@ namespace BoneLib
         public static event Action<Grip, Hand> OnGripAttached;
         public static event Action<Grip, Hand> OnGripDetached;
 
-        internal static void LevelLoading(LevelInfo info) => OnLevelLoading?.Invoke(info);
-        internal static void LevelLoaded(LevelInfo info) => OnLevelLoaded?.Invoke(info);
-        internal static void LevelUnloaded() => OnLevelUnloaded?.Invoke();
-        internal static void PostFireGun(Gun gun) => OnPostFireGun?.Invoke(gun);
-        internal static void PlayerDeath(RigManager rm) => OnPlayerDeath?.Invoke(rm);
-        internal static void SwitchAvatar(Avatar avatar) => OnSwitchAvatarPostfix?.Invoke(avatar);
-        internal static void GripAttached(Grip grip, Hand hand) => OnGripAttached?.Invoke(grip, hand);
-        internal static void GripDetached(Grip grip, Hand hand) => OnGripDetached?.Invoke(grip, hand);
+        // Each handler runs on its own: one that throws is logged and the rest still run.
+        static void Safe(Delegate hooks, params object[] args)
+        {
+            if (hooks == null) return;
+            foreach (var d in hooks.GetInvocationList())
+                try { d.DynamicInvoke(args); }
+                catch (System.Reflection.TargetInvocationException e) { MelonLoader.MelonLogger.Error("BoneLib hook failed: " + e.InnerException); }
+        }
+
+        internal static void LevelLoading(LevelInfo info) => Safe(OnLevelLoading, info);
+        internal static void LevelLoaded(LevelInfo info) => Safe(OnLevelLoaded, info);
+        internal static void LevelUnloaded() => Safe(OnLevelUnloaded);
+        internal static void PostFireGun(Gun gun) => Safe(OnPostFireGun, gun);
+        internal static void PlayerDeath(RigManager rm) => Safe(OnPlayerDeath, rm);
+        internal static void SwitchAvatar(Avatar avatar) => Safe(OnSwitchAvatarPostfix, avatar);
+        internal static void GripAttached(Grip grip, Hand hand) => Safe(OnGripAttached, grip, hand);
+        internal static void GripDetached(Grip grip, Hand hand) => Safe(OnGripDetached, grip, hand);
     }
 
     public static class HelperMethods

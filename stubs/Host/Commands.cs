@@ -48,16 +48,19 @@ namespace Host
                     break;
                 case "npc": World.SpawnNpc(V(w, 1)); Print("[Host] NPC spawned"); break;
                 case "level": LoadLevel(rest.Length > 0 ? rest : "Host Test Level", "Host.Level.Floor"); break;
-                case "timeline":
-                    if (w[1] == "record") Timeline.Studio.Record();
-                    else if (w[1] == "stop") Timeline.Studio.Stop();
-                    else Timeline.Studio.Play();
-                    Print("[Host] timeline " + w[1]);
-                    break;
+                case "timeline": TimelineCommand(w[1]); Print("[Host] timeline " + w[1]); break;
                 case "scene": Scene(rest); break;
                 case "quit": Quit(); break;
                 default: Print("[Host] " + Help); break;
             }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void TimelineCommand(string what)
+        {
+            if (what == "record") Timeline.Studio.Record();
+            else if (what == "stop") Timeline.Studio.Stop();
+            else Timeline.Studio.Play();
         }
 
         static Hand HandOf(string side) => side == "left" ? Player.LeftHand : Player.RightHand;

@@ -119,6 +119,7 @@ namespace Host
 
         sealed class OtherMod : MelonMod { }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void Lobby(string how, string port)
         {
             int p = int.Parse(port);
@@ -147,10 +148,14 @@ namespace Host
             foreach (var m in Melons()) Call(m, "fixed update", m.OnFixedUpdate);
             Physics.Simulate(Time.fixedDeltaTime);
             foreach (var m in Melons()) Call(m, "update", m.OnUpdate);
-            if (_timeline) Timeline.Studio.Tick();
+            if (_timeline) TimelineTick();
             foreach (var m in Melons()) Call(m, "late update", m.OnLateUpdate);
             UnityEngine.Object.EndFrame();
         }
+
+        // Optional mods are named only inside their own methods, so a game without them never loads them.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void TimelineTick() => Timeline.Studio.Tick();
 
         public void Quit()
         {

@@ -102,6 +102,7 @@ namespace MelonLoader
             => Sink($"[{name}] {(level != null ? "[" + level + "] " : "")}{text}");
 
         public static void Msg(string text) => Write("MelonLoader", null, text);
+        public static void Error(string text) => Write("MelonLoader", "ERROR", text);
 
         public class Instance
         {

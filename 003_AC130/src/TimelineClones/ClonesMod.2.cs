@@ -97,10 +97,9 @@ namespace TimelineClones
                 CloneBody.ResetLevelCaches();
                 BloodFx.Clear();
                 TimelineClones.RagdollDrag.Clear();
-                RagdollTimeline.Clear();
-                // Only with Timeline present; CloneGuns names Timeline's types, so it can't be
-                // touched when the assembly is missing.
-                if (_timelineLoaded) ClearGuns();
+                // Only with Timeline present; RagdollTimeline and CloneGuns name Timeline's types,
+                // so they can't be touched when the assembly is missing.
+                if (_timelineLoaded) { RagdollTimeline.Clear(); ClearGuns(); }
             };
             Hooking.OnPostFireGun += OnGunFired;
         }
