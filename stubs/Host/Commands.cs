@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BoneLib;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
@@ -11,6 +12,15 @@ using UnityEngine.XR;
 
 namespace Host
 {
+    // A command that another file of the host adds: [Verb("name", "usage")] void Name(string[] words).
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class VerbAttribute : Attribute
+    {
+        public VerbAttribute(string name, string usage) { Name = name; Usage = usage; }
+        public string Name { get; }
+        public string Usage { get; }
+    }
+
     public sealed partial class Game
     {
         readonly Dictionary<string, Gun> _guns = new Dictionary<string, Gun>();
@@ -51,7 +61,13 @@ namespace Host
                 case "timeline": TimelineCommand(w[1]); Print("[Host] timeline " + w[1]); break;
                 case "scene": Scene(rest); break;
                 case "quit": Quit(); break;
-                default: Print("[Host] " + Help); break;
+                default:
+                    var verb = typeof(Game).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+                        .FirstOrDefault(m => m.GetCustomAttribute<VerbAttribute>()?.Name == w[0]);
+                    if (verb != null) verb.Invoke(this, new object[] { w });
+                    else Print("[Host] " + Help + string.Concat(typeof(Game).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Select(m => m.GetCustomAttribute<VerbAttribute>()).Where(a => a != null).Select(a => " | " + a.Usage)));
+                    break;
             }
         }
 

@@ -168,7 +168,11 @@ namespace Host
         {
             _now.Clear();
             try { Command(line.Trim()); }
-            catch (Exception e) { Print("[Host] " + e.GetType().Name + ": " + e.Message); }
+            catch (Exception e)
+            {
+                if (e is TargetInvocationException t) e = t.InnerException;
+                Print("[Host] " + e.GetType().Name + ": " + e.Message);
+            }
             return _now.ToString();
         }
 
