@@ -112,6 +112,7 @@ namespace BoneLib.BoneMenu
             => Put(new IntElement(name, color, startingValue, increment, minValue, maxValue, callback));
         public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback) => Put(new EnumElement(name, color, startingValue, callback));
 
+        public void Add(Element element) => _elements.Add(element);
         public void Remove(Element element) => _elements.Remove(element);
         public void RemoveAll() => _elements.Clear();
     }
