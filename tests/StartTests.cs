@@ -25,4 +25,17 @@ public class StartTests
         foreach (var page in new[] { "Sling >", "AC-130 >", "Helicopter >", "Menu Manager >", "Problems >" })
             Assert.Contains(page, menu);
     }
+
+    [Fact]
+    public void TwoPlayersInOneLobbyBothSyncThroughFusion()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 10);
+            foreach (var game in new[] { host, joiner }) Assert.Contains("[AC-130] Fusion sync enabled.", game.Output);
+            Assert.Contains("Hosting a lobby", host.Output);
+            Assert.Contains("as player 1", joiner.Output);
+        }
+    }
 }

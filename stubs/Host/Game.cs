@@ -123,6 +123,8 @@ namespace Host
         void Lobby(string how, string port)
         {
             int p = int.Parse(port);
+            // Other players stand a few metres away.
+            LabFusion.Network.Lobby.SpawnRig = id => World.BuildRig(new Vector3(2f * id, 0f, 3f));
             if (how == "host") LabFusion.Network.Lobby.Host(p); else LabFusion.Network.Lobby.Join(p);
         }
 
@@ -147,6 +149,7 @@ namespace Host
             Time.Advance(FrameSeconds);
             foreach (var m in Melons()) Call(m, "fixed update", m.OnFixedUpdate);
             Physics.Simulate(Time.fixedDeltaTime);
+            World.Tick();
             foreach (var m in Melons()) Call(m, "update", m.OnUpdate);
             if (_timeline) TimelineTick();
             foreach (var m in Melons()) Call(m, "late update", m.OnLateUpdate);

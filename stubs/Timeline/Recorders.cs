@@ -69,9 +69,8 @@ namespace Timeline.WorldRecording.Recorders
             currentPlaybackAvatar.gameObject.SetActive(false);
         }
 
-        // CALL SITE for the game's humanoid avatar factory (stubs/UnityEngine/Game, owner "game"): build the clone
-        // with it once it lands. Until then the clone is a bare Avatar with no bones.
-        static Avatar BuildAvatar(string name) => new GameObject(name).AddComponent<Avatar>();
+        // The clone: a humanoid avatar of its own, as the game builds one.
+        static Avatar BuildAvatar(string name) => Il2CppSLZ.VRMK.Humanoid.Build(null, name: name);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Playback(float time)
