@@ -120,6 +120,7 @@ namespace Host
             if (rm == null) return;
             var c = rm.ControllerRig;
             var p = rm.physicsRig;
+            Body(rm);
             var walk = c.GetPrimaryAxis();
             if (walk.sqrMagnitude > 0.01f && p.ballLocoEnabled && !p.shutdown)
             {
