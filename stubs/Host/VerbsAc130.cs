@@ -1,4 +1,8 @@
-// Stand-in for the player and the game (the start): letting go of a held item, and installing a mod's spawnable.
+// Stand-in for the player and the game (the start): letting go of a held item, installing a mod's spawnable, what
+// the headset shows and how hurt everyone is.
+using System.Linq;
+using BoneLib;
+using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 
@@ -32,5 +36,43 @@ namespace Host
             };
             Print("[Host] installed " + barcode);
         }
+    
+        // The camera the headset shows (the enabled eye camera drawn last) and the screens hung in front of it.
+        [Verb("view", "view")]
+        void View(string[] w)
+        {
+            var cam = Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled && c.targetTexture == null && c.stereoTargetEye != StereoTargetEyeMask.None)
+                .OrderByDescending(c => c.depth).FirstOrDefault();
+            if (cam == null) { Print("[Host] view: nothing"); return; }
+            var t = cam.transform;
+            Print($"[Host] view: {PathOf(t)} @ ({t.position.x:F2}, {t.position.y:F2}, {t.position.z:F2}) looking ({t.forward.x:F2}, {t.forward.y:F2}, {t.forward.z:F2})");
+            foreach (var r in cam.GetComponentsInChildren<MeshRenderer>())
+                if (r.sharedMaterial?.GetTexture("_MainTex") is Texture2D tex)
+                    Print($"[Host] screen: {r.name} {tex.width}x{tex.height}, {tex.GetPixels32().Count(p => p.a > 0)} pixels lit");
+        }
+
+        // The player's health and every NPC's hit points.
+        [Verb("health", "health")]
+        void Health(string[] w)
+        {
+            var h = Player.RigManager?.health;
+            if (h != null) Print($"[Host] player health {h.curr_Health:F1}/{h.max_Health:F0}");
+            foreach (var b in Object.FindObjectsOfType<AIBrain>())
+            {
+                var p = b.transform.position;
+                Print($"[Host] {b.name} @ ({p.x:F2}, {p.y:F2}, {p.z:F2}) hp {b.behaviour.health.cur_hp:F1}");
+            }
+        }
+
+        // What can be heard: every playing sound, by its clip, where it plays.
+        [Verb("sounds", "sounds")]
+        void Sounds(string[] w)
+        {
+            foreach (var a in Object.FindObjectsOfType<AudioSource>())
+                if (a.isActiveAndEnabled && a.isPlaying && a.clip != null)
+                    Print($"[Host] sound {a.clip.name} from {PathOf(a.transform)}");
+        }
+
+        static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
     }
 }
