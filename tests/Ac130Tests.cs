@@ -115,4 +115,80 @@ public class Ac130Tests
             Assert.Contains("Engine Volume = 0.5", menu);
         }
     }
+
+    [Fact]
+    public void RidersAndLooseItemsInTheCabinFlyWithThePlane()
+    {
+        using var game = Play.Start();
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("frames 5");
+        game.Do("gun right");
+        game.Do("drop right");
+        var (plane, head, gun) = (Pos(game, Plane), Head(game), Pos(game, "Pistol"));
+        game.Do("frames 45");
+        var moved = Pos(game, Plane) - plane;
+        Assert.True(Flat(moved) > 7f);
+        Assert.True(Flat(Head(game) - head - moved) < 0.5f, "the rider moved with the plane");
+        Assert.True(Flat(Pos(game, "Pistol") - gun - moved) < 0.5f, "the loose pistol moved with the plane");
+
+        game.Do("set " + Page + "Items Fly With The Plane false");
+        game.Do("mag left");
+        game.Do("drop left");
+        var mag = Pos(game, "Magazine (pistol)");
+        game.Do("frames 45");
+        Assert.True(Flat(Pos(game, "Magazine (pistol)") - mag) < 0.01f, "with the option off, items stay behind");
+    }
+
+    static int Count(GameHost g, string name) => Regex.Matches(g.Do("scene " + name), @"\[Scene\] " + Regex.Escape(name) + " @").Count;
+
+    [Fact]
+    public void GunnerViewFromTheConsoleOrMenuFiresThreeWeaponsZoomsAndExitsWithB()
+    {
+        using var game = Play.Start();
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("frames 5");
+        var (_, _, forward) = View(game);
+        var plane = Pos(game, Plane);
+        var right = new Vector3(forward.Z, 0f, -forward.X);
+        var console = plane - right + new Vector3(0f, 1.35f, 0f) + forward * 5.33f;
+        game.Do($"pose left {S(console.X)} {S(console.Y)} {S(console.Z)}");
+        game.Do("frames 1");
+        var (camera, _, _) = View(game);
+        Assert.Equal(Plane + "/AC130_GunCamera", camera);
+        Assert.Matches(@"Thermal on: \d+ surfaces", game.Do("frames 40"));
+        Assert.Matches(@"screen: AC130_HUD 480x360, [1-9]\d+ pixels lit", game.Do("view"));
+        Press(game, "right b");
+        Assert.Contains("Headset", View(game).camera);
+        game.Do("press " + Page + "Gunner View");
+        Assert.Equal(Plane + "/AC130_GunCamera", View(game).camera);
+
+        game.Do("input right trigger 1");
+        game.Do("frames 1");
+        Assert.Equal(1, Count(game, "AC130_Tracer"));
+        game.Do("input right trigger 0");
+        Press(game, "left trigger");
+        game.Do("input right trigger 1");
+        game.Do("frames 30");
+        game.Do("input right trigger 0");
+        Assert.Equal(2, Count(game, "AC130_MiniMissile"));
+        game.Do("wait 2");
+        Assert.Equal(0, Count(game, "AC130_MiniMissile"));
+        game.Do("input right trigger 1");
+        game.Do("frames 30");
+        game.Do("input right trigger 0");
+        Assert.Equal(0, Count(game, "AC130_MiniMissile"));
+        Press(game, "left trigger");
+        game.Do("input right trigger 1");
+        game.Do("frames 1");
+        game.Do("input right trigger 0");
+        Assert.Equal(1, Count(game, "AC130_BigMissile"));
+
+        var far = View(game).at;
+        game.Do("input right stick 0 1");
+        game.Do("wait 2");
+        game.Do("input right stick 0 0");
+        Assert.True(View(game).at.Y < far.Y - 20f, "zoomed toward the target");
+        Press(game, "right b");
+        Assert.Contains("Headset", View(game).camera);
+    }
 }

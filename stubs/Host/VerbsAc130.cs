@@ -19,7 +19,7 @@ namespace Host
             if (grip == null) { Print("[Host] the " + w[1] + " hand holds nothing"); return; }
             grip.ForceDetach(hand);
             var host = grip.Host;
-            if (host != null && host.Rb != null) host.Rb.isKinematic = false;
+            if (host != null && host.Rb != null) { host.Rb.isKinematic = false; host.Rb.useGravity = true; }
             Print("[Host] let go with the " + w[1] + " hand");
         }
 

@@ -252,6 +252,9 @@ namespace UnityEngine
         {
             var (a, b, r) = World();
             t = float.PositiveInfinity; normal = Vector3.zero;
+            var ab0 = b - a;
+            float k = ab0.sqrMagnitude > 1e-12f ? Mathf.Clamp01(Vector3.Dot(o - a, ab0) / ab0.sqrMagnitude) : 0f;
+            if ((o - (a + ab0 * k)).sqrMagnitude <= r * r) { t = 0f; normal = -d; return true; }
             bool any = false;
             foreach (var end in new[] { a, b })
                 if (Physics.RaySphere(o, d, end, r, out float te, out var ne) && te < t) { t = te; normal = ne; any = true; }
