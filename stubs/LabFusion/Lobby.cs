@@ -207,6 +207,8 @@ internal static class Lobby
         if (NetworkPlayerManager.Players.ContainsKey(id)) return;
         bool local = id == PlayerIDManager.LocalSmallID;
         var rig = local ? null : SpawnRig?.Invoke(id);
+        // A player's rig stays theirs through the level loads that follow (joining loads a level).
+        if (rig != null) UnityEngine.Object.DontDestroyOnLoad(rig.gameObject);
         NetworkPlayerManager.Players[id] = new NetworkPlayer(new PlayerID(id), new RigRefs(rig, local));
     }
 

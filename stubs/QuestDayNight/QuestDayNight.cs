@@ -27,10 +27,18 @@ namespace QuestDayNight
 
         public static void Release() => _held = null;
 
-        public static void StrikeAt(float x, float z, int seed) => Struck?.Invoke(x, z, seed, false);
+        public static void StrikeAt(float x, float z, int seed) => Strike(x, z, seed, false);
 
         // A strike of the melon's own weather.
-        internal static void Roll(float x, float z, int seed) => Struck?.Invoke(x, z, seed, true);
+        internal static void Roll(float x, float z, int seed) => Strike(x, z, seed, true);
+
+        // The bolt comes down where it is told; the melon says where.
+        static readonly MelonLogger.Instance Log = new MelonLogger.Instance("Quest Day Night");
+        static void Strike(float x, float z, int seed, bool own)
+        {
+            Log.Msg($"lightning at {x:0.#}, {z:0.#} (seed {seed})");
+            Struck?.Invoke(x, z, seed, own);
+        }
     }
 
     public static class Sky

@@ -11,7 +11,7 @@ namespace Host
 {
     internal static partial class World
     {
-        const float EyeHeight = 1.64f, WalkSpeed = 3f, CrouchRate = 2f;
+        const float EyeHeight = 1.64f, WalkSpeed = 3f, CrouchRate = 2f, CrouchDepth = 0.6f;
         // The game's layers: the player's body, loose items, NPC bodies.
         const int PlayerLayer = 8, DynamicLayer = 10, EnemyLayer = 12;
 
@@ -21,6 +21,7 @@ namespace Host
         {
             var rm = BuildRig(feet);
             Player.RigManager = rm;
+            _crouchDrop = 0f;
             Camera.Main = rm.ControllerRig.headset.GetComponent<Camera>();
             var c = rm.ControllerRig;
             InputDevices.SetPose(XRNode.Head, c.headset.position, c.headset.rotation);
@@ -94,6 +95,7 @@ namespace Host
             {
                 case "head":
                     InputDevices.SetPose(XRNode.Head, position, rotation);
+                    position += Vector3.down * _crouchDrop;
                     c.headset.SetPositionAndRotation(position, rotation);
                     p.m_head.SetPositionAndRotation(position, rotation);
                     break;
@@ -111,6 +113,7 @@ namespace Host
         }
 
         static bool _snapped;
+        static float _crouchDrop;
 
         // One frame of the rig's own work: the left stick walks, the right stick turns and crouches, the body
         // follows the head and the legs are solved.
@@ -131,7 +134,12 @@ namespace Host
             if (flick && !_snapped && c.degreesPerSnap != 0f)
                 rm.transform.RotateAround(c.m_head.position, Vector3.up, Mathf.Sign(turn.x) * c.degreesPerSnap);
             _snapped = flick;
-            rm.remapHeptaRig.CrouchHold(-turn.y * CrouchRate, Mathf.Abs(turn.y) > 0.5f);
+            // Stick down crouches (toward -1), and the crouch lowers the head and the body under it.
+            rm.remapHeptaRig.CrouchHold(turn.y * CrouchRate, Mathf.Abs(turn.y) > 0.5f);
+            float drop = Mathf.Max(0f, -rm.remapHeptaRig._crouchTarget) * CrouchDepth;
+            c.headset.position += Vector3.down * (drop - _crouchDrop);
+            p.m_head.position += Vector3.down * (drop - _crouchDrop);
+            _crouchDrop = drop;
             Follow(rm);
         }
 
