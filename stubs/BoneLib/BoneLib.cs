@@ -6,8 +6,12 @@ using UnityEngine;
 using UnityEngine.Audio;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
 
+[assembly: MelonLoader.MelonInfo(typeof(BoneLib.BoneLibMod), "BoneLib", "3.2.0", "BoneLib")]
+
 namespace BoneLib
 {
+    public class BoneLibMod : MelonLoader.MelonMod { }
+
     public struct LevelInfo
     {
         public string title;
