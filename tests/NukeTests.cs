@@ -83,4 +83,96 @@ public class NukeTests
         Assert.Contains("NPC at (400, 0, 0): hp 100", health);
         Assert.True(At(game, "Prop")[0] > 31f);
     }
+
+    // The blast also throws a Timeline clone, downs a helicopter (it crashes on the spot) and your own AC-130 (launched
+    // from inside it).
+    [Fact]
+    public void BlastHitsClonesHelicoptersAndTheAc130()
+    {
+        using var game = NoRescue();
+        game.Do("set " + Page + "Blast Radius (m) 400");
+        game.Do("timeline record");
+        game.Do("wait 27");
+        game.Do("timeline stop");
+        game.Do("timeline play");
+        game.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+        game.Do("press IxvaVel/AC-130/Spawn AC-130");
+        game.Do("frames 10");
+        var clone = At(game, "Clone 1/Hips/Spine/Chest");
+        Assert.Contains("Heli_Local_0_1/Hull", game.Do("scene Heli_Local_0_1/Hull"));
+        Launch(game);
+        WaitFor(game, "Misc Explosive Devices not found", 25);
+        game.Do("wait 1");
+        Assert.True(Vector(At(game, "Clone 1/Hips/Spine/Chest"), clone) > 5f);
+        Assert.DoesNotContain("Heli_Local", game.Do("scene Heli_Local_0_1/Hull"));
+        Assert.Contains("AC130_Smoke", game.Do("scene AC130_Smoke"));
+    }
+
+    static float Vector(float[] a, float[] b) => new UnityEngine.Vector3(a[0] - b[0], a[1] - b[1], a[2] - b[2]).magnitude;
+
+    // Abort stops a launch (no blast), only a running launch can be aborted or blocks a new phone, the phone goes
+    // to the free hand, and Put Phone Away holsters it.
+    [Fact]
+    public void AbortAndPutAwayAndTheFreeHand()
+    {
+        using var game = NoRescue();
+        Assert.Contains("Nothing to abort", game.Do("press " + Page + "Abort Launch"));
+        Launch(game);
+        WaitFor(game, "Nuke inbound", 10);
+        Assert.Contains("A launch is already running", game.Do("press " + Page + "Get Phone"));
+        game.Do("wait 10");
+        Assert.Contains("Nuke_Bomb", game.Do("scene Nuke_Bomb"));
+        Assert.Contains("Launch aborted", game.Do("press " + Page + "Abort Launch"));
+        game.Do("frames 2");
+        Assert.DoesNotContain("Nuke_Bomb", game.Do("scene Nuke_Bomb"));
+        game.Do("wait 8");
+        Assert.DoesNotContain("Nuke_Blast", game.Do("scene Nuke_Blast"));
+        Assert.Contains("player health 100/100", game.Do("health"));
+        game.Do("gun left");
+        Assert.Contains("Phone in your right hand. Press B to launch", game.Do("press " + Page + "Get Phone"));
+        game.Do("frames 2");
+        Assert.Contains("Nuke_Phone", game.Do("scene Nuke_Phone"));
+        game.Do("press " + Page + "Put Phone Away");
+        game.Do("frames 2");
+        Assert.DoesNotContain("Nuke_Phone", game.Do("scene Nuke_Phone"));
+    }
+
+    // AC-130 rescue: the plane comes in with its rope, an anchor stands beside you; a carabiner taken off the post and
+    // let go at the chest clips you on, the plane tows you out through the blast and lets you go on a parachute.
+    [Fact]
+    public void RescuePlaneTowsYouOutAndDropsYouOnAChute()
+    {
+        using var game = Play.Start();
+        Launch(game);
+        WaitFor(game, "Extraction anchor down", 20);
+        game.Do("frames 2");
+        Assert.Contains("AC-130 (Replay 253)", game.Do("scene C130_Body"));
+        Assert.Contains("Nuke_ExfilRope", game.Do("scene Nuke_ExfilRope"));
+        var clip = At(game, "Nuke_ExtractionAnchor/Nuke_Carabiner");
+        game.Do($"pose right {clip[0] + 0.02f} {clip[1] + 0.02f} {clip[2] - 0.03f}");
+        game.Do("input right grip 1");
+        game.Do("frames 3");
+        game.Do("pose right 0.02 1.27 -0.08");
+        game.Do("frames 3");
+        Assert.Contains("Clipped on - the plane will take you out", game.Do("input right grip 0") + game.Do("frames 3"));
+        WaitFor(game, "Hooked - hang on!", 15);
+        game.Do("wait 2");
+        Assert.True(At(game, "PhysicsRig/Head")[1] > 10f);
+        WaitFor(game, "Misc Explosive Devices not found", 10);
+        game.Do("frames 2");
+        Assert.Contains("player health 100/100", game.Do("health"));
+        WaitFor(game, "Rope released - your chute's open", 25);
+        Assert.Contains("AC130_Parachute", game.Do("scene AC130_Parachute"));
+    }
+
+    // Not clipped on when the plane arrives: it leaves without you.
+    [Fact]
+    public void UnclippedThePlaneLeavesWithoutYou()
+    {
+        using var game = Play.Start();
+        Launch(game);
+        WaitFor(game, "You weren't clipped on - the plane left without you!", 25);
+        WaitFor(game, "Misc Explosive Devices not found", 10);
+        Assert.Contains("player health 0/100", game.Do("health"));
+    }
 }
