@@ -80,6 +80,7 @@ internal class FpvGoggles
 	{
 		// Rebuilds the camera and quads if anything destroyed them since the last connect.
 		EnsureCreated();
+		RestoreHead();
 		_headCam = FindHeadCamera();
 		if (_headCam == null)
 			throw new Exception("couldn't find your headset camera");
