@@ -62,5 +62,125 @@ public class DroneTests
         Assert.Equal(feet, At(g, Head));
         Assert.True(At(g, "FPV_Drone")[1] > 3f);
         Assert.Empty(Band(g.Do("look"), 'G'));
+    
+    }
+
+    [Fact]
+    public void SpawnWarDroneLinksTheGogglesToItsCamera()
+    {
+        using var g = Linked(Menu + "Spawn War Drone");
+        Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(g, "FPV_WarDrone"));
+        Assert.Equal("FPV_WarDrone" + Cam, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void KamikazeWingStartsFurtherOutAndHigherAndFliesOff()
+    {
+        using var g = Play.Start();
+        g.Do("press " + Menu + "Spawn Kamikaze Wing");
+        Assert.Equal(new[] { 0f, 3.14f, 5.70f }, At(g, "FPV_KamikazeWing"));
+        g.Do("frames 90");
+        Assert.True(At(g, "FPV_KamikazeWing")[2] > 20f);
+        Assert.Equal("FPV_KamikazeWing" + Cam, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void GuidedMiniMissileLaunchesHighAndDivesOntoTheGroundAhead()
+    {
+        using var g = Play.Start();
+        Assert.Contains("Mini Missile: right stick", g.Do("press IxvaVel/Misc Explosive Devices/Launch Guided Mini Missile"));
+        Assert.Equal(new[] { 0f, 151.64f, 15f }, At(g, "FPV_MiniMissile"));
+        for (int i = 0; i < 40 && At(g, "FPV_Explosion") == null; i++) g.Do("frames 10");
+        var boom = At(g, "FPV_Explosion");
+        Assert.InRange(boom[2], 70f, 80f);
+        Assert.InRange(boom[1], 0f, 1f);
+        TitleOf("TARGET HIT".Length, g.Do("look"));
+    }
+
+    [Fact]
+    public void ReconnectLinksTheGogglesToTheDroneAgain()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("input left trigger 1");
+        g.Do("frames 160");
+        Assert.Equal(Head, Eyes(g.Do("look")));
+        g.Do("press " + Menu + "Reconnect");
+        g.Do("frames 1");
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void DespawnDroneRemovesItAndShowsDisconnected()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("press " + Menu + "Despawn Drone");
+        g.Do("frames 2");
+        Assert.Null(At(g, "FPV_Drone"));
+        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        g.Do("frames 150");
+        Assert.Equal(Head, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void SettingsAreKeptForTheNextStart()
+    {
+        string dir = System.IO.Directory.CreateTempSubdirectory("drone-").FullName;
+        using (var g = Play.Start("--game", dir))
+        {
+            g.Do("set " + Menu + "Flight Mode Travel");
+            g.Do("set " + Menu + "Drone & Video/Drone Size (next spawn) 3");
+            g.Do("set " + Menu + "Head Steering true");
+        }
+        using (var g = Play.Start("--game", dir))
+        {
+            var menu = g.Do("menu " + Menu.TrimEnd('/'));
+            Assert.Contains("Flight Mode = Travel", menu);
+            Assert.Contains("Head Steering = True", menu);
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            Assert.Equal(1.9f, At(g, "FPV_Drone")[2], 2);
+        }
+    }
+
+    // Angle mode levels itself once the stick is let go; Acro keeps the tilt and flies on and down.
+    [Fact]
+    public void SticksFlyTheDroneInEachMode()
+    {
+        float[] Flown(string mode, string stick, int frames)
+        {
+            using var g = Play.Start();
+            g.Do("set " + Menu + "Flight Mode " + mode);
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            g.Do("frames 60");
+            g.Do("input right stick " + stick);
+            g.Do("frames " + frames);
+            g.Do("input right stick 0 0");
+            g.Do("frames " + (150 - frames));
+            return At(g, "FPV_Drone");
+        }
+        var angle = Flown("Angle", "0 0.3", 20);
+        var acro = Flown("Acro", "0 0.3", 20);
+        Assert.InRange(angle[2], 1.8f, 3f);
+        Assert.Equal(1.24f, angle[1], 1);
+        Assert.True(acro[2] > angle[2] + 2f && acro[1] < 1f);
+        Assert.True(Flown("Travel", "0 1", 90)[2] > Flown("Angle", "0 1", 90)[2] + 3f);
+    }
+
+    [Fact]
+    public void HeadOrRightControllerSteersAndTravelCanMoveOnTheLeftStick()
+    {
+        float Forward(string command, params string[] settings)
+        {
+            using var g = Play.Start();
+            foreach (var setting in settings) g.Do("set " + Menu + setting);
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            g.Do("frames 60");
+            g.Do(command);
+            g.Do("frames 90");
+            return At(g, "FPV_Drone")[2];
+        }
+        Assert.True(Forward("pose head 0 1.64 0 30 0 0", "Head Steering true") > 4f);
+        Assert.True(Forward("pose head 0 1.64 0 30 0 0") < 1.6f);
+        Assert.True(Forward("pose right 0.25 1.1 0.3 30 0 0", "Right Controller Steering true") > 4f);
+        Assert.True(Forward("input left stick 0 1", "Flight Mode Travel", "Travel Move Stick Left") > 4f);
     }
 }
