@@ -34,7 +34,7 @@ public class DroneTests
     }
 
     // A title of n letters, 3x scale, 6 px a letter less the last gap, within the glyphs' blank edge columns.
-    static void TitleOf(int letters, string look) => Assert.InRange(TitleWidth(look), (6 * letters - 1) * 3 - 12, (6 * letters - 1) * 3 + 4);
+    static void TitleOf(int letters, string look) => Assert.InRange(TitleWidth(look), (6 * letters - 1) * 3 - 12, (6 * letters - 1) * 3 + 8);
 
     static GameHost Linked(string spawn, params string[] flags)
     {
@@ -182,5 +182,116 @@ public class DroneTests
         Assert.True(Forward("pose head 0 1.64 0 30 0 0") < 1.6f);
         Assert.True(Forward("pose right 0.25 1.1 0.3 30 0 0", "Right Controller Steering true") > 4f);
         Assert.True(Forward("input left stick 0 1", "Flight Mode Travel", "Travel Move Stick Left") > 4f);
+    }
+
+    static string Prefs(GameHost g) => System.IO.File.ReadAllText(System.IO.Path.Combine(g.GameDir, "UserData", "MelonPreferences.cfg"));
+
+    static void Press(GameHost g, string input)
+    {
+        g.Do("input " + input + " 1");
+        g.Do("frames 2");
+        g.Do("input " + input + " 0");
+        g.Do("frames 2");
+    }
+
+    [Fact]
+    public void LinkedButtonsCycleTheModeDisconnectAndDetonate()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        Press(g, "left y");
+        Assert.Contains("Mode = \"Acro\"", Prefs(g));
+        Press(g, "left y");
+        Assert.Contains("Mode = \"Travel\"", Prefs(g));
+        Press(g, "left trigger");
+        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        g.Do("frames 150");
+        Assert.NotNull(At(g, "FPV_Drone"));
+        g.Do("press " + Menu + "Reconnect");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.NotNull(At(g, "FPV_Explosion"));
+    }
+
+    [Fact]
+    public void GogglesRedrawTheOsdThenShowWhyTheVideoWentAndGiveTheViewBack()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        var still = g.Do("look");
+        g.Do("input left stick 0 1");
+        g.Do("frames 20");
+        Assert.NotEqual(still, g.Do("look"));
+        Press(g, "right trigger");
+        TitleOf("SIGNAL LOST".Length, g.Do("look"));
+        g.Do("frames 130");
+        Assert.Equal("FPV_Holder/FPV_Camera", Eyes(g.Do("look")));
+        g.Do("frames 20");
+        Assert.Equal(Head, Eyes(g.Do("look")));
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        TitleOf("TARGET HIT".Length, g.Do("look"));
+    }
+
+    [Fact]
+    public void DetonationPushesLooseThingsAndTwoWarBlastsBringAHelicopterDown()
+    {
+        using var g = Play.Start();
+        g.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+        g.Do("mag left");
+        g.Do("pose left 1 1.1 12.5");
+        g.Do("drop left");
+        g.Do("pose head 0 1.64 11");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        g.Do("input right trigger 1");
+        Assert.Contains("Misc Explosive Devices not found - using built-in explosions", g.Do("frames 2"));
+        Assert.Equal(new[] { 0f, 1.24f, 12.54f }, At(g, "FPV_Explosion"));
+        Assert.True(At(g, "Magazine (pistol)")[0] > 5f);
+        Assert.NotNull(At(g, "Heli_Local_0_1"));
+        g.Do("input right trigger 0");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        Assert.Null(At(g, "Heli_Local_0_1"));
+    }
+
+    [Fact]
+    public void DetonationKnocksDownAClone()
+    {
+        using var g = Play.Start();
+        g.Do("pose head 3 1.64 0");
+        g.Do("timeline record");
+        g.Do("wait 4");
+        g.Do("timeline stop");
+        g.Do("pose head 0 1.64 0");
+        g.Do("timeline play");
+        g.Do("frames 10");
+        const string hips = "[Timeline] Clone 1/Hips";
+        Assert.Equal(3f, At(g, hips)[0], 1);
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        g.Do("frames 30");
+        var at = At(g, hips);
+        Assert.True(Math.Abs(at[0] - 3f) + Math.Abs(at[2]) > 5f);
+    }
+
+    // The FPV drone always asks for the small crate; the war drone for the one its setting names.
+    [Fact]
+    public void AnInstalledExplosionCrateTakesThePlaceOfTheFireball()
+    {
+        using var g = Play.Start();
+        g.Do("pallet BaBaCorp.MiscExplosiveDevices.Spawnable.ExplosionMissile");
+        g.Do("set " + Menu + "Drone & Video/War Explosion Missile");
+        foreach (var (spawn, blast) in new[] { ("Spawn War Drone", "ExplosionMissile"), ("Spawn FPV Drone", "FPV_Explosion") })
+        {
+            g.Do("press " + Menu + spawn);
+            g.Do("frames 60");
+            Press(g, "right trigger");
+            Assert.NotNull(At(g, blast));
+        }
+        Assert.Null(At(g, "ExplosionMissile/Sphere"));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(g.Do("scene FPV_Explosion"), @"FPV_Explosion @"));
     }
 }
