@@ -1,5 +1,7 @@
 // Stand-in for UnityEngine (engine): colliders, rigidbodies and scene queries. Bodies integrate velocity and
-// gravity each fixed step; rays and boxes are tested against box, sphere and capsule shapes. There is no solver.
+// gravity each fixed step; rays and boxes are tested against box, sphere and capsule shapes. There is no solver:
+// colliders that come to overlap only report it (OnCollisionEnter), kinematic bodies included, as the host moves
+// held things and the rig kinematically where the game has them dynamic.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -248,6 +250,15 @@ namespace UnityEngine
             return (transform.TransformPoint(center - axis), transform.TransformPoint(center + axis), r);
         }
 
+        public override Vector3 ClosestPoint(Vector3 p)
+        {
+            var (a, b, r) = World();
+            var ab = b - a;
+            var c = a + ab * (ab.sqrMagnitude > 1e-12f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : 0f);
+            var v = p - c;
+            return v.magnitude <= r ? p : c + v.normalized * r;
+        }
+
         internal override bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 normal)
         {
             var (a, b, r) = World();
@@ -437,6 +448,100 @@ namespace UnityEngine
                             foreach (var cf in go.GetComponents<ConstantForce>()) cf.Apply(rb, dt);
                         rb.Step(dt);
                     }
+            Contacts();
+        }
+
+        static HashSet<(Collider, Collider)> _touching = new HashSet<(Collider, Collider)>();
+        static readonly Dictionary<Type, System.Reflection.MethodInfo> _enter = new Dictionary<Type, System.Reflection.MethodInfo>();
+
+        // A collider on a rigidbody that newly overlaps another solid collider (not ignored, not joined to it by a
+        // joint without collision) sends OnCollisionEnter to both sides.
+        static void Contacts()
+        {
+            var solid = new List<(Collider c, Rigidbody rb, Bounds b)>();
+            foreach (var go in GameObject.All.ToArray())
+            {
+                if (!go.activeInHierarchy) continue;
+                foreach (var comp in go.Components)
+                    if (comp is Collider c && c.enabled && !c.Destroyed && !c.isTrigger) solid.Add((c, c.attachedRigidbody, c.bounds));
+            }
+            var now = new HashSet<(Collider, Collider)>();
+            var entered = new List<(Collider, Collider, Vector3)>();
+            for (int i = 0; i < solid.Count; i++)
+                for (int j = i + 1; j < solid.Count; j++)
+                {
+                    var (a, ra, ba) = solid[i];
+                    var (b, rb, bb) = solid[j];
+                    if ((ra == null && rb == null) || ra == rb || !Near(ba, bb) || Ignored(a, b) || Joined(ra, rb) || Joined(rb, ra)) continue;
+                    if (!Overlap(a, b, out var point)) continue;
+                    now.Add((a, b));
+                    if (!_touching.Contains((a, b)) && !_touching.Contains((b, a))) entered.Add((a, b, point));
+                }
+            _touching = now;
+            foreach (var (a, b, point) in entered)
+            {
+                Enter(a, b, point);
+                Enter(b, a, point);
+            }
+        }
+
+        static bool Near(Bounds a, Bounds b)
+        {
+            var d = a.center - b.center;
+            var e = a.extents + b.extents;
+            return Mathf.Abs(d.x) <= e.x && Mathf.Abs(d.y) <= e.y && Mathf.Abs(d.z) <= e.z;
+        }
+
+        static bool Joined(Rigidbody a, Rigidbody b)
+        {
+            if (a == null || b == null) return false;
+            foreach (var j in a.GetComponents<Joint>()) if (j.connectedBody == b && !j.enableCollision) return true;
+            return false;
+        }
+
+        // Closest points taken in turn on each shape meet where two convex shapes overlap.
+        static bool Overlap(Collider a, Collider b, out Vector3 point)
+        {
+            var p = a.bounds.center;
+            for (int i = 0; i < 12; i++)
+            {
+                var q = b.ClosestPoint(p);
+                p = a.ClosestPoint(q);
+                if ((p - q).sqrMagnitude < 1e-6f) { point = q; return true; }
+            }
+            point = p;
+            return false;
+        }
+
+        static Vector3 VelocityOf(Collider c) => c.attachedRigidbody is Rigidbody rb ? rb.velocity : Vector3.zero;
+
+        // The collision as the first collider sees it: the other's velocity taken from its own, the contact normal
+        // pointing from the other into it.
+        static void Enter(Collider self, Collider other, Vector3 point)
+        {
+            var rel = VelocityOf(self) - VelocityOf(other);
+            var centre = self.bounds.center;
+            var n = centre - other.ClosestPoint(centre);
+            n = n.sqrMagnitude > 1e-8f ? n.normalized : rel.sqrMagnitude > 1e-8f ? -rel.normalized : Vector3.up;
+            var hit = new Collision
+            {
+                collider = other,
+                relativeVelocity = rel,
+                Contacts = new[] { new ContactPoint { point = point, normal = n, thisCollider = self, otherCollider = other } },
+            };
+            var targets = new List<GameObject> { self.gameObject };
+            var body = self.attachedRigidbody;
+            if (body != null && body.gameObject != self.gameObject) targets.Add(body.gameObject);
+            foreach (var go in targets)
+                foreach (var mb in go.GetComponents<MonoBehaviour>())
+                {
+                    var type = mb.GetType();
+                    if (!_enter.TryGetValue(type, out var m))
+                        _enter[type] = m = type.GetMethod("OnCollisionEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Collision) }, null);
+                    if (m == null || mb.Destroyed) continue;
+                    try { m.Invoke(mb, new object[] { hit }); }
+                    catch (System.Reflection.TargetInvocationException e) { Console.Error.WriteLine(e.InnerException); }
+                }
         }
     }
 }
