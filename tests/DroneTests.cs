@@ -282,7 +282,7 @@ public class DroneTests
     public void AnInstalledExplosionCrateTakesThePlaceOfTheFireball()
     {
         using var g = Play.Start();
-        g.Do("pallet BaBaCorp.MiscExplosiveDevices.Spawnable.ExplosionMissile");
+        g.Do("install BaBaCorp.MiscExplosiveDevices.Spawnable.ExplosionMissile");
         g.Do("set " + Menu + "Drone & Video/War Explosion Missile");
         foreach (var (spawn, blast) in new[] { ("Spawn War Drone", "ExplosionMissile"), ("Spawn FPV Drone", "FPV_Explosion") })
         {

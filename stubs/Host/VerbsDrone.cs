@@ -1,5 +1,4 @@
-// Stand-in for the player and the game (the start): what the headset shows, letting go of a held thing, and a
-// content pack's spawnable crates installed.
+// Stand-in for the player and the game (the start): what the headset shows.
 using System.Linq;
 using System.Text;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -45,33 +44,6 @@ namespace Host
             }
         }
 
-        // The hand opens: what it held falls free.
-        [Verb("drop", "drop <left|right>")]
-        void Drop(string[] w)
-        {
-            var hand = HandOf(w[1]);
-            var grip = hand.AttachedReceiver;
-            if (grip == null) { Print("[Host] nothing in the " + w[1] + " hand"); return; }
-            grip.ForceDetach(hand);
-            var host = grip.Host;
-            if (host != null && host.Rb != null) host.Rb.isKinematic = false;
-            Print("[Host] let go of " + (host != null ? host.name : grip.name));
-        }
-
-        // A content pack's crate, installed: spawning it makes an object named after the barcode's last part.
-        [Verb("pallet", "pallet <crate barcode>")]
-        void Pallet(string[] w)
-        {
-            string name = w[1].Substring(w[1].LastIndexOf('.') + 1);
-            AssetWarehouse.Crates[w[1]] = (at, turn) =>
-            {
-                var go = new GameObject(name);
-                go.transform.SetPositionAndRotation(at, turn);
-                return go;
-            };
-            Print("[Host] crate installed: " + w[1]);
-        }
-
         static char Shade(Color32 c)
         {
             if (c.a < 8) return ' ';
@@ -81,13 +53,6 @@ namespace Host
             if (c.r == hi && c.g < c.r / 2) return 'R';
             if (c.g == hi && c.r < c.g / 2) return 'G';
             return c.r == hi && c.b < c.g / 2 ? 'A' : '#';
-        }
-
-        static string PathOf(Transform t)
-        {
-            var path = t.name;
-            for (t = t.parent; t != null; t = t.parent) path = t.name + "/" + path;
-            return path;
         }
     }
 }

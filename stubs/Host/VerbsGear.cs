@@ -28,20 +28,7 @@ namespace Host
             if (best == null) { Print($"[Host] nothing within reach of the {w[1]} hand"); return; }
             best.OnHandHoverBegin(hand, false);
             best.OnGrabConfirm(hand, false);
-            Print($"[Host] {w[1]} hand holds {GearPath(best.transform)}");
-        }
-
-        // The hand opens: what it held is let go and, held by no hand, falls free.
-        [Verb("letgo", "letgo <left|right>")]
-        void GearLetGo(string[] w)
-        {
-            var hand = HandOf(w[1]);
-            var grip = hand.AttachedReceiver;
-            if (grip == null) { Print($"[Host] the {w[1]} hand holds nothing"); return; }
-            var host = grip.Host;
-            grip.ForceDetach(hand);
-            if (host != null && host.Rb != null && !host.IsAttached) host.Rb.isKinematic = false;
-            Print($"[Host] {w[1]} hand let go of {GearPath(grip.transform)}");
+            Print($"[Host] {w[1]} hand holds {PathOf(best.transform)}");
         }
 
         // The other hand pulls the slide of the gun in this hand all the way back and lets it go home.
@@ -97,18 +84,11 @@ namespace Host
         {
             foreach (var r in Object.FindObjectsOfType<Renderer>().Where(r => r.enabled && r.gameObject.activeInHierarchy))
             {
-                var path = GearPath(r.transform);
+                var path = PathOf(r.transform);
                 if (path.IndexOf(w[1], System.StringComparison.OrdinalIgnoreCase) < 0) continue;
                 var b = r.bounds;
                 Print($"[Bounds] {path} {b.min.x:F2} {b.min.y:F2} {b.min.z:F2} .. {b.max.x:F2} {b.max.y:F2} {b.max.z:F2}");
             }
-        }
-
-        static string GearPath(Transform t)
-        {
-            var path = t.name;
-            for (t = t.parent; t != null; t = t.parent) path = t.name + "/" + path;
-            return path;
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the player and the game (the start): a hand swung through the air, a knife in the hand, a quad
-// bike driving across the level, and the player's health as the game shows it.
+// Stand-in for the player and the game (the start): a hand swung through the air, a knife in the hand and a quad
+// bike driving across the level.
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -89,13 +89,6 @@ namespace Host
             seat.transform.localPosition = new Vector3(0f, 0.5f, -0.2f);
             seat.AddComponent<Seat>();
             Print("[Host] ATV driving at " + body.velocity.magnitude.ToString("0.0") + " m/s");
-        }
-
-        [Verb("health", "health")]
-        void Health(string[] w)
-        {
-            var h = BoneLib.Player.RigManager != null ? BoneLib.Player.RigManager.health : null;
-            Print(h == null ? "[Host] no health" : $"[Host] health {h.curr_Health:0} of {h.max_Health:0}{(h.curr_Health <= 0f ? ": dead" : "")}");
         }
     }
 }

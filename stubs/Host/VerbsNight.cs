@@ -38,19 +38,6 @@ namespace Host
             Print($"[Host] lamp at {go.transform.position}");
         }
 
-        // What the player's health bar and each NPC's hit points read.
-        [Verb("health", "health")]
-        void Health(string[] w)
-        {
-            var hp = BoneLib.Player.RigManager != null ? BoneLib.Player.RigManager.health : null;
-            if (hp != null) Print($"[Host] player health {hp.curr_Health:0.#}/{hp.max_Health:0.#}");
-            foreach (var brain in Object.FindObjectsOfType<Il2CppSLZ.Marrow.AI.AIBrain>())
-            {
-                var p = brain.transform.position;
-                Print($"[Host] NPC at ({p.x:0.#}, {p.y:0.#}, {p.z:0.#}): hp {brain.behaviour.health.cur_hp:0.#}");
-            }
-        }
-
         // A loose box floating in the air (the stand-in physics has no floor contact, so it has no gravity).
         [Verb("prop", "prop x y z")]
         void Prop(string[] w)
