@@ -81,25 +81,25 @@ public class Ac130Tests
             Assert.Equal(60f, plane.Y, 1f);
             Assert.True(Vector3.Distance(Head(game), plane) < 4f, "the player is in the cabin");
 
+            game.Do("set " + Page + "Orbit Distance (m) 40");
+            game.Do("set " + Page + "Altitude (m) 20");
+            game.Do("set " + Page + "Engine Volume 0.5");
+            game.Do("wait 12");
+            plane = Pos(game, Plane);
+            Assert.Equal(40f, Flat(plane), 1f);
+            Assert.Equal(20f, plane.Y, 1f);
+
             BailOut(game);
-            game.Do("frames 400");
+            game.Do("wait 8");
             var landed = Head(game);
-            Assert.True(landed.Y < 2f, "the player fell to the ground");
+            Assert.Equal(1.64f, landed.Y, 0.1f);
             Assert.Contains("Orbit moving to here", game.Do("press " + Page + "Set Orbit Center Here"));
-            game.Do("wait 16");
-            Assert.Equal(120f, Flat(Pos(game, Plane) - landed), 2f);
+            game.Do("wait 10");
+            Assert.Equal(40f, Flat(Pos(game, Plane) - landed), 1f);
 
             game.Do("press " + Page + "Teleport Into AC-130");
             game.Do("frames 2");
             Assert.True(Vector3.Distance(Head(game), Pos(game, Plane)) < 4f, "teleported into the cabin");
-
-            game.Do("set " + Page + "Orbit Distance (m) 200");
-            game.Do("set " + Page + "Altitude (m) 100");
-            game.Do("set " + Page + "Engine Volume 0.5");
-            game.Do("wait 12");
-            var high = Pos(game, Plane);
-            Assert.Equal(200f, Flat(high - landed), 2f);
-            Assert.Equal(100f, high.Y - landed.Y, 2f);
 
             Assert.DoesNotContain("don't have", game.Do("press " + Page + "Despawn My AC-130"));
             game.Do("frames 1");
@@ -110,8 +110,8 @@ public class Ac130Tests
         using (var again = Play.Start("--game", dir))
         {
             var menu = again.Do("menu " + Page.TrimEnd('/'));
-            Assert.Contains("Orbit Distance (m) = 200", menu);
-            Assert.Contains("Altitude (m) = 100", menu);
+            Assert.Contains("Orbit Distance (m) = 40", menu);
+            Assert.Contains("Altitude (m) = 20", menu);
             Assert.Contains("Engine Volume = 0.5", menu);
         }
     }
