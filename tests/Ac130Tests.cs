@@ -191,4 +191,62 @@ public class Ac130Tests
         Press(game, "right b");
         Assert.Contains("Headset", View(game).camera);
     }
+
+    // The gunner's right hand turned so the gun camera looks at the target, kept on it for a while.
+    static void AimAt(GameHost g, Vector3 target, int frames)
+    {
+        for (int i = 0; i < frames; i += 3)
+        {
+            var p = Pos(g, Plane);
+            g.Do("frames 1");
+            var q = Pos(g, Plane);
+            var f = Vector3.Normalize(q - p);
+            var r = new Vector3(f.Z, 0f, -f.X);
+            var d = Vector3.Normalize(target - (q - r * 3.4f + Vector3.UnitY * 1.4f));
+            float yaw = MathF.Atan2(Vector3.Dot(d, r), Vector3.Dot(d, f)) * 180f / MathF.PI + 90f;
+            float pitch = -MathF.Asin(d.Y) * 180f / MathF.PI - 26.565f;
+            g.Do($"pose right {S(q.X)} {S(q.Y + 1f)} {S(q.Z)} {S(pitch)} {S(yaw)} 0");
+            g.Do("frames 2");
+        }
+    }
+
+    static void Fire(GameHost g, int frames = 1)
+    {
+        g.Do("input right trigger 1");
+        g.Do("frames " + frames);
+        g.Do("input right trigger 0");
+    }
+
+    [Fact]
+    public void CannonAndMissilesHurtNpcsAndHelicoptersWithCrateOrBuiltInExplosions()
+    {
+        using var game = Play.Start();
+        game.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+        var heli = Pos(game, "Heli_Local_0_1");
+        game.Do("npc -6 0 0");
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("press " + Page + "Gunner View");
+        AimAt(game, new Vector3(-6f, 1f, 0f), 45);
+        Fire(game);
+        game.Do("frames 2");
+        Assert.Equal(45f, Health(game, "NPC (Host)"), 1f);
+
+        Press(game, "left trigger");
+        Fire(game);
+        Assert.Contains("Misc Explosive Devices not found - using built-in explosions", game.Do("wait 2"));
+        Assert.True(Has(game, "AC130_Explosion"));
+        Assert.Equal(0f, Health(game, "NPC (Host)"));
+
+        game.Do("install BaBaCorp.MiscExplosiveDevices.Spawnable.ExplosionMicroNuke");
+        game.Do("wait 4");
+        Press(game, "left trigger");
+        AimAt(game, heli + new Vector3(0f, 1.8f, 0.5f), 45);
+        Assert.False(Has(game, "Heli_Local_0_1/Heli_Smoke"));
+        Fire(game);
+        game.Do("wait 2");
+        Assert.True(Has(game, "ExplosionMicroNuke"));
+        Assert.False(Has(game, "AC130_Explosion"));
+        Assert.False(Has(game, "Heli_Local_0_1"), "the helicopter went down and blew up");
+        Assert.Equal(100f, Health(game, "player"));
+    }
 }
