@@ -249,4 +249,46 @@ public class Ac130Tests
         Assert.False(Has(game, "Heli_Local_0_1"), "the helicopter went down and blew up");
         Assert.Equal(100f, Health(game, "player"));
     }
+
+    // A small, low orbit over the floor, a plane on it, and the player back on the ground.
+    static void SpawnAndBailOut(GameHost g)
+    {
+        g.Do("set " + Page + "Orbit Distance (m) 40");
+        g.Do("set " + Page + "Altitude (m) 20");
+        g.Do("press " + Page + "Spawn AC-130");
+        g.Do("frames 5");
+        BailOut(g);
+    }
+
+    // The launcher kept pointed at the plane from beside the head.
+    static void Track(GameHost g, int frames)
+    {
+        for (int i = 0; i < frames; i += 5)
+        {
+            var (head, plane) = (Head(g), Pos(g, Plane) + Vector3.UnitY * 2f);
+            Point(g, head + Vector3.Normalize(plane - head) * 0.4f, plane);
+            g.Do("frames 5");
+        }
+    }
+
+    [Fact]
+    public void StingerLocksOnAPlaneAndItsHitCrashesItThenItReloads()
+    {
+        using var game = Play.Start();
+        SpawnAndBailOut(game);
+        game.Do("wait 6");
+        Assert.Contains("Stinger ready", game.Do("set " + Page + "Equip Stinger (Lock-On) true"));
+        Assert.True(Has(game, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
+        Track(game, 150);
+        Fire(game);
+        Assert.True(Has(game, "AC130_Rpg"));
+        game.Do("wait 1");
+        Assert.True(Has(game, Plane + "/AC130_Smoke"), "the hit plane burns");
+        Assert.Contains("Stinger reloading: 29 s", game.Do("input right trigger 1") + game.Do("frames 1"));
+        game.Do("input right trigger 0");
+        game.Do("wait 3");
+        Assert.False(Has(game, Plane));
+        Assert.True(Has(game, "AC130_Explosion"), "the plane blew up where it came down");
+        Assert.Contains("Stinger reloaded", game.Do("wait 27"));
+    }
 }

@@ -141,6 +141,7 @@ namespace Host
             box.size = new Vector3(200f, 1f, 200f);
             floor.transform.position = new Vector3(0f, -0.5f, 0f);
             World.BuildPlayer(Vector3.zero);
+            Physics.SyncTransforms();
             Hooking.LevelLoaded(info);
         }
 

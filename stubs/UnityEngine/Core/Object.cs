@@ -114,6 +114,7 @@ namespace UnityEngine
         {
             c.Go = this;
             Components.Add(c);
+            c.Attached();
             return c;
         }
 
@@ -233,6 +234,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => Go.GetComponentInParent<T>(includeInactive);
 
         internal virtual object CopyForClone() => MemberwiseClone();
+        internal virtual void Attached() { }
 
         internal override void DestroyNow()
         {

@@ -140,6 +140,13 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
+        // Transforms reach the physics scene at its step: a collider added since the last step stays where it was
+        // added until then, so once moved it isn't where a query looks.
+        Vector3 _bornAt;
+        Quaternion _bornTurn;
+        int _bornStep = -1;
+        internal override void Attached() { _bornAt = transform.position; _bornTurn = transform.rotation; _bornStep = Physics.Steps; }
+        internal bool Unsynced => _bornStep == Physics.Steps && (transform.position != _bornAt || transform.rotation != _bornTurn);
         public Bounds bounds
         {
             get
@@ -336,7 +343,7 @@ namespace UnityEngine
             {
                 if (!go.activeInHierarchy || (mask & (1 << go.layer)) == 0) continue;
                 foreach (var c in go.Components)
-                    if (c is Collider col && col.enabled && !col.Destroyed && (!col.isTrigger || q != QueryTriggerInteraction.Ignore))
+                    if (c is Collider col && col.enabled && !col.Destroyed && !col.Unsynced && (!col.isTrigger || q != QueryTriggerInteraction.Ignore))
                         yield return col;
             }
         }
@@ -442,8 +449,12 @@ namespace UnityEngine
         }
 
         // Called by the host every fixed step.
+        internal static int Steps;
+        public static void SyncTransforms() => Steps++;
+
         internal static void Simulate(float dt)
         {
+            Steps++;
             foreach (var go in GameObject.All.ToArray())
                 foreach (var c in go.Components.ToArray())
                     if (c is Rigidbody rb && !rb.Destroyed)
