@@ -175,4 +175,58 @@ public class NukeTests
         WaitFor(game, "Misc Explosive Devices not found", 10);
         Assert.Contains("player health 0/100", game.Do("health"));
     }
+
+    // Fusion: the other player sees the launch (bomb), the abort (bomb gone, no blast), the exfil plane and its
+    // rope, and the next launch's blast, which kills them in its radius.
+    [Fact]
+    public void LaunchAbortAndExfilPlaneReachTheOtherPlayer()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 450);
+            Launch(host);
+            for (int i = 0; i < 150 && !host.Output.Contains("Extraction anchor down"); i++) Play.Both(host, joiner, 9);
+            Play.Both(host, joiner, 90);
+            Assert.Contains("AC-130 (Replay 252)", joiner.Do("scene C130_Body"));
+            Assert.Contains("Nuke_GhostRope", joiner.Do("scene Nuke_GhostRope"));
+            Play.Both(host, joiner, 700);
+            Assert.Contains("Nuke_Bomb", joiner.Do("scene Nuke_Bomb"));
+            host.Do("press " + Page + "Abort Launch");
+            Play.Both(host, joiner, 30);
+            Assert.DoesNotContain("Nuke_Bomb", joiner.Do("scene Nuke_Bomb"));
+            Assert.DoesNotContain("AC-130", joiner.Do("scene C130_Body"));
+            Play.Both(host, joiner, 900);
+            Assert.DoesNotContain("Nuke_Blast", joiner.Do("scene Nuke_Blast"));
+            host.Do("set " + Page + "AC-130 Rescue false");
+            Launch(host);
+            Play.Both(host, joiner, 2200);
+            Assert.Contains("Nuke_Blast", joiner.Do("scene Nuke_Blast"));
+            Assert.Contains("player health 0/100", joiner.Do("health"));
+        }
+    }
+
+    // Timeline: recorder 240 replays the launch (falling bomb, blast) and the exfil plane, recorder 244 the anchor
+    // with its line drawn.
+    [Fact]
+    public void ReplayShowsTheLaunchThePlaneAndTheAnchor()
+    {
+        using var game = Play.Start();
+        game.Do("timeline record");
+        Launch(game);
+        WaitFor(game, "Misc Explosive Devices not found", 30);
+        game.Do("wait 1");
+        game.Do("timeline stop");
+        game.Do("wait 90");
+        Assert.DoesNotContain("Nuke_", game.Do("scene Nuke_Blast") + game.Do("scene Nuke_ExtractionAnchor"));
+        game.Do("timeline play");
+        game.Do("wait 12");
+        Assert.Contains("Nuke_ExtractionAnchor", game.Do("scene Nuke_ExtractionAnchor"));
+        Assert.Contains("Nuke_AnchorLine", game.Do("scene Nuke_AnchorLine"));
+        Assert.Contains("AC-130 (Replay 252)", game.Do("scene C130_Body"));
+        game.Do("wait 8");
+        Assert.Contains("Nuke_Bomb", game.Do("scene Nuke_Bomb"));
+        game.Do("wait 5");
+        Assert.Contains("Nuke_Blast", game.Do("scene Nuke_Blast"));
+    }
 }
