@@ -1,0 +1,99 @@
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Host;
+using Xunit;
+
+namespace IxvaVel.Tests;
+
+public class MiscModsTests
+{
+    // Weather Sync without Quest Day Night: one log line, nothing else.
+    [Fact]
+    public void WeatherSyncWithoutQuestDayNightSaysSoOnce()
+    {
+        using var game = Play.Start();
+        game.Do("frames 30");
+        Assert.Single(Regex.Matches(game.Output, @"\[Weather Sync\]").Cast<Match>());
+        Assert.Contains("[Weather Sync] Quest Day Night 2.1 or newer isn't installed: no weather to share", game.Output);
+    }
+
+    // Weather Sync: the lobby host's Quest Day Night weather and lightning reach the joiner, whose own weather
+    // comes back when the host's stops coming.
+    [Fact]
+    public void LobbyHostsWeatherAndLightningReachTheJoiner()
+    {
+        var (host, joiner) = Play.Lobby("--questdaynight");
+        using (host) using (joiner)
+        {
+            host.Do("weather 0.8 0.5 0 0 0 0 3 4");
+            joiner.Do("weather 0.1 0.1");
+            Play.Both(host, joiner, 450);
+            Assert.Contains("[Host] weather 0.8 0.5 0 0 0 0 3 4 0 0 0 0", joiner.Do("weather"));
+            Assert.Contains("Showing the lobby host's weather and tornado", joiner.Output);
+            Assert.Contains("Sending your weather and tornado to the lobby (you're the host)", host.Output);
+            host.Do("lightning 12 -7 5");
+            Play.Both(host, joiner, 3);
+            Assert.Contains("[Quest Day Night] lightning at 12, -7 (seed 5)", joiner.Output);
+            joiner.Do("lightning 1 1 1");
+            Play.Both(host, joiner, 3);
+            Assert.DoesNotContain("lightning at 1, 1", host.Output);
+        }
+    }
+
+    // Timeline (recorder 245): the weather and lightning recorded replay over the melon's own, which comes back after.
+    [Fact]
+    public void ReplayedWeatherAndLightningOverrideTheOwnUntilTheEnd()
+    {
+        using var game = Play.Start("--questdaynight");
+        game.Do("weather 0.5 0 0 0 0 0 1 1");
+        game.Do("timeline record");
+        game.Do("frames 45");
+        game.Do("weather 0.5 0 0 0 0 0 5 5");
+        game.Do("lightning 3 4 9");
+        game.Do("frames 45");
+        game.Do("timeline stop");
+        game.Do("weather 0.2 0.2");
+        game.Do("timeline play");
+        game.Do("frames 10");
+        Assert.Contains("[Host] weather 0.5 0 0 0 0 0 1 1 0 0 0 0", game.Do("weather"));
+        Assert.Contains("[Quest Day Night] lightning at 3, 4 (seed 9)", game.Do("frames 60"));
+        Assert.Contains("[Host] weather 0.5 0 0 0 0 0 5 5 0 0 0 0", game.Do("weather"));
+        game.Do("frames 30");
+        Assert.Contains("[Host] weather 0.2 0.2 0 0 0 0 5 5 0 0 0 0", game.Do("weather"));
+    }
+
+    // Bullet Flyby: a replayed shot (someone else's gun) passing your head 200 m downrange cracks when the round gets
+    // there (0.5 s at the pistol's 400 m/s, less the sound's lead), not when it is fired; your own shots never do.
+    [Fact]
+    public void ReplayedShotCracksPastYourHeadOnArrival()
+    {
+        using var game = Play.Start();
+        game.Do("gun right");
+        game.Do("timeline record");
+        game.Do("frames 30");
+        game.Do("fire right");
+        game.Do("frames 200");
+        game.Do("timeline stop");
+        game.Do("wait 25");
+        Assert.DoesNotContain("Flyby:", game.Output);
+        var muzzle = game.Do("scene Pistol/FirePoint");
+        var m = Regex.Match(muzzle, @"@ \((\S+), (\S+), (\S+)\)");
+        game.Do($"pose head {m.Groups[1].Value} {m.Groups[2].Value} 200");
+        game.Do("timeline play");
+        Assert.DoesNotContain("Flyby:", game.Do("frames 45"));
+        Assert.Contains("[Bullet Flyby] Flyby: Pistol, passed 0.0 m from your head (1 so far)", game.Do("frames 30"));
+        Assert.Contains("Selvetor_BulletFlyby/Voice", game.Do("scene Selvetor_BulletFlyby"));
+    }
+
+    // Test Flyby plays the crack past an ear; off, it says why.
+    [Fact]
+    public void TestFlybyPlaysUnlessOff()
+    {
+        using var game = Play.Start();
+        Assert.Contains("Test flyby: listen for it past your", game.Do("press IxvaVel/Bullet Flyby/Test Flyby (Rifle)"));
+        Assert.Contains("Flyby: Rifle, passed 0.8 m from your head", game.Do("frames 10"));
+        game.Do("set IxvaVel/Bullet Flyby/Enabled false");
+        Assert.Contains("Test flyby couldn't start (is Bullet Flyby enabled?)", game.Do("press IxvaVel/Bullet Flyby/Test Flyby (AC-130)"));
+    }
+}
