@@ -96,4 +96,47 @@ public class MiscModsTests
         game.Do("set IxvaVel/Bullet Flyby/Enabled false");
         Assert.Contains("Test flyby couldn't start (is Bullet Flyby enabled?)", game.Do("press IxvaVel/Bullet Flyby/Test Flyby (AC-130)"));
     }
+
+    static float[] At(GameHost game, string filter)
+    {
+        var m = Regex.Match(game.Do("scene " + filter), @"@ \((\S+), (\S+), (\S+)\)");
+        Assert.True(m.Success, filter + " is not in the scene");
+        return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
+    }
+
+    // Crouch Pose: crouching with the right stick takes a knee through the hook on the leg solver: the right foot
+    // back on its toes, the left planted in front.
+    [Fact]
+    public void StickCrouchTakesAKnee()
+    {
+        using var game = Play.Start();
+        Assert.Contains("The leg hook hasn't run yet", game.Do("press IxvaVel/Crouch Pose/Show Leg Info"));
+        game.Do("wait 12");
+        game.Do("input right stick 0 -1");
+        game.Do("frames 90");
+        Assert.Contains("Leg info: Crouch 100 %, kneel 100 %, speed 0.0 m/s. Rigs: RemapRig", game.Do("press IxvaVel/Crouch Pose/Show Leg Info"));
+        var back = At(game, "RemapRig/FootRt");
+        var front = At(game, "RemapRig/FootLf");
+        Assert.True(back[2] < -0.15f && back[1] > 0.15f);
+        Assert.True(front[2] > 0.15f);
+    }
+
+    // The kneel follows the chosen knee, fades out while walking crouched, and stays out when off.
+    [Fact]
+    public void KneelTakesTheChosenKneeAndLetsGoWhenWalkingOrOff()
+    {
+        using var game = Play.Start();
+        game.Do("set IxvaVel/Crouch Pose/Kneel On LeftKnee");
+        game.Do("wait 12");
+        game.Do("input right stick 0 -1");
+        game.Do("frames 90");
+        Assert.True(At(game, "RemapRig/FootLf")[2] < -0.15f);
+        game.Do("input left stick 0 0.5");
+        game.Do("frames 60");
+        Assert.Contains("kneel 0 %", game.Do("press IxvaVel/Crouch Pose/Show Leg Info"));
+        game.Do("input left stick 0 0");
+        game.Do("set IxvaVel/Crouch Pose/Enabled false");
+        game.Do("frames 90");
+        Assert.True(System.Math.Abs(At(game, "RemapRig/FootLf")[1] - 0.08f) < 0.01f);
+    }
 }
