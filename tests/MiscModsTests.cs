@@ -139,4 +139,118 @@ public class MiscModsTests
         game.Do("frames 90");
         Assert.True(System.Math.Abs(At(game, "RemapRig/FootLf")[1] - 0.08f) < 0.01f);
     }
+
+    static int Count(string scene, string path) => scene.Split('\n').Count(l => l.StartsWith("[Scene] " + path + " @"));
+
+    // Lens FX: a lamp ahead flares in the lens (its burst where the lamp's image falls), a face ahead is pixelated
+    // over the head, and looking away takes both off; the dirty lens keeps its layer up on its own.
+    [Fact]
+    public void FlareAndPixelatedFacesFollowWhatYouSee()
+    {
+        using var game = Play.Start();
+        game.Do("lamp 1 2 6");
+        game.Do("npc 0 0 3");
+        game.Do("set IxvaVel/Lens FX/Lens Flare true");
+        game.Do("set IxvaVel/Lens FX/Pixelate Faces true");
+        game.Do("frames 30");
+        const string Flare = "[RigManager (Blank)]/ControllerRig/Headset/IxvaVel_LensFx/IxvaVel_LensFx_Flare";
+        Assert.Contains(Flare + "/IxvaVel_LensFx_FlarePart @ (0.20, 1.71, 1.20)", game.Do("scene LensFx_Flare"));
+        Assert.Equal(1, Count(game.Do("scene IxvaVel_Face"), "NPC (Host)/Avatar/Hips/Spine/Chest/UpperChest/Neck/Head/IxvaVel_Face"));
+        game.Do("pose head 0 1.64 0 0 180 0");
+        game.Do("frames 60");
+        Assert.Equal(0, Count(game.Do("scene LensFx_Flare"), Flare));
+        Assert.Equal(0, Count(game.Do("scene IxvaVel_Face"), "NPC (Host)/Avatar/Hips/Spine/Chest/UpperChest/Neck/Head/IxvaVel_Face"));
+        game.Do("set IxvaVel/Lens FX/Lens Flare false");
+        game.Do("set IxvaVel/Lens FX/Dirty Lens true");
+        game.Do("frames 2");
+        Assert.Equal(2, Count(game.Do("scene IxvaVel_LensFx"), "[RigManager (Blank)]/ControllerRig/Headset/IxvaVel_LensFx/IxvaVel_LensFx_Layer"));
+        game.Do("set IxvaVel/Lens FX/Dirty Lens false");
+        game.Do("frames 2");
+        Assert.DoesNotContain("IxvaVel_LensFx", game.Do("scene IxvaVel_LensFx"));
+    }
+
+    static void PlaceUnderTheBarrel(GameHost game)
+    {
+        game.Do("press IxvaVel/Tactical Light/Place On Held Gun (Pointer)");
+        game.Do("pose left 0.23 0.95 0.44 -90 0 0");
+        game.Do("frames 3");
+        game.Do("input left trigger 1");
+        game.Do("frames 3");
+        game.Do("input left trigger 0");
+        game.Do("frames 30");
+    }
+
+    // Tactical Light: the pointer places the unit where it hits the held gun; the spot is saved for that kind of gun,
+    // so every gun of the kind carries it, also after a restart.
+    [Fact]
+    public void PointerPlacesTheLightOnEveryGunOfTheKind()
+    {
+        string dir;
+        using (var game = Play.Start())
+        {
+            dir = game.GameDir;
+            game.Do("gun right");
+            PlaceUnderTheBarrel(game);
+            Assert.Contains("Placed. Grab the light with your free hand to switch it off and on", game.Output);
+            Assert.Contains("[Scene] Pistol/IxvaVel_TacLight @ (0.23, 1.12, 0.44)", game.Do("scene Pistol/IxvaVel_TacLight"));
+            Assert.Equal(3, Count(game.Do("scene TacLightFx"), "IxvaVel_TacLightFx"));
+            game.Do("gun left");
+            game.Do("frames 30");
+            Assert.Equal(2, Count(game.Do("scene Pistol/IxvaVel_TacLight"), "Pistol/IxvaVel_TacLight"));
+        }
+        Assert.Contains("Spots = \"Host.Spawnable.Pistol|0|", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "UserData", "MelonPreferences.cfg")));
+        using var again = Play.Start("--game", dir);
+        again.Do("gun right");
+        again.Do("frames 30");
+        Assert.Equal(1, Count(again.Do("scene Pistol/IxvaVel_TacLight"), "Pistol/IxvaVel_TacLight"));
+    }
+
+    // The grip at the light, or the menu, switches it off and on.
+    [Fact]
+    public void GripAtTheLightOrTheMenuSwitchesIt()
+    {
+        using var game = Play.Start();
+        game.Do("gun right");
+        PlaceUnderTheBarrel(game);
+        game.Do("pose left 0.23 1.1 0.48");
+        game.Do("input left grip 1");
+        game.Do("frames 2");
+        Assert.Equal(0, Count(game.Do("scene TacLightFx"), "IxvaVel_TacLightFx"));
+        game.Do("input left grip 0");
+        game.Do("frames 2");
+        game.Do("input left grip 1");
+        game.Do("frames 2");
+        Assert.Equal(3, Count(game.Do("scene TacLightFx"), "IxvaVel_TacLightFx"));
+        game.Do("set IxvaVel/Tactical Light/On (or grab the light) false");
+        game.Do("frames 2");
+        Assert.Equal(0, Count(game.Do("scene TacLightFx"), "IxvaVel_TacLightFx"));
+        game.Do("set IxvaVel/Tactical Light/On (or grab the light) true");
+        game.Do("frames 2");
+        Assert.Equal(3, Count(game.Do("scene TacLightFx"), "IxvaVel_TacLightFx"));
+    }
+
+    // Placing needs a held gun and a pointer on it, a second press cancels, and Remove takes the kind's light off.
+    [Fact]
+    public void PlacingAndRemovingNeedAGunAndAHit()
+    {
+        using var game = Play.Start();
+        Assert.Contains("Hold the gun first", game.Do("press IxvaVel/Tactical Light/Place On Held Gun (Pointer)"));
+        game.Do("gun right");
+        game.Do("press IxvaVel/Tactical Light/Place On Held Gun (Pointer)");
+        Assert.Contains("Placing cancelled", game.Do("press IxvaVel/Tactical Light/Place On Held Gun (Pointer)"));
+        game.Do("press IxvaVel/Tactical Light/Place On Held Gun (Pointer)");
+        game.Do("pose left -0.5 1.1 0.4");
+        game.Do("frames 2");
+        game.Do("input left trigger 1");
+        Assert.Contains("Point the laser at the gun itself", game.Do("frames 2"));
+        game.Do("input left trigger 0");
+        game.Do("pose left 0.23 0.95 0.44 -90 0 0");
+        game.Do("frames 2");
+        game.Do("input left trigger 1");
+        Assert.Contains("Placed.", game.Do("frames 2"));
+        Assert.Contains("Removed from this kind of gun", game.Do("press IxvaVel/Tactical Light/Remove From Held Gun's Kind"));
+        game.Do("frames 30");
+        Assert.DoesNotContain("IxvaVel_TacLight", game.Do("scene Pistol/IxvaVel_TacLight"));
+        Assert.Contains("This kind of gun has no light on it", game.Do("press IxvaVel/Tactical Light/Remove From Held Gun's Kind"));
+    }
 }
