@@ -1,0 +1,297 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Host;
+using Xunit;
+
+namespace IxvaVel.Tests;
+
+public class DroneTests
+{
+    const string Menu = "IxvaVel/FPV Drones/";
+    const string Cam = "/FpvCameraPivot/FPV_Camera";
+    const string Head = "[RigManager (Blank)]/ControllerRig/Headset";
+
+    // Where the scene shows the object with exactly this path, or null when it isn't there.
+    internal static float[] At(GameHost g, string path)
+    {
+        var m = Regex.Match(g.Do("scene " + path), @"\[Scene\] " + Regex.Escape(path) + @" @ \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+        return m.Success ? new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray() : null;
+    }
+
+    internal static string Eyes(string look) => Regex.Match(look, @"eyes: (.*)").Groups[1].Value;
+
+    // The panel rows of a banner: a full-width dark band with letters of the colour in it.
+    static string[] Band(string look, char colour) =>
+        look.Split('\n').Where(l => l.StartsWith("[Host] |.....") && l.EndsWith(".....") && l.Contains(colour)).ToArray();
+
+    // How wide the red title on the lost-video screen is, in OSD pixels (a panel character is 4).
+    static int TitleWidth(string look)
+    {
+        var rows = Band(look, 'R');
+        return rows.Length == 0 ? 0 : 4 * (rows.Max(r => r.LastIndexOf('R')) - rows.Min(r => r.IndexOf('R')) + 1);
+    }
+
+    // A title of n letters, 3x scale, 6 px a letter less the last gap, within the glyphs' blank edge columns.
+    static void TitleOf(int letters, string look) => Assert.InRange(TitleWidth(look), (6 * letters - 1) * 3 - 12, (6 * letters - 1) * 3 + 8);
+
+    static GameHost Linked(string spawn, params string[] flags)
+    {
+        var g = Play.Start(flags);
+        g.Do("press " + spawn);
+        g.Do("frames 60");
+        return g;
+    }
+
+    [Fact]
+    public void SpawnFpvDroneAheadLinksTheGogglesAndBlocksWalking()
+    {
+        using var g = Play.Start();
+        g.Do("wait 12");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 1");
+        var look = g.Do("look");
+        Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(g, "FPV_Drone"));
+        Assert.Equal("FPV_Drone" + Cam, Eyes(look));
+        Assert.NotEmpty(Band(look, 'G'));
+        g.Do("frames 60");
+        var feet = At(g, Head);
+        g.Do("input left stick 0 1");
+        g.Do("frames 90");
+        Assert.Equal(feet, At(g, Head));
+        Assert.True(At(g, "FPV_Drone")[1] > 3f);
+        Assert.Empty(Band(g.Do("look"), 'G'));
+    
+    }
+
+    [Fact]
+    public void SpawnWarDroneLinksTheGogglesToItsCamera()
+    {
+        using var g = Linked(Menu + "Spawn War Drone");
+        Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(g, "FPV_WarDrone"));
+        Assert.Equal("FPV_WarDrone" + Cam, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void KamikazeWingStartsFurtherOutAndHigherAndFliesOff()
+    {
+        using var g = Play.Start();
+        g.Do("press " + Menu + "Spawn Kamikaze Wing");
+        Assert.Equal(new[] { 0f, 3.14f, 5.70f }, At(g, "FPV_KamikazeWing"));
+        g.Do("frames 90");
+        Assert.True(At(g, "FPV_KamikazeWing")[2] > 20f);
+        Assert.Equal("FPV_KamikazeWing" + Cam, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void GuidedMiniMissileLaunchesHighAndDivesOntoTheGroundAhead()
+    {
+        using var g = Play.Start();
+        Assert.Contains("Mini Missile: right stick", g.Do("press IxvaVel/Misc Explosive Devices/Launch Guided Mini Missile"));
+        Assert.Equal(new[] { 0f, 151.64f, 15f }, At(g, "FPV_MiniMissile"));
+        for (int i = 0; i < 40 && At(g, "FPV_Explosion") == null; i++) g.Do("frames 10");
+        var boom = At(g, "FPV_Explosion");
+        Assert.InRange(boom[2], 70f, 80f);
+        Assert.InRange(boom[1], 0f, 1f);
+        TitleOf("TARGET HIT".Length, g.Do("look"));
+    }
+
+    [Fact]
+    public void ReconnectLinksTheGogglesToTheDroneAgain()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("input left trigger 1");
+        g.Do("frames 160");
+        Assert.Equal(Head, Eyes(g.Do("look")));
+        g.Do("press " + Menu + "Reconnect");
+        g.Do("frames 1");
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void DespawnDroneRemovesItAndShowsDisconnected()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("press " + Menu + "Despawn Drone");
+        g.Do("frames 2");
+        Assert.Null(At(g, "FPV_Drone"));
+        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        g.Do("frames 150");
+        Assert.Equal(Head, Eyes(g.Do("look")));
+    }
+
+    [Fact]
+    public void SettingsAreKeptForTheNextStart()
+    {
+        string dir = System.IO.Directory.CreateTempSubdirectory("drone-").FullName;
+        using (var g = Play.Start("--game", dir))
+        {
+            g.Do("set " + Menu + "Flight Mode Travel");
+            g.Do("set " + Menu + "Drone & Video/Drone Size (next spawn) 3");
+            g.Do("set " + Menu + "Head Steering true");
+        }
+        using (var g = Play.Start("--game", dir))
+        {
+            var menu = g.Do("menu " + Menu.TrimEnd('/'));
+            Assert.Contains("Flight Mode = Travel", menu);
+            Assert.Contains("Head Steering = True", menu);
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            Assert.Equal(1.9f, At(g, "FPV_Drone")[2], 2);
+        }
+    }
+
+    // Angle mode levels itself once the stick is let go; Acro keeps the tilt and flies on and down.
+    [Fact]
+    public void SticksFlyTheDroneInEachMode()
+    {
+        float[] Flown(string mode, string stick, int frames)
+        {
+            using var g = Play.Start();
+            g.Do("set " + Menu + "Flight Mode " + mode);
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            g.Do("frames 60");
+            g.Do("input right stick " + stick);
+            g.Do("frames " + frames);
+            g.Do("input right stick 0 0");
+            g.Do("frames " + (150 - frames));
+            return At(g, "FPV_Drone");
+        }
+        var angle = Flown("Angle", "0 0.3", 20);
+        var acro = Flown("Acro", "0 0.3", 20);
+        Assert.InRange(angle[2], 1.8f, 3f);
+        Assert.Equal(1.24f, angle[1], 1);
+        Assert.True(acro[2] > angle[2] + 2f && acro[1] < 1f);
+        Assert.True(Flown("Travel", "0 1", 90)[2] > Flown("Angle", "0 1", 90)[2] + 3f);
+    }
+
+    [Fact]
+    public void HeadOrRightControllerSteersAndTravelCanMoveOnTheLeftStick()
+    {
+        float Forward(string command, params string[] settings)
+        {
+            using var g = Play.Start();
+            foreach (var setting in settings) g.Do("set " + Menu + setting);
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            g.Do("frames 60");
+            g.Do(command);
+            g.Do("frames 90");
+            return At(g, "FPV_Drone")[2];
+        }
+        Assert.True(Forward("pose head 0 1.64 0 30 0 0", "Head Steering true") > 4f);
+        Assert.True(Forward("pose head 0 1.64 0 30 0 0") < 1.6f);
+        Assert.True(Forward("pose right 0.25 1.1 0.3 30 0 0", "Right Controller Steering true") > 4f);
+        Assert.True(Forward("input left stick 0 1", "Flight Mode Travel", "Travel Move Stick Left") > 4f);
+    }
+
+    static string Prefs(GameHost g) => System.IO.File.ReadAllText(System.IO.Path.Combine(g.GameDir, "UserData", "MelonPreferences.cfg"));
+
+    static void Press(GameHost g, string input)
+    {
+        g.Do("input " + input + " 1");
+        g.Do("frames 2");
+        g.Do("input " + input + " 0");
+        g.Do("frames 2");
+    }
+
+    [Fact]
+    public void LinkedButtonsCycleTheModeDisconnectAndDetonate()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        Press(g, "left y");
+        Assert.Contains("Mode = \"Acro\"", Prefs(g));
+        Press(g, "left y");
+        Assert.Contains("Mode = \"Travel\"", Prefs(g));
+        Press(g, "left trigger");
+        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        g.Do("frames 150");
+        Assert.NotNull(At(g, "FPV_Drone"));
+        g.Do("press " + Menu + "Reconnect");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.NotNull(At(g, "FPV_Explosion"));
+    }
+
+    [Fact]
+    public void GogglesRedrawTheOsdThenShowWhyTheVideoWentAndGiveTheViewBack()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        var still = g.Do("look");
+        g.Do("input left stick 0 1");
+        g.Do("frames 20");
+        Assert.NotEqual(still, g.Do("look"));
+        Press(g, "right trigger");
+        TitleOf("SIGNAL LOST".Length, g.Do("look"));
+        g.Do("frames 130");
+        Assert.Equal("FPV_Holder/FPV_Camera", Eyes(g.Do("look")));
+        g.Do("frames 20");
+        Assert.Equal(Head, Eyes(g.Do("look")));
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        TitleOf("TARGET HIT".Length, g.Do("look"));
+    }
+
+    [Fact]
+    public void DetonationPushesLooseThingsAndTwoWarBlastsBringAHelicopterDown()
+    {
+        using var g = Play.Start();
+        g.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+        g.Do("mag left");
+        g.Do("pose left 1 1.1 12.5");
+        g.Do("drop left");
+        g.Do("pose head 0 1.64 11");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        g.Do("input right trigger 1");
+        Assert.Contains("Misc Explosive Devices not found - using built-in explosions", g.Do("frames 2"));
+        Assert.Equal(new[] { 0f, 1.24f, 12.54f }, At(g, "FPV_Explosion"));
+        Assert.True(At(g, "Magazine (pistol)")[0] > 5f);
+        Assert.NotNull(At(g, "Heli_Local_0_1"));
+        g.Do("input right trigger 0");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        Assert.Null(At(g, "Heli_Local_0_1"));
+    }
+
+    [Fact]
+    public void DetonationKnocksDownAClone()
+    {
+        using var g = Play.Start();
+        g.Do("pose head 3 1.64 0");
+        g.Do("timeline record");
+        g.Do("wait 4");
+        g.Do("timeline stop");
+        g.Do("pose head 0 1.64 0");
+        g.Do("timeline play");
+        g.Do("frames 10");
+        const string hips = "[Timeline] Clone 1/Hips";
+        Assert.Equal(3f, At(g, hips)[0], 1);
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        Press(g, "right trigger");
+        g.Do("frames 30");
+        var at = At(g, hips);
+        Assert.True(Math.Abs(at[0] - 3f) + Math.Abs(at[2]) > 5f);
+    }
+
+    // The FPV drone always asks for the small crate; the war drone for the one its setting names.
+    [Fact]
+    public void AnInstalledExplosionCrateTakesThePlaceOfTheFireball()
+    {
+        using var g = Play.Start();
+        g.Do("install BaBaCorp.MiscExplosiveDevices.Spawnable.ExplosionMissile");
+        g.Do("set " + Menu + "Drone & Video/War Explosion Missile");
+        foreach (var (spawn, blast) in new[] { ("Spawn War Drone", "ExplosionMissile"), ("Spawn FPV Drone", "FPV_Explosion") })
+        {
+            g.Do("press " + Menu + spawn);
+            g.Do("frames 60");
+            Press(g, "right trigger");
+            Assert.NotNull(At(g, blast));
+        }
+        Assert.Null(At(g, "ExplosionMissile/Sphere"));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(g.Do("scene FPV_Explosion"), @"FPV_Explosion @"));
+    }
+}
