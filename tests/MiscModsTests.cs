@@ -18,8 +18,8 @@ public class MiscModsTests
         Assert.Contains("[Weather Sync] Quest Day Night 2.1 or newer isn't installed: no weather to share", game.Output);
     }
 
-    // Weather Sync: the lobby host's Quest Day Night weather and lightning reach the joiner, whose own weather
-    // comes back when the host's stops coming.
+    // Weather Sync: the lobby host's Quest Day Night weather and lightning reach the joiner (over its own weather);
+    // the joiner's own lightning goes nowhere.
     [Fact]
     public void LobbyHostsWeatherAndLightningReachTheJoiner()
     {

@@ -79,8 +79,8 @@ public class NukeTests
         Assert.Contains("Nuke_CloudPool/Nuke_Cloud", game.Do("scene Nuke_Cloud"));
         var health = game.Do("health");
         Assert.Contains("player health 0/100", health);
-        Assert.Contains("NPC at (5, 0, 5): hp 0", health);
-        Assert.Contains("NPC at (400, 0, 0): hp 100", health);
+        Assert.Contains("NPC (Host) @ (5.00, 0.00, 5.00) hp 0", health);
+        Assert.Contains("NPC (Host) @ (400.00, 0.00, 0.00) hp 100", health);
         Assert.True(At(game, "Prop")[0] > 31f);
     }
 
