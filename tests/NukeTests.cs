@@ -50,7 +50,8 @@ public class NukeTests
     }
 
     // The job: the phone in the free hand, the launch (voice, countdown, falling bomb), and the blast that kills
-    // you and the NPCs inside its radius and throws loose bodies outward.
+    // you and the NPCs inside its radius, throws loose bodies outward, and lights the rising cloud while its
+    // shockwave stays on the ground.
     [Fact]
     public void PhoneLaunchesAndTheBlastKillsInsideTheRadius()
     {
@@ -82,6 +83,9 @@ public class NukeTests
         Assert.Contains("NPC (Host) @ (5.00, 0.00, 5.00) hp 0", health);
         Assert.Contains("NPC (Host) @ (400.00, 0.00, 0.00) hp 100", health);
         Assert.True(At(game, "Prop")[0] > 31f);
+        game.Do("wait 3");
+        Assert.True(At(game, "Nuke_Blast/Nuke_Light")[1] > 30f);
+        Assert.True(At(game, "Nuke_Blast/Nuke_Shockwave")[1] < 2f);
     }
 
     // The blast also throws a Timeline clone, downs a helicopter (it crashes on the spot) and your own AC-130 (launched
