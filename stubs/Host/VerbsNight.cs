@@ -1,4 +1,4 @@
-// Stand-in for the level and the optional Quest Day Night melon (the start): the level's light, a lamp in it, and
+// Stand-in for the level and the optional Quest Day Night melon (the start): the level's light, a lamp and a loose prop in it, and
 // that melon's own weather and lightning.
 using System.Globalization;
 using System.Linq;
@@ -35,7 +35,7 @@ namespace Host
             l.type = LightType.Point;
             l.intensity = w.Length > 4 ? F(w[4]) : 3f;
             l.range = 20f;
-            Print($"[Host] lamp at {go.transform.position}");
+            Print($"[Host] lamp at {string.Join(" ", w.Skip(1).Take(3))}");
         }
 
         // A loose box floating in the air (the stand-in physics has no floor contact, so it has no gravity).
@@ -46,7 +46,7 @@ namespace Host
             go.transform.position = V(w, 1);
             go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);
             go.AddComponent<Rigidbody>().useGravity = false;
-            Print($"[Host] prop at {go.transform.position}");
+            Print($"[Host] prop at {string.Join(" ", w.Skip(1).Take(3))}");
         }
 
         // Quest Day Night's own weather: set its values, or print what its sky shows now.
