@@ -1,5 +1,5 @@
-// Stand-in for the level and the optional Quest Day Night melon (the start): the level's light, a lamp and a loose prop in it, and
-// that melon's own weather and lightning.
+// Stand-in for the level and the optional Quest Day Night melon (the start): the level's light, a lamp and a loose
+// prop in it, and that melon's own weather and lightning.
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
