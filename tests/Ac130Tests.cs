@@ -261,13 +261,14 @@ public class Ac130Tests
     }
 
     // The launcher kept pointed at the plane from beside the head.
-    static void Track(GameHost g, int frames)
+    static void Track(GameHost g, int frames, string name = Plane, GameHost other = null)
     {
         for (int i = 0; i < frames; i += 5)
         {
-            var (head, plane) = (Head(g), Pos(g, Plane) + Vector3.UnitY * 2f);
+            var (head, plane) = (Head(g), Pos(g, name) + Vector3.UnitY * 2f);
             Point(g, head + Vector3.Normalize(plane - head) * 0.4f, plane);
-            g.Do("frames 5");
+            if (other == null) g.Do("frames 5");
+            else Play.Both(g, other, 5);
         }
     }
 
@@ -290,5 +291,102 @@ public class Ac130Tests
         Assert.False(Has(game, Plane));
         Assert.True(Has(game, "AC130_Explosion"), "the plane blew up where it came down");
         Assert.Contains("Stinger reloaded", game.Do("wait 27"));
+    }
+
+    // A hand on the chest with its trigger pulled, for a moment.
+    static string Pull(GameHost g)
+    {
+        var chest = Head(g) + new Vector3(0f, -0.38f, 0f);
+        g.Do($"pose right {S(chest.X)} {S(chest.Y)} {S(chest.Z)}");
+        g.Do("input right trigger 1");
+        var said = g.Do("frames 2");
+        g.Do("input right trigger 0");
+        return said + g.Do("frames 1");
+    }
+
+    static float FallOver(GameHost g, float seconds)
+    {
+        float y = Head(g).Y;
+        g.Do("wait " + S(seconds));
+        return (y - Head(g).Y) / seconds;
+    }
+
+    [Fact]
+    public void RidersBailOutWithBAndAThenOpenAndCutAwayTheirParachute()
+    {
+        using var game = Play.Start();
+        game.Do("set " + Page + "Orbit Distance (m) 40");
+        game.Do("set " + Page + "Altitude (m) 40");
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("frames 5");
+        game.Do("input right b 1");
+        game.Do("input left a 1");
+        Assert.Contains("Bailed out! Hand on chest + trigger to open your parachute", game.Do("frames 30"));
+        game.Do("input right b 0");
+        game.Do("input left a 0");
+        Assert.True(Pos(game, Plane).Y - Head(game).Y > 1f, "out below the plane");
+        game.Do("wait 1");
+        float free = FallOver(game, 1f);
+        Assert.True(free > 3f, "falling");
+
+        Pull(game);
+        Assert.True(Has(game, "AC130_Parachute"));
+        game.Do("wait 1");
+        Assert.True(FallOver(game, 0.5f) < free - 1f, "the canopy slows the fall");
+        Pull(game);
+        game.Do("wait 0.5");
+        Assert.False(Has(game, "AC130_Parachute"), "cut away");
+        Assert.True(FallOver(game, 0.5f) > free - 0.5f);
+    }
+
+    [Fact]
+    public void PlaneStateShotsRemovalRpgCrashAndChuteReachTheOtherPlayer()
+    {
+        const string Remote = "AC-130 (Remote 0)";
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 400);
+            host.Do("press " + Page + "Spawn AC-130");
+            Play.Both(host, joiner, 30);
+            Assert.True(Vector3.Distance(Pos(host, Plane), Pos(joiner, Remote)) < 3f, "the friend sees the plane where it flies");
+
+            host.Do("press " + Page + "Gunner View");
+            host.Do("frames 2");
+            Press(host, "left trigger");
+            Press(host, "left trigger");
+            Fire(host);
+            Play.Both(host, joiner, 2);
+            Assert.True(Has(joiner, "AC130_BigMissile"));
+            Play.Both(host, joiner, 200);
+            Assert.True(Health(joiner, "player") < 100f, "the friend below is caught in the blast");
+            Assert.Equal(100f, Health(host, "player"));
+
+            host.Do("press " + Page + "Despawn My AC-130");
+            Play.Both(host, joiner, 5);
+            Assert.False(Has(joiner, Remote));
+            host.Do("press " + Page + "Spawn AC-130");
+            Play.Both(host, joiner, 30);
+
+            joiner.Do("set " + Page + "Equip Stinger (Lock-On) true");
+            Track(joiner, 150, Remote, host);
+            joiner.Do("input right trigger 1");
+            bool launched = false, warned = false;
+            for (int i = 0; i < 20; i++)
+            {
+                Play.Both(joiner, host, 1);
+                launched |= Has(host, "AC130_Rpg");
+                warned |= host.Do("sounds").Contains("alert.wav from Selvetor_Sfx");
+            }
+            joiner.Do("input right trigger 0");
+            Assert.True(launched && warned, "the rider sees the missile coming and hears the warning");
+            Play.Both(host, joiner, 200);
+            Assert.True(Has(host, Plane + "/AC130_Smoke"), "the rider's plane goes down");
+
+            BailOut(host);
+            Pull(host);
+            Play.Both(host, joiner, 10);
+            Assert.True(Vector3.Distance(Pos(host, "AC130_Parachute"), Pos(joiner, "AC130_Parachute_0")) < 3f);
+        }
     }
 }
