@@ -389,4 +389,41 @@ public class Ac130Tests
             Assert.True(Vector3.Distance(Pos(host, "AC130_Parachute"), Pos(joiner, "AC130_Parachute_0")) < 3f);
         }
     }
+
+    [Fact]
+    public void TimelineRecordsPlanesShotsAndChutesAndReplaysThemOnTheOwnPlaneOrAGhost()
+    {
+        using var game = Play.Start();
+        game.Do("set " + Page + "Orbit Distance (m) 40");
+        game.Do("set " + Page + "Altitude (m) 40");
+        game.Do("timeline record");
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("frames 20");
+        var early = Pos(game, Plane);
+        game.Do("press " + Page + "Gunner View");
+        game.Do("frames 2");
+        Press(game, "left trigger");
+        Fire(game);
+        game.Do("frames 30");
+        Press(game, "right b");
+        BailOut(game);
+        Pull(game);
+        game.Do("frames 30");
+        game.Do("timeline stop");
+        Assert.Contains("Playing", game.Do("timeline play"));
+        bool onTrack = false, shot = false, chute = false;
+        for (int i = 0; i < 200; i++)
+        {
+            game.Do("frames 1");
+            if (i == 20) onTrack = Vector3.Distance(Pos(game, Plane), early) < 1f;
+            shot |= Has(game, "AC130_MiniMissile");
+            chute |= Has(game, "AC130_Parachute_1000");
+        }
+        Assert.True(onTrack, "the own plane flies its recorded track");
+        Assert.True(shot && chute, "the shots and the chute come back");
+        Assert.False(Has(game, Plane), "the replayed plane is put away at the end");
+        game.Do("timeline play");
+        game.Do("frames 20");
+        Assert.True(Vector3.Distance(Pos(game, "AC-130 (Replay 0)"), early) < 1f, "with no plane out, a ghost flies the track");
+    }
 }
