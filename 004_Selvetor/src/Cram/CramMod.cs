@@ -360,8 +360,8 @@ public class CramMod : SelvetorModule
         {
             // Layer 2 is left out of the mask and trigger colliders are ignored, so the ray stops
             // only on solid geometry. The hit distance caps all of the later tests, so a target
-            // behind a wall can never win.
-            if (Physics.Raycast(origin, dir, out var hit, Range, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            // behind a wall can never win. A plane's own hull is no wall: the plane test below scores it.
+            if (Physics.Raycast(origin, dir, out var hit, Range, ~(1 << 2), QueryTriggerInteraction.Ignore) && !AC130.Planes.IsPlanePart(hit.collider))
             {
                 best = hit.distance;
                 foreach (var heli in HeliMod.Helis.Values)

@@ -1,0 +1,65 @@
+using System.Numerics;
+using Host;
+using Xunit;
+using static IxvaVel.Tests.Ac130Tests;
+
+namespace IxvaVel.Tests;
+
+public class CramTests
+{
+    const string Page = "IxvaVel/C-RAM/";
+    const string Cram = "Cram_Local_0_1";
+
+    // The right controller turned toward the target (the turret follows it), for a number of frames.
+    static void Aim(GameHost g, string target, Vector3 offset, int frames, GameHost other = null)
+    {
+        for (int i = 0; i < frames; i += 3)
+        {
+            var head = Head(g);
+            Point(g, head + new Vector3(0.2f, -0.4f, 0.3f), Pos(g, target) + offset);
+            if (other == null) g.Do("frames 3");
+            else Play.Both(g, other, 3);
+        }
+    }
+
+    [Fact]
+    public void PlaceStepOnTheRingAimFireWithTheGunCameraGetOffAndRemove()
+    {
+        using var game = Play.Start();
+        Assert.Contains("No C-RAM - place one first", game.Do("press " + Page + "Get On Nearest C-RAM"));
+        Assert.Contains("C-RAM placed", game.Do("press " + Page + "Place C-RAM In Front Of Me"));
+        var cram = Pos(game, Cram);
+        Assert.True(cram.Z > 3f && cram.Z < 4.5f && System.MathF.Abs(cram.Y) < 0.05f, "on the floor in front of the player");
+
+        game.Do("input left stick 0 1");
+        Assert.Contains("On the C-RAM", game.Do("frames 20"));
+        game.Do("input left stick 0 0");
+        Assert.Equal(cram.Z - 2.3f, Head(game).Z, 0.1f);
+        game.Do("frames 10");
+        Assert.Equal(Cram + "/YawRing/PitchCradle/GunCamera/FPV_Camera", View(game).camera);
+        Assert.Matches(@"screen: FPV_HUD \d+x\d+, [1-9]\d+ pixels lit", game.Do("view"));
+        Press(game, "right a");
+        Assert.Contains("Headset", View(game).camera);
+
+        game.Do("press IxvaVel/AC-130/Spawn AC-130");
+        game.Do("press " + Page + "Get On Nearest C-RAM");
+        Aim(game, "AC-130 (Local 0)", Vector3.UnitY * 2f, 60);
+        Assert.False(Has(game, "Cram_Tracers"));
+        game.Do("input right trigger 1");
+        Aim(game, "AC-130 (Local 0)", Vector3.UnitY * 2f, 9);
+        Assert.True(Has(game, "Cram_Tracers"), "tracers fly");
+        Assert.True(Has(game, "Cram_Airburst"), "rounds burst on the target");
+        Aim(game, "AC-130 (Local 0)", Vector3.UnitY * 2f, 30);
+        game.Do("input right trigger 0");
+        Assert.True(Has(game, "AC-130 (Local 0)/AC130_Smoke"), "ten hits bring the plane down");
+
+        game.Do("input left b 1");
+        Assert.Contains("Off the C-RAM", game.Do("frames 70"));
+        game.Do("input left b 0");
+        Assert.Equal(cram.Z - 2.3f - 1.8f, Head(game).Z, 0.2f);
+        game.Do("press " + Page + "Remove My C-RAM");
+        game.Do("frames 1");
+        Assert.False(Has(game, Cram));
+        Assert.Contains("No C-RAM to remove", game.Do("press " + Page + "Remove My C-RAM"));
+    }
+}
