@@ -62,4 +62,62 @@ public class CramTests
         Assert.False(Has(game, Cram));
         Assert.Contains("No C-RAM to remove", game.Do("press " + Page + "Remove My C-RAM"));
     }
+
+    [Fact]
+    public void MountsReachTheOtherPlayerWhoSeesTheOperatorFiringAndCannotStepOn()
+    {
+        const string Remote = "Cram_Remote_0_1";
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 400);
+            host.Do("press " + Page + "Place C-RAM In Front Of Me");
+            Play.Both(host, joiner, 10);
+            Assert.True(Vector3.Distance(Pos(host, Cram), Pos(joiner, Remote)) < 0.01f);
+
+            host.Do("press " + Page + "Get On Nearest C-RAM");
+            host.Do("input right trigger 1");
+            Play.Both(host, joiner, 30);
+            Assert.True(Has(joiner, "Cram_Tracers"), "the friend sees the operator's rounds");
+            host.Do("input right trigger 0");
+
+            joiner.Do("input left stick 0 1");
+            Play.Both(joiner, host, 30);
+            joiner.Do("input left stick 0 0");
+            Assert.Contains("Someone else is on this C-RAM", joiner.Output);
+
+            host.Do("press " + Page + "Remove My C-RAM");
+            Play.Both(host, joiner, 5);
+            Assert.False(Has(joiner, Remote));
+        }
+    }
+
+    [Fact]
+    public void TimelineRecorder237DrivesTheLiveTurretOrAStandInThatFires()
+    {
+        using var game = Play.Start();
+        game.Do("timeline record");
+        game.Do("press " + Page + "Place C-RAM In Front Of Me");
+        game.Do("press " + Page + "Get On Nearest C-RAM");
+        game.Do("frames 30");
+        game.Do("input right trigger 1");
+        game.Do("frames 30");
+        game.Do("input right trigger 0");
+        game.Do("frames 30");
+        game.Do("timeline stop");
+        game.Do("press " + Page + "Get Off (or hold Y)");
+        game.Do("wait 2");
+        Assert.False(Has(game, "Cram_Tracers"));
+
+        game.Do("timeline play");
+        game.Do("frames 50");
+        Assert.True(Has(game, "Cram_Tracers"), "the turret fires again with nobody on it");
+        game.Do("frames 100");
+        Assert.False(Has(game, Cram), "the replayed turret is taken away at the end");
+        game.Do("wait 2");
+        game.Do("timeline play");
+        game.Do("frames 50");
+        Assert.True(Has(game, "Cram_Replay_255_1"), "a stand-in replays the turret that is gone");
+        Assert.True(Has(game, "Cram_Tracers"));
+    }
 }
