@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Host;
 using Xunit;
 
@@ -56,7 +57,7 @@ public class GoreTests
             Slash(host, 2.55f);
             Play.Both(host, joiner, 500);
             Assert.DoesNotContain("lost", joiner.Output);
-            Assert.Single(System.Text.RegularExpressions.Regex.Matches(host.Output, "Player 1 didn't confirm a cut"));
+            Assert.Single(Regex.Matches(host.Output, "Player 1 didn't confirm a cut"));
         }
     }
 
@@ -105,7 +106,7 @@ public class GoreTests
             Assert.Contains("Player 1 is whole again", host.Output);
             Slash(host, 2.55f);
             Play.Both(host, joiner, 10);
-            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(joiner.Output, "lost RightLowerArm").Count);
+            Assert.Equal(2, Regex.Matches(joiner.Output, "lost RightLowerArm").Count);
             Assert.DoesNotContain("grew back", joiner.Do("wait 29"));
             Assert.Contains("Your limbs grew back", joiner.Do("wait 2"));
         }
@@ -125,6 +126,32 @@ public class GoreTests
         Assert.Contains("You broke your LeftLowerArm", game.Do("press " + Bones + "Break It On Me"));
         Do(game, "set " + Bones + "Bone LeftLeg", "press " + Bones + "Break It On Me");
         Assert.Contains("Leg off: going down", game.Do("frames 1"));
+    }
+
+    [Fact]
+    public void APieceHeldByOnePlayerMovesForTheOther()
+    {
+        var (host, joiner) = Lobby();
+        using (host) using (joiner)
+        {
+            Slash(host, 1.45f);
+            var at = Regex.Match(host.Do("scene Gore_LeftLowerArm"), @"Gore_LeftLowerArm @ \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)").Groups;
+            Do(host, "drop right", $"pose right {at[1]} {at[2]} {at[3]}", "grab right", "pose right 0 1 1");
+            Play.Both(host, joiner, 20);
+            Assert.Equal(ClonesTests.Y(host, "Gore_LeftLowerArm"), ClonesTests.Y(joiner, "Gore_LeftLowerArm"));
+            Assert.InRange(ClonesTests.Y(joiner, "Gore_LeftLowerArm"), 0.7f, 1f);
+        }
+    }
+
+    [Fact]
+    public void AHardLandingBreaksAFootAndPutsYouDown()
+    {
+        using var game = Play.Start();
+        Do(game, "set " + Bones + "Break Speed (m/s) 3", "set " + Bones + "Falls Break My Bones false", "teleport 0 8 0", "frames 200");
+        Assert.DoesNotContain("You broke", game.Output);
+        Do(game, "set " + Bones + "Falls Break My Bones true", "teleport 0 8 0", "frames 200");
+        Assert.Contains("You broke your LeftLowerLeg", game.Output);
+        Assert.Contains("Leg off: going down", game.Output);
     }
 
     [Fact]

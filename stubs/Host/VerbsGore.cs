@@ -90,5 +90,13 @@ namespace Host
             seat.AddComponent<Seat>();
             Print("[Host] ATV driving at " + body.velocity.magnitude.ToString("0.0") + " m/s");
         }
+
+        // The player is taken to stand at the point; with nothing under the feet, the body falls.
+        [Verb("teleport", "teleport x y z")]
+        void Teleport(string[] w)
+        {
+            BoneLib.Player.RigManager.Teleport(V(w, 1), true);
+            Print($"[Host] teleported to {w[1]} {w[2]} {w[3]}");
+        }
     }
 }
