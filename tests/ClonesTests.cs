@@ -115,10 +115,12 @@ public class ClonesTests
         Do(game, "gun right", "set " + Page + "Blood false", "pose right 0 1.29 -1.5", "fire right", "frames 5");
         Assert.Contains("CloneScar", Scene(game, "CloneScar"));
         Assert.DoesNotContain("BloodSplat", Scene(game, "BloodSplat"));
-        Do(game, "set " + Page + "Blood true", "fire right", "frames 5");
+        Do(game, "set " + Page + "Blood true", "fire right");
         Assert.Contains("BloodSplat", Scene(game, "BloodSplat"));
+        Assert.Matches(@"Droplets: [1-9]\d*\n.*Mist: [1-9]", game.Do("particles TimelineClones_Blood"));
         game.Do("press " + Page + "Clear Blood");
         Assert.DoesNotContain("BloodSplat", Scene(game, "BloodSplat"));
+        Assert.Matches(@"Droplets: 0\n.*Mist: 0", game.Do("particles TimelineClones_Blood"));
         Assert.Contains("CloneScar", Scene(game, "CloneScar"));
     }
 

@@ -98,5 +98,16 @@ namespace Host
             BoneLib.Player.RigManager.Teleport(V(w, 1), true);
             Print($"[Host] teleported to {w[1]} {w[2]} {w[3]}");
         }
+
+        // Every particle system whose path holds the filter, with the particles it shows now.
+        [Verb("particles", "particles <filter>")]
+        void Particles(string[] w)
+        {
+            foreach (var ps in Object.FindObjectsOfType<ParticleSystem>())
+            {
+                var path = PathOf(ps.transform);
+                if (path.IndexOf(w[1], System.StringComparison.OrdinalIgnoreCase) >= 0) Print($"[Particles] {path}: {ps.Alive}");
+            }
+        }
     }
 }
