@@ -24,8 +24,15 @@ public class GoreTests
         return (host, joiner);
     }
 
-    // A knife swung through the joiner's left or right forearm at 5 m/s.
-    static void Slash(GameHost host, float x) => Do(host, "knife right", $"pose right {x} 1.43 2.5", $"swing right {x} 1.43 3.0");
+    // Frames in both games until the text shows in the game's log (messages cross the lobby in real time).
+    static void Until(GameHost host, GameHost joiner, GameHost game, string text)
+    {
+        for (int i = 0; i < 300 && !game.Output.Contains(text); i++) Play.Both(host, joiner, 1);
+        Assert.Contains(text, game.Output);
+    }
+
+    // A knife swung through the joiner's left or right forearm at 5 m/s, once blades may cut again (0.35 s).
+    static void Slash(GameHost host, float x) => Do(host, "frames 32", "knife right", $"pose right {x} 1.43 2.5", $"swing right {x} 1.43 3.0");
 
     [Fact]
     public void ShotsTakeAnotherPlayersHeadOverFusionAndKillThem()
@@ -37,9 +44,8 @@ public class GoreTests
             Play.Both(host, joiner, 10);
             Assert.DoesNotContain("lost Head", joiner.Output);
             host.Do("fire right");
-            Play.Both(host, joiner, 10);
             Assert.Contains("Player 1 lost Head; piece: yes", host.Output);
-            Assert.Contains("Player 1 (you) lost Head; piece: yes", joiner.Output);
+            Until(host, joiner, joiner, "Player 1 (you) lost Head; piece: yes");
             Assert.Contains("dead", joiner.Do("health"));
             Play.Both(host, joiner, 500);
             Assert.DoesNotContain("didn't confirm", host.Output);
@@ -68,14 +74,11 @@ public class GoreTests
         using (host) using (joiner)
         {
             Slash(host, 1.45f);
-            Play.Both(host, joiner, 10);
-            Assert.Contains("Player 1 (you) lost LeftLowerArm", joiner.Output);
+            Until(host, joiner, joiner, "Player 1 (you) lost LeftLowerArm");
             Do(host, "pose left 1.65 1.43 2.9", "input left grip 1", "frames 2", "swing left 1.1 1.43 2.9");
-            Play.Both(host, joiner, 10);
-            Assert.Contains("Player 1 (you) lost LeftUpperArm", joiner.Output);
+            Until(host, joiner, joiner, "Player 1 (you) lost LeftUpperArm");
             Do(host, "input left grip 0", "pose left 2.5 1.43 2.95", "frames 2", "input left grip 1", "frames 2", "pose left 2.5 1.43 2.95 0 0 60", "frames 2");
-            Play.Both(host, joiner, 10);
-            Assert.Contains("You broke your RightLowerArm", joiner.Output);
+            Until(host, joiner, joiner, "You broke your RightLowerArm");
         }
     }
 
@@ -86,9 +89,8 @@ public class GoreTests
         using (host) using (joiner)
         {
             Do(host, "set " + Bones + "Bone RightLeg", "press " + Bones + "Break It On Nearest Player");
-            Play.Both(host, joiner, 10);
-            Assert.Contains("You broke your RightLowerLeg", joiner.Output);
-            Assert.Contains("Leg off: going down", joiner.Output);
+            Until(host, joiner, joiner, "You broke your RightLowerLeg");
+            Until(host, joiner, joiner, "Leg off: going down");
         }
     }
 
@@ -99,13 +101,12 @@ public class GoreTests
         using (host) using (joiner)
         {
             Slash(host, 2.55f);
-            Play.Both(host, joiner, 10);
+            Until(host, joiner, joiner, "lost RightLowerArm");
             joiner.Do("press " + Page + "Put My Limbs Back");
-            Play.Both(host, joiner, 10);
             Assert.Contains("Player 1 is whole again", joiner.Output);
-            Assert.Contains("Player 1 is whole again", host.Output);
+            Until(host, joiner, host, "Player 1 is whole again");
             Slash(host, 2.55f);
-            Play.Both(host, joiner, 10);
+            for (int i = 0; i < 300 && Regex.Matches(joiner.Output, "lost RightLowerArm").Count < 2; i++) Play.Both(host, joiner, 1);
             Assert.Equal(2, Regex.Matches(joiner.Output, "lost RightLowerArm").Count);
             Assert.DoesNotContain("grew back", joiner.Do("wait 29"));
             Assert.Contains("Your limbs grew back", joiner.Do("wait 2"));
@@ -135,10 +136,12 @@ public class GoreTests
         using (host) using (joiner)
         {
             Slash(host, 1.45f);
+            Until(host, joiner, joiner, "lost LeftLowerArm");
             var at = Regex.Match(host.Do("scene Gore_LeftLowerArm"), @"Gore_LeftLowerArm @ \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)").Groups;
             Do(host, "drop right", $"pose right {at[1]} {at[2]} {at[3]}", "grab right", "pose right 0 1 1");
-            Play.Both(host, joiner, 20);
-            Assert.Equal(ClonesTests.Y(host, "Gore_LeftLowerArm"), ClonesTests.Y(joiner, "Gore_LeftLowerArm"));
+            float held = ClonesTests.Y(host, "Gore_LeftLowerArm");
+            for (int i = 0; i < 300 && ClonesTests.Y(joiner, "Gore_LeftLowerArm") != held; i++) Play.Both(host, joiner, 1);
+            Assert.Equal(held, ClonesTests.Y(joiner, "Gore_LeftLowerArm"));
             Assert.InRange(ClonesTests.Y(joiner, "Gore_LeftLowerArm"), 0.7f, 1f);
         }
     }
