@@ -426,4 +426,94 @@ public class Ac130Tests
         game.Do("frames 20");
         Assert.True(Vector3.Distance(Pos(game, "AC-130 (Replay 0)"), early) < 1f, "with no plane out, a ghost flies the track");
     }
+
+    [Fact]
+    public void BailOutTakesBothButtonsHeldAQuarterSecondInAPlaneAndBailsOnce()
+    {
+        using var game = Play.Start();
+        Assert.DoesNotContain("Bailed out", Hold(game, 30, "right b", "left a"));
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("frames 5");
+        Assert.DoesNotContain("Bailed out", Hold(game, 15, "right b", "left a"));
+        Assert.DoesNotContain("Bailed out", Hold(game, 40, "right b"));
+        var said = Hold(game, 90, "right b", "left a");
+        Assert.Single(Regex.Matches(said, "Bailed out"));
+    }
+
+    static string Hold(GameHost g, int frames, params string[] buttons)
+    {
+        foreach (var b in buttons) g.Do("input " + b + " 1");
+        var said = g.Do("frames " + frames);
+        foreach (var b in buttons) g.Do("input " + b + " 0");
+        return said + g.Do("frames 1");
+    }
+
+    [Fact]
+    public void ParachuteOpensOnlyWhenOnAndOutOfThePlaneHighUpAndPacksAwayOnLanding()
+    {
+        using var game = Play.Start();
+        game.Do("set " + Page + "Orbit Distance (m) 40");
+        game.Do("set " + Page + "Altitude (m) 20");
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("frames 5");
+        Pull(game);
+        Assert.False(Has(game, "AC130_Parachute"), "not inside the plane");
+        game.Do("set " + Page + "Parachutes false");
+        BailOut(game);
+        Pull(game);
+        Assert.False(Has(game, "AC130_Parachute"), "not while parachutes are off");
+        game.Do("set " + Page + "Parachutes true");
+        Pull(game);
+        Assert.True(Has(game, "AC130_Parachute"));
+        game.Do("set " + Page + "Parachutes false");
+        game.Do("frames 1");
+        Assert.False(Has(game, "AC130_Parachute"), "switching them off packs it away");
+        game.Do("set " + Page + "Parachutes true");
+        Pull(game);
+        game.Do("wait 8");
+        Assert.Equal(1.64f, Head(game).Y, 0.1f);
+        Assert.False(Has(game, "AC130_Parachute"), "it packs away on landing");
+        Pull(game);
+        Assert.False(Has(game, "AC130_Parachute"), "not standing on the ground");
+    }
+
+    [Fact]
+    public void ALevelLoadPutsAwayPlanesMissilesChutesAndTheGunnerView()
+    {
+        using var game = Play.Start();
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("press " + Page + "Gunner View");
+        game.Do("frames 2");
+        Press(game, "left trigger");
+        Fire(game);
+        game.Do("level");
+        game.Do("frames 2");
+        Assert.Contains("Headset", View(game).camera);
+        Assert.Empty(Regex.Matches(game.Do("scene AC"), @"\[Scene\] (AC-130 \(|AC130_MiniMissile|AC130_Parachute)"));
+    }
+
+    [Fact]
+    public void ImpactSmokeAndCramTracersAgeOncePerFrame()
+    {
+        using var game = Play.Start();
+        game.Do("press IxvaVel/C-RAM/Place C-RAM In Front Of Me");
+        game.Do("press IxvaVel/C-RAM/Get On Nearest C-RAM");
+        game.Do("pose right 0.2 1.2 1.7 -30 0 0");
+        game.Do("frames 30");
+        Fire(game);
+        game.Do("wait 1.4");
+        Assert.True(Has(game, "Cram_Tracers"), "a round takes 1.65 s to fly its 1800 m");
+        game.Do("wait 0.4");
+        Assert.False(Has(game, "Cram_Tracers"));
+
+        game.Do("press IxvaVel/C-RAM/Get Off (or hold Y)");
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("press " + Page + "Gunner View");
+        game.Do("frames 2");
+        Fire(game);
+        game.Do("wait 2.4");
+        Assert.True(Has(game, "AC130_Smoke"), "impact smoke lasts 2.6 s or more");
+        game.Do("wait 1.8");
+        Assert.False(Has(game, "AC130_Smoke"));
+    }
 }
