@@ -16,7 +16,7 @@ public class CramTests
         for (int i = 0; i < frames; i += 3)
         {
             var head = Head(g);
-            Point(g, head + new Vector3(0.2f, -0.4f, 0.3f), Pos(g, target) + offset);
+            Point(g, head + new Vector3(0.2f, -0.4f, 0.3f), (target != null ? Pos(g, target) : Vector3.Zero) + offset);
             if (other == null) g.Do("frames 3");
             else Play.Both(g, other, 3);
         }
@@ -119,5 +119,80 @@ public class CramTests
         game.Do("frames 50");
         Assert.True(Has(game, "Cram_Replay_255_1"), "a stand-in replays the turret that is gone");
         Assert.True(Has(game, "Cram_Tracers"));
+    }
+
+    [Fact]
+    public void ATapOfYKeepsYouOnHoldingThrowsYouOffAndTheRingWaitsThreeSeconds()
+    {
+        using var game = Play.Start();
+        game.Do("set " + Page + "Gun Camera When You Get On false");
+        game.Do("press " + Page + "Place C-RAM In Front Of Me");
+        game.Do("press " + Page + "Get On Nearest C-RAM");
+        Assert.Contains("Headset", View(game).camera);
+        game.Do("gun right");
+        game.Do("pose right 0.2 1.2 1.7 -30 0 0");
+        game.Do("input right trigger 1");
+        game.Do("frames 10");
+        game.Do("input right trigger 0");
+        Assert.False(Has(game, "Cram_Tracers"), "no fire while the hand holds a gun");
+
+        game.Do("input left b 1");
+        Assert.DoesNotContain("Off the C-RAM", game.Do("frames 40"));
+        game.Do("input left b 0");
+        game.Do("frames 2");
+        game.Do("input left b 1");
+        Assert.Contains("Off the C-RAM", game.Do("frames 70"));
+        game.Do("input left b 0");
+        game.Do("input left stick 0 1");
+        Assert.DoesNotContain("On the C-RAM", game.Do("frames 50"));
+        game.Do("input left stick 0 0");
+        Assert.Contains("On the C-RAM", game.Do("wait 3"));
+    }
+
+    [Fact]
+    public void PlacingNeedsGroundAheadAndANewTurretReplacesYourOld()
+    {
+        using var game = Play.Start();
+        game.Do("press " + Page + "Place C-RAM In Front Of Me");
+        game.Do("pose head 2 1.64 0 0 90 0");
+        game.Do("press " + Page + "Place C-RAM In Front Of Me");
+        game.Do("frames 1");
+        Assert.False(Has(game, Cram));
+        Assert.True(Pos(game, "Cram_Local_0_2").X > 5f, "the new one stands where the player now looks");
+        game.Do("pose head 98 1.64 0 0 90 0");
+        Assert.Contains("No ground in front of you to put it on", game.Do("press " + Page + "Place C-RAM In Front Of Me"));
+    }
+
+    [Fact]
+    public void RoundsWearDownHelicoptersAndSetOffDrones()
+    {
+        using var game = Play.Start();
+        game.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+        var heli = Pos(game, "Heli_Local_0_1") + new Vector3(0f, 1.8f, 0.5f);
+        game.Do("press " + Page + "Place C-RAM In Front Of Me");
+        game.Do("press " + Page + "Get On Nearest C-RAM");
+        Aim(game, null, heli, 60);
+        game.Do("input right trigger 1");
+        Aim(game, null, heli, 9);
+        game.Do("input right trigger 0");
+        Assert.True(Has(game, "Heli_Local_0_1") && !Has(game, "Heli_Local_0_1/Heli_Smoke"), "a few rounds don't bring it down");
+        game.Do("input right trigger 1");
+        Aim(game, null, heli, 30);
+        game.Do("input right trigger 0");
+        Assert.False(Has(game, "Heli_Local_0_1"), "a dozen bring it down");
+
+        game.Do("press " + Page + "Get Off (or hold Y)");
+        game.Do("press IxvaVel/FPV Drones/Spawn FPV Drone");
+        game.Do("input left stick 0 1");
+        game.Do("frames 60");
+        game.Do("input left stick 0 0.5");
+        game.Do("press " + Page + "Get On Nearest C-RAM");
+        Aim(game, "FPV_Drone", Vector3.Zero, 60);
+        var drone = Pos(game, "FPV_Drone");
+        game.Do("input right trigger 1");
+        Aim(game, null, drone, 6);
+        game.Do("input right trigger 0");
+        game.Do("frames 2");
+        Assert.False(Has(game, "FPV_Drone"), "a round sets the drone off");
     }
 }
