@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Host;
 using Xunit;
 
@@ -24,6 +25,13 @@ public class Ac130Tests
         var m = Regex.Match(g.Do("scene " + path), @"\[Scene\] " + Regex.Escape(path) + " @ " + Num);
         Assert.True(m.Success, path + " is not in the scene");
         return new Vector3(F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value));
+    }
+
+    // Both games run a frame at a time, a moment apart so that their messages cross, until the condition holds.
+    internal static bool Until(GameHost a, GameHost b, Func<bool> done, int frames = 300)
+    {
+        for (int i = 0; i < frames && !done(); i++) { Play.Both(a, b, 1); Thread.Sleep(1); }
+        return done();
     }
 
     internal static bool Has(GameHost g, string path) => g.Do("scene " + path).Contains("[Scene] " + path + " @");
@@ -281,6 +289,7 @@ public class Ac130Tests
         Assert.Contains("Stinger ready", game.Do("set " + Page + "Equip Stinger (Lock-On) true"));
         Assert.True(Has(game, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
         Track(game, 150);
+        Assert.True(Locked(game));
         Fire(game);
         Assert.True(Has(game, "AC130_Rpg"));
         game.Do("wait 1");
@@ -348,7 +357,7 @@ public class Ac130Tests
         {
             Play.Both(host, joiner, 400);
             host.Do("press " + Page + "Spawn AC-130");
-            Play.Both(host, joiner, 30);
+            Assert.True(Until(host, joiner, () => Has(joiner, Remote)));
             Assert.True(Vector3.Distance(Pos(host, Plane), Pos(joiner, Remote)) < 3f, "the friend sees the plane where it flies");
 
             host.Do("press " + Page + "Gunner View");
@@ -356,36 +365,27 @@ public class Ac130Tests
             Press(host, "left trigger");
             Press(host, "left trigger");
             Fire(host);
-            Play.Both(host, joiner, 2);
-            Assert.True(Has(joiner, "AC130_BigMissile"));
-            Play.Both(host, joiner, 200);
-            Assert.True(Health(joiner, "player") < 100f, "the friend below is caught in the blast");
+            Assert.True(Until(host, joiner, () => Has(joiner, "AC130_BigMissile")));
+            Assert.True(Until(host, joiner, () => Health(joiner, "player") < 100f), "the friend below is caught in the blast");
             Assert.Equal(100f, Health(host, "player"));
 
             host.Do("press " + Page + "Despawn My AC-130");
-            Play.Both(host, joiner, 5);
-            Assert.False(Has(joiner, Remote));
+            Assert.True(Until(host, joiner, () => !Has(joiner, Remote)));
             host.Do("press " + Page + "Spawn AC-130");
-            Play.Both(host, joiner, 30);
+            Assert.True(Until(host, joiner, () => Has(joiner, Remote)));
 
             joiner.Do("set " + Page + "Equip Stinger (Lock-On) true");
             Track(joiner, 150, Remote, host);
             joiner.Do("input right trigger 1");
             bool launched = false, warned = false;
-            for (int i = 0; i < 20; i++)
-            {
-                Play.Both(joiner, host, 1);
-                launched |= Has(host, "AC130_Rpg");
-                warned |= host.Do("sounds").Contains("alert.wav from Selvetor_Sfx");
-            }
+            Until(joiner, host, () => (launched |= Has(host, "AC130_Rpg")) & (warned |= host.Do("sounds").Contains("alert.wav from Selvetor_Sfx")));
             joiner.Do("input right trigger 0");
             Assert.True(launched && warned, "the rider sees the missile coming and hears the warning");
-            Play.Both(host, joiner, 200);
-            Assert.True(Has(host, Plane + "/AC130_Smoke"), "the rider's plane goes down");
+            Assert.True(Until(host, joiner, () => Has(host, Plane + "/AC130_Smoke")), "the rider's plane goes down");
 
             BailOut(host);
             Pull(host);
-            Play.Both(host, joiner, 10);
+            Assert.True(Until(host, joiner, () => Has(joiner, "AC130_Parachute_0")));
             Assert.True(Vector3.Distance(Pos(host, "AC130_Parachute"), Pos(joiner, "AC130_Parachute_0")) < 3f);
         }
     }
@@ -515,5 +515,44 @@ public class Ac130Tests
         Assert.True(Has(game, "AC130_Smoke"), "impact smoke lasts 2.6 s or more");
         game.Do("wait 1.8");
         Assert.False(Has(game, "AC130_Smoke"));
+    }
+
+    static bool Locked(GameHost g) => Regex.IsMatch(g.Do("sounds"), "AC130_Lock from .*AC130_RpgLauncher");
+
+    [Fact]
+    public void StingerLocksOnlyOnAPlaneInItsConeThatYouDontRide()
+    {
+        using var game = Play.Start();
+        game.Do("set " + Page + "Orbit Distance (m) 40");
+        game.Do("set " + Page + "Altitude (m) 20");
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("set " + Page + "Equip Stinger (Lock-On) true");
+        Track(game, 150);
+        Assert.False(Locked(game), "never the plane you ride");
+        BailOut(game);
+        game.Do("wait 6");
+        Track(game, 150);
+        Assert.True(Locked(game));
+        var head = Head(game);
+        Point(game, head, head + new Vector3(0f, -1f, 0f));
+        game.Do("frames 5");
+        Assert.False(Locked(game), "the lock goes when the plane leaves the cone");
+    }
+
+    [Fact]
+    public void AFriendsPlaneThatGoesQuietIsDropped()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 400);
+            joiner.Do("press " + Page + "Spawn AC-130");
+            Assert.True(Until(host, joiner, () => Has(host, "AC-130 (Remote 1)")));
+            joiner.Dispose();
+            host.Do("wait 5");
+            Assert.True(Has(host, "AC-130 (Remote 1)"));
+            host.Do("wait 2.5");
+            Assert.False(Has(host, "AC-130 (Remote 1)"), "dropped 6 s after its last state");
+        }
     }
 }

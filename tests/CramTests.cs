@@ -72,23 +72,20 @@ public class CramTests
         {
             Play.Both(host, joiner, 400);
             host.Do("press " + Page + "Place C-RAM In Front Of Me");
-            Play.Both(host, joiner, 10);
+            Assert.True(Until(host, joiner, () => Has(joiner, Remote)));
             Assert.True(Vector3.Distance(Pos(host, Cram), Pos(joiner, Remote)) < 0.01f);
 
             host.Do("press " + Page + "Get On Nearest C-RAM");
             host.Do("input right trigger 1");
-            Play.Both(host, joiner, 30);
-            Assert.True(Has(joiner, "Cram_Tracers"), "the friend sees the operator's rounds");
+            Assert.True(Until(host, joiner, () => Has(joiner, "Cram_Tracers")), "the friend sees the operator's rounds");
             host.Do("input right trigger 0");
 
             joiner.Do("input left stick 0 1");
-            Play.Both(joiner, host, 30);
+            Assert.True(Until(joiner, host, () => joiner.Output.Contains("Someone else is on this C-RAM")));
             joiner.Do("input left stick 0 0");
-            Assert.Contains("Someone else is on this C-RAM", joiner.Output);
 
             host.Do("press " + Page + "Remove My C-RAM");
-            Play.Both(host, joiner, 5);
-            Assert.False(Has(joiner, Remote));
+            Assert.True(Until(host, joiner, () => !Has(joiner, Remote)));
         }
     }
 
@@ -194,5 +191,23 @@ public class CramTests
         game.Do("input right trigger 0");
         game.Do("frames 2");
         Assert.False(Has(game, "FPV_Drone"), "a round sets the drone off");
+    }
+
+    [Fact]
+    public void AFriendsTurretIsTheirsToRemoveAndGoesWhenTheyGoQuiet()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 400);
+            joiner.Do("press " + Page + "Place C-RAM In Front Of Me");
+            Assert.True(Until(host, joiner, () => Has(host, "Cram_Remote_1_1")));
+            Assert.Contains("That C-RAM belongs to another player", host.Do("press " + Page + "Remove My C-RAM"));
+            joiner.Dispose();
+            host.Do("wait 6");
+            Assert.True(Has(host, "Cram_Remote_1_1"));
+            host.Do("wait 4");
+            Assert.False(Has(host, "Cram_Remote_1_1"), "gone once nothing is heard from it for 8 s");
+        }
     }
 }
