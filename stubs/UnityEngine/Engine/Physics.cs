@@ -353,9 +353,8 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             if (dir.sqrMagnitude < 1e-12f) return hits;
             var d = dir.normalized;
-            // As in the engine, a ray doesn't see a collider it starts inside.
             foreach (var c in Colliders(mask, q))
-                if (c.Hit(o, d, out float t, out var n) && t > 0f && t <= max)
+                if (c.Hit(o, d, out float t, out var n) && t <= max)
                     hits.Add(new RaycastHit { collider = c, point = o + d * t, normal = n, distance = t });
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
@@ -448,10 +447,10 @@ namespace UnityEngine
             return n;
         }
 
-        // Called by the host every fixed step.
         internal static int Steps;
         public static void SyncTransforms() => Steps++;
 
+        // Called by the host every fixed step.
         internal static void Simulate(float dt)
         {
             Steps++;
