@@ -555,4 +555,21 @@ public class Ac130Tests
             Assert.False(Has(host, "AC-130 (Remote 1)"), "dropped 6 s after its last state");
         }
     }
+
+    [Fact]
+    public void AMissileBlastThrowsAReplayedClone()
+    {
+        using var game = Play.Start();
+        foreach (var c in new[] { "wait 13", "timeline record", "frames 600", "timeline stop", "pose head 0 1.64 -2", "timeline play", "frames 60" })
+            game.Do(c);
+        game.Do("press " + Page + "Spawn AC-130");
+        game.Do("press " + Page + "Gunner View");
+        game.Do("frames 2");
+        Press(game, "left trigger");
+        Press(game, "left trigger");
+        Assert.Equal(0.94f, Pos(game, "[Timeline] Clone 1/Hips").Y, 0.05f);
+        Fire(game);
+        game.Do("wait 2");
+        Assert.True(Pos(game, "[Timeline] Clone 1/Hips").Y > 2f, "the clone is thrown");
+    }
 }
