@@ -14,9 +14,9 @@ using LabFusion.SDK.Modules;
 
 namespace LabFusion.Network;
 
-internal static class Lobby
+internal static partial class Lobby
 {
-    const byte Welcome = 0, Module = 1, Joined = 2, Left = 3;
+    const byte Welcome = 0, Module = 1, Joined = 2, Left = 3, Spawned = 4;
 
     sealed class Peer
     {
@@ -99,6 +99,12 @@ internal static class Lobby
             var f = Parse(item.frame);
             if (f.kind == Joined) AddPlayer(f.sender);
             else if (f.kind == Left) RemovePlayer(f.sender);
+            else if (f.kind == Spawned)
+            {
+                if (NetworkInfo.IsHost && item.from != null)
+                    lock (s.Clients) foreach (var c in s.Clients) if (c != item.from) c.Write(item.frame);
+                SpawnCopy(f.data);
+            }
             else if (f.kind == Module)
             {
                 if (NetworkInfo.IsHost && item.from != null && f.route.Type != RelayType.ToServer)

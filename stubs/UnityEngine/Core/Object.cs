@@ -175,7 +175,31 @@ namespace UnityEngine
             base.DestroyNow();
         }
 
+        // References to objects inside the copied hierarchy point to their copies, as Instantiate does.
         internal GameObject Clone(Transform parent)
+        {
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var copy = Clone(parent, map);
+            foreach (var made in map.Values)
+                if (made is Component cc && made is not Transform)
+                    for (var type = cc.GetType(); type != typeof(Component); type = type.BaseType)
+                        foreach (var f in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                            if (Remapped(f.GetValue(cc), map, out var to)) f.SetValue(cc, to);
+            return copy;
+        }
+
+        static bool Remapped(object value, Dictionary<Object, Object> map, out object to)
+        {
+            to = value;
+            if (value is Object o) return map.TryGetValue(o, out var m) && (to = m) != null;
+            if (value is not System.Collections.IList list || list.Count == 0 || !list.Cast<object>().Any(x => x is Object xo && map.ContainsKey(xo))) return false;
+            var fresh = value is Array a ? (System.Collections.IList)a.Clone() : (System.Collections.IList)Activator.CreateInstance(value.GetType(), list);
+            for (int i = 0; i < fresh.Count; i++) if (fresh[i] is Object xo && map.TryGetValue(xo, out var xm)) fresh[i] = xm;
+            to = fresh;
+            return true;
+        }
+
+        GameObject Clone(Transform parent, Dictionary<Object, Object> map)
         {
             var copy = new GameObject(name + (parent == null ? "(Clone)" : ""));
             copy.layer = layer; copy._active = _active;
@@ -183,13 +207,16 @@ namespace UnityEngine
             var t = transform; var ct = copy.transform;
             if (parent == null) ct.SetPositionAndRotation(t.position, t.rotation); else { ct.localPosition = t.localPosition; ct.localRotation = t.localRotation; }
             ct.localScale = t.localScale;
+            map[this] = copy;
+            map[t] = ct;
             foreach (var c in Components)
             {
                 if (c is Transform || c.Destroyed) continue;
                 var cc = (Component)c.CopyForClone();
                 copy.Attach(cc);
+                map[c] = cc;
             }
-            foreach (var child in t.Children.ToArray()) child.gameObject.Clone(ct);
+            foreach (var child in t.Children.ToArray()) child.gameObject.Clone(ct, map);
             return copy;
         }
 

@@ -83,6 +83,9 @@ namespace Il2CppSLZ.Marrow.Warehouse
         internal static GameObject Make(string barcode, Vector3 position, Quaternion rotation)
             => barcode != null && Crates.TryGetValue(barcode, out var make) ? make(position, rotation) : null;
 
+        // Every spawn, for the multiplayer mod to sync.
+        internal static event Action<string, GameObject> Spawned;
+
         // A spawn is pooled: it carries its crate and goes back to the pool when despawned.
         internal static GameObject Spawn(string barcode, Vector3 position, Quaternion rotation)
         {
@@ -90,6 +93,7 @@ namespace Il2CppSLZ.Marrow.Warehouse
             if (go == null) return null;
             var poolee = go.GetComponent<Poolee>() ?? go.AddComponent<Poolee>();
             poolee.SpawnableCrate = CrateOf(barcode);
+            Spawned?.Invoke(barcode, go);
             return go;
         }
     }
