@@ -90,8 +90,12 @@ public class GrappleTests
         {
             Play.Both(host, joiner, 400);
             FireAtFloor(host);
-            Play.Both(host, joiner, 20);
-            var rope = Bounds(joiner, "Grapple_RemoteRope_0");
+            float[] rope = null;
+            for (int i = 0; i < 200 && (rope == null || rope[5] < 2.1f); i++, System.Threading.Thread.Sleep(5))
+            {
+                Play.Both(host, joiner, 2);
+                rope = Bounds(joiner, "Grapple_RemoteRope_0");
+            }
             Assert.True(rope != null && rope[5] > 2.1f && rope[2] < 0.32f, "the friend's rope is drawn from the hit past the palm");
             Run(joiner, "pose right 0.25 1.1 0.3", "input right grip 1", "frames 2", "input right a 1", "wait 0.5");
             var head = At(joiner, Head);

@@ -15,6 +15,18 @@ public class GunJamTests
 
     static string Run(GameHost game, params string[] commands) => string.Concat(commands.Select(game.Do));
 
+    // Frames run in both games (their messages cross in real time) until the first game's command shows, or stops
+    // showing, the text.
+    static bool Shows(GameHost game, GameHost other, string command, string what, bool shown = true)
+    {
+        for (int i = 0; i < 200; i++, System.Threading.Thread.Sleep(5))
+        {
+            Play.Both(other, game, 2);
+            if (game.Do(command).Contains(what) == shown) return true;
+        }
+        return false;
+    }
+
     static int Count(string said, string what) => Regex.Matches(said, Regex.Escape(what)).Count;
 
     // Certain jams of the given kinds only; the gun in the right hand; the game's hooks in place (they go in one at
@@ -86,14 +98,11 @@ public class GunJamTests
         {
             Play.Both(host, joiner, 400);
             Arm(host, "Dud", "Failure To Feed");
-            Play.Both(host, joiner, 10);
-            Assert.Contains("[Scene] Pistol @", joiner.Do("scene Pistol"));
+            Assert.True(Shows(joiner, host, "scene Pistol", "[Scene] Pistol @"), "the gun is copied to the other player");
             host.Do("fire right 4");
-            Play.Both(host, joiner, 10);
-            Assert.Contains("Pistol/ShellSpawn/Jam_Case", joiner.Do("scene Jam_"));
+            Assert.True(Shows(joiner, host, "scene Jam_", "Pistol/ShellSpawn/Jam_Case"), "the stovepipe shows on the copy");
             host.Do("rack right");
-            Play.Both(host, joiner, 10);
-            Assert.DoesNotContain("Pistol/ShellSpawn/Jam_", joiner.Do("scene Jam_"));
+            Assert.True(Shows(joiner, host, "scene Jam_", "Pistol/ShellSpawn/Jam_", false), "the rack clears the copy");
         }
     }
 
