@@ -10,11 +10,12 @@ public class GrappleTests
 {
     const string Hook = "Grapple_Visuals/Hook", Head = "ControllerRig/Headset";
 
-    // World position of the first scene object whose path ends with the name, or null when it isn't shown.
-    static float[] At(GameHost game, string name)
+    // World position of the first (or last) scene object whose path ends with the name, or null when it isn't shown.
+    static float[] At(GameHost game, string name, bool last = false)
     {
-        var m = Regex.Match(game.Do("scene " + name), Regex.Escape(name) + @" @ \((\S+), (\S+), (\S+)\)");
-        return m.Success ? new[] { F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value) } : null;
+        var all = Regex.Matches(game.Do("scene " + name), Regex.Escape(name) + @" @ \((\S+), (\S+), (\S+)\)");
+        var m = all.Count == 0 ? null : all[last ? all.Count - 1 : 0];
+        return m != null ? new[] { F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value) } : null;
     }
 
     static float[] Bounds(GameHost game, string name)
@@ -89,17 +90,18 @@ public class GrappleTests
         using (host) using (joiner)
         {
             Play.Both(host, joiner, 400);
-            FireAtFloor(host);
+            joiner.Do("block 0 4 4 4 1 1");
+            HangFromLedge(host);
             float[] rope = null;
-            for (int i = 0; i < 200 && (rope == null || rope[5] < 2.1f); i++, System.Threading.Thread.Sleep(5))
+            for (int i = 0; i < 200 && (rope == null || rope[4] < 3.7f); i++, System.Threading.Thread.Sleep(5))
             {
-                Play.Both(host, joiner, 2);
+                Play.Both(host, joiner, 1);
                 rope = Bounds(joiner, "Grapple_RemoteRope_0");
             }
-            Assert.True(rope != null && rope[5] > 2.1f && rope[2] < 0.32f, "the friend's rope is drawn from the hit past the palm");
-            Run(joiner, "pose right 0.25 1.1 0.3", "input right grip 1", "frames 2", "input right a 1", "wait 0.5");
-            var head = At(joiner, Head);
-            Assert.True(head[1] < 1.4f && head[2] > 0.4f, "climbing pulls the friend down the rope toward the hook");
+            Assert.True(rope != null && rope[5] > 3.4f && rope[2] < 0.32f && rope[1] < 1.07f, "the friend's rope is drawn from the hook past the palm");
+            Run(joiner, "input right grip 1", "frames 2", "input right a 1", "wait 0.5");
+            // The joiner's own rig is built after the host's, which stands at (0, 0, 3).
+            Assert.True(At(joiner, Head, last: true)[1] > 2.2f, "the friend's rope holds the climbing player");
         }
     }
 

@@ -50,8 +50,6 @@ namespace Host
             phys.m_chest = Body(phys.transform, "Chest", new Vector3(0f, 1.25f, 0f), 0.16f, 0.45f);
             phys.m_pelvis = Body(phys.transform, "Pelvis", new Vector3(0f, 0.94f, 0f), 0.15f, 0.3f);
             phys.torso.rbPelvis = phys.m_pelvis.GetComponent<Rigidbody>();
-            phys.torso.rbPelvis.isKinematic = false;
-            phys.torso.rbPelvis.drag = PelvisDrag;
             phys.knee = Body(phys.transform, "Knee", new Vector3(0f, 0.5f, 0f), 0.08f, 0f).gameObject;
             phys.feet = Body(phys.transform, "Feet", new Vector3(0f, 0.15f, 0f), 0.15f, 0f).gameObject;
             phys.centerOfPressure = Child(phys.transform, "CenterOfPressure", Vector3.zero);
