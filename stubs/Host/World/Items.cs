@@ -67,6 +67,7 @@ namespace Host
             go.transform.SetPositionAndRotation(at, rotation);
             var host = go.AddComponent<InteractableHost>();
             host.Rb = Kinematic(go, 1.1f);
+            host.Rb.useGravity = true;
             Box(go.transform, new Vector3(0f, 0.02f, 0.03f), new Vector3(0.035f, 0.05f, 0.2f));
             var gun = go.AddComponent<Gun>();
             gun.host = host;
