@@ -120,6 +120,15 @@ public class GrappleTests
     }
 
     [Fact]
+    public void HelicopterRopesAreClimbableWithTheGrappleOff()
+    {
+        using var game = Play.Start();
+        Run(game, "set IxvaVel/Grapple/Grapple Hand Off", "press IxvaVel/Helicopter/Spawn Helicopter", "frames 2", "press IxvaVel/Helicopter/Ropes Down / Up", "wait 3");
+        Run(game, "pose head -1.3 1.64 16.2", "pose right -1.7 1.8 16.6", "input right grip 1", "frames 2", "input right a 1", "wait 0.3");
+        Assert.True(At(game, Head)[1] > 1.85f, "climbing the helicopter's rope");
+    }
+
+    [Fact]
     public void PastRangeTheHookComesBackAndAStrayTriggerDoesNotRetractAPlacedRopeUnlessUnlocked()
     {
         using var game = Play.Start();
