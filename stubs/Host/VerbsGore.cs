@@ -90,5 +90,24 @@ namespace Host
             seat.AddComponent<Seat>();
             Print("[Host] ATV driving at " + body.velocity.magnitude.ToString("0.0") + " m/s");
         }
+
+        // The player is taken to stand at the point; with nothing under the feet, the body falls.
+        [Verb("teleport", "teleport x y z")]
+        void Teleport(string[] w)
+        {
+            BoneLib.Player.RigManager.Teleport(V(w, 1), true);
+            Print($"[Host] teleported to {w[1]} {w[2]} {w[3]}");
+        }
+
+        // Every particle system whose path holds the filter, with the particles it shows now.
+        [Verb("particles", "particles <filter>")]
+        void Particles(string[] w)
+        {
+            foreach (var ps in Object.FindObjectsOfType<ParticleSystem>())
+            {
+                var path = PathOf(ps.transform);
+                if (path.IndexOf(w[1], System.StringComparison.OrdinalIgnoreCase) >= 0) Print($"[Particles] {path}: {ps.Alive}");
+            }
+        }
     }
 }
