@@ -12,7 +12,7 @@ namespace UnityEngine
     public class Object : Il2CppSystem.Object
     {
         static int _nextId;
-        readonly int _id = System.Threading.Interlocked.Increment(ref _nextId);
+        int _id = System.Threading.Interlocked.Increment(ref _nextId);
         string _name = "";
         internal bool Destroyed;
 
@@ -22,6 +22,8 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
+        // A copy is a new object with its own id.
+        internal void Renumber() => _id = System.Threading.Interlocked.Increment(ref _nextId);
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         static bool Gone(Object o) => ReferenceEquals(o, null) || o.Destroyed;
@@ -78,6 +80,7 @@ namespace UnityEngine
             if (original is GameObject go) return (T)(Object)go.Clone(null);
             if (original is Component c) return c.gameObject.Clone(null).GetComponent(c.GetType()) as T;
             var copy = (T)original.MemberwiseClone();
+            copy.Renumber();
             copy.name = original.name + "(Clone)";
             return copy;
         }
@@ -213,6 +216,7 @@ namespace UnityEngine
             {
                 if (c is Transform || c.Destroyed) continue;
                 var cc = (Component)c.CopyForClone();
+                cc.Renumber();
                 copy.Attach(cc);
                 map[c] = cc;
             }
