@@ -294,4 +294,116 @@ public class DroneTests
         Assert.Null(At(g, "ExplosionMissile/Sphere"));
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(g.Do("scene FPV_Explosion"), @"FPV_Explosion @"));
     }
+
+    [Fact]
+    public void ShootingTheDroneWithAHeldGunDetonatesIt()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("gun right");
+        g.Do("pose right 0 1.24 0.6 0 0 0");
+        g.Do("fire right");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.NotNull(At(g, "FPV_Explosion"));
+    }
+
+    [Fact]
+    public void AShotFromAGunNobodyHoldsOrThroughSomeoneLeavesTheDrone()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("gun right");
+        g.Do("pose right 0 1.24 0.6 0 0 0");
+        g.Do("drop right");
+        g.Do("fire right");
+        g.Do("gun right");
+        g.Do("npc 0 0 1.1");
+        g.Do("pose right 0 1.24 0.6 0 0 0");
+        g.Do("fire right");
+        Assert.NotNull(At(g, "FPV_Drone"));
+    }
+
+    const string Remote = "FPV_RemoteDrone_0_1";
+
+    [Fact]
+    public void FusionShowsTheDroneToTheOtherPlayerAndItsBlast()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            host.Do("press " + Menu + "Spawn War Drone");
+            Play.Both(host, joiner, 60);
+            Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(joiner, Remote));
+            host.Do("input left stick 0 1");
+            Play.Both(host, joiner, 60);
+            host.Do("input left stick 0 0");
+            Play.Both(host, joiner, 60);
+            Assert.InRange(At(joiner, Remote)[1] - At(host, "FPV_WarDrone")[1], -0.2f, 0.2f);
+            Assert.True(At(joiner, Remote)[1] > 3f);
+            host.Do("input right trigger 1");
+            Play.Both(host, joiner, 3);
+            Assert.Null(At(joiner, Remote));
+            Assert.Equal(At(host, "FPV_Explosion"), At(joiner, "FPV_Explosion"));
+        }
+    }
+
+    [Fact]
+    public void FusionHitOnAnotherPlayersDroneDetonatesItAtItsOwner()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            host.Do("press " + Menu + "Spawn FPV Drone");
+            Play.Both(host, joiner, 30);
+            joiner.Do("gun right");
+            joiner.Do("pose right 2 1.24 1.54 0 -90 0");
+            joiner.Do("fire right");
+            Play.Both(host, joiner, 3);
+            Assert.Null(At(host, "FPV_Drone"));
+            Assert.NotNull(At(host, "FPV_Explosion"));
+            Assert.NotNull(At(joiner, "FPV_Explosion"));
+        }
+    }
+
+    [Fact]
+    public void FusionDespawnRemovesTheRemoteDroneAtOnce()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            host.Do("press " + Menu + "Spawn FPV Drone");
+            Play.Both(host, joiner, 30);
+            Assert.NotNull(At(joiner, Remote));
+            host.Do("press " + Menu + "Despawn Drone");
+            Play.Both(host, joiner, 3);
+            Assert.Null(At(joiner, Remote));
+            Assert.Null(At(joiner, "FPV_Explosion"));
+        }
+    }
+
+    [Fact]
+    public void TimelineReplaysTheDroneAndItsBlast()
+    {
+        using var g = Play.Start();
+        g.Do("timeline record");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("input left stick 0 1");
+        g.Do("frames 90");
+        g.Do("input left stick 0 0");
+        var blast = At(g, "FPV_WarDrone");
+        Press(g, "right trigger");
+        g.Do("frames 30");
+        g.Do("timeline stop");
+        g.Do("frames 250");
+        Assert.Null(At(g, "FPV_Explosion"));
+        g.Do("timeline play");
+        g.Do("frames 45");
+        var mid = At(g, "Timeline_FpvDrone");
+        Assert.InRange(mid[1], 1.5f, blast[1] - 0.5f);
+        Assert.Null(At(g, "FPV_Explosion"));
+        g.Do("frames 60");
+        Assert.Equal(blast[1], At(g, "FPV_Explosion")[1], 0);
+        Assert.Null(At(g, "Timeline_FpvDrone"));
+    }
 }
