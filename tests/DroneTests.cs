@@ -406,4 +406,91 @@ public class DroneTests
         Assert.Equal(blast[1], At(g, "FPV_Explosion")[1], 0);
         Assert.Null(At(g, "Timeline_FpvDrone"));
     }
+
+    // A blast that flings the armed drone is a crash: it goes off where it was thrown, and the video is lost.
+    [Fact]
+    public void AHardKnockWhileArmedIsACrash()
+    {
+        using var g = Play.Start();
+        g.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+        g.Do("pose head 0 1.64 8");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 60");
+        g.Do("press IxvaVel/Helicopter/Crash It (spawner only)");
+        g.Do("frames 3");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.True(At(g, "FPV_Explosion")[2] < 0f);
+        TitleOf("SIGNAL LOST".Length, g.Do("look"));
+    }
+
+    // Within half a second of arming, or with the motors cut, a knock is not a crash.
+    [Fact]
+    public void AKnockJustAfterArmingOrWithTheMotorsOffIsNoCrash()
+    {
+        foreach (var before in new[] { "frames 20", "frames 60|input left trigger 1|frames 2" })
+        {
+            using var g = Play.Start();
+            g.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+            g.Do("pose head 0 1.64 8");
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            foreach (var command in before.Split('|')) g.Do(command);
+            g.Do("press IxvaVel/Helicopter/Crash It (spawner only)");
+            g.Do("frames 3");
+            Assert.NotNull(At(g, "FPV_Drone"));
+            Assert.Null(At(g, "FPV_Explosion"));
+        }
+    }
+
+    // A trigger still held when the link comes up must be let go first; both grips held for a second disconnect.
+    [Fact]
+    public void HeldTriggersWaitForARelease()
+    {
+        using var g = Play.Start();
+        g.Do("input right trigger 1");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 90");
+        Assert.NotNull(At(g, "FPV_Drone"));
+        g.Do("input right trigger 0");
+        g.Do("input left grip 1");
+        g.Do("input right grip 1");
+        g.Do("frames 80");
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+        g.Do("frames 20");
+        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        Assert.NotNull(At(g, "FPV_Drone"));
+    }
+
+    // Letting go of the missile leaves it flying on to its target; its mode can't be cycled.
+    [Fact]
+    public void TheReleasedMissileFliesOn()
+    {
+        using var g = Play.Start();
+        g.Do("press IxvaVel/Misc Explosive Devices/Launch Guided Mini Missile");
+        g.Do("frames 60");
+        Press(g, "left y");
+        Assert.DoesNotContain("Mode = \"Acro\"", Prefs(g));
+        Press(g, "left trigger");
+        TitleOf("RELEASED".Length, g.Do("look"));
+        float y = At(g, "FPV_MiniMissile")[1];
+        g.Do("frames 30");
+        Assert.True(At(g, "FPV_MiniMissile")[1] < y - 10f);
+        g.Do("wait 3");
+        Assert.InRange(At(g, "FPV_Explosion")[2], 70f, 80f);
+    }
+
+    [Fact]
+    public void ALevelLoadForgetsTheDroneAndGivesTheViewBack()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("level");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.Equal(Head, Eyes(g.Do("look")));
+        g.Do("wait 12");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 60");
+        g.Do("input left stick 0 1");
+        g.Do("frames 30");
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+        Assert.Equal(0f, At(g, Head)[2]);
+    }
 }
