@@ -11,7 +11,7 @@ namespace Host
 {
     internal static partial class World
     {
-        const float EyeHeight = 1.64f, WalkSpeed = 3f, CrouchRate = 2f;
+        const float EyeHeight = 1.64f, WalkSpeed = 3f, CrouchRate = 2f, CrouchDepth = 0.6f;
         // The game's layers: the player's body, loose items, NPC bodies.
         const int PlayerLayer = 8, DynamicLayer = 10, EnemyLayer = 12;
 
@@ -21,6 +21,7 @@ namespace Host
         {
             var rm = BuildRig(feet);
             Player.RigManager = rm;
+            _crouchDrop = 0f;
             Camera.Main = rm.ControllerRig.headset.GetComponent<Camera>();
             var c = rm.ControllerRig;
             InputDevices.SetPose(XRNode.Head, c.headset.position, c.headset.rotation);
@@ -49,6 +50,8 @@ namespace Host
             phys.m_chest = Body(phys.transform, "Chest", new Vector3(0f, 1.25f, 0f), 0.16f, 0.45f);
             phys.m_pelvis = Body(phys.transform, "Pelvis", new Vector3(0f, 0.94f, 0f), 0.15f, 0.3f);
             phys.torso.rbPelvis = phys.m_pelvis.GetComponent<Rigidbody>();
+            phys.torso.rbPelvis.isKinematic = false;
+            phys.torso.rbPelvis.drag = PelvisDrag;
             phys.knee = Body(phys.transform, "Knee", new Vector3(0f, 0.5f, 0f), 0.08f, 0f).gameObject;
             phys.feet = Body(phys.transform, "Feet", new Vector3(0f, 0.15f, 0f), 0.15f, 0f).gameObject;
             phys.centerOfPressure = Child(phys.transform, "CenterOfPressure", Vector3.zero);
@@ -94,6 +97,7 @@ namespace Host
             {
                 case "head":
                     InputDevices.SetPose(XRNode.Head, position, rotation);
+                    position += Vector3.down * _crouchDrop;
                     c.headset.SetPositionAndRotation(position, rotation);
                     p.m_head.SetPositionAndRotation(position, rotation);
                     break;
@@ -111,6 +115,7 @@ namespace Host
         }
 
         static bool _snapped;
+        static float _crouchDrop;
 
         // One frame of the rig's own work: the left stick walks, the right stick turns and crouches, the body
         // follows the head and the legs are solved.
@@ -120,6 +125,7 @@ namespace Host
             if (rm == null) return;
             var c = rm.ControllerRig;
             var p = rm.physicsRig;
+            Body(rm);
             var walk = c.GetPrimaryAxis();
             if (walk.sqrMagnitude > 0.01f && p.ballLocoEnabled && !p.shutdown)
             {
@@ -131,7 +137,13 @@ namespace Host
             if (flick && !_snapped && c.degreesPerSnap != 0f)
                 rm.transform.RotateAround(c.m_head.position, Vector3.up, Mathf.Sign(turn.x) * c.degreesPerSnap);
             _snapped = flick;
-            rm.remapHeptaRig.CrouchHold(-turn.y * CrouchRate, Mathf.Abs(turn.y) > 0.5f);
+            // Stick down crouches (toward -1), and the crouch lowers the head and the body under it.
+            rm.remapHeptaRig.CrouchHold(turn.y * CrouchRate, Mathf.Abs(turn.y) > 0.5f);
+            float drop = Mathf.Max(0f, -rm.remapHeptaRig._crouchTarget) * CrouchDepth;
+            c.headset.position += Vector3.down * (drop - _crouchDrop);
+            p.m_head.position += Vector3.down * (drop - _crouchDrop);
+            _crouchDrop = drop;
+            Carry(rm);
             Follow(rm);
         }
 
