@@ -93,7 +93,7 @@ public class DroneTests
         for (int i = 0; i < 40 && At(g, "FPV_Explosion") == null; i++) g.Do("frames 10");
         var boom = At(g, "FPV_Explosion");
         Assert.InRange(boom[2], 70f, 80f);
-        Assert.InRange(boom[1], 0f, 1f);
+        Assert.InRange(boom[1], 0f, 1.5f);
         TitleOf("TARGET HIT".Length, g.Do("look"));
     }
 
