@@ -901,7 +901,7 @@ public override void OnLateUpdate() => HoldSeatHeight();
                 h = Heli.Create(Heli.Kind.Remote, owner, id, pos, rot.eulerAngles.y);
                 Helis[key] = h;
             }
-            if (authority == LocalId && h.IsAuthority) return;              // it's mine; my own state is authoritative here
+            if ((authority == LocalId || h == Piloting) && h.IsAuthority) return;   // it's mine or I fly it; my own state is authoritative here
             // Flag bits 1, 2, 4 and 8 go to OnNet in that order; bit 16 is guns firing.
             h.OnNet(authority, pos, rot, vel, rpm, (flags & 1) != 0, (flags & 2) != 0, (flags & 4) != 0, (flags & 8) != 0, health, cyclic);
             h.GunsFiring = (flags & 16) != 0;
