@@ -110,4 +110,105 @@ public class HeliTests
         Assert.True(Dist(now, from) > 5f);
         Assert.True(Dist(At(g, Head), now.Zip(offset, (a, b) => a + b).ToArray()) < 0.2f);
     }
+
+    // Each button of the level Hawk is touched with the right palm 3 cm past it (the hand sits 2 cm right, 2 cm up and
+    // 3 cm back of the palm), out of reach of the buttons beside it; then the hand is taken away so it can press again.
+    static string Touch(GameHost g, float x)
+    {
+        var at = At(g, Hawk);
+        var said = g.Do($"pose right {x + 0.02f:0.###} {at[1] + 1.402f:0.###} {at[2] + 5.417f:0.###} 0 0 0") + g.Do("frames 2");
+        g.Do($"pose right 0.25 {at[1] + 2.1f:0.###} {at[2] + 5.3f:0.###} 0 0 0");
+        g.Do("frames 2");
+        return said;
+    }
+
+    const float Start = -0.27f, HoverButton = -0.17f, Ropes = -0.07f, CrashButton = 0.03f;
+
+    [Fact]
+    public void CockpitButtonsStartTheEngineHoverLowerTheRopesAndCrashIt()
+    {
+        using var g = Seated();
+        Touch(g, Start);
+        Run(g, "input left stick 0 1", "wait 7", "input left stick 0 0", "wait 2");
+        Assert.True(At(g, Hawk)[1] > 8f, "the engine is running");
+        Touch(g, HoverButton);
+        float y = At(g, Hawk)[1];
+        g.Do("wait 8");
+        Assert.InRange(At(g, Hawk)[1], y - 0.3f, y + 0.3f);
+        Assert.Null(At(g, "Heli_Rope_0"));
+        Touch(g, Ropes);
+        Assert.NotNull(At(g, "Heli_Rope_0"));
+        Assert.NotNull(At(g, "Heli_Rope_1"));
+        Touch(g, Ropes);
+        g.Do("wait 0.7");
+        Touch(g, Ropes);
+        Assert.Null(At(g, "Heli_Rope_0"));
+        Touch(g, CrashButton);
+        Assert.NotNull(At(g, Hawk + "/Heli_Smoke"));
+    }
+
+    // With the ropes down from a hovering machine the player steps out of the door, lands and climbs a rope.
+    [Fact]
+    public void TheRopesCanBeClimbedWithTheGrapple()
+    {
+        using var g = Seated();
+        TakeOff(g, 6.5f);
+        Run(g, "press " + Menu + "Hover On / Off", "press " + Menu + "Ropes Down / Up", "wait 1",
+            "input left y 1", "wait 0.7", "input left y 0", "input left stick 1 0", "wait 1", "input left stick 0 0", "wait 3");
+        Assert.Equal(1.64f, At(g, Head)[1]);
+        Run(g, "pose head 2.0 1.64 16.6", "pose right 1.55 1.3 16.57 0 0 0", "wait 0.5", "input right grip 1", "frames 2",
+            "input right a 1", "wait 1", "input right a 0", "frames 1");
+        Assert.True(At(g, Head)[1] > 3.5f);
+    }
+
+    [Fact]
+    public void ADoorGunHeldAndFiredHurtsAnNpc()
+    {
+        using var g = Play.Start();
+        Run(g, "press " + Menu + "Spawn Helicopter", "npc 8 0 17", "pose head 0 1.64 17", "pose right 0.9 2.07 16.98 0 90 0",
+            "input right grip 1", "frames 2", "input right trigger 1");
+        Assert.Contains("Door gun firing", g.Do("wait 0.3"));
+        Assert.Matches(@"NPC \(Host\) .* hp ([0-9]|[1-9][0-9])\n", g.Do("health"));
+    }
+
+    [Fact]
+    public void LittleBirdMinigunsFireFromTheStickTriggerWithTheHelmetSight()
+    {
+        using var g = Seated("Spawn Little Bird");
+        Run(g, "npc 1.3 0 40", "pose right 0.35 1.1 14.77 0 0 0", "input right grip 1", "frames 2");
+        Assert.Contains("panel IxvaVel_GunHud", g.Do("look"));
+        g.Do("input right trigger 1");
+        Assert.Contains("Little Bird miniguns firing", g.Do("wait 0.5"));
+        Assert.Contains("hp 0", g.Do("health"));
+        Run(g, "input right trigger 0", "input right grip 0", "frames 2");
+        Assert.DoesNotContain("IxvaVel_GunHud", g.Do("look"));
+    }
+
+    // The Little Bird faces the Hawk 20 m ahead; its rounds strike the Hawk's cabin floor.
+    [Fact]
+    public void ShotsWearAHelicopterDownUntilItCrashesAndExplodes()
+    {
+        using var g = Play.Start();
+        Run(g, "press " + Menu + "Spawn Helicopter", "pose head 0 1.64 -20", "press " + Menu + "Spawn Little Bird",
+            "press " + Menu + "Get In Pilot Seat", "frames 30", "pose right 0.35 1.1 -5.23 0 0 0", "input right grip 1", "frames 2",
+            "input right trigger 1", "wait 5");
+        Assert.NotNull(At(g, Hawk));
+        g.Do("wait 7");
+        Assert.Null(At(g, Hawk));
+        Assert.Equal(new[] { 0f, 1.5f, 14f }, At(g, "AC130_Explosion"));
+    }
+
+    [Fact]
+    public void ACrashingHelicopterSmokesAndWailsThenExplodesOnTheGround()
+    {
+        using var g = Seated();
+        TakeOff(g);
+        g.Do("press " + Menu + "Crash It (spawner only)");
+        g.Do("frames 2");
+        Assert.NotNull(At(g, Hawk + "/Heli_Smoke"));
+        Assert.Contains("alert.wav from " + Hawk, g.Do("sounds"));
+        g.Do("wait 4");
+        Assert.Null(At(g, Hawk));
+        Assert.Equal(0f, At(g, "AC130_Explosion")[0]);
+    }
 }

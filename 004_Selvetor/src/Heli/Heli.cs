@@ -359,10 +359,10 @@ internal class Heli
         if (Crashing) CrashStep(dt);
         else
         {
-            // This tests the raw cyclic argument, not the Cyclic field. Any input moves the hold
-            // point to where we are, so letting go holds position at that spot.
+            // This tests the raw cyclic argument, not the Cyclic field. Any input, or flying with
+            // Hover off, moves the hold point to where we are, so Hover holds position at that spot.
             bool steering = cyclic.sqrMagnitude > 0.01f || Mathf.Abs(collective) > 0.1f || Mathf.Abs(pedals) > 0.1f;
-            if (Hover && steering) _holdPos = Pos;
+            if (!Hover || steering) _holdPos = Pos;
 
             //Attitude follows the cyclic; with Hover on and the sticks centred, we also ease back to
             //our holding point: position error becomes a lean into it.
