@@ -211,4 +211,161 @@ public class HeliTests
         Assert.Null(At(g, Hawk));
         Assert.Equal(0f, At(g, "AC130_Explosion")[0]);
     }
+
+    [Fact]
+    public void DespawnRemovesYourHelicopterAndSaysWhenThereIsNone()
+    {
+        using var g = Seated();
+        g.Do("wait 9");
+        g.Do("press " + Menu + "Despawn Helicopter");
+        g.Do("frames 2");
+        Assert.Null(At(g, Hawk));
+        Assert.Contains("No helicopter to despawn", g.Do("press " + Menu + "Despawn Helicopter"));
+        Run(g, "input left stick 0 1", "wait 0.5");
+        Assert.True(At(g, Head)[2] > 19.5f, "out of the seat you walk again");
+    }
+
+    [Fact]
+    public void TeleportIntoHelicopterPutsYouInTheCabin()
+    {
+        using var g = Play.Start();
+        Assert.Contains("No helicopter - spawn one first", g.Do("press " + Menu + "Teleport Into Helicopter"));
+        Run(g, "press " + Menu + "Spawn Helicopter", "press " + Menu + "Teleport Into Helicopter", "frames 1");
+        var head = At(g, Head);
+        Assert.Equal(new[] { 0f, 16.6f }, new[] { head[0], head[2] });
+        Assert.InRange(head[1], 2.6f, 2.8f);
+    }
+
+    [Fact]
+    public void EquipStingerPutsTheLauncherInTheRightHand()
+    {
+        using var g = Play.Start();
+        Assert.Contains("Stinger", g.Do("set " + Menu + "Equip Stinger (Lock-On) true"));
+        Assert.NotNull(At(g, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
+        g.Do("set " + Menu + "Equip Stinger (Lock-On) false");
+        g.Do("frames 1");
+        Assert.Null(At(g, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
+    }
+
+    [Fact]
+    public void RotorVolumeAndHeadSteeringAreKept()
+    {
+        string dir = System.IO.Directory.CreateTempSubdirectory("heli-").FullName;
+        using (var g = Play.Start("--game", dir)) Run(g, "set " + Menu + "Rotor Volume 0.3", "set " + Menu + "Head Steering true");
+        using (var g = Play.Start("--game", dir))
+        {
+            var menu = g.Do("menu " + Menu.TrimEnd('/'));
+            Assert.Contains("Rotor Volume = 0.3", menu);
+            Assert.Contains("Head Steering = True", menu);
+        }
+    }
+
+    // Head steering: looking down noses it over and it flies forward.
+    [Fact]
+    public void WithHeadSteeringLookingDownFliesItForward()
+    {
+        float Forward(bool headSteering)
+        {
+            using var g = Play.Start();
+            Run(g, "set " + Menu + "Head Steering " + headSteering, "press " + Menu + "Spawn Helicopter", "press " + Menu + "Get In Pilot Seat", "frames 10");
+            TakeOff(g);
+            var head = At(g, Head);
+            Run(g, $"pose head {head[0]:0.###} {head[1]:0.###} {head[2]:0.###} 25 0 0", "wait 3");
+            return At(g, Hawk)[2];
+        }
+        Assert.True(Forward(true) > 20f);
+        Assert.InRange(Forward(false), 13.5f, 14.5f);
+    }
+
+    [Fact]
+    public void ALevelLoadClearsTheHelicoptersAndLetsYouWalk()
+    {
+        using var g = Seated();
+        g.Do("level");
+        Assert.Null(At(g, Hawk));
+        Run(g, "wait 9", "input left stick 0 1", "wait 0.5");
+        Assert.True(At(g, Head)[2] > 1f);
+    }
+
+    const string Remote = "Heli_Remote_0_1";
+
+    // The spawner flies; the other player sees it, presses Hover (applied by the one flying it), then takes the seat
+    // and the controls; the spawner, now a rider, is carried; a despawn reaches the other player.
+    [Fact]
+    public void FusionSharesTheHelicopterAndHandsTheControlsOver()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            Run(host, "press " + Menu + "Spawn Helicopter", "press " + Menu + "Get In Pilot Seat", "press " + Menu + "Start / Stop Engine", "input left stick 0 1");
+            Play.Both(host, joiner, 650);
+            host.Do("input left stick 0 0");
+            Play.Both(host, joiner, 60);
+            Assert.True(Dist(At(host, Hawk), At(joiner, Remote)) < 0.3f);
+            Assert.True(At(joiner, Remote)[1] > 8f);
+            joiner.Do("press " + Menu + "Hover On / Off");
+            Run(host, "input left y 1");
+            Play.Both(host, joiner, 70);
+            Run(host, "input left y 0");
+            float y = At(host, Hawk)[1];
+            Play.Both(host, joiner, 200);
+            Assert.InRange(At(host, Hawk)[1], y - 0.3f, y + 0.3f);
+            Run(joiner, "press " + Menu + "Teleport Into Helicopter", "press " + Menu + "Get In Pilot Seat", "input right stick 0 1");
+            Play.Both(host, joiner, 180);
+            joiner.Do("input right stick 0 0");
+            Play.Both(host, joiner, 30);
+            Assert.True(At(host, Hawk)[2] > 18f, "the other player flies it");
+            Assert.True(Dist(At(host, Hawk), At(joiner, Remote)) < 1f);
+            Assert.True(At(host, Head)[2] > 18f, "the spawner rides along in the cabin");
+            Assert.Contains("belongs to another player", joiner.Do("press " + Menu + "Despawn Helicopter"));
+            host.Do("press " + Menu + "Despawn Helicopter");
+            Play.Both(host, joiner, 3);
+            Assert.Null(At(joiner, Remote));
+        }
+    }
+
+    // The other player's shots reach the machine's authority, which takes the damage; its crash and blast are seen by both.
+    [Fact]
+    public void FusionCarriesDamageToTheAuthorityAndTheExplosionToEveryone()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            host.Do("press " + Menu + "Spawn Helicopter");
+            Play.Both(host, joiner, 30);
+            Assert.Contains("Only the player who spawned this helicopter can crash it", joiner.Do("press " + Menu + "Crash It (spawner only)"));
+            Run(joiner, "gun right", "pose right 0.9 0.84 14.3 0 0 0");
+            for (int i = 0; i < 34; i++)
+            {
+                joiner.Do("fire right");
+                if (i % 12 == 11) Run(joiner, "gun right", "pose right 0.9 0.84 14.3 0 0 0");
+                Play.Both(host, joiner, 1);
+            }
+            Play.Both(host, joiner, 5);
+            Assert.Null(At(host, Hawk));
+            Assert.Null(At(joiner, Remote));
+            Assert.Equal(At(host, "AC130_Explosion"), At(joiner, "AC130_Explosion"));
+        }
+    }
+
+    // Recorded flight replays as a ghost while you fly your machine; once you have left it the replay drives your
+    // machine itself, and takes it away when it ends.
+    [Fact]
+    public void TimelineReplaysTheFlightAsAGhostOrOnYourOwnMachine()
+    {
+        using var g = Play.Start();
+        Run(g, "timeline record", "press " + Menu + "Spawn Helicopter", "press " + Menu + "Get In Pilot Seat", "frames 10");
+        TakeOff(g);
+        Run(g, "timeline stop", "timeline play", "wait 6");
+        var ghost = At(g, "Heli_Replay_255_1");
+        float live = At(g, Hawk)[1];
+        Assert.InRange(ghost[1], 1f, live - 5f);
+        Run(g, "input left y 1", "wait 0.7", "input left y 0");
+        Assert.Null(At(g, "Heli_Replay_255_1"));
+        Assert.InRange(At(g, Hawk)[1], ghost[1], live - 3f);
+        g.Do("wait 1");
+        Assert.Null(At(g, Hawk));
+    }
 }
