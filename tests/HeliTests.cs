@@ -368,4 +368,44 @@ public class HeliTests
         g.Do("wait 1");
         Assert.Null(At(g, Hawk));
     }
+
+    [Fact]
+    public void TimelineReplaysTheBlastOfARecordedCrash()
+    {
+        using var g = Play.Start();
+        Run(g, "timeline record", "press " + Menu + "Spawn Helicopter", "wait 1", "press " + Menu + "Crash It (spawner only)", "frames 2");
+        Assert.NotNull(At(g, "AC130_Explosion"));
+        Run(g, "wait 1", "timeline stop", "wait 3");
+        Assert.Null(At(g, "AC130_Explosion"));
+        Run(g, "timeline play", "wait 0.5");
+        Assert.NotNull(At(g, "Heli_Replay_255_1"));
+        Assert.Null(At(g, "AC130_Explosion"));
+        g.Do("wait 0.6");
+        Assert.Equal(new[] { 0f, 1.5f, 14f }, At(g, "AC130_Explosion"));
+    }
+
+    // Coming down at the collective's half (4.5 m/s) is a landing; falling with the engine off is a crash.
+    [Fact]
+    public void ALandingTooFastIsACrash()
+    {
+        foreach (var (down, crash) in new[] { ("input left stick 0 -0.5", false), ("press " + Menu + "Start / Stop Engine", true) })
+        {
+            using var g = Seated();
+            TakeOff(g);
+            Run(g, down, "wait 5");
+            Assert.Equal(crash, At(g, Hawk) == null);
+            Assert.Equal(crash, At(g, "AC130_Explosion") != null);
+        }
+    }
+
+    // The blades reach 7.6 m; something they sweep brings the machine down once the rotor turns at 0.4 of its speed.
+    [Fact]
+    public void RotorBladesThatStrikeSomethingCrashIt()
+    {
+        using var g = Play.Start();
+        Run(g, "press " + Menu + "Spawn Helicopter", "block 5 3.6 15.6 1 1 1", "press " + Menu + "Start / Stop Engine", "wait 2");
+        Assert.NotNull(At(g, Hawk));
+        g.Do("wait 1");
+        Assert.Null(At(g, Hawk));
+    }
 }
