@@ -408,4 +408,18 @@ public class HeliTests
         g.Do("wait 1");
         Assert.Null(At(g, Hawk));
     }
+
+    // Without the game's control batons the right hand takes the cockpit stick by its grip (1.14 m up, 5.57 m forward,
+    // 0.68 m left of the middle): pushing it 14 cm forward is full forward cyclic.
+    [Fact]
+    public void TheRightHandOnTheCockpitStickFliesIt()
+    {
+        using var g = Seated();
+        TakeOff(g);
+        g.Do("wait 1");
+        var at = At(g, Hawk);
+        Run(g, $"pose right -0.66 {at[1] + 1.16f:0.###} {at[2] + 5.54f:0.###} 0 0 0", "input right grip 1", "frames 3",
+            $"pose right -0.66 {at[1] + 1.16f:0.###} {at[2] + 5.68f:0.###} 0 0 0", "wait 3");
+        Assert.True(At(g, Hawk)[2] > at[2] + 5f);
+    }
 }
