@@ -161,14 +161,26 @@ public class HeliTests
         Assert.True(At(g, Head)[1] > 3.5f);
     }
 
+    // Standing in the cabin at the right door gun's grip, aimed a little down at a body 8 m out.
+    static void FireDoorGun(GameHost g) => Run(g, "pose head 0 1.64 17", "pose right 0.9 2.07 16.98 0 90 0", "input right grip 1", "frames 2", "input right trigger 1");
+
     [Fact]
-    public void ADoorGunHeldAndFiredHurtsAnNpc()
+    public void ADoorGunHeldAndFiredHurtsAnNpcAndDownsAClone()
     {
-        using var g = Play.Start();
-        Run(g, "press " + Menu + "Spawn Helicopter", "npc 8 0 17", "pose head 0 1.64 17", "pose right 0.9 2.07 16.98 0 90 0",
-            "input right grip 1", "frames 2", "input right trigger 1");
-        Assert.Contains("Door gun firing", g.Do("wait 0.3"));
-        Assert.Matches(@"NPC \(Host\) .* hp ([0-9]|[1-9][0-9])\n", g.Do("health"));
+        using (var g = Play.Start())
+        {
+            Run(g, "press " + Menu + "Spawn Helicopter", "npc 8 0 17");
+            FireDoorGun(g);
+            Assert.Contains("Door gun firing", g.Do("wait 0.3"));
+            Assert.Matches(@"NPC \(Host\) .* hp ([0-9]|[1-9][0-9])\n", g.Do("health"));
+        }
+        using (var g = Play.Start())
+        {
+            Run(g, "press " + Menu + "Spawn Helicopter", "pose head 8 1.64 17", "timeline record", "wait 4", "timeline stop", "timeline play");
+            FireDoorGun(g);
+            g.Do("wait 3");
+            Assert.True(At(g, "[Timeline] Clone 2/Hips")[1] < 0.5f, "the clone drops in a heap");
+        }
     }
 
     [Fact]
