@@ -301,7 +301,7 @@ public class HeliTests
 
     const string Remote = "Heli_Remote_0_1";
 
-    // The spawner flies; the other player sees it, presses Hover (applied by the one flying it), then takes the seat
+    // The spawner flies; the other player sees it, lowers the ropes (the one flying it applies that), then takes the seat
     // and the controls; the spawner, now a rider, is carried; a despawn reaches the other player.
     [Fact]
     public void FusionSharesTheHelicopterAndHandsTheControlsOver()
@@ -316,13 +316,12 @@ public class HeliTests
             Play.Both(host, joiner, 60);
             Assert.True(Dist(At(host, Hawk), At(joiner, Remote)) < 0.3f);
             Assert.True(At(joiner, Remote)[1] > 8f);
-            joiner.Do("press " + Menu + "Hover On / Off");
+            joiner.Do("press " + Menu + "Ropes Down / Up");
             Run(host, "input left y 1");
             Play.Both(host, joiner, 70);
             Run(host, "input left y 0");
-            float y = At(host, Hawk)[1];
-            Play.Both(host, joiner, 200);
-            Assert.InRange(At(host, Hawk)[1], y - 0.3f, y + 0.3f);
+            Assert.NotNull(At(host, "Heli_Rope_0"));
+            Assert.NotNull(At(joiner, "Heli_Rope_0"));
             Run(joiner, "press " + Menu + "Teleport Into Helicopter", "press " + Menu + "Get In Pilot Seat", "input right stick 0 1");
             Play.Both(host, joiner, 180);
             joiner.Do("input right stick 0 0");
