@@ -65,10 +65,14 @@ public class DroneTests
     
     }
 
+    // A new drone replaces the one flown, and the goggles link to it at once.
     [Fact]
     public void SpawnWarDroneLinksTheGogglesToItsCamera()
     {
-        using var g = Linked(Menu + "Spawn War Drone");
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 1");
+        Assert.Null(At(g, "FPV_Drone"));
         Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(g, "FPV_WarDrone"));
         Assert.Equal("FPV_WarDrone" + Cam, Eyes(g.Do("look")));
     }
@@ -100,7 +104,10 @@ public class DroneTests
     [Fact]
     public void ReconnectLinksTheGogglesToTheDroneAgain()
     {
-        using var g = Linked(Menu + "Spawn FPV Drone");
+        using var g = Play.Start();
+        Assert.Contains("No drone to connect to - spawn one first", g.Do("press " + Menu + "Reconnect"));
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 60");
         g.Do("input left trigger 1");
         g.Do("frames 160");
         Assert.Equal(Head, Eyes(g.Do("look")));
