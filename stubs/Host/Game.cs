@@ -138,7 +138,7 @@ namespace Host
                 if (go.transform.parent == null && !go.KeepOnLoad) UnityEngine.Object.DestroyImmediate(go);
             var floor = new GameObject("Floor");
             var box = floor.AddComponent<BoxCollider>();
-            box.size = new Vector3(200f, 1f, 200f);
+            box.size = new Vector3(2000f, 1f, 2000f);
             floor.transform.position = new Vector3(0f, -0.5f, 0f);
             World.BuildPlayer(Vector3.zero);
             Hooking.LevelLoaded(info);

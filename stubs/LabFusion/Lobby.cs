@@ -70,7 +70,6 @@ internal static partial class Lobby
         _s = s;
         Port = port;
         Start(f.sender, false, f.data);
-        Read(s, s.Server);
     }
 
     internal static void Leave()
@@ -93,6 +92,7 @@ internal static partial class Lobby
     internal static void Pump()
     {
         var s = _s;
+        if (s != null) Poll(s);
         while (s != null && s == _s && s.Inbox.TryDequeue(out var item))
         {
             if (item.frame == null) { Dropped(s, item.from); continue; }
@@ -171,21 +171,26 @@ internal static partial class Lobby
                 s.Clients.Add(peer);
                 s.Inbox.Enqueue((peer, joined));
             }
-            Read(s, peer);
         }
     }
 
-    static void Read(Session s, Peer peer)
+    // Takes in every frame the peers have sent so far, on the main thread: a loopback write has landed by the time
+    // it returns, so what was sent before this frame is here now. A closed connection counts as dropped.
+    static void Poll(Session s)
     {
-        new Thread(() =>
+        var peers = new List<Peer>();
+        if (s.Server != null) peers.Add(s.Server);
+        lock (s.Clients) peers.AddRange(s.Clients);
+        foreach (var p in peers)
         {
             try
             {
-                var r = new BinaryReader(peer.Tcp.GetStream());
-                while (true) s.Inbox.Enqueue((peer, r.ReadBytes(r.ReadInt32())));
+                var r = new BinaryReader(p.Tcp.GetStream());
+                while (p.Tcp.Available > 0) s.Inbox.Enqueue((p, r.ReadBytes(r.ReadInt32())));
+                if (p.Tcp.Client.Poll(0, SelectMode.SelectRead) && p.Tcp.Available == 0) s.Inbox.Enqueue((p, null));
             }
-            catch (Exception) { s.Inbox.Enqueue((peer, null)); }
-        }) { IsBackground = true, Name = "Fusion reader" }.Start();
+            catch (Exception) { s.Inbox.Enqueue((p, null)); }
+        }
     }
 
     static void Dropped(Session s, Peer peer)
