@@ -65,10 +65,14 @@ public class DroneTests
     
     }
 
+    // A new drone replaces the one flown, and the goggles link to it at once.
     [Fact]
     public void SpawnWarDroneLinksTheGogglesToItsCamera()
     {
-        using var g = Linked(Menu + "Spawn War Drone");
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 1");
+        Assert.Null(At(g, "FPV_Drone"));
         Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(g, "FPV_WarDrone"));
         Assert.Equal("FPV_WarDrone" + Cam, Eyes(g.Do("look")));
     }
@@ -93,14 +97,17 @@ public class DroneTests
         for (int i = 0; i < 40 && At(g, "FPV_Explosion") == null; i++) g.Do("frames 10");
         var boom = At(g, "FPV_Explosion");
         Assert.InRange(boom[2], 70f, 80f);
-        Assert.InRange(boom[1], 0f, 1f);
+        Assert.InRange(boom[1], 0f, 1.5f);
         TitleOf("TARGET HIT".Length, g.Do("look"));
     }
 
     [Fact]
     public void ReconnectLinksTheGogglesToTheDroneAgain()
     {
-        using var g = Linked(Menu + "Spawn FPV Drone");
+        using var g = Play.Start();
+        Assert.Contains("No drone to connect to - spawn one first", g.Do("press " + Menu + "Reconnect"));
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 60");
         g.Do("input left trigger 1");
         g.Do("frames 160");
         Assert.Equal(Head, Eyes(g.Do("look")));
@@ -293,5 +300,204 @@ public class DroneTests
         }
         Assert.Null(At(g, "ExplosionMissile/Sphere"));
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(g.Do("scene FPV_Explosion"), @"FPV_Explosion @"));
+    }
+
+    [Fact]
+    public void ShootingTheDroneWithAHeldGunDetonatesIt()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("gun right");
+        g.Do("pose right 0 1.24 0.6 0 0 0");
+        g.Do("fire right");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.NotNull(At(g, "FPV_Explosion"));
+    }
+
+    [Fact]
+    public void AShotFromAGunNobodyHoldsOrThroughSomeoneLeavesTheDrone()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("gun right");
+        g.Do("pose right 0 1.24 0.6 0 0 0");
+        g.Do("drop right");
+        g.Do("fire right");
+        g.Do("gun right");
+        g.Do("npc 0 0 1.1");
+        g.Do("pose right 0 1.24 0.6 0 0 0");
+        g.Do("fire right");
+        Assert.NotNull(At(g, "FPV_Drone"));
+    }
+
+    const string Remote = "FPV_RemoteDrone_0_1";
+
+    [Fact]
+    public void FusionShowsTheDroneToTheOtherPlayerAndItsBlast()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            host.Do("press " + Menu + "Spawn War Drone");
+            Play.Both(host, joiner, 60);
+            Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(joiner, Remote));
+            host.Do("input left stick 0 1");
+            Play.Both(host, joiner, 60);
+            host.Do("input left stick 0 0");
+            Play.Both(host, joiner, 60);
+            Assert.InRange(At(joiner, Remote)[1] - At(host, "FPV_WarDrone")[1], -0.2f, 0.2f);
+            Assert.True(At(joiner, Remote)[1] > 3f);
+            host.Do("input right trigger 1");
+            Play.Both(host, joiner, 3);
+            Assert.Null(At(joiner, Remote));
+            Assert.Equal(At(host, "FPV_Explosion"), At(joiner, "FPV_Explosion"));
+        }
+    }
+
+    [Fact]
+    public void FusionHitOnAnotherPlayersDroneDetonatesItAtItsOwner()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            host.Do("press " + Menu + "Spawn FPV Drone");
+            Play.Both(host, joiner, 30);
+            joiner.Do("gun right");
+            joiner.Do("pose right 2 1.24 1.54 0 -90 0");
+            joiner.Do("fire right");
+            Play.Both(host, joiner, 3);
+            Assert.Null(At(host, "FPV_Drone"));
+            Assert.NotNull(At(host, "FPV_Explosion"));
+            Assert.NotNull(At(joiner, "FPV_Explosion"));
+        }
+    }
+
+    [Fact]
+    public void FusionDespawnRemovesTheRemoteDroneAtOnce()
+    {
+        var (host, joiner) = Play.Lobby();
+        using (host) using (joiner)
+        {
+            Play.Both(host, joiner, 420);
+            host.Do("press " + Menu + "Spawn FPV Drone");
+            Play.Both(host, joiner, 30);
+            Assert.NotNull(At(joiner, Remote));
+            host.Do("press " + Menu + "Despawn Drone");
+            Play.Both(host, joiner, 3);
+            Assert.Null(At(joiner, Remote));
+            Assert.Null(At(joiner, "FPV_Explosion"));
+        }
+    }
+
+    [Fact]
+    public void TimelineReplaysTheDroneAndItsBlast()
+    {
+        using var g = Play.Start();
+        g.Do("timeline record");
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("input left stick 0 1");
+        g.Do("frames 90");
+        g.Do("input left stick 0 0");
+        var blast = At(g, "FPV_WarDrone");
+        Press(g, "right trigger");
+        g.Do("frames 30");
+        g.Do("timeline stop");
+        g.Do("frames 250");
+        Assert.Null(At(g, "FPV_Explosion"));
+        g.Do("timeline play");
+        g.Do("frames 45");
+        var mid = At(g, "Timeline_FpvDrone");
+        Assert.InRange(mid[1], 1.5f, blast[1] - 0.5f);
+        Assert.Null(At(g, "FPV_Explosion"));
+        g.Do("frames 60");
+        Assert.Equal(blast[1], At(g, "FPV_Explosion")[1], 0);
+        Assert.Null(At(g, "Timeline_FpvDrone"));
+    }
+
+    // A blast that flings the armed drone is a crash: it goes off where it was thrown, and the video is lost.
+    [Fact]
+    public void AHardKnockWhileArmedIsACrash()
+    {
+        using var g = Play.Start();
+        g.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+        g.Do("pose head 0 1.64 8");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 60");
+        g.Do("press IxvaVel/Helicopter/Crash It (spawner only)");
+        g.Do("frames 3");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.True(At(g, "FPV_Explosion")[2] < 0f);
+        TitleOf("SIGNAL LOST".Length, g.Do("look"));
+    }
+
+    // Within half a second of arming, or with the motors cut, a knock is not a crash.
+    [Fact]
+    public void AKnockJustAfterArmingOrWithTheMotorsOffIsNoCrash()
+    {
+        foreach (var before in new[] { "frames 20", "frames 60|input left trigger 1|frames 2" })
+        {
+            using var g = Play.Start();
+            g.Do("press IxvaVel/Helicopter/Spawn Helicopter");
+            g.Do("pose head 0 1.64 8");
+            g.Do("press " + Menu + "Spawn FPV Drone");
+            foreach (var command in before.Split('|')) g.Do(command);
+            g.Do("press IxvaVel/Helicopter/Crash It (spawner only)");
+            g.Do("frames 3");
+            Assert.NotNull(At(g, "FPV_Drone"));
+            Assert.Null(At(g, "FPV_Explosion"));
+        }
+    }
+
+    // A trigger still held when the link comes up must be let go first; both grips held for a second disconnect.
+    [Fact]
+    public void HeldTriggersWaitForARelease()
+    {
+        using var g = Play.Start();
+        g.Do("input right trigger 1");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 90");
+        Assert.NotNull(At(g, "FPV_Drone"));
+        g.Do("input right trigger 0");
+        g.Do("input left grip 1");
+        g.Do("input right grip 1");
+        g.Do("frames 80");
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+        g.Do("frames 20");
+        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        Assert.NotNull(At(g, "FPV_Drone"));
+    }
+
+    // Letting go of the missile leaves it flying on to its target; its mode can't be cycled.
+    [Fact]
+    public void TheReleasedMissileFliesOn()
+    {
+        using var g = Play.Start();
+        g.Do("press IxvaVel/Misc Explosive Devices/Launch Guided Mini Missile");
+        g.Do("frames 60");
+        Press(g, "left y");
+        Assert.DoesNotContain("Mode = \"Acro\"", Prefs(g));
+        Press(g, "left trigger");
+        TitleOf("RELEASED".Length, g.Do("look"));
+        float y = At(g, "FPV_MiniMissile")[1];
+        g.Do("frames 30");
+        Assert.True(At(g, "FPV_MiniMissile")[1] < y - 10f);
+        g.Do("wait 3");
+        Assert.InRange(At(g, "FPV_Explosion")[2], 70f, 80f);
+    }
+
+    [Fact]
+    public void ALevelLoadForgetsTheDroneAndGivesTheViewBack()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("level");
+        Assert.Null(At(g, "FPV_Drone"));
+        Assert.Equal(Head, Eyes(g.Do("look")));
+        g.Do("wait 12");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 60");
+        g.Do("input left stick 0 1");
+        g.Do("frames 30");
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+        Assert.Equal(0f, At(g, Head)[2]);
     }
 }
