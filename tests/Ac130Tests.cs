@@ -165,6 +165,11 @@ public class Ac130Tests
         Assert.Equal(Plane + "/AC130_GunCamera", camera);
         Assert.Matches(@"Thermal on: \d+ surfaces", game.Do("frames 40"));
         Assert.Matches(@"screen: AC130_HUD 480x360, [1-9]\d+ pixels lit", game.Do("view"));
+        Assert.Contains("sky (0.30, 0.30, 0.30)", game.Do("view"));
+        game.Do("click right 1");
+        game.Do("frames 1");
+        game.Do("click right 0");
+        Assert.Contains("sky (0.88, 0.88, 0.88)", game.Do("view"));
         Press(game, "right b");
         Assert.Contains("Headset", View(game).camera);
         game.Do("press " + Page + "Gunner View");
@@ -325,7 +330,6 @@ public class Ac130Tests
     {
         using var game = Play.Start();
         game.Do("set " + Page + "Orbit Distance (m) 40");
-        game.Do("set " + Page + "Altitude (m) 40");
         game.Do("press " + Page + "Spawn AC-130");
         game.Do("frames 5");
         game.Do("input right b 1");
@@ -334,18 +338,18 @@ public class Ac130Tests
         game.Do("input right b 0");
         game.Do("input left a 0");
         Assert.True(Pos(game, Plane).Y - Head(game).Y > 1f, "out below the plane");
-        game.Do("wait 1");
         float free = FallOver(game, 1f);
-        Assert.True(free > 3f, "falling");
+        Assert.True(free > 4f, "falling");
 
         Pull(game);
         Assert.True(Has(game, "AC130_Parachute"));
-        game.Do("wait 1");
-        Assert.True(FallOver(game, 0.5f) < free - 1f, "the canopy slows the fall");
+        game.Do("wait 1.5");
+        float chute = FallOver(game, 0.5f);
+        Assert.True(chute < 3f, "the canopy slows the fall");
         Pull(game);
         game.Do("wait 0.5");
         Assert.False(Has(game, "AC130_Parachute"), "cut away");
-        Assert.True(FallOver(game, 0.5f) > free - 0.5f);
+        Assert.True(FallOver(game, 0.5f) > chute + 3f, "falling free again");
     }
 
     [Fact]

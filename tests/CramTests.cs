@@ -156,7 +156,7 @@ public class CramTests
         game.Do("frames 1");
         Assert.False(Has(game, Cram));
         Assert.True(Pos(game, "Cram_Local_0_2").X > 5f, "the new one stands where the player now looks");
-        game.Do("pose head 98 1.64 0 0 90 0");
+        game.Do("pose head 998 1.64 0 0 90 0");
         Assert.Contains("No ground in front of you to put it on", game.Do("press " + Page + "Place C-RAM In Front Of Me"));
     }
 

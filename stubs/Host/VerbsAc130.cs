@@ -14,7 +14,8 @@ namespace Host
                 .OrderByDescending(c => c.depth).FirstOrDefault();
             if (cam == null) { Print("[Host] view: nothing"); return; }
             var t = cam.transform;
-            Print($"[Host] view: {PathOf(t)} @ ({t.position.x:F2}, {t.position.y:F2}, {t.position.z:F2}) looking ({t.forward.x:F2}, {t.forward.y:F2}, {t.forward.z:F2})");
+            Print($"[Host] view: {PathOf(t)} @ ({t.position.x:F2}, {t.position.y:F2}, {t.position.z:F2}) looking ({t.forward.x:F2}, {t.forward.y:F2}, {t.forward.z:F2})"
+                + (cam.clearFlags == CameraClearFlags.SolidColor ? $", sky ({cam.backgroundColor.r:F2}, {cam.backgroundColor.g:F2}, {cam.backgroundColor.b:F2})" : ""));
             foreach (var r in cam.GetComponentsInChildren<MeshRenderer>())
                 if (r.sharedMaterial?.GetTexture("_MainTex") is Texture2D tex)
                     Print($"[Host] screen: {r.name} {tex.width}x{tex.height}, {tex.GetPixels32().Count(p => p.a > 0)} pixels lit");
