@@ -24,10 +24,6 @@ namespace LabFusion.Network
 
     public static class CommonMessageRoutes
     {
-        public static readonly MessageRoute ReliableToServer = new(RelayType.ToServer, NetworkChannel.Reliable);
-        public static readonly MessageRoute UnreliableToServer = new(RelayType.ToServer, NetworkChannel.Unreliable);
-        public static readonly MessageRoute ReliableToClients = new(RelayType.ToClients, NetworkChannel.Reliable);
-        public static readonly MessageRoute UnreliableToClients = new(RelayType.ToClients, NetworkChannel.Unreliable);
         public static readonly MessageRoute ReliableToOtherClients = new(RelayType.ToOtherClients, NetworkChannel.Reliable);
         public static readonly MessageRoute UnreliableToOtherClients = new(RelayType.ToOtherClients, NetworkChannel.Unreliable);
     }

@@ -11,7 +11,6 @@ public interface INetSerializable
 
 public interface INetSerializer
 {
-    bool IsReader { get; }
     void SerializeValue(ref byte value);
     void SerializeValue(ref ushort value);
     void SerializeValue(ref float value);
@@ -23,7 +22,6 @@ internal sealed class NetWriter : INetSerializer
     readonly BinaryWriter _w;
     internal NetWriter(int capacity) { _ms = new MemoryStream(capacity); _w = new BinaryWriter(_ms); }
     internal byte[] ToArray() { _w.Flush(); return _ms.ToArray(); }
-    public bool IsReader => false;
     public void SerializeValue(ref byte value) => _w.Write(value);
     public void SerializeValue(ref ushort value) => _w.Write(value);
     public void SerializeValue(ref float value) => _w.Write(value);
@@ -33,7 +31,6 @@ internal sealed class NetReader : INetSerializer
 {
     readonly BinaryReader _r;
     internal NetReader(byte[] bytes) { _r = new BinaryReader(new MemoryStream(bytes)); }
-    public bool IsReader => true;
     public void SerializeValue(ref byte value) => value = _r.ReadByte();
     public void SerializeValue(ref ushort value) => value = _r.ReadUInt16();
     public void SerializeValue(ref float value) => value = _r.ReadSingle();

@@ -109,11 +109,8 @@ namespace MelonLoader
             readonly string _name;
             public Instance(string name) { _name = name; }
             public void Msg(string text) => Write(_name, null, text);
-            public void Msg(object obj) => Write(_name, null, obj);
             public void Warning(string text) => Write(_name, "WARNING", text);
-            public void Warning(object obj) => Write(_name, "WARNING", obj);
             public void Error(string text) => Write(_name, "ERROR", text);
-            public void Error(object obj) => Write(_name, "ERROR", obj);
         }
     }
 
@@ -128,6 +125,5 @@ namespace MelonLoader.Utils
         internal static string GameRootDirectory = "";
         public static string UserDataDirectory => System.IO.Path.Combine(GameRootDirectory, "UserData");
         public static string UserLibsDirectory => System.IO.Path.Combine(GameRootDirectory, "UserLibs");
-        public static string ModsDirectory => System.IO.Path.Combine(GameRootDirectory, "Mods");
     }
 }

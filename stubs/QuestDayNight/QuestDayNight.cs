@@ -45,9 +45,7 @@ namespace QuestDayNight
     {
         internal struct Tint { public float R, G, B; }
 
-        // The grade the scene is painted with; the host sets it.
+        // The grade the scene is painted with.
         static Tint _grade = new Tint { R = 1f, G = 1f, B = 1f };
-
-        internal static void SetGrade(float r, float g, float b) => _grade = new Tint { R = r, G = g, B = b };
     }
 }

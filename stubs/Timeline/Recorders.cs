@@ -43,7 +43,6 @@ namespace Timeline.WorldRecording.Recorders
         public Avatar currentPlaybackAvatar;
         readonly PoseTrack _track = new PoseTrack(4);
         RigManager _rig;
-        bool _hidden;
 
         public override byte SerializeableID => Id;
         public override string GetName() => "Player";
@@ -77,7 +76,7 @@ namespace Timeline.WorldRecording.Recorders
         {
             var a = currentPlaybackAvatar;
             if (a == null) return;
-            bool on = !_hidden && _track.Seek(time);
+            bool on = _track.Seek(time);
             a.gameObject.SetActive(on);
             if (!on) return;
             _track.Apply(0, a.transform);
@@ -92,12 +91,6 @@ namespace Timeline.WorldRecording.Recorders
         {
             if (currentPlaybackAvatar != null) Object.Destroy(currentPlaybackAvatar.gameObject);
             currentPlaybackAvatar = null;
-        }
-
-        public override void OnHide(bool hide)
-        {
-            _hidden = hide;
-            if (hide && currentPlaybackAvatar != null) currentPlaybackAvatar.gameObject.SetActive(false);
         }
 
         public override int GetSize() => base.GetSize() + _track.Size;
@@ -117,7 +110,6 @@ namespace Timeline.WorldRecording.Recorders
         public GameObject playbackObject;
         readonly PoseTrack _track = new PoseTrack(1);
         int _source;
-        bool _hidden;
 
         public override byte SerializeableID => Id;
         public override string GetName() => "Entity " + _source;
@@ -168,7 +160,7 @@ namespace Timeline.WorldRecording.Recorders
         public override void Playback(float time)
         {
             if (playbackObject == null) return;
-            bool on = !_hidden && _track.Seek(time);
+            bool on = _track.Seek(time);
             playbackObject.SetActive(on);
             if (on) _track.Apply(0, playbackObject.transform);
         }
@@ -179,12 +171,6 @@ namespace Timeline.WorldRecording.Recorders
             if (playbackObject != null) Object.Destroy(playbackObject);
             playbackObject = null;
             playbackEntity = null;
-        }
-
-        public override void OnHide(bool hide)
-        {
-            _hidden = hide;
-            if (hide && playbackObject != null) playbackObject.SetActive(false);
         }
 
         public override int GetSize() => base.GetSize() + 4 + _track.Size;

@@ -93,8 +93,6 @@ namespace Timeline.Helpers
         float _f;
 
         internal PoseTrack(int per) { _per = per; }
-        internal int Count => _t.Count;
-        internal float End => _t.Count > 0 ? _t[^1] : 0f;
         internal int Size => 4 + _t.Count * (4 + _per * 28);
 
         internal void Clear() { _t.Clear(); _p.Clear(); _r.Clear(); }

@@ -31,10 +31,6 @@ namespace Timeline
         internal static void Stop() => P.Stop();
         internal static void Play() => P.Play();
         internal static void Tick() => P.Update();
-        internal static void Pause(bool paused) => WorldPlayer.paused = paused;
-        internal static void Hide(bool hide) => P.Hide(hide);
-        internal static void Seek(float seconds) => P.Seek(seconds);
         internal static void Clear() => P.Clear();
-        internal static string Status() => P.Status();
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the Timeline mod: the world player that records takes and plays them back.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using BoneLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
@@ -129,13 +128,6 @@ namespace Timeline.WorldRecording
             playbackRecorders.Clear();
         }
 
-        internal void Hide(bool hide)
-        {
-            foreach (var r in playbackRecorders.ToArray()) Run(r, "OnHide", () => r.OnHide(hide));
-        }
-
-        internal void Seek(float time) { playHead = Mathf.Max(0f, time); _hold = true; }
-
         internal void Clear()
         {
             Stop();
@@ -180,15 +172,6 @@ namespace Timeline.WorldRecording
             r.initTime = playHead;
             AddRecorderToRecord(r);
             return r;
-        }
-
-        internal string Status()
-        {
-            var sb = new StringBuilder($"Timeline: {(recording ? "recording" : playing ? "playing" : "idle")}{(paused ? " (paused)" : "")}, "
-                + $"play head {playHead:0.00} s, length {_length:0.00} s, {lastRecorderSessions.Count} recorded");
-            foreach (var (label, list) in new[] { ("rec", currentlyRecording), ("play", playbackRecorders) })
-                foreach (var r in list) sb.Append($"\n  {label} #{r.recorderID} {r.GetName()} (id {r.SerializeableID}, from {r.initTime:0.00} s)");
-            return sb.ToString();
         }
     }
 }

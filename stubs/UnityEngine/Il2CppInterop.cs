@@ -104,7 +104,6 @@ namespace Il2CppSystem
             lock (_all) { if (!_all.TryGetValue(t, out var r)) _all[t] = r = new Type(t); return r; }
         }
         public string Name => Managed.Name;
-        public string FullName => Managed.FullName;
     }
 
     public class Action<T> : Object

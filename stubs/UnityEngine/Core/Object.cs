@@ -107,7 +107,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !Destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -254,7 +253,6 @@ namespace UnityEngine
         public override string name { get => Go?.name; set { if (Go != null) Go.name = value; } }
 
         public T GetComponent<T>() => Go.GetComponent<T>();
-        public Component GetComponent(Type type) => Go.GetComponent(type);
         public Component GetComponent(Il2CppSystem.Type type) => Go.GetComponent(type);
         public T[] GetComponents<T>() => Go.GetComponents<T>();
         public T GetComponentInChildren<T>() => Go.GetComponentInChildren<T>();
@@ -262,7 +260,6 @@ namespace UnityEngine
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInChildren<T>() => Go.GetComponentsInChildren<T>();
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => Go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => Go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => Go.GetComponentInParent<T>(includeInactive);
 
         internal virtual object CopyForClone() => MemberwiseClone();
         internal virtual void Attached() { }

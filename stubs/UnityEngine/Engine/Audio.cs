@@ -42,20 +42,6 @@ namespace UnityEngine
             Array.Copy(d, 0, _data, offsetSamples * channels, Math.Min(d.Length, _data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(Il2CppStructArray<float> data, int offsetSamples)
-        {
-            float[] d = data;
-            if (d == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            Array.Copy(_data, offsetSamples * channels, d, 0, Math.Min(d.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-    }
-
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     // The play head moves with Time.time, scaled by pitch; a clip that doesn't loop stops at its end.
@@ -63,7 +49,7 @@ namespace UnityEngine
     {
         AudioClip _clip;
         float _pitch = 1f, _pos, _last, _oneShotsEnd = float.NegativeInfinity;
-        bool _playing, _paused;
+        bool _playing;
         double _endAt = double.PositiveInfinity;
 
         public AudioClip clip { get => _clip; set { if (!ReferenceEquals(_clip, value)) { _clip = value; _playing = false; _pos = 0f; } } }
@@ -81,7 +67,7 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        public bool isPlaying { get { Advance(); return (_playing && !_paused) || Time.time < _oneShotsEnd; } }
+        public bool isPlaying { get { Advance(); return _playing || Time.time < _oneShotsEnd; } }
 
         public float time
         {
@@ -92,7 +78,7 @@ namespace UnityEngine
         void Advance()
         {
             float now = Time.time;
-            if (_playing && !_paused && _clip != null && now > _last)
+            if (_playing && _clip != null && now > _last)
             {
                 _pos += (now - Mathf.Max(_last, 0f)) * Mathf.Abs(_pitch);
                 float len = _clip.length;
@@ -112,7 +98,7 @@ namespace UnityEngine
             // A playing source starts over; a stopped one starts where `time` put it. A delay is a play
             // head that begins behind that point.
             float from = _playing || _pos < 0f ? 0f : _pos;
-            _playing = true; _paused = false;
+            _playing = true;
             _endAt = double.PositiveInfinity;
             _pos = from - Mathf.Max(delay, 0f) * Mathf.Abs(_pitch);
             _last = Time.time;
@@ -127,8 +113,6 @@ namespace UnityEngine
 
         public void SetScheduledEndTime(double time) { Advance(); _endAt = time; }
 
-        public void Stop() { Advance(); _playing = _paused = false; _pos = 0f; _oneShotsEnd = float.NegativeInfinity; }
-        public void Pause() { Advance(); _paused = _playing; }
-        public void UnPause() { Advance(); _paused = false; }
+        public void Stop() { Advance(); _playing = false; _pos = 0f; _oneShotsEnd = float.NegativeInfinity; }
     }
 }

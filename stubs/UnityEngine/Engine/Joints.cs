@@ -8,8 +8,6 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit;
-        public float bounciness;
-        public float contactDistance;
     }
 
     public struct JointDrive

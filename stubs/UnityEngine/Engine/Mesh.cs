@@ -72,15 +72,6 @@ namespace UnityEngine
             bounds = default;
         }
 
-        internal Mesh Copy()
-        {
-            return new Mesh
-            {
-                _vertices = _vertices, _normals = _normals, _uv = _uv, _colors = _colors, _tangents = _tangents,
-                _subs = new List<int[]>(_subs), indexFormat = indexFormat, bounds = bounds, name = name,
-            };
-        }
-
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
 
@@ -148,18 +139,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh _shared;
-        bool _own;
-        public Mesh sharedMesh { get => _shared; set { _shared = value; _own = false; } }
-
-        // The first read of .mesh gives this filter its own copy, as the engine does.
-        public Mesh mesh
-        {
-            get
-            {
-                if (_shared != null && !_own) { var m = _shared.Copy(); m.name = _shared.name + " Instance"; _shared = m; _own = true; }
-                return _shared;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get => _shared; set => _shared = value; }
     }
 }

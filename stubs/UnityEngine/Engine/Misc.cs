@@ -20,8 +20,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation
     {
         internal UnityWebRequest Request;
-        public UnityWebRequest webRequest => Request;
-        public bool isDone => Request.isDone;
     }
 
     // A request runs over the next frame. Only local files are served; any other URL fails to connect.

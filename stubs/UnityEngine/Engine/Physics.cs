@@ -20,7 +20,6 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public Transform transform => collider?.transform;
     }
 
     public struct LayerMask
@@ -34,7 +33,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public float separation { get; internal set; }
         public Collider thisCollider { get; internal set; }
         public Collider otherCollider { get; internal set; }
     }
@@ -44,8 +42,6 @@ namespace UnityEngine
         internal ContactPoint[] Contacts = new ContactPoint[0];
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
         public Vector3 relativeVelocity { get; internal set; }
         public int contactCount => Contacts.Length;
         public ContactPoint GetContact(int index) => Contacts[index];
@@ -116,8 +112,6 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicMaterial : Object { }
-
     // Pushes the rigidbody on its object every fixed step.
     public class ConstantForce : Behaviour
     {
@@ -138,7 +132,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
         // Transforms reach the physics scene at its step: a collider added since the last step stays where it was
         // added until then, so once moved it isn't where a query looks.
@@ -370,9 +363,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -49,14 +49,11 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => Values[id] = value;
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int id, int value) => SetFloat(id, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => Values[id] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => Values[id] = value;
 
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => Get(id, 0f);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => Get(id, Color.white);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -83,7 +80,6 @@ namespace UnityEngine
         public int renderQueue { get => _queue >= 0 ? _queue : (int)RenderQueue.Geometry; set => _queue = value; }
         public bool enableInstancing { get; set; }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get { var v = ST("_MainTex"); return new Vector2(v.x, v.y); } set => SetTextureScale("_MainTex", value); }
         public Vector2 mainTextureOffset { get { var v = ST("_MainTex"); return new Vector2(v.z, v.w); } set => SetTextureOffset("_MainTex", value); }
@@ -92,19 +88,12 @@ namespace UnityEngine
         public bool HasProperty(string name) => shader != null;
 
         public void SetFloat(string name, float value) => _p.SetFloat(name, value);
-        public void SetFloat(int id, float value) => _p.SetFloat(id, value);
         public void SetInt(string name, int value) => _p.SetInt(name, value);
-        public void SetInt(int id, int value) => _p.SetInt(id, value);
         public void SetColor(string name, Color value) => _p.SetColor(name, value);
         public void SetColor(int id, Color value) => _p.SetColor(id, value);
         public void SetTexture(string name, Texture value) => _p.SetTexture(name, value);
-        public void SetTexture(int id, Texture value) => _p.SetTexture(id, value);
-        public float GetFloat(string name) => _p.GetFloat(name);
-        public float GetFloat(int id) => _p.GetFloat(id);
         public Color GetColor(string name) => _p.GetColor(name);
-        public Color GetColor(int id) => _p.GetColor(id);
         public Texture GetTexture(string name) => _p.GetTexture(name);
-        public Texture GetTexture(int id) => _p.GetTexture(id);
 
         // Scale and offset live in the texture's "_ST" vector (scale xy, offset zw).
         Vector4 ST(string name) => _p.Get(Shader.PropertyToID(name + "_ST"), new Color(1f, 1f, 0f, 0f));
@@ -203,12 +192,9 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
 
         public void SetPosition(int index, Vector3 position) => _points[index] = position;
-        public int GetPositions(Il2CppStructArray<Vector3> positions) { var p = (Vector3[])positions; int n = Math.Min(p.Length, _points.Length); Array.Copy(_points, p, n); return n; }
 
         internal override bool WorldSpace => useWorldSpace;
         internal override Bounds? LocalBox
@@ -233,7 +219,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float minVertexDistance { get; set; } = 0.1f;
-        public int numCapVertices { get; set; }
     }
 
     public class Camera : Behaviour
@@ -269,7 +254,6 @@ namespace UnityEngine
         public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
         public LightBakingOutput bakingOutput { get; set; } = new LightBakingOutput { lightmapBakeType = LightmapBakeType.Realtime };
     }

@@ -50,7 +50,6 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float startSize { get; set; }
-            public Color32 startColor { get; set; }
             public bool applyShapeToPosition { get; set; }
             public float startLifetime { get => _life; set { _life = value; HasLifetime = true; } }
         }
@@ -91,23 +90,17 @@ namespace UnityEngine
 
         Settings _s = new Settings();
         List<float> _deaths = new List<float>();
-        bool _playing = true;
 
         public MainModule main { get { Own(); return new MainModule(_s); } }
         public EmissionModule emission { get { Own(); return new EmissionModule(_s); } }
-        public bool isPlaying => _playing;
         internal int Alive { get { _deaths.RemoveAll(t => t <= Time.time); return _deaths.Count; } }
 
-        public void Play() { Own(); _playing = true; }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             Own();
-            _playing = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) _deaths.Clear();
         }
         public void Clear() => _deaths.Clear();
-        public void Emit(int count) => Emit(new EmitParams(), count);
         public void Emit(EmitParams emitParams, int count)
         {
             Own();

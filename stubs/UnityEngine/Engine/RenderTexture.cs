@@ -49,7 +49,6 @@ namespace UnityEngine
         }
 
         public Il2CppStructArray<Color32> GetPixels32() => (Color32[])Px.Clone();
-        public Il2CppStructArray<Color32> GetPixels32(int miplevel) => GetPixels32();
 
         public void SetPixels32(Il2CppStructArray<Color32> colors) => SetPixels32(colors, 0);
         public void SetPixels32(Il2CppStructArray<Color32> colors, int miplevel)

@@ -108,7 +108,6 @@ namespace UnityEngine.Rendering.Universal
         public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
-        public ColorParameter tint = new ColorParameter(Color.white);
         public BoolParameter highQualityFiltering = new BoolParameter(false);
         public ClampedIntParameter skipIterations = new ClampedIntParameter(1, 0, 16);
     }
@@ -123,13 +122,11 @@ namespace UnityEngine.Rendering.Universal
         public FloatParameter postExposure = new FloatParameter(0f);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
         public ColorParameter colorFilter = new ColorParameter(Color.white);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
     public class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
     }

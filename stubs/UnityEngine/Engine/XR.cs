@@ -36,7 +36,6 @@ namespace UnityEngine.XR
         internal InputDevice(XRNode node) { Node = node; }
 
         public bool isValid => InputDevices.State(Node) != null;
-        public string name => isValid ? Node.ToString() : null;
 
         // Controllers take the pulse (the host can read it back); the headset has no motor.
         public bool SendHapticImpulse(uint channel, float amplitude, float duration = 1f)

@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         private static System.Random _rng = new(0);
 
-        public static void InitState(int seed) => _rng = new System.Random(seed);
-
         public static float value => (float)(_rng.Next(0, 16777217) / 16777216.0);
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
