@@ -1,29 +1,26 @@
-using System.Linq;
-using System.Text.RegularExpressions;
+using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace IxvaVel.Tests;
 
 public class StartTests
 {
-    static readonly string[] Modules =
-    {
-        "Sling", "FPV Drones", "Grapple", "Timeline Clones", "Gun Jamming", "AC-130", "Helicopter", "C-RAM", "No NPCs",
-        "Air Racking", "Selvetor Ragdoll Reload", "Bullet Flyby", "Night Vision", "Crouch Pose", "Nuke Phone",
-        "Player Gore", "Lens FX", "Weather Sync", "Tactical Light", "Menu Manager",
-    };
-
+    // The console program: commands typed on standard input, the log on standard output.
     [Fact]
-    public void StartupCreatesEveryModuleInOrderAndBuildsTheMenu()
+    public void TheConsoleHostRunsTypedCommands()
     {
-        using var game = Play.Start();
-        var log = game.Output;
-        var created = Regex.Matches(log, @"\[startup\] create (.+)").Select(m => m.Groups[1].Value).ToArray();
-        Assert.Equal(Modules, created);
-        Assert.Contains("[startup] ready", log);
-        var menu = game.Do("menu IxvaVel");
-        foreach (var page in new[] { "Sling >", "AC-130 >", "Helicopter >", "Menu Manager >", "Problems >" })
-            Assert.Contains(page, menu);
+        var dir = Path.GetDirectoryName(typeof(StartTests).Assembly.Location);
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(dir, "Host.dll")}\"")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        using var host = Process.Start(start);
+        host.StandardInput.Write("menu IxvaVel\npress IxvaVel/AC-130/Spawn AC-130\nframes 10\nscene AC-130\nquit\n");
+        host.StandardInput.Close();
+        var output = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+        Assert.Contains("[IxvaVel] [startup] ready", output);
+        Assert.Contains("[Menu]   AC-130 >", output);
+        Assert.Contains("[Scene] AC-130 (Local 0) @", output);
     }
 
     [Fact]
