@@ -150,7 +150,7 @@ public class GoreTests
     public void AHardLandingBreaksAFootAndPutsYouDown()
     {
         using var game = Play.Start();
-        Do(game, "set " + Bones + "Break Speed (m/s) 3", "set " + Bones + "Falls Break My Bones false", "teleport 0 8 0", "frames 200");
+        Do(game, "set " + Bones + "Falls Break My Bones false", "teleport 0 8 0", "frames 200");
         Assert.DoesNotContain("You broke", game.Output);
         Do(game, "set " + Bones + "Falls Break My Bones true", "teleport 0 8 0", "frames 200");
         Assert.Contains("You broke your LeftLowerLeg", game.Output);
