@@ -22,9 +22,9 @@ public class Ac130Tests
     // Where the object with this exact path stands, as the scene lists it.
     internal static Vector3 Pos(GameHost g, string path)
     {
-        var m = Regex.Match(g.Do("scene " + path), @"\[Scene\] " + Regex.Escape(path) + " @ " + Num);
-        Assert.True(m.Success, path + " is not in the scene");
-        return new Vector3(F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value));
+        var at = Play.At(g, path);
+        Assert.True(at != null, path + " is not in the scene");
+        return new Vector3(at[0], at[1], at[2]);
     }
 
     // Both games run a frame at a time, a moment apart so that their messages cross, until the condition holds.

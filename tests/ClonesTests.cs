@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -23,9 +22,9 @@ public class ClonesTests
 
     internal static float Y(GameHost game, string path)
     {
-        var m = Regex.Match(game.Do("scene " + path), Regex.Escape(path) + @" @ \([-\d.]+, ([-\d.]+),");
-        Assert.True(m.Success, path + " is not in the scene");
-        return float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+        var at = Play.At(game, path);
+        Assert.True(at != null, path + " is not in the scene");
+        return at[1];
     }
 
     static void Do(GameHost game, params string[] commands)

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Host;
@@ -12,13 +11,6 @@ public class DroneTests
     const string Menu = "IxvaVel/FPV Drones/";
     const string Cam = "/FpvCameraPivot/FPV_Camera";
     const string Head = "[RigManager (Blank)]/ControllerRig/Headset";
-
-    // Where the scene shows the object with exactly this path, or null when it isn't there.
-    internal static float[] At(GameHost g, string path)
-    {
-        var m = Regex.Match(g.Do("scene " + path), @"\[Scene\] " + Regex.Escape(path) + @" @ \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
-        return m.Success ? new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray() : null;
-    }
 
     internal static string Eyes(string look) => Regex.Match(look, @"eyes: (.*)").Groups[1].Value;
 
@@ -52,15 +44,15 @@ public class DroneTests
         g.Do("press " + Menu + "Spawn FPV Drone");
         g.Do("frames 1");
         var look = g.Do("look");
-        Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(g, "FPV_Drone"));
+        Assert.Equal(new[] { 0f, 1.24f, 1.54f }, Play.At(g, "FPV_Drone"));
         Assert.Equal("FPV_Drone" + Cam, Eyes(look));
         Assert.NotEmpty(Band(look, 'G'));
         g.Do("frames 60");
-        var feet = At(g, Head);
+        var feet = Play.At(g, Head);
         g.Do("input left stick 0 1");
         g.Do("frames 90");
-        Assert.Equal(feet, At(g, Head));
-        Assert.True(At(g, "FPV_Drone")[1] > 3f);
+        Assert.Equal(feet, Play.At(g, Head));
+        Assert.True(Play.At(g, "FPV_Drone")[1] > 3f);
         Assert.Empty(Band(g.Do("look"), 'G'));
     
     }
@@ -72,8 +64,8 @@ public class DroneTests
         using var g = Linked(Menu + "Spawn FPV Drone");
         g.Do("press " + Menu + "Spawn War Drone");
         g.Do("frames 1");
-        Assert.Null(At(g, "FPV_Drone"));
-        Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(g, "FPV_WarDrone"));
+        Assert.Null(Play.At(g, "FPV_Drone"));
+        Assert.Equal(new[] { 0f, 1.24f, 1.54f }, Play.At(g, "FPV_WarDrone"));
         Assert.Equal("FPV_WarDrone" + Cam, Eyes(g.Do("look")));
     }
 
@@ -82,9 +74,9 @@ public class DroneTests
     {
         using var g = Play.Start();
         g.Do("press " + Menu + "Spawn Kamikaze Wing");
-        Assert.Equal(new[] { 0f, 3.14f, 5.70f }, At(g, "FPV_KamikazeWing"));
+        Assert.Equal(new[] { 0f, 3.14f, 5.70f }, Play.At(g, "FPV_KamikazeWing"));
         g.Do("frames 90");
-        Assert.True(At(g, "FPV_KamikazeWing")[2] > 20f);
+        Assert.True(Play.At(g, "FPV_KamikazeWing")[2] > 20f);
         Assert.Equal("FPV_KamikazeWing" + Cam, Eyes(g.Do("look")));
     }
 
@@ -93,9 +85,9 @@ public class DroneTests
     {
         using var g = Play.Start();
         Assert.Contains("Mini Missile: right stick", g.Do("press IxvaVel/Misc Explosive Devices/Launch Guided Mini Missile"));
-        Assert.Equal(new[] { 0f, 151.64f, 15f }, At(g, "FPV_MiniMissile"));
-        for (int i = 0; i < 40 && At(g, "FPV_Explosion") == null; i++) g.Do("frames 10");
-        var boom = At(g, "FPV_Explosion");
+        Assert.Equal(new[] { 0f, 151.64f, 15f }, Play.At(g, "FPV_MiniMissile"));
+        for (int i = 0; i < 40 && Play.At(g, "FPV_Explosion") == null; i++) g.Do("frames 10");
+        var boom = Play.At(g, "FPV_Explosion");
         Assert.InRange(boom[2], 70f, 80f);
         Assert.InRange(boom[1], 0f, 1.5f);
         TitleOf("TARGET HIT".Length, g.Do("look"));
@@ -122,7 +114,7 @@ public class DroneTests
         using var g = Linked(Menu + "Spawn FPV Drone");
         g.Do("press " + Menu + "Despawn Drone");
         g.Do("frames 2");
-        Assert.Null(At(g, "FPV_Drone"));
+        Assert.Null(Play.At(g, "FPV_Drone"));
         TitleOf("DISCONNECTED".Length, g.Do("look"));
         g.Do("frames 150");
         Assert.Equal(Head, Eyes(g.Do("look")));
@@ -144,7 +136,7 @@ public class DroneTests
             Assert.Contains("Flight Mode = Travel", menu);
             Assert.Contains("Head Steering = True", menu);
             g.Do("press " + Menu + "Spawn FPV Drone");
-            Assert.Equal(1.9f, At(g, "FPV_Drone")[2], 2);
+            Assert.Equal(1.9f, Play.At(g, "FPV_Drone")[2], 2);
         }
     }
 
@@ -162,7 +154,7 @@ public class DroneTests
             g.Do("frames " + frames);
             g.Do("input right stick 0 0");
             g.Do("frames " + (150 - frames));
-            return At(g, "FPV_Drone");
+            return Play.At(g, "FPV_Drone");
         }
         var angle = Flown("Angle", "0 0.3", 20);
         var acro = Flown("Acro", "0 0.3", 20);
@@ -183,7 +175,7 @@ public class DroneTests
             g.Do("frames 60");
             g.Do(command);
             g.Do("frames 90");
-            return At(g, "FPV_Drone")[2];
+            return Play.At(g, "FPV_Drone")[2];
         }
         Assert.True(Forward("pose head 0 1.64 0 30 0 0", "Head Steering true") > 4f);
         Assert.True(Forward("pose head 0 1.64 0 30 0 0") < 1.6f);
@@ -212,12 +204,12 @@ public class DroneTests
         Press(g, "left trigger");
         TitleOf("DISCONNECTED".Length, g.Do("look"));
         g.Do("frames 150");
-        Assert.NotNull(At(g, "FPV_Drone"));
+        Assert.NotNull(Play.At(g, "FPV_Drone"));
         g.Do("press " + Menu + "Reconnect");
         g.Do("frames 60");
         Press(g, "right trigger");
-        Assert.Null(At(g, "FPV_Drone"));
-        Assert.NotNull(At(g, "FPV_Explosion"));
+        Assert.Null(Play.At(g, "FPV_Drone"));
+        Assert.NotNull(Play.At(g, "FPV_Explosion"));
     }
 
     [Fact]
@@ -253,14 +245,14 @@ public class DroneTests
         g.Do("frames 60");
         g.Do("input right trigger 1");
         Assert.Contains("Misc Explosive Devices not found - using built-in explosions", g.Do("frames 2"));
-        Assert.Equal(new[] { 0f, 1.24f, 12.54f }, At(g, "FPV_Explosion"));
-        Assert.True(At(g, "Magazine (pistol)")[0] > 5f);
-        Assert.NotNull(At(g, "Heli_Local_0_1"));
+        Assert.Equal(new[] { 0f, 1.24f, 12.54f }, Play.At(g, "FPV_Explosion"));
+        Assert.True(Play.At(g, "Magazine (pistol)")[0] > 5f);
+        Assert.NotNull(Play.At(g, "Heli_Local_0_1"));
         g.Do("input right trigger 0");
         g.Do("press " + Menu + "Spawn War Drone");
         g.Do("frames 60");
         Press(g, "right trigger");
-        Assert.Null(At(g, "Heli_Local_0_1"));
+        Assert.Null(Play.At(g, "Heli_Local_0_1"));
     }
 
     [Fact]
@@ -275,12 +267,12 @@ public class DroneTests
         g.Do("timeline play");
         g.Do("frames 10");
         const string hips = "[Timeline] Clone 1/Hips";
-        Assert.Equal(3f, At(g, hips)[0], 1);
+        Assert.Equal(3f, Play.At(g, hips)[0], 1);
         g.Do("press " + Menu + "Spawn War Drone");
         g.Do("frames 60");
         Press(g, "right trigger");
         g.Do("frames 30");
-        var at = At(g, hips);
+        var at = Play.At(g, hips);
         Assert.True(Math.Abs(at[0] - 3f) + Math.Abs(at[2]) > 5f);
     }
 
@@ -296,9 +288,9 @@ public class DroneTests
             g.Do("press " + Menu + spawn);
             g.Do("frames 60");
             Press(g, "right trigger");
-            Assert.NotNull(At(g, blast));
+            Assert.NotNull(Play.At(g, blast));
         }
-        Assert.Null(At(g, "ExplosionMissile/Sphere"));
+        Assert.Null(Play.At(g, "ExplosionMissile/Sphere"));
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(g.Do("scene FPV_Explosion"), @"FPV_Explosion @"));
     }
 
@@ -309,8 +301,8 @@ public class DroneTests
         g.Do("gun right");
         g.Do("pose right 0 1.24 0.6 0 0 0");
         g.Do("fire right");
-        Assert.Null(At(g, "FPV_Drone"));
-        Assert.NotNull(At(g, "FPV_Explosion"));
+        Assert.Null(Play.At(g, "FPV_Drone"));
+        Assert.NotNull(Play.At(g, "FPV_Explosion"));
     }
 
     [Fact]
@@ -325,7 +317,7 @@ public class DroneTests
         g.Do("npc 0 0 1.1");
         g.Do("pose right 0 1.24 0.6 0 0 0");
         g.Do("fire right");
-        Assert.NotNull(At(g, "FPV_Drone"));
+        Assert.NotNull(Play.At(g, "FPV_Drone"));
     }
 
     const string Remote = "FPV_RemoteDrone_0_1";
@@ -339,17 +331,17 @@ public class DroneTests
             Play.Both(host, joiner, 420);
             host.Do("press " + Menu + "Spawn War Drone");
             Play.Both(host, joiner, 60);
-            Assert.Equal(new[] { 0f, 1.24f, 1.54f }, At(joiner, Remote));
+            Assert.Equal(new[] { 0f, 1.24f, 1.54f }, Play.At(joiner, Remote));
             host.Do("input left stick 0 1");
             Play.Both(host, joiner, 60);
             host.Do("input left stick 0 0");
             Play.Both(host, joiner, 60);
-            Assert.InRange(At(joiner, Remote)[1] - At(host, "FPV_WarDrone")[1], -0.2f, 0.2f);
-            Assert.True(At(joiner, Remote)[1] > 3f);
+            Assert.InRange(Play.At(joiner, Remote)[1] - Play.At(host, "FPV_WarDrone")[1], -0.2f, 0.2f);
+            Assert.True(Play.At(joiner, Remote)[1] > 3f);
             host.Do("input right trigger 1");
             Play.Both(host, joiner, 3);
-            Assert.Null(At(joiner, Remote));
-            Assert.Equal(At(host, "FPV_Explosion"), At(joiner, "FPV_Explosion"));
+            Assert.Null(Play.At(joiner, Remote));
+            Assert.Equal(Play.At(host, "FPV_Explosion"), Play.At(joiner, "FPV_Explosion"));
         }
     }
 
@@ -366,9 +358,9 @@ public class DroneTests
             joiner.Do("pose right 2 1.24 1.54 0 -90 0");
             joiner.Do("fire right");
             Play.Both(host, joiner, 3);
-            Assert.Null(At(host, "FPV_Drone"));
-            Assert.NotNull(At(host, "FPV_Explosion"));
-            Assert.NotNull(At(joiner, "FPV_Explosion"));
+            Assert.Null(Play.At(host, "FPV_Drone"));
+            Assert.NotNull(Play.At(host, "FPV_Explosion"));
+            Assert.NotNull(Play.At(joiner, "FPV_Explosion"));
         }
     }
 
@@ -381,11 +373,11 @@ public class DroneTests
             Play.Both(host, joiner, 420);
             host.Do("press " + Menu + "Spawn FPV Drone");
             Play.Both(host, joiner, 30);
-            Assert.NotNull(At(joiner, Remote));
+            Assert.NotNull(Play.At(joiner, Remote));
             host.Do("press " + Menu + "Despawn Drone");
             Play.Both(host, joiner, 3);
-            Assert.Null(At(joiner, Remote));
-            Assert.Null(At(joiner, "FPV_Explosion"));
+            Assert.Null(Play.At(joiner, Remote));
+            Assert.Null(Play.At(joiner, "FPV_Explosion"));
         }
     }
 
@@ -398,20 +390,20 @@ public class DroneTests
         g.Do("input left stick 0 1");
         g.Do("frames 90");
         g.Do("input left stick 0 0");
-        var blast = At(g, "FPV_WarDrone");
+        var blast = Play.At(g, "FPV_WarDrone");
         Press(g, "right trigger");
         g.Do("frames 30");
         g.Do("timeline stop");
         g.Do("frames 250");
-        Assert.Null(At(g, "FPV_Explosion"));
+        Assert.Null(Play.At(g, "FPV_Explosion"));
         g.Do("timeline play");
         g.Do("frames 45");
-        var mid = At(g, "Timeline_FpvDrone");
+        var mid = Play.At(g, "Timeline_FpvDrone");
         Assert.InRange(mid[1], 1.5f, blast[1] - 0.5f);
-        Assert.Null(At(g, "FPV_Explosion"));
+        Assert.Null(Play.At(g, "FPV_Explosion"));
         g.Do("frames 60");
-        Assert.Equal(blast[1], At(g, "FPV_Explosion")[1], 0);
-        Assert.Null(At(g, "Timeline_FpvDrone"));
+        Assert.Equal(blast[1], Play.At(g, "FPV_Explosion")[1], 0);
+        Assert.Null(Play.At(g, "Timeline_FpvDrone"));
     }
 
     // A blast that flings the armed drone is a crash: it goes off where it was thrown, and the video is lost.
@@ -425,8 +417,8 @@ public class DroneTests
         g.Do("frames 60");
         g.Do("press IxvaVel/Helicopter/Crash It (spawner only)");
         g.Do("frames 3");
-        Assert.Null(At(g, "FPV_Drone"));
-        Assert.True(At(g, "FPV_Explosion")[2] < 0f);
+        Assert.Null(Play.At(g, "FPV_Drone"));
+        Assert.True(Play.At(g, "FPV_Explosion")[2] < 0f);
         TitleOf("SIGNAL LOST".Length, g.Do("look"));
     }
 
@@ -443,8 +435,8 @@ public class DroneTests
             foreach (var command in before.Split('|')) g.Do(command);
             g.Do("press IxvaVel/Helicopter/Crash It (spawner only)");
             g.Do("frames 3");
-            Assert.NotNull(At(g, "FPV_Drone"));
-            Assert.Null(At(g, "FPV_Explosion"));
+            Assert.NotNull(Play.At(g, "FPV_Drone"));
+            Assert.Null(Play.At(g, "FPV_Explosion"));
         }
     }
 
@@ -456,7 +448,7 @@ public class DroneTests
         g.Do("input right trigger 1");
         g.Do("press " + Menu + "Spawn FPV Drone");
         g.Do("frames 90");
-        Assert.NotNull(At(g, "FPV_Drone"));
+        Assert.NotNull(Play.At(g, "FPV_Drone"));
         g.Do("input right trigger 0");
         g.Do("input left grip 1");
         g.Do("input right grip 1");
@@ -464,7 +456,7 @@ public class DroneTests
         Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
         g.Do("frames 20");
         TitleOf("DISCONNECTED".Length, g.Do("look"));
-        Assert.NotNull(At(g, "FPV_Drone"));
+        Assert.NotNull(Play.At(g, "FPV_Drone"));
     }
 
     // Letting go of the missile leaves it flying on to its target; its mode can't be cycled.
@@ -478,11 +470,11 @@ public class DroneTests
         Assert.DoesNotContain("Mode = \"Acro\"", Prefs(g));
         Press(g, "left trigger");
         TitleOf("RELEASED".Length, g.Do("look"));
-        float y = At(g, "FPV_MiniMissile")[1];
+        float y = Play.At(g, "FPV_MiniMissile")[1];
         g.Do("frames 30");
-        Assert.True(At(g, "FPV_MiniMissile")[1] < y - 10f);
+        Assert.True(Play.At(g, "FPV_MiniMissile")[1] < y - 10f);
         g.Do("wait 3");
-        Assert.InRange(At(g, "FPV_Explosion")[2], 70f, 80f);
+        Assert.InRange(Play.At(g, "FPV_Explosion")[2], 70f, 80f);
     }
 
     [Fact]
@@ -490,7 +482,7 @@ public class DroneTests
     {
         using var g = Linked(Menu + "Spawn FPV Drone");
         g.Do("level");
-        Assert.Null(At(g, "FPV_Drone"));
+        Assert.Null(Play.At(g, "FPV_Drone"));
         Assert.Equal(Head, Eyes(g.Do("look")));
         g.Do("wait 12");
         g.Do("press " + Menu + "Spawn FPV Drone");
@@ -498,6 +490,6 @@ public class DroneTests
         g.Do("input left stick 0 1");
         g.Do("frames 30");
         Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
-        Assert.Equal(0f, At(g, Head)[2]);
+        Assert.Equal(0f, Play.At(g, Head)[2]);
     }
 }

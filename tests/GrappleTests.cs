@@ -10,14 +10,6 @@ public class GrappleTests
 {
     const string Hook = "Grapple_Visuals/Hook", Head = "ControllerRig/Headset";
 
-    // World position of the first (or last) scene object whose path ends with the name, or null when it isn't shown.
-    static float[] At(GameHost game, string name, bool last = false)
-    {
-        var all = Regex.Matches(game.Do("scene " + name), Regex.Escape(name) + @" @ \((\S+), (\S+), (\S+)\)");
-        var m = all.Count == 0 ? null : all[last ? all.Count - 1 : 0];
-        return m != null ? new[] { F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value) } : null;
-    }
-
     static float[] Bounds(GameHost game, string name)
     {
         var m = Regex.Match(game.Do("bounds " + name), @"\[Bounds\] \S+ (\S+) (\S+) (\S+) \.\. (\S+) (\S+) (\S+)");
@@ -43,13 +35,13 @@ public class GrappleTests
     {
         using var game = Play.Start();
         Run(game, "pose right 0.25 1.1 0.3 30 0 0", "wait 1");
-        Assert.Equal(new[] { 0.23f, 0f, 2.17f }, At(game, "Grapple_Visuals/Sphere"));
+        Assert.Equal(new[] { 0.23f, 0f, 2.17f }, Play.At(game, "Grapple_Visuals/Sphere"));
         Run(game, "input right trigger 1", "frames 3", "input right trigger 0");
-        Assert.Equal(new[] { 0.23f, 0f, 2.17f }, At(game, Hook));
+        Assert.Equal(new[] { 0.23f, 0f, 2.17f }, Play.At(game, Hook));
         var rope = Bounds(game, "Grapple_Rope");
         Assert.True(rope[5] >= 2.17f && rope[2] < 0.32f && rope[4] > 1.07f, "the rope runs from the hit past the palm");
         Run(game, "input right b 1", "wait 1.1", "frames 10");
-        Assert.Null(At(game, Hook));
+        Assert.Null(Play.At(game, Hook));
         Assert.Null(Bounds(game, "Grapple_Rope"));
     }
 
@@ -58,14 +50,14 @@ public class GrappleTests
     {
         using var game = Play.Start();
         HangFromLedge(game);
-        float start = At(game, Head)[1];
+        float start = Play.At(game, Head)[1];
         Run(game, "input right a 1", "wait 1", "input right a 0", "frames 1");
-        float climbed = At(game, Head)[1];
+        float climbed = Play.At(game, Head)[1];
         Assert.InRange(climbed - start, 1.7f, 2.1f);
         Run(game, "input right trigger 1", "wait 0.5", "input right trigger 0", "frames 1");
-        Assert.InRange(climbed - At(game, Head)[1], 1.1f, 1.4f);
+        Assert.InRange(climbed - Play.At(game, Head)[1], 1.1f, 1.4f);
         Run(game, "input right grip 0", "wait 1.5");
-        Assert.Equal(1.64f, At(game, Head)[1]);
+        Assert.Equal(1.64f, Play.At(game, Head)[1]);
     }
 
     [Fact]
@@ -74,13 +66,13 @@ public class GrappleTests
         using var game = Play.Start();
         HangFromLedge(game);
         Run(game, "input right a 1", "wait 1.2", "input right a 0", "click left 1", "frames 2", "click left 0", "input right grip 0", "frames 30");
-        var clipped = At(game, "PhysicsRig/Pelvis");
+        var clipped = Play.At(game, "PhysicsRig/Pelvis");
         Assert.True(clipped[1] > 2.5f, "the waist clip holds the player up");
         Run(game, "input right trigger 1", "wait 0.5", "input right trigger 0", "frames 2");
-        var rappelled = At(game, "PhysicsRig/Pelvis");
+        var rappelled = Play.At(game, "PhysicsRig/Pelvis");
         Assert.InRange(clipped[1] - rappelled[1], 1f, 2f);
         Run(game, "input left stick 0 -1", "frames 30", "input left stick 0 0");
-        Assert.True(rappelled[2] - At(game, "PhysicsRig/Pelvis")[2] > 0.5f, "pushed away from the wall");
+        Assert.True(rappelled[2] - Play.At(game, "PhysicsRig/Pelvis")[2] > 0.5f, "pushed away from the wall");
     }
 
     [Fact]
@@ -101,7 +93,7 @@ public class GrappleTests
             Assert.True(rope != null && rope[5] > 3.4f && rope[2] < 0.32f && rope[1] < 1.07f, "the friend's rope is drawn from the hook past the palm");
             Run(joiner, "input right grip 1", "frames 2", "input right a 1", "wait 0.5");
             // The joiner's own rig is built after the host's, which stands at (0, 0, 3).
-            Assert.True(At(joiner, Head, last: true)[1] > 2.2f, "the friend's rope holds the climbing player");
+            Assert.True(Play.At(joiner, Head, last: true)[1] > 2.2f, "the friend's rope holds the climbing player");
         }
     }
 
@@ -112,11 +104,11 @@ public class GrappleTests
         Run(game, "timeline record");
         FireAtFloor(game);
         Run(game, "wait 2", "timeline stop", "press IxvaVel/Grapple/Release Grapple", "frames 10", "timeline play", "wait 1.2");
-        Assert.Null(At(game, Hook));
-        Assert.Equal(new[] { 0.23f, 0f, 2.17f }, At(game, "Timeline_GrappleHook/Hook"));
+        Assert.Null(Play.At(game, Hook));
+        Assert.Equal(new[] { 0.23f, 0f, 2.17f }, Play.At(game, "Timeline_GrappleHook/Hook"));
         Assert.NotNull(Bounds(game, "Timeline_GrappleRope"));
         Run(game, "input right grip 1", "frames 2", "input right a 1", "wait 0.3");
-        Assert.True(At(game, Head)[1] < 1.5f, "the replayed rope holds the climbing player");
+        Assert.True(Play.At(game, Head)[1] < 1.5f, "the replayed rope holds the climbing player");
     }
 
     [Fact]
@@ -125,7 +117,7 @@ public class GrappleTests
         using var game = Play.Start();
         Run(game, "set IxvaVel/Grapple/Grapple Hand Off", "press IxvaVel/Helicopter/Spawn Helicopter", "frames 2", "press IxvaVel/Helicopter/Ropes Down / Up", "wait 3");
         Run(game, "pose head -1.3 1.64 16.2", "pose right -1.7 1.8 16.6", "input right grip 1", "frames 2", "input right a 1", "wait 0.3");
-        Assert.True(At(game, Head)[1] > 1.85f, "climbing the helicopter's rope");
+        Assert.True(Play.At(game, Head)[1] > 1.85f, "climbing the helicopter's rope");
     }
 
     [Fact]
@@ -133,16 +125,16 @@ public class GrappleTests
     {
         using var game = Play.Start();
         Run(game, "set IxvaVel/Grapple/Tuning/Max Range (m) 10", "pose right 0.25 1.1 0.3", "wait 1", "input right trigger 1", "frames 8");
-        Assert.InRange(At(game, Hook)[2], 9f, 11.5f);
+        Assert.InRange(Play.At(game, Hook)[2], 9f, 11.5f);
         Run(game, "input right trigger 0", "frames 20");
-        Assert.Null(At(game, Hook));
+        Assert.Null(Play.At(game, Hook));
 
         FireAtFloor(game);
         Run(game, "input right b 1", "wait 0.9", "input right b 0", "frames 1", "input right b 1", "wait 0.5", "input right b 0");
         Run(game, "wait 0.3", "input right trigger 1", "frames 2", "input right trigger 0", "frames 10");
-        Assert.NotNull(At(game, Hook));
+        Assert.NotNull(Play.At(game, Hook));
         Run(game, "set IxvaVel/Grapple/Features/Lock Firing While Placed false", "input right trigger 1", "frames 2", "input right trigger 0", "frames 10");
-        Assert.Null(At(game, Hook));
+        Assert.Null(Play.At(game, Hook));
     }
 
     [Fact]
@@ -154,8 +146,8 @@ public class GrappleTests
             Run(game, "set IxvaVel/Grapple/Rope Color Red", "set IxvaVel/Grapple/Tuning/Hook Speed 200", "set IxvaVel/Grapple/Features/Show Aim Dot false");
             Run(game, "set IxvaVel/Grapple/Grapple Hand Off");
             FireAtFloor(game);
-            Assert.Null(At(game, Hook));
-            Assert.Null(At(game, "Grapple_Visuals/Sphere"));
+            Assert.Null(Play.At(game, Hook));
+            Assert.Null(Play.At(game, "Grapple_Visuals/Sphere"));
         }
         using var again = Play.Start("--game", dir);
         var menu = again.Do("menu IxvaVel/Grapple");

@@ -35,11 +35,11 @@ public class HeliTests
     {
         using var g = Play.Start();
         Assert.Contains("Helicopter ready", g.Do("press " + Menu + "Spawn Helicopter"));
-        Assert.Equal(new[] { 0f, 0f, 14f }, At(g, Hawk));
+        Assert.Equal(new[] { 0f, 0f, 14f }, Play.At(g, Hawk));
         Assert.Contains("Little Bird ready", g.Do("press " + Menu + "Spawn Little Bird"));
-        var bird = At(g, "Heli_Local_0_130");
+        var bird = Play.At(g, "Heli_Local_0_130");
         Assert.Equal(0f, bird[1]);
-        Assert.True(Dist(bird, At(g, Hawk)) > 10f, "the Little Bird keeps clear of the Hawk");
+        Assert.True(Dist(bird, Play.At(g, Hawk)) > 10f, "the Little Bird keeps clear of the Hawk");
     }
 
     [Fact]
@@ -48,7 +48,7 @@ public class HeliTests
         using var g = Play.Start();
         g.Do("pose head 0 100 0");
         Assert.Contains("No flat, open spot nearby", g.Do("press " + Menu + "Spawn Helicopter"));
-        Assert.Null(At(g, Hawk));
+        Assert.Null(Play.At(g, Hawk));
     }
 
     [Fact]
@@ -58,14 +58,14 @@ public class HeliTests
         g.Do("press " + Menu + "Spawn Helicopter");
         g.Do("pose head -0.7 1.64 19");
         Assert.Contains("You have the controls", g.Do("frames 2"));
-        Assert.Equal(new[] { -0.68f, 19f }, new[] { At(g, Head)[0], At(g, Head)[2] });
+        Assert.Equal(new[] { -0.68f, 19f }, new[] { Play.At(g, Head)[0], Play.At(g, Head)[2] });
         TakeOff(g);
-        var up = At(g, Hawk);
+        var up = Play.At(g, Hawk);
         Assert.True(up[1] > 8f);
-        Assert.InRange(At(g, Head)[1] - up[1], 1.5f, 2.5f);
+        Assert.InRange(Play.At(g, Head)[1] - up[1], 1.5f, 2.5f);
         Run(g, "input right stick 0 1", "wait 3", "input right stick 0 0");
-        Assert.True(At(g, Hawk)[2] > 20f);
-        float Side() => At(g, Hawk + "/Pivot_MainRotor")[0] - At(g, Hawk)[0];
+        Assert.True(Play.At(g, Hawk)[2] > 20f);
+        float Side() => Play.At(g, Hawk + "/Pivot_MainRotor")[0] - Play.At(g, Hawk)[0];
         Assert.True(Side() < 0f);
         Run(g, "input left stick 1 0", "wait 2", "input left stick 0 0");
         Assert.True(Side() > 1f, "the right pedal turns the nose (the rotor hub ahead of the middle) to the right");
@@ -78,7 +78,7 @@ public class HeliTests
         Run(g, "input left y 1", "wait 0.5");
         Assert.Contains("Out of the pilot seat", g.Do("wait 0.2"));
         g.Do("input left y 0");
-        Assert.Equal(new[] { 0f, 16.6f }, new[] { At(g, Head)[0], At(g, Head)[2] });
+        Assert.Equal(new[] { 0f, 16.6f }, new[] { Play.At(g, Head)[0], Play.At(g, Head)[2] });
         g.Do("pose head -0.7 1.64 19");
         Assert.DoesNotContain("You have the controls", g.Do("wait 2.5"));
         Assert.Contains("You have the controls", g.Do("wait 0.6"));
@@ -91,10 +91,10 @@ public class HeliTests
     {
         using var g = Seated();
         g.Do("wait 4");
-        Assert.InRange(At(g, Head)[1] - 0.88f, 1.23f, 1.36f);
+        Assert.InRange(Play.At(g, Head)[1] - 0.88f, 1.23f, 1.36f);
         g.Do("set " + Menu + "Pilot Eye Height (cm) 150");
         g.Do("wait 4");
-        Assert.InRange(At(g, Head)[1] - 0.88f, 1.45f, 1.55f);
+        Assert.InRange(Play.At(g, Head)[1] - 0.88f, 1.45f, 1.55f);
     }
 
     [Fact]
@@ -103,19 +103,19 @@ public class HeliTests
         using var g = Seated();
         TakeOff(g, 6f);
         Run(g, "input right stick 0 1", "wait 2", "input right stick 0 0", "input left y 1", "wait 0.7", "input left y 0", "frames 2");
-        var offset = At(g, Head).Zip(At(g, Hawk), (a, b) => a - b).ToArray();
-        var from = At(g, Hawk);
+        var offset = Play.At(g, Head).Zip(Play.At(g, Hawk), (a, b) => a - b).ToArray();
+        var from = Play.At(g, Hawk);
         g.Do("wait 2");
-        var now = At(g, Hawk);
+        var now = Play.At(g, Hawk);
         Assert.True(Dist(now, from) > 5f);
-        Assert.True(Dist(At(g, Head), now.Zip(offset, (a, b) => a + b).ToArray()) < 0.2f);
+        Assert.True(Dist(Play.At(g, Head), now.Zip(offset, (a, b) => a + b).ToArray()) < 0.2f);
     }
 
     // Each button of the level Hawk is touched with the right palm 3 cm past it (the hand sits 2 cm right, 2 cm up and
     // 3 cm back of the palm), out of reach of the buttons beside it; then the hand is taken away so it can press again.
     static string Touch(GameHost g, float x)
     {
-        var at = At(g, Hawk);
+        var at = Play.At(g, Hawk);
         var said = g.Do($"pose right {x + 0.02f:0.###} {at[1] + 1.402f:0.###} {at[2] + 5.417f:0.###} 0 0 0") + g.Do("frames 2");
         g.Do($"pose right 0.25 {at[1] + 2.1f:0.###} {at[2] + 5.3f:0.###} 0 0 0");
         g.Do("frames 2");
@@ -130,21 +130,21 @@ public class HeliTests
         using var g = Seated();
         Touch(g, Start);
         Run(g, "input left stick 0 1", "wait 7", "input left stick 0 0", "wait 2");
-        Assert.True(At(g, Hawk)[1] > 8f, "the engine is running");
+        Assert.True(Play.At(g, Hawk)[1] > 8f, "the engine is running");
         Touch(g, HoverButton);
-        float y = At(g, Hawk)[1];
+        float y = Play.At(g, Hawk)[1];
         g.Do("wait 8");
-        Assert.InRange(At(g, Hawk)[1], y - 0.3f, y + 0.3f);
-        Assert.Null(At(g, "Heli_Rope_0"));
+        Assert.InRange(Play.At(g, Hawk)[1], y - 0.3f, y + 0.3f);
+        Assert.Null(Play.At(g, "Heli_Rope_0"));
         Touch(g, Ropes);
-        Assert.NotNull(At(g, "Heli_Rope_0"));
-        Assert.NotNull(At(g, "Heli_Rope_1"));
+        Assert.NotNull(Play.At(g, "Heli_Rope_0"));
+        Assert.NotNull(Play.At(g, "Heli_Rope_1"));
         Touch(g, Ropes);
         g.Do("wait 0.7");
         Touch(g, Ropes);
-        Assert.Null(At(g, "Heli_Rope_0"));
+        Assert.Null(Play.At(g, "Heli_Rope_0"));
         Touch(g, CrashButton);
-        Assert.NotNull(At(g, Hawk + "/Heli_Smoke"));
+        Assert.NotNull(Play.At(g, Hawk + "/Heli_Smoke"));
     }
 
     // With the ropes down from a hovering machine the player steps out of the door, lands and climbs a rope.
@@ -155,10 +155,10 @@ public class HeliTests
         TakeOff(g, 6.5f);
         Run(g, "press " + Menu + "Hover On / Off", "press " + Menu + "Ropes Down / Up", "wait 1",
             "input left y 1", "wait 0.7", "input left y 0", "input left stick 1 0", "wait 1", "input left stick 0 0", "wait 3");
-        Assert.Equal(1.64f, At(g, Head)[1]);
+        Assert.Equal(1.64f, Play.At(g, Head)[1]);
         Run(g, "pose head 2.0 1.64 16.6", "pose right 1.55 1.3 16.57 0 0 0", "wait 0.5", "input right grip 1", "frames 2",
             "input right a 1", "wait 1", "input right a 0", "frames 1");
-        Assert.True(At(g, Head)[1] > 3.5f);
+        Assert.True(Play.At(g, Head)[1] > 3.5f);
     }
 
     // Standing in the cabin at the right door gun's grip, aimed a little down at a body 8 m out.
@@ -179,7 +179,7 @@ public class HeliTests
             Run(g, "press " + Menu + "Spawn Helicopter", "pose head 8 1.64 17", "timeline record", "wait 4", "timeline stop", "timeline play");
             FireDoorGun(g);
             g.Do("wait 3");
-            Assert.True(At(g, "[Timeline] Clone 2/Hips")[1] < 0.5f, "the clone drops in a heap");
+            Assert.True(Play.At(g, "[Timeline] Clone 2/Hips")[1] < 0.5f, "the clone drops in a heap");
         }
     }
 
@@ -204,10 +204,10 @@ public class HeliTests
         Run(g, "press " + Menu + "Spawn Helicopter", "pose head 0 1.64 -20", "press " + Menu + "Spawn Little Bird",
             "press " + Menu + "Get In Pilot Seat", "frames 30", "pose right 0.35 1.1 -5.23 0 0 0", "input right grip 1", "frames 2",
             "input right trigger 1", "wait 5");
-        Assert.NotNull(At(g, Hawk));
+        Assert.NotNull(Play.At(g, Hawk));
         g.Do("wait 7");
-        Assert.Null(At(g, Hawk));
-        Assert.Equal(new[] { 0f, 1.5f, 14f }, At(g, "AC130_Explosion"));
+        Assert.Null(Play.At(g, Hawk));
+        Assert.Equal(new[] { 0f, 1.5f, 14f }, Play.At(g, "AC130_Explosion"));
     }
 
     [Fact]
@@ -217,11 +217,11 @@ public class HeliTests
         TakeOff(g);
         g.Do("press " + Menu + "Crash It (spawner only)");
         g.Do("frames 2");
-        Assert.NotNull(At(g, Hawk + "/Heli_Smoke"));
+        Assert.NotNull(Play.At(g, Hawk + "/Heli_Smoke"));
         Assert.Contains("alert.wav from " + Hawk, g.Do("sounds"));
         g.Do("wait 4");
-        Assert.Null(At(g, Hawk));
-        Assert.Equal(0f, At(g, "AC130_Explosion")[0]);
+        Assert.Null(Play.At(g, Hawk));
+        Assert.Equal(0f, Play.At(g, "AC130_Explosion")[0]);
     }
 
     [Fact]
@@ -231,10 +231,10 @@ public class HeliTests
         g.Do("wait 9");
         g.Do("press " + Menu + "Despawn Helicopter");
         g.Do("frames 2");
-        Assert.Null(At(g, Hawk));
+        Assert.Null(Play.At(g, Hawk));
         Assert.Contains("No helicopter to despawn", g.Do("press " + Menu + "Despawn Helicopter"));
         Run(g, "input left stick 0 1", "wait 0.5");
-        Assert.True(At(g, Head)[2] > 19.5f, "out of the seat you walk again");
+        Assert.True(Play.At(g, Head)[2] > 19.5f, "out of the seat you walk again");
     }
 
     [Fact]
@@ -243,7 +243,7 @@ public class HeliTests
         using var g = Play.Start();
         Assert.Contains("No helicopter - spawn one first", g.Do("press " + Menu + "Teleport Into Helicopter"));
         Run(g, "press " + Menu + "Spawn Helicopter", "press " + Menu + "Teleport Into Helicopter", "frames 1");
-        var head = At(g, Head);
+        var head = Play.At(g, Head);
         Assert.Equal(new[] { 0f, 16.6f }, new[] { head[0], head[2] });
         Assert.InRange(head[1], 2.6f, 2.8f);
     }
@@ -253,10 +253,10 @@ public class HeliTests
     {
         using var g = Play.Start();
         Assert.Contains("Stinger", g.Do("set " + Menu + "Equip Stinger (Lock-On) true"));
-        Assert.NotNull(At(g, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
+        Assert.NotNull(Play.At(g, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
         g.Do("set " + Menu + "Equip Stinger (Lock-On) false");
         g.Do("frames 1");
-        Assert.Null(At(g, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
+        Assert.Null(Play.At(g, "[RigManager (Blank)]/ControllerRig/RightController/AC130_RpgLauncher"));
     }
 
     [Fact]
@@ -281,9 +281,9 @@ public class HeliTests
             using var g = Play.Start();
             Run(g, "set " + Menu + "Head Steering " + headSteering, "press " + Menu + "Spawn Helicopter", "press " + Menu + "Get In Pilot Seat", "frames 10");
             TakeOff(g);
-            var head = At(g, Head);
+            var head = Play.At(g, Head);
             Run(g, $"pose head {head[0]:0.###} {head[1]:0.###} {head[2]:0.###} 25 0 0", "wait 3");
-            return At(g, Hawk)[2];
+            return Play.At(g, Hawk)[2];
         }
         Assert.True(Forward(true) > 20f);
         Assert.InRange(Forward(false), 13.5f, 14.5f);
@@ -294,9 +294,9 @@ public class HeliTests
     {
         using var g = Seated();
         g.Do("level");
-        Assert.Null(At(g, Hawk));
+        Assert.Null(Play.At(g, Hawk));
         Run(g, "wait 9", "input left stick 0 1", "wait 0.5");
-        Assert.True(At(g, Head)[2] > 1f);
+        Assert.True(Play.At(g, Head)[2] > 1f);
     }
 
     const string Remote = "Heli_Remote_0_1";
@@ -314,25 +314,25 @@ public class HeliTests
             Play.Both(host, joiner, 650);
             host.Do("input left stick 0 0");
             Play.Both(host, joiner, 60);
-            Assert.True(Dist(At(host, Hawk), At(joiner, Remote)) < 0.3f);
-            Assert.True(At(joiner, Remote)[1] > 8f);
+            Assert.True(Dist(Play.At(host, Hawk), Play.At(joiner, Remote)) < 0.3f);
+            Assert.True(Play.At(joiner, Remote)[1] > 8f);
             joiner.Do("press " + Menu + "Ropes Down / Up");
             Run(host, "input left y 1");
             Play.Both(host, joiner, 70);
             Run(host, "input left y 0");
-            Assert.NotNull(At(host, "Heli_Rope_0"));
-            Assert.NotNull(At(joiner, "Heli_Rope_0"));
+            Assert.NotNull(Play.At(host, "Heli_Rope_0"));
+            Assert.NotNull(Play.At(joiner, "Heli_Rope_0"));
             Run(joiner, "press " + Menu + "Teleport Into Helicopter", "press " + Menu + "Get In Pilot Seat", "input right stick 0 1");
             Play.Both(host, joiner, 180);
             joiner.Do("input right stick 0 0");
             Play.Both(host, joiner, 30);
-            Assert.True(At(host, Hawk)[2] > 18f, "the other player flies it");
-            Assert.True(Dist(At(host, Hawk), At(joiner, Remote)) < 1f);
-            Assert.True(At(host, Head)[2] > 18f, "the spawner rides along in the cabin");
+            Assert.True(Play.At(host, Hawk)[2] > 18f, "the other player flies it");
+            Assert.True(Dist(Play.At(host, Hawk), Play.At(joiner, Remote)) < 1f);
+            Assert.True(Play.At(host, Head)[2] > 18f, "the spawner rides along in the cabin");
             Assert.Contains("belongs to another player", joiner.Do("press " + Menu + "Despawn Helicopter"));
             host.Do("press " + Menu + "Despawn Helicopter");
             Play.Both(host, joiner, 3);
-            Assert.Null(At(joiner, Remote));
+            Assert.Null(Play.At(joiner, Remote));
         }
     }
 
@@ -355,9 +355,9 @@ public class HeliTests
                 Play.Both(host, joiner, 1);
             }
             Play.Both(host, joiner, 5);
-            Assert.Null(At(host, Hawk));
-            Assert.Null(At(joiner, Remote));
-            Assert.Equal(At(host, "AC130_Explosion"), At(joiner, "AC130_Explosion"));
+            Assert.Null(Play.At(host, Hawk));
+            Assert.Null(Play.At(joiner, Remote));
+            Assert.Equal(Play.At(host, "AC130_Explosion"), Play.At(joiner, "AC130_Explosion"));
         }
     }
 
@@ -370,14 +370,14 @@ public class HeliTests
         Run(g, "timeline record", "press " + Menu + "Spawn Helicopter", "press " + Menu + "Get In Pilot Seat", "frames 10");
         TakeOff(g);
         Run(g, "timeline stop", "timeline play", "wait 6");
-        var ghost = At(g, "Heli_Replay_255_1");
-        float live = At(g, Hawk)[1];
+        var ghost = Play.At(g, "Heli_Replay_255_1");
+        float live = Play.At(g, Hawk)[1];
         Assert.InRange(ghost[1], 1f, live - 5f);
         Run(g, "input left y 1", "wait 0.7", "input left y 0");
-        Assert.Null(At(g, "Heli_Replay_255_1"));
-        Assert.InRange(At(g, Hawk)[1], ghost[1], live - 3f);
+        Assert.Null(Play.At(g, "Heli_Replay_255_1"));
+        Assert.InRange(Play.At(g, Hawk)[1], ghost[1], live - 3f);
         g.Do("wait 1");
-        Assert.Null(At(g, Hawk));
+        Assert.Null(Play.At(g, Hawk));
     }
 
     [Fact]
@@ -385,14 +385,14 @@ public class HeliTests
     {
         using var g = Play.Start();
         Run(g, "timeline record", "press " + Menu + "Spawn Helicopter", "wait 1", "press " + Menu + "Crash It (spawner only)", "frames 2");
-        Assert.NotNull(At(g, "AC130_Explosion"));
+        Assert.NotNull(Play.At(g, "AC130_Explosion"));
         Run(g, "wait 1", "timeline stop", "wait 3");
-        Assert.Null(At(g, "AC130_Explosion"));
+        Assert.Null(Play.At(g, "AC130_Explosion"));
         Run(g, "timeline play", "wait 0.5");
-        Assert.NotNull(At(g, "Heli_Replay_255_1"));
-        Assert.Null(At(g, "AC130_Explosion"));
+        Assert.NotNull(Play.At(g, "Heli_Replay_255_1"));
+        Assert.Null(Play.At(g, "AC130_Explosion"));
         g.Do("wait 0.6");
-        Assert.Equal(new[] { 0f, 1.5f, 14f }, At(g, "AC130_Explosion"));
+        Assert.Equal(new[] { 0f, 1.5f, 14f }, Play.At(g, "AC130_Explosion"));
     }
 
     // Coming down at the collective's half (4.5 m/s) is a landing; falling with the engine off is a crash.
@@ -404,8 +404,8 @@ public class HeliTests
             using var g = Seated();
             TakeOff(g);
             Run(g, down, "wait 5");
-            Assert.Equal(crash, At(g, Hawk) == null);
-            Assert.Equal(crash, At(g, "AC130_Explosion") != null);
+            Assert.Equal(crash, Play.At(g, Hawk) == null);
+            Assert.Equal(crash, Play.At(g, "AC130_Explosion") != null);
         }
     }
 
@@ -415,9 +415,9 @@ public class HeliTests
     {
         using var g = Play.Start();
         Run(g, "press " + Menu + "Spawn Helicopter", "block 5 3.6 15.6 1 1 1", "press " + Menu + "Start / Stop Engine", "wait 2");
-        Assert.NotNull(At(g, Hawk));
+        Assert.NotNull(Play.At(g, Hawk));
         g.Do("wait 1");
-        Assert.Null(At(g, Hawk));
+        Assert.Null(Play.At(g, Hawk));
     }
 
     // Without the game's control batons the right hand takes the cockpit stick by its grip (1.14 m up, 5.57 m forward,
@@ -428,9 +428,9 @@ public class HeliTests
         using var g = Seated();
         TakeOff(g);
         g.Do("wait 1");
-        var at = At(g, Hawk);
+        var at = Play.At(g, Hawk);
         Run(g, $"pose right -0.66 {at[1] + 1.16f:0.###} {at[2] + 5.54f:0.###} 0 0 0", "input right grip 1", "frames 3",
             $"pose right -0.66 {at[1] + 1.16f:0.###} {at[2] + 5.68f:0.###} 0 0 0", "wait 3");
-        Assert.True(At(g, Hawk)[2] > at[2] + 5f);
+        Assert.True(Play.At(g, Hawk)[2] > at[2] + 5f);
     }
 }

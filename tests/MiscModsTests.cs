@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Host;
@@ -97,13 +96,6 @@ public class MiscModsTests
         Assert.Contains("Test flyby couldn't start (is Bullet Flyby enabled?)", game.Do("press IxvaVel/Bullet Flyby/Test Flyby (AC-130)"));
     }
 
-    static float[] At(GameHost game, string filter)
-    {
-        var m = Regex.Match(game.Do("scene " + filter), @"@ \((\S+), (\S+), (\S+)\)");
-        Assert.True(m.Success, filter + " is not in the scene");
-        return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
-    }
-
     // Crouch Pose: crouching with the right stick takes a knee through the hook on the leg solver: the right foot
     // back on its toes, the left planted in front.
     [Fact]
@@ -115,8 +107,8 @@ public class MiscModsTests
         game.Do("input right stick 0 -1");
         game.Do("frames 90");
         Assert.Contains("Leg info: Crouch 100 %, kneel 100 %, speed 0.0 m/s. Rigs: RemapRig", game.Do("press IxvaVel/Crouch Pose/Show Leg Info"));
-        var back = At(game, "RemapRig/FootRt");
-        var front = At(game, "RemapRig/FootLf");
+        var back = Play.At(game, "RemapRig/FootRt");
+        var front = Play.At(game, "RemapRig/FootLf");
         Assert.True(back[2] < -0.15f && back[1] > 0.15f);
         Assert.True(front[2] > 0.15f);
     }
@@ -130,14 +122,14 @@ public class MiscModsTests
         game.Do("wait 12");
         game.Do("input right stick 0 -1");
         game.Do("frames 90");
-        Assert.True(At(game, "RemapRig/FootLf")[2] < -0.15f);
+        Assert.True(Play.At(game, "RemapRig/FootLf")[2] < -0.15f);
         game.Do("input left stick 0 0.5");
         game.Do("frames 60");
         Assert.Contains("kneel 0 %", game.Do("press IxvaVel/Crouch Pose/Show Leg Info"));
         game.Do("input left stick 0 0");
         game.Do("set IxvaVel/Crouch Pose/Enabled false");
         game.Do("frames 90");
-        Assert.True(System.Math.Abs(At(game, "RemapRig/FootLf")[1] - 0.08f) < 0.01f);
+        Assert.True(System.Math.Abs(Play.At(game, "RemapRig/FootLf")[1] - 0.08f) < 0.01f);
     }
 
     static int Count(string scene, string path) => scene.Split('\n').Count(l => l.StartsWith("[Scene] " + path + " @"));

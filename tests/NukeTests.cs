@@ -1,6 +1,4 @@
-using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Host;
 using Xunit;
 
@@ -33,14 +31,6 @@ public class NukeTests
         return seen;
     }
 
-    // The world position of the first object whose path holds the filter.
-    static float[] At(GameHost game, string filter)
-    {
-        var m = Regex.Match(game.Do("scene " + filter), @"@ \((\S+), (\S+), (\S+)\)");
-        Assert.True(m.Success, filter + " is not in the scene");
-        return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
-    }
-
     static GameHost NoRescue(params string[] flags)
     {
         var game = Play.Start(flags);
@@ -61,8 +51,8 @@ public class NukeTests
         game.Do("prop 30 1 0");
         Assert.Contains("Phone in your left hand. Press Y to launch", game.Do("press " + Page + "Get Phone"));
         game.Do("frames 2");
-        var phone = At(game, "Nuke_Phone");
-        var palm = At(game, "Hand (left)/PalmPosition");
+        var phone = Play.At(game, "Nuke_Phone");
+        var palm = Play.At(game, "Hand (left)/PalmPosition");
         Assert.True(System.Math.Abs(phone[0] - palm[0]) + System.Math.Abs(phone[2] - palm[2]) < 0.1f);
         PressY(game);
         game.Do("frames 5");
@@ -70,9 +60,9 @@ public class NukeTests
         WaitFor(game, "Nuke inbound - impact in 15 s", 10);
         Assert.DoesNotContain("Nuke_Phone", game.Do("scene Nuke_Phone"));
         game.Do("wait 11");
-        var high = At(game, "Nuke_Bomb")[1];
+        var high = Play.At(game, "Nuke_Bomb")[1];
         game.Do("wait 1");
-        Assert.InRange(At(game, "Nuke_Bomb")[1], 1f, high - 1f);
+        Assert.InRange(Play.At(game, "Nuke_Bomb")[1], 1f, high - 1f);
         WaitFor(game, "Misc Explosive Devices not found", 5);
         game.Do("frames 5");
         Assert.Contains("Nuke_Blast", game.Do("scene Nuke_Blast"));
@@ -82,10 +72,10 @@ public class NukeTests
         Assert.Contains("player health 0/100", health);
         Assert.Contains("NPC (Host) @ (5.00, 0.00, 5.00) hp 0", health);
         Assert.Contains("NPC (Host) @ (400.00, 0.00, 0.00) hp 100", health);
-        Assert.True(At(game, "Prop")[0] > 31f);
+        Assert.True(Play.At(game, "Prop")[0] > 31f);
         game.Do("wait 3");
-        Assert.True(At(game, "Nuke_Blast/Nuke_Light")[1] > 30f);
-        Assert.True(At(game, "Nuke_Blast/Nuke_Shockwave")[1] < 2f);
+        Assert.True(Play.At(game, "Nuke_Blast/Nuke_Light")[1] > 30f);
+        Assert.True(Play.At(game, "Nuke_Blast/Nuke_Shockwave")[1] < 2f);
     }
 
     // The blast also throws a Timeline clone, downs a helicopter (it crashes on the spot) and your own AC-130 (launched
@@ -102,12 +92,12 @@ public class NukeTests
         game.Do("press IxvaVel/Helicopter/Spawn Helicopter");
         game.Do("press IxvaVel/AC-130/Spawn AC-130");
         game.Do("frames 10");
-        var clone = At(game, "Clone 1/Hips/Spine/Chest");
+        var clone = Play.At(game, "Clone 1/Hips/Spine/Chest");
         Assert.Contains("Heli_Local_0_1/Hull", game.Do("scene Heli_Local_0_1/Hull"));
         Launch(game);
         WaitFor(game, "Misc Explosive Devices not found", 25);
         game.Do("wait 1");
-        Assert.True(Vector(At(game, "Clone 1/Hips/Spine/Chest"), clone) > 5f);
+        Assert.True(Vector(Play.At(game, "Clone 1/Hips/Spine/Chest"), clone) > 5f);
         Assert.DoesNotContain("Heli_Local", game.Do("scene Heli_Local_0_1/Hull"));
         Assert.Contains("AC130_Smoke", game.Do("scene AC130_Smoke"));
     }
@@ -152,7 +142,7 @@ public class NukeTests
         game.Do("frames 2");
         Assert.Contains("AC-130 (Replay 253)", game.Do("scene C130_Body"));
         Assert.Contains("Nuke_ExfilRope", game.Do("scene Nuke_ExfilRope"));
-        var clip = At(game, "Nuke_ExtractionAnchor/Nuke_Carabiner");
+        var clip = Play.At(game, "Nuke_ExtractionAnchor/Nuke_Carabiner");
         game.Do($"pose right {clip[0] + 0.02f} {clip[1] + 0.02f} {clip[2] - 0.03f}");
         game.Do("input right grip 1");
         game.Do("frames 3");
@@ -161,7 +151,7 @@ public class NukeTests
         Assert.Contains("Clipped on - the plane will take you out", game.Do("input right grip 0") + game.Do("frames 3"));
         WaitFor(game, "Hooked - hang on!", 15);
         game.Do("wait 2");
-        Assert.True(At(game, "PhysicsRig/Head")[1] > 10f);
+        Assert.True(Play.At(game, "PhysicsRig/Head")[1] > 10f);
         WaitFor(game, "Misc Explosive Devices not found", 10);
         game.Do("frames 2");
         Assert.Contains("player health 100/100", game.Do("health"));

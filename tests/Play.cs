@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Host;
 
@@ -27,5 +29,14 @@ static class Play
     internal static void Both(GameHost a, GameHost b, int frames)
     {
         for (int i = 0; i < frames; i++) { a.Do("frames 1"); b.Do("frames 1"); }
+    }
+
+    /// <summary>Where the scene lists the first (or last) object whose path ends with the name; null when none is.</summary>
+    internal static float[] At(GameHost game, string name, bool last = false)
+    {
+        var all = Regex.Matches(game.Do("scene " + name), Regex.Escape(name) + @" @ \((\S+), (\S+), (\S+)\)");
+        if (all.Count == 0) return null;
+        var m = all[last ? all.Count - 1 : 0];
+        return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
     }
 }

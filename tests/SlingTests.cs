@@ -17,12 +17,6 @@ public class SlingTests
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-    static float[] At(GameHost game, string name)
-    {
-        var m = Regex.Match(game.Do("scene " + name), Regex.Escape(name) + @" @ \((\S+), (\S+), (\S+)\)");
-        return m.Success ? new[] { F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value) } : null;
-    }
-
     // min x y z, max x y z of what is drawn under that name.
     static float[] Bounds(GameHost game, string name)
     {
@@ -48,7 +42,7 @@ public class SlingTests
         using var game = Slung();
         var strap = Bounds(game, "Sling_Strap");
         Assert.True(strap[5] > 0.45f && strap[4] > 1.38f && strap[4] < 1.45f, "from the front clip up to the shoulder");
-        Assert.Equal(new[] { 0.23f, 1.13f, 0.46f }, At(game, "Sling_Hardware/FrontLoop"));
+        Assert.Equal(new[] { 0.23f, 1.13f, 0.46f }, Play.At(game, "Sling_Hardware/FrontLoop"));
         Run(game, "set " + Sling + "Side (L/R) Left", "wait 1");
         Assert.True(Bounds(game, "Sling_Strap")[0] > strap[0] + 0.1f, "worn from the other shoulder");
         Run(game, "set " + Sling + "Enabled false");
@@ -70,14 +64,14 @@ public class SlingTests
     {
         using var game = Slung();
         Run(game, "pose left 0.21 1.15 0.37", "grab left", "frames 3");
-        Assert.Equal(0.42f, At(game, "FrontLoop")[2]);
+        Assert.Equal(0.42f, Play.At(game, "FrontLoop")[2]);
         Run(game, "pose left 0.21 1.15 0.43", "frames 3");
-        Assert.Equal(0.48f, At(game, "FrontLoop")[2]);
+        Assert.Equal(0.48f, Play.At(game, "FrontLoop")[2]);
         Assert.Contains("[Notification] Sling: Front clip locked", Run(game, "input left a 1", "frames 2", "input left a 0"));
         Run(game, "pose left 0.21 1.15 0.37", "frames 3");
-        Assert.Equal(0.48f, At(game, "FrontLoop")[2]);
+        Assert.Equal(0.48f, Play.At(game, "FrontLoop")[2]);
         Run(game, "press " + Sling + "Unlock Front Clip", "frames 3");
-        Assert.Equal(0.42f, At(game, "FrontLoop")[2]);
+        Assert.Equal(0.42f, Play.At(game, "FrontLoop")[2]);
     }
 
     [Fact]
@@ -95,13 +89,13 @@ public class SlingTests
         using (var game = Slung())
         {
             Run(game, "drop right", "wait 3");
-            var gun = At(game, "Pistol");
+            var gun = Play.At(game, "Pistol");
             Assert.True(gun[1] > 0.6f && gun[1] < 1.4f, "hanging from the shoulder");
             Assert.NotNull(Bounds(game, "Sling_Strap"));
         }
         using var loose = Slung();
         Run(loose, "set " + Sling + "Gun Hangs On Sling false", "drop right", "wait 3");
-        Assert.True(At(loose, "Pistol")[1] < -5f, "the gun fell");
+        Assert.True(Play.At(loose, "Pistol")[1] < -5f, "the gun fell");
         Assert.Null(Bounds(loose, "Sling_Strap"));
     }
 
@@ -117,14 +111,14 @@ public class SlingTests
             Run(game, "pose left -0.2 1.15 0.34 0 90 0", "frames 2", "input left trigger 1", "frames 2", "input left trigger 0", "frames 2");
             var saved = Run(game, "pose left -0.2 1.15 0.44 0 90 0", "frames 2", "input left trigger 1", "frames 2", "input left trigger 0", "frames 2");
             Assert.Contains("Clip points saved for Pistol", saved);
-            Assert.Equal(new[] { 0.22f, 1.15f, 0.44f }, At(game, "FrontLoop"));
-            Assert.Equal(new[] { 0.22f, 1.15f, 0.34f }, At(game, "RearLoop"));
+            Assert.Equal(new[] { 0.22f, 1.15f, 0.44f }, Play.At(game, "FrontLoop"));
+            Assert.Equal(new[] { 0.22f, 1.15f, 0.34f }, Play.At(game, "RearLoop"));
         }
         using var again = Slung("--game", dir);
-        Assert.Equal(new[] { 0.22f, 1.15f, 0.44f }, At(again, "FrontLoop"));
+        Assert.Equal(new[] { 0.22f, 1.15f, 0.44f }, Play.At(again, "FrontLoop"));
         Assert.Contains("back to automatic for Pistol", again.Do("press " + Sling + "Reset Clip Points"));
         Run(again, "frames 2");
-        Assert.Equal(new[] { 0.23f, 1.13f, 0.46f }, At(again, "FrontLoop"));
+        Assert.Equal(new[] { 0.23f, 1.13f, 0.46f }, Play.At(again, "FrontLoop"));
         Assert.Contains("uses the automatic clip points already", again.Do("press " + Sling + "Reset Clip Points"));
     }
 
@@ -179,7 +173,7 @@ public class SlingTests
         Assert.True(Bounds(game, "Timeline_SlingStrap")[4] > 1.38f, "replayed from the gun up to the shoulder");
         var dropped = Run(game, "pose right 0 1.7 1.2 0 180 0", "frames 2", "fire right", "wait 1");
         Assert.Contains("Pistol [Timeline] was dropped by a dead clone; its sling hangs from it now", dropped);
-        var gun = At(game, "Pistol [Timeline]");
+        var gun = Play.At(game, "Pistol [Timeline]");
         var strap = Bounds(game, "Timeline_SlingStrap");
         Assert.True(gun[1] < 0f && strap[4] < gun[1] + 0.6f, "the strap went down with the dropped gun");
     }
