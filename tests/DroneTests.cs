@@ -12,7 +12,7 @@ public class DroneTests
     const string Cam = "/FpvCameraPivot/FPV_Camera";
     const string Head = "[RigManager (Blank)]/ControllerRig/Headset";
 
-    internal static string Eyes(string look) => Regex.Match(look, @"eyes: (.*)").Groups[1].Value;
+    internal static string Eyes(string look) => Regex.Match(look, @"view: (.+?) @").Groups[1].Value;
 
     // The panel rows of a banner: a full-width dark band with letters of the colour in it.
     static string[] Band(string look, char colour) =>
@@ -43,7 +43,7 @@ public class DroneTests
         g.Do("wait 12");
         g.Do("press " + Menu + "Spawn FPV Drone");
         g.Do("frames 1");
-        var look = g.Do("look");
+        var look = g.Do("view");
         Assert.Equal(new[] { 0f, 1.24f, 1.54f }, Play.At(g, "FPV_Drone"));
         Assert.Equal("FPV_Drone" + Cam, Eyes(look));
         Assert.NotEmpty(Band(look, 'G'));
@@ -53,7 +53,7 @@ public class DroneTests
         g.Do("frames 90");
         Assert.Equal(feet, Play.At(g, Head));
         Assert.True(Play.At(g, "FPV_Drone")[1] > 3f);
-        Assert.Empty(Band(g.Do("look"), 'G'));
+        Assert.Empty(Band(g.Do("view"), 'G'));
     
     }
 
@@ -66,7 +66,7 @@ public class DroneTests
         g.Do("frames 1");
         Assert.Null(Play.At(g, "FPV_Drone"));
         Assert.Equal(new[] { 0f, 1.24f, 1.54f }, Play.At(g, "FPV_WarDrone"));
-        Assert.Equal("FPV_WarDrone" + Cam, Eyes(g.Do("look")));
+        Assert.Equal("FPV_WarDrone" + Cam, Eyes(g.Do("view")));
     }
 
     [Fact]
@@ -77,7 +77,7 @@ public class DroneTests
         Assert.Equal(new[] { 0f, 3.14f, 5.70f }, Play.At(g, "FPV_KamikazeWing"));
         g.Do("frames 90");
         Assert.True(Play.At(g, "FPV_KamikazeWing")[2] > 20f);
-        Assert.Equal("FPV_KamikazeWing" + Cam, Eyes(g.Do("look")));
+        Assert.Equal("FPV_KamikazeWing" + Cam, Eyes(g.Do("view")));
     }
 
     [Fact]
@@ -90,7 +90,7 @@ public class DroneTests
         var boom = Play.At(g, "FPV_Explosion");
         Assert.InRange(boom[2], 70f, 80f);
         Assert.InRange(boom[1], 0f, 1.5f);
-        TitleOf("TARGET HIT".Length, g.Do("look"));
+        TitleOf("TARGET HIT".Length, g.Do("view"));
     }
 
     [Fact]
@@ -102,10 +102,10 @@ public class DroneTests
         g.Do("frames 60");
         g.Do("input left trigger 1");
         g.Do("frames 160");
-        Assert.Equal(Head, Eyes(g.Do("look")));
+        Assert.Equal(Head, Eyes(g.Do("view")));
         g.Do("press " + Menu + "Reconnect");
         g.Do("frames 1");
-        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("view")));
     }
 
     [Fact]
@@ -115,9 +115,9 @@ public class DroneTests
         g.Do("press " + Menu + "Despawn Drone");
         g.Do("frames 2");
         Assert.Null(Play.At(g, "FPV_Drone"));
-        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        TitleOf("DISCONNECTED".Length, g.Do("view"));
         g.Do("frames 150");
-        Assert.Equal(Head, Eyes(g.Do("look")));
+        Assert.Equal(Head, Eyes(g.Do("view")));
     }
 
     [Fact]
@@ -202,7 +202,7 @@ public class DroneTests
         Press(g, "left y");
         Assert.Contains("Mode = \"Travel\"", Prefs(g));
         Press(g, "left trigger");
-        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        TitleOf("DISCONNECTED".Length, g.Do("view"));
         g.Do("frames 150");
         Assert.NotNull(Play.At(g, "FPV_Drone"));
         g.Do("press " + Menu + "Reconnect");
@@ -216,20 +216,20 @@ public class DroneTests
     public void GogglesRedrawTheOsdThenShowWhyTheVideoWentAndGiveTheViewBack()
     {
         using var g = Linked(Menu + "Spawn FPV Drone");
-        var still = g.Do("look");
+        var still = g.Do("view");
         g.Do("input left stick 0 1");
         g.Do("frames 20");
-        Assert.NotEqual(still, g.Do("look"));
+        Assert.NotEqual(still, g.Do("view"));
         Press(g, "right trigger");
-        TitleOf("SIGNAL LOST".Length, g.Do("look"));
+        TitleOf("SIGNAL LOST".Length, g.Do("view"));
         g.Do("frames 130");
-        Assert.Equal("FPV_Holder/FPV_Camera", Eyes(g.Do("look")));
+        Assert.Equal("FPV_Holder/FPV_Camera", Eyes(g.Do("view")));
         g.Do("frames 20");
-        Assert.Equal(Head, Eyes(g.Do("look")));
+        Assert.Equal(Head, Eyes(g.Do("view")));
         g.Do("press " + Menu + "Spawn War Drone");
         g.Do("frames 60");
         Press(g, "right trigger");
-        TitleOf("TARGET HIT".Length, g.Do("look"));
+        TitleOf("TARGET HIT".Length, g.Do("view"));
     }
 
     [Fact]
@@ -419,7 +419,7 @@ public class DroneTests
         g.Do("frames 3");
         Assert.Null(Play.At(g, "FPV_Drone"));
         Assert.True(Play.At(g, "FPV_Explosion")[2] < 0f);
-        TitleOf("SIGNAL LOST".Length, g.Do("look"));
+        TitleOf("SIGNAL LOST".Length, g.Do("view"));
     }
 
     // Within half a second of arming, or with the motors cut, a knock is not a crash.
@@ -453,9 +453,9 @@ public class DroneTests
         g.Do("input left grip 1");
         g.Do("input right grip 1");
         g.Do("frames 80");
-        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("view")));
         g.Do("frames 20");
-        TitleOf("DISCONNECTED".Length, g.Do("look"));
+        TitleOf("DISCONNECTED".Length, g.Do("view"));
         Assert.NotNull(Play.At(g, "FPV_Drone"));
     }
 
@@ -469,7 +469,7 @@ public class DroneTests
         Press(g, "left y");
         Assert.DoesNotContain("Mode = \"Acro\"", Prefs(g));
         Press(g, "left trigger");
-        TitleOf("RELEASED".Length, g.Do("look"));
+        TitleOf("RELEASED".Length, g.Do("view"));
         float y = Play.At(g, "FPV_MiniMissile")[1];
         g.Do("frames 30");
         Assert.True(Play.At(g, "FPV_MiniMissile")[1] < y - 10f);
@@ -483,13 +483,13 @@ public class DroneTests
         using var g = Linked(Menu + "Spawn FPV Drone");
         g.Do("level");
         Assert.Null(Play.At(g, "FPV_Drone"));
-        Assert.Equal(Head, Eyes(g.Do("look")));
+        Assert.Equal(Head, Eyes(g.Do("view")));
         g.Do("wait 12");
         g.Do("press " + Menu + "Spawn FPV Drone");
         g.Do("frames 60");
         g.Do("input left stick 0 1");
         g.Do("frames 30");
-        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("look")));
+        Assert.Equal("FPV_Drone" + Cam, Eyes(g.Do("view")));
         Assert.Equal(0f, Play.At(g, Head)[2]);
     }
 }

@@ -188,12 +188,12 @@ public class HeliTests
     {
         using var g = Seated("Spawn Little Bird");
         Run(g, "npc 1.3 0 40", "pose right 0.35 1.1 14.77 0 0 0", "input right grip 1", "frames 2");
-        Assert.Contains("panel IxvaVel_GunHud", g.Do("look"));
+        Assert.Contains("screen: IxvaVel_GunHud", g.Do("view"));
         g.Do("input right trigger 1");
         Assert.Contains("Little Bird miniguns firing", g.Do("wait 0.5"));
         Assert.Contains("hp 0", g.Do("health"));
         Run(g, "input right trigger 0", "input right grip 0", "frames 2");
-        Assert.DoesNotContain("IxvaVel_GunHud", g.Do("look"));
+        Assert.DoesNotContain("IxvaVel_GunHud", g.Do("view"));
     }
 
     // The Little Bird faces the Hawk 20 m ahead; its rounds strike the Hawk's cabin floor.
