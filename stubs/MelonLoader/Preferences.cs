@@ -103,7 +103,7 @@ namespace MelonLoader
                 try
                 {
                     object v = typeof(T) == typeof(string)
-                        ? value.Trim('"').Replace("\\\"", "\"").Replace("\\\\", "\\")
+                        ? System.Text.RegularExpressions.Regex.Replace(value.Substring(1, value.Length - 2), @"\\(.)", "$1")
                         : Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
                     Value = (T)v;
                 }
