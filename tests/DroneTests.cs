@@ -422,6 +422,50 @@ public class DroneTests
         TitleOf("SIGNAL LOST".Length, g.Do("view"));
     }
 
+    // An armed quad stops against the floor or a block, and its own check takes that as a crash: the war drone goes off
+    // where it struck with a hit, the FPV drone loses its video. Hovering just above the floor is no crash.
+    [Fact]
+    public void AnArmedQuadFlownIntoTheFloorOrABlockCrashes()
+    {
+        using var g = Linked(Menu + "Spawn FPV Drone");
+        g.Do("input left stick 0 -1");
+        g.Do("frames 27");
+        g.Do("input left stick 0 0");
+        g.Do("frames 180");
+        Assert.InRange(Play.At(g, "FPV_Drone")[1], 0.05f, 0.2f);
+        Assert.Null(Play.At(g, "FPV_Explosion"));
+        g.Do("press " + Menu + "Spawn War Drone");
+        g.Do("frames 60");
+        g.Do("input left stick 0 -1");
+        g.Do("frames 60");
+        Assert.Null(Play.At(g, "FPV_WarDrone"));
+        Assert.InRange(Play.At(g, "FPV_Explosion")[1], 0f, 0.2f);
+        TitleOf("TARGET HIT".Length, g.Do("view"));
+        g.Do("input left stick 0 0");
+        g.Do("block 0 2 10 4 4 1");
+        g.Do("set " + Menu + "Flight Mode Travel");
+        g.Do("press " + Menu + "Spawn FPV Drone");
+        g.Do("frames 60");
+        g.Do("input right stick 0 1");
+        g.Do("frames 90");
+        Assert.Null(Play.At(g, "FPV_Drone"));
+        Assert.InRange(Play.At(g, "FPV_Explosion", last: true)[2], 9f, 9.5f);
+        TitleOf("SIGNAL LOST".Length, g.Do("view"));
+    }
+
+    // The wing stops against a block in its path: a crash, and it goes off there with a hit.
+    [Fact]
+    public void TheKamikazeWingFlownIntoABlockCrashes()
+    {
+        using var g = Play.Start();
+        g.Do("block 0 10 40 20 20 2");
+        g.Do("press " + Menu + "Spawn Kamikaze Wing");
+        g.Do("frames 120");
+        Assert.Null(Play.At(g, "FPV_KamikazeWing"));
+        Assert.InRange(Play.At(g, "FPV_Explosion")[2], 35f, 39f);
+        TitleOf("TARGET HIT".Length, g.Do("view"));
+    }
+
     // Within half a second of arming, or with the motors cut, a knock is not a crash.
     [Fact]
     public void AKnockJustAfterArmingOrWithTheMotorsOffIsNoCrash()

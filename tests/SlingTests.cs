@@ -95,7 +95,8 @@ public class SlingTests
         }
         using var loose = Slung();
         Run(loose, "set " + Sling + "Gun Hangs On Sling false", "drop right", "wait 3");
-        Assert.True(Play.At(loose, "Pistol")[1] < -5f, "the gun fell");
+        Assert.True(Play.At(loose, "Pistol")[1] < 0.3f, "the gun fell to the floor");
+        Run(loose, "input left stick 0 1", "wait 3");
         Assert.Null(Bounds(loose, "Sling_Strap"));
     }
 
@@ -175,6 +176,6 @@ public class SlingTests
         Assert.Contains("Pistol [Timeline] was dropped by a dead clone; its sling hangs from it now", dropped);
         var gun = Play.At(game, "Pistol [Timeline]");
         var strap = Bounds(game, "Timeline_SlingStrap");
-        Assert.True(gun[1] < 0f && strap[4] < gun[1] + 0.6f, "the strap went down with the dropped gun");
+        Assert.True(gun[1] < 0.3f && strap[4] < gun[1] + 0.6f, "the strap went down with the dropped gun");
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine (engine): colliders, rigidbodies and scene queries. Bodies integrate velocity and
-// gravity each fixed step; rays and boxes are tested against box, sphere and capsule shapes. There is no solver:
-// colliders that come to overlap only report it (OnCollisionEnter), kinematic bodies included, as the host moves
-// held things and the rig kinematically where the game has them dynamic.
+// gravity each fixed step; rays and boxes are tested against box, sphere and capsule shapes. The only solving: a
+// body stops against a solid collider that has no body (the level's floor, blocks, walls) and loses its velocity into
+// it. Bodies don't stop each other: colliders that come to overlap only report it (OnCollisionEnter), kinematic
+// bodies included, as the host moves held things and the rig kinematically where the game has them dynamic.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -99,14 +100,18 @@ namespace UnityEngine
             AddForce((dist > 1e-4f ? d / dist : Vector3.up) * (force * k), mode);
         }
 
+        // The velocity it struck a wall with this step, for the contact it reports.
+        internal Vector3? Struck;
+
         internal void Step(float dt)
         {
+            Struck = null;
             if (isKinematic || !gameObject.activeInHierarchy) return;
             if (useGravity) _velocity += Physics.gravity * dt;
             _velocity *= 1f / (1f + drag * dt);
             angularVelocity *= 1f / (1f + angularDrag * dt);
             if (angularVelocity.magnitude > maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
-            transform.position += _velocity * dt;
+            Physics.Move(this, _velocity * dt);
             float w = angularVelocity.magnitude;
             if (w > 1e-6f) transform.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) * transform.rotation;
         }
@@ -444,6 +449,11 @@ namespace UnityEngine
         internal static void Simulate(float dt)
         {
             Steps++;
+            _walls.Clear();
+            foreach (var go in GameObject.All.ToArray())
+                if (go.activeInHierarchy)
+                    foreach (var c in go.Components)
+                        if (c is Collider w && w.enabled && !w.Destroyed && !w.isTrigger && w.attachedRigidbody == null) _walls.Add(w);
             foreach (var go in GameObject.All.ToArray())
                 foreach (var c in go.Components.ToArray())
                     if (c is Rigidbody rb && !rb.Destroyed)
@@ -453,6 +463,85 @@ namespace UnityEngine
                         rb.Step(dt);
                     }
             Contacts();
+        }
+
+        static readonly List<Collider> _walls = new List<Collider>();
+
+        // A body's move this step against the walls (solid colliders without a body). A wall it comes to touch stops
+        // it there and takes its velocity into the wall; one it already touches keeps it from going further in while
+        // its centre is outside, so it can rest there or leave; one it is deep inside lets it move. No bounce, no
+        // friction: what is left of the move slides along the wall.
+        internal static void Move(Rigidbody body, Vector3 move)
+        {
+            var t = body.transform;
+            var own = new List<Collider>();
+            foreach (var c in body.GetComponentsInChildren<Collider>())
+                if (c.enabled && !c.Destroyed && !c.isTrigger && c.attachedRigidbody == body) own.Add(c);
+            var v = body.velocity;
+            var fresh = new List<(Collider c, Collider w)>();
+            foreach (var c in own)
+                foreach (var w in _walls)
+                {
+                    if (Ignored(c, w)) continue;
+                    var (b, reach) = (c.bounds, c.bounds);
+                    reach.Encapsulate(b.min + move);
+                    reach.Encapsulate(b.max + move);
+                    if (!Near(reach, w.bounds)) continue;
+                    if (!Overlap(c, w, out _)) { fresh.Add((c, w)); continue; }
+                    var n = Normal(c, w);
+                    move = Off(move, n);
+                    v = Off(v, n);
+                }
+            for (int pass = 0; pass < 3 && move.sqrMagnitude > 1e-12f; pass++)
+            {
+                var from = t.position;
+                float first = 1f;
+                (Collider c, Collider w) hit = default;
+                foreach (var pair in fresh)
+                    if (Touch(pair.c, pair.w, t, from, move, first) is float s && s < first) { first = s; hit = pair; }
+                t.position = from + move * first;
+                if (hit.c == null) break;
+                fresh.Remove(hit);
+                body.Struck ??= body.velocity;
+                var n = Normal(hit.c, hit.w);
+                v = Off(v, n);
+                move = Off(move * (1f - first), n);
+            }
+            body.velocity = v;
+        }
+
+        static Vector3 Off(Vector3 v, Vector3 n) => v - n * Mathf.Min(Vector3.Dot(v, n), 0f);
+
+        // Out of the wall through the collider's centre; zero when the centre is inside.
+        static Vector3 Normal(Collider c, Collider w)
+        {
+            var centre = c.bounds.center;
+            var d = centre - w.ClosestPoint(centre);
+            return d.sqrMagnitude > 1e-10f ? d.normalized : Vector3.zero;
+        }
+
+        // The first part of the move (before the given one) at which the collider touches the wall: stepped no
+        // further than its own half size at a time, then halved down to the touching point.
+        static float? Touch(Collider c, Collider w, Transform t, Vector3 from, Vector3 move, float before)
+        {
+            var e = c.bounds.extents;
+            float step = Mathf.Max(Mathf.Min(e.x, Mathf.Min(e.y, e.z)), 0.01f);
+            int n = Mathf.Clamp(Mathf.CeilToInt(move.magnitude * before / step), 1, 256);
+            float clear = 0f;
+            float? touch = null;
+            for (int i = 1; i <= n && touch == null; i++)
+            {
+                t.position = from + move * (before * i / n);
+                if (Overlap(c, w, out _)) touch = before * i / n; else clear = before * i / n;
+            }
+            for (int k = 0; k < 12 && touch is float s; k++)
+            {
+                float mid = (clear + s) * 0.5f;
+                t.position = from + move * mid;
+                if (Overlap(c, w, out _)) touch = mid; else clear = mid;
+            }
+            t.position = from;
+            return touch;
         }
 
         static HashSet<(Collider, Collider)> _touching = new HashSet<(Collider, Collider)>();
@@ -517,7 +606,7 @@ namespace UnityEngine
             return false;
         }
 
-        static Vector3 VelocityOf(Collider c) => c.attachedRigidbody is Rigidbody rb ? rb.velocity : Vector3.zero;
+        static Vector3 VelocityOf(Collider c) => c.attachedRigidbody is Rigidbody rb ? rb.Struck ?? rb.velocity : Vector3.zero;
 
         // The collision as the first collider sees it: the other's velocity taken from its own, the contact normal
         // pointing from the other into it.
