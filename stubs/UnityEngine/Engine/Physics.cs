@@ -450,10 +450,7 @@ namespace UnityEngine
         {
             Steps++;
             _walls.Clear();
-            foreach (var go in GameObject.All.ToArray())
-                if (go.activeInHierarchy)
-                    foreach (var c in go.Components)
-                        if (c is Collider w && w.enabled && !w.Destroyed && !w.isTrigger && w.attachedRigidbody == null) _walls.Add(w);
+            foreach (var w in Solid()) if (w.attachedRigidbody == null) _walls.Add(w);
             foreach (var go in GameObject.All.ToArray())
                 foreach (var c in go.Components.ToArray())
                     if (c is Rigidbody rb && !rb.Destroyed)
@@ -466,6 +463,15 @@ namespace UnityEngine
         }
 
         static readonly List<Collider> _walls = new List<Collider>();
+
+        // The enabled, solid (not trigger) colliders on active objects.
+        static IEnumerable<Collider> Solid()
+        {
+            foreach (var go in GameObject.All.ToArray())
+                if (go.activeInHierarchy)
+                    foreach (var comp in go.Components.ToArray())
+                        if (comp is Collider c && c.enabled && !c.Destroyed && !c.isTrigger) yield return c;
+        }
 
         // A body's move this step against the walls (solid colliders without a body). A wall it comes to touch stops
         // it there and takes its velocity into the wall; one it already touches keeps it from going further in while
@@ -552,12 +558,7 @@ namespace UnityEngine
         static void Contacts()
         {
             var solid = new List<(Collider c, Rigidbody rb, Bounds b)>();
-            foreach (var go in GameObject.All.ToArray())
-            {
-                if (!go.activeInHierarchy) continue;
-                foreach (var comp in go.Components)
-                    if (comp is Collider c && c.enabled && !c.Destroyed && !c.isTrigger) solid.Add((c, c.attachedRigidbody, c.bounds));
-            }
+            foreach (var c in Solid()) solid.Add((c, c.attachedRigidbody, c.bounds));
             var now = new HashSet<(Collider, Collider)>();
             var entered = new List<(Collider, Collider, Vector3)>();
             for (int i = 0; i < solid.Count; i++)
