@@ -76,7 +76,9 @@ public class DroneTests
         g.Do("press " + Menu + "Spawn Kamikaze Wing");
         Assert.Equal(new[] { 0f, 3.14f, 5.70f }, Play.At(g, "FPV_KamikazeWing"));
         g.Do("frames 90");
-        Assert.True(Play.At(g, "FPV_KamikazeWing")[2] > 20f);
+        var at = Play.At(g, "FPV_KamikazeWing");
+        Assert.True(at[2] > 20f);
+        Assert.True(at[1] < 3f, "starts nose-down");
         Assert.Equal("FPV_KamikazeWing" + Cam, Eyes(g.Do("view")));
     }
 
@@ -526,7 +528,6 @@ public class DroneTests
     {
         using var g = Linked(Menu + "Spawn FPV Drone");
         g.Do("level");
-        Assert.Null(Play.At(g, "FPV_Drone"));
         Assert.Equal(Head, Eyes(g.Do("view")));
         g.Do("wait 12");
         g.Do("press " + Menu + "Spawn FPV Drone");

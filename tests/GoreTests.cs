@@ -49,6 +49,7 @@ public class GoreTests
             Assert.Contains("dead", joiner.Do("health"));
             Play.Both(host, joiner, 500);
             Assert.DoesNotContain("didn't confirm", host.Output);
+            Assert.Matches(@"Player 1's head, a second later: .* piece at \(-?\d+\.\d\d, -?\d+\.\d\d, -?\d+\.\d\d\) moving", host.Output);
         }
     }
 

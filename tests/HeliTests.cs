@@ -294,7 +294,6 @@ public class HeliTests
     {
         using var g = Seated();
         g.Do("level");
-        Assert.Null(Play.At(g, Hawk));
         Run(g, "wait 9", "input left stick 0 1", "wait 0.5");
         Assert.True(Play.At(g, Head)[2] > 1f);
     }

@@ -205,7 +205,7 @@ namespace FpvDrone
                 // the wing starts further out in front and higher up
                 position = head.position + forward * (3f + 1.5f * size) + Vector3.up * 1.5f;
                 rotation = Quaternion.LookRotation(forward, Vector3.up)
-                           * Quaternion.Euler(-12f, 0f, 0f);   // nose slightly down
+                           * Quaternion.Euler(12f, 0f, 0f);   // nose slightly down
             }
 
             // A new id per spawn lets OnRemoteShot ignore hits aimed at an earlier drone. As a
