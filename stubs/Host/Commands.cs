@@ -156,8 +156,7 @@ namespace Host
                 var path = go.name;
                 for (var t = go.transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
                 if (filter.Length > 0 && path.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                var p = go.transform.position;
-                Print($"[Scene] {path} @ ({p.x:F2}, {p.y:F2}, {p.z:F2})");
+                Print($"[Scene] {path} @ {go.transform.position}");
             }
         }
     }

@@ -44,8 +44,7 @@ namespace Host
             if (h != null) Print($"[Host] player health {h.curr_Health:0.#}/{h.max_Health:0.#}{(h.curr_Health <= 0f ? ": dead" : "")}");
             foreach (var b in Object.FindObjectsOfType<AIBrain>())
             {
-                var p = b.transform.position;
-                Print($"[Host] {b.name} @ ({p.x:F2}, {p.y:F2}, {p.z:F2}) hp {b.behaviour.health.cur_hp:0.#}");
+                Print($"[Host] {b.name} @ {b.transform.position} hp {b.behaviour.health.cur_hp:0.#}");
             }
         }
 

@@ -16,7 +16,7 @@ namespace Host
                 .OrderBy(c => c.depth).LastOrDefault();
             if (cam == null) { Print("[Host] view: nothing"); return; }
             var t = cam.transform;
-            Print($"[Host] view: {PathOf(t)} @ ({t.position.x:F2}, {t.position.y:F2}, {t.position.z:F2}) looking ({t.forward.x:F2}, {t.forward.y:F2}, {t.forward.z:F2})"
+            Print($"[Host] view: {PathOf(t)} @ {t.position} looking {t.forward}"
                 + (cam.clearFlags == CameraClearFlags.SolidColor ? $", sky ({cam.backgroundColor.r:F2}, {cam.backgroundColor.g:F2}, {cam.backgroundColor.b:F2})" : ""));
             foreach (var r in cam.GetComponentsInChildren<Renderer>())
             {
