@@ -40,6 +40,7 @@ public class AC130Recorder : ObjectRecorder
         _tracks.Clear();
         _shots.Clear();
         _chutes.Clear();
+        _lastCapture = float.MinValue;
     }
 
     // samples at most every 0.1s. the local plane is skipped while playback drives it,
