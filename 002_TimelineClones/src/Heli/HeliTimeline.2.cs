@@ -140,7 +140,7 @@ public class HeliRecorder : ObjectRecorder
                     _ghosts.Remove(kv.Key);
                 }
                 if (!Sample(kv.Value, time, out var f))
-                    f = time <= kv.Value[0].Time ? kv.Value[0] : kv.Value[kv.Value.Count - 1];
+                    f = time <= kv.Value[0].Time ? kv.Value[0] : kv.Value[kv.Value.FindLastIndex(x => x.Time <= time)];
                 live.ReplayPos = f.Pos;
                 live.ReplayRot = f.Rot;
                 live.Rpm = f.Rpm;
