@@ -51,11 +51,11 @@ internal static class PlaneAudio
 
         // A loop MUST end exactly where it starts or it clicks: tails are noise, and
         // the rotor thump is driven by a single sample index so it is a true cycle.
-        var rumble = new float[n];
+        var rumble = new float[n + n / 16];
         // Fixed seed so the noise comes out the same on every build of the clip.
         uint rng = 777;
         float a = 0f, b = 0f;
-        for (int i = 0; i < n; i++)
+        for (int i = 0; i < rumble.Length; i++)
         {
             rng = rng * 1664525u + 1013904223u;
             // Top 23 bits of the generator scaled to -1..1.
@@ -64,15 +64,15 @@ internal static class PlaneAudio
             a += (w - a) * 0.08f; b += (a - b) * 0.08f;
             rumble[i] = b;
         }
-        // Crossfade the loop seam: the last sixteenth of the noise dissolves into the
-        // first, so the join is continuous rather than two recordings glued together.
+        // Crossfade the loop seam: the extra sixteenth of noise past the end dissolves into
+        // the first, so the join is continuous rather than two recordings glued together.
         int blend = n / 16;
         for (int i = 0; i < blend; i++)
         {
             float w = (float)i / blend;
-            // The head of the loop becomes a blend of head and tail, but the full length is still
-            // kept, tail included.
-            rumble[i] = rumble[i] * w + rumble[n - blend + i] * (1f - w);
+            // The head of the loop becomes a blend of head and the noise just past the end, so the
+            // last kept sample runs straight on into the first.
+            rumble[i] = rumble[i] * w + rumble[n + i] * (1f - w);
         }
 
         for (int i = 0; i < n; i++)
