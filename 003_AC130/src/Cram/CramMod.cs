@@ -656,6 +656,7 @@ public class CramMod : SelvetorModule
         {
             var c = Nearest();
             if (c == null) { Notify("No C-RAM - place one first"); return; }
+            if (c.Operator != 255 && c.Operator != LocalId) { Notify("Someone else is on this C-RAM"); return; }
             _noEnterUntil = 0f;
             GetOn(c);
         });
