@@ -263,6 +263,7 @@ namespace Grapple
             if (_gHand.m_CurrentAttachedGO != null) return;
             if (_state == State.Idle)
             {
+                if (gripping) return;
                 _lastTrigger = Time.time;
                 Fire();
             }
