@@ -100,6 +100,8 @@ internal class RopeRenderer
 	{
 		if (_go != null) Object.Destroy(_go);
 		_go = null;
+		if (_mesh != null) Object.Destroy(_mesh);
+		_mesh = null;
 	}
 
 	internal void Draw(Vector3[] pts, int count)
