@@ -74,6 +74,22 @@ namespace GunJam
                 if (e.Time <= time)
                     target[e.Gun] = e.Type;
 
+            // Guns shown earlier but with no event at or before the playhead go back to clean.
+            foreach (ushort g in new List<ushort>(_shown.Keys))
+            {
+                if (target.ContainsKey(g))
+                    continue;
+                _shown.Remove(g);
+                List<GameObject> old;
+                if (_stuck.TryGetValue(g, out old))
+                {
+                    foreach (GameObject o in old)
+                        if (o != null)
+                            Object.Destroy(o);
+                    old.Clear();
+                }
+            }
+
             foreach (KeyValuePair<ushort, byte> kv in target)
             {
                 byte cur;
