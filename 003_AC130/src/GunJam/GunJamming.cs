@@ -206,7 +206,7 @@ namespace GunJam
             if (s.Jam != JamType.None) return false;
 
             // dud: the round simply doesn't fire.
-            if (DudOn.Value && gun.cartridgeState == Il2CppSLZ.Marrow.Gun.CartridgeStates.SPENT
+            if (DudOn.Value && gun.cartridgeState == Il2CppSLZ.Marrow.Gun.CartridgeStates.UNSPENT
                 && Roll(0.4f))
             {
                 s.Jam = JamType.Dud;
@@ -261,7 +261,7 @@ namespace GunJam
             // A rack that clears a jam returns before the chamber is sampled, so clearing can
             // never roll a double feed. It also resets heat to 0.
             if (s.Jam != JamType.None) { Visuals.Release(gun, s.Stuck); s.Jam = JamType.None; s.Heat = 0f; Changed(gun, JamType.None); return; }
-            s.ChamberedBeforeRack = gun.cartridgeState == Il2CppSLZ.Marrow.Gun.CartridgeStates.SPENT;
+            s.ChamberedBeforeRack = gun.cartridgeState == Il2CppSLZ.Marrow.Gun.CartridgeStates.UNSPENT;
         }
 
         // Postfix after the gun returns: a loaded chamber + a rack = the
