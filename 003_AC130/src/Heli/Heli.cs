@@ -381,7 +381,7 @@ internal class Heli
                 if (Ignore(h.collider) || h.distance <= 0f) continue;
                 // The crash test uses full speed, vertical included, so a fast dive along a wall
                 // still counts.
-                if (Vel.magnitude > CrashSpeed) { StartCrash(); break; }
+                if (Vel.magnitude > CrashSpeed) StartCrash();
 
                 Vector3 n2 = new Vector3(h.normal.x, 0, h.normal.z).normalized;
                 // Only the part of the move heading into the wall is removed, so the craft slides
