@@ -52,6 +52,7 @@ namespace Heli
         {
             _tracks.Clear();
             _booms.Clear();
+            _lastCapture = float.MinValue;
         }
 
         public override void Capture(float time)
