@@ -122,7 +122,11 @@ namespace QuestGraphics
                 }
             };
             // Switching avatar rebuilds the rig's cameras, so camera settings are applied again.
-            Hooking.OnSwitchAvatarPostfix += _ => ApplyCamera();
+            Hooking.OnSwitchAvatarPostfix += _ =>
+            {
+                if (CurrentPreset != Preset.Off)
+                    ApplyCamera();
+            };
         }
 
         public override void OnLateInitializeMelon()
