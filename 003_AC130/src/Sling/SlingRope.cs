@@ -344,7 +344,7 @@ namespace Sling
                     HandGrab other = grab == _left ? _right : _left;
                     // the end points stay on the gun, and a point the other
                     // hand holds stays with that hand
-                    if (i > 0 && i < Points - 1 && other.Index != i) grab.Index = i;
+                    if (i > 0 && i < Points - 1 && other.Index != i) { grab.Index = i; _pinTarget[i] = hp; }
                 }
             }
             else if (grip < GripOff || onTheGun)
