@@ -319,6 +319,10 @@ internal class CloneBody
 
     internal void Destroy()
     {
+        foreach (var joint in _stuckBlades.Values)
+        {
+            if (joint != null && Boxes.Any(b => b != null && b.Rb != null && b.Rb == joint.connectedBody)) Object.Destroy(joint);
+        }
         foreach (var box in Boxes)
         {
             if (box != null) Object.Destroy(box.gameObject);
