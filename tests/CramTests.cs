@@ -83,6 +83,7 @@ public class CramTests
             joiner.Do("input left stick 0 1");
             Assert.True(Until(joiner, host, () => joiner.Output.Contains("Someone else is on this C-RAM")));
             joiner.Do("input left stick 0 0");
+            Assert.Contains("Someone else is on this C-RAM", joiner.Do("press " + Page + "Get On Nearest C-RAM"));
 
             host.Do("press " + Page + "Remove My C-RAM");
             Assert.True(Until(host, joiner, () => !Has(joiner, Remote)));

@@ -283,6 +283,13 @@ public class CramMod : SelvetorModule
         FreezeTurning(true);
         var rm = Player.RigManager;
         if (rm == null || c.Root == null) return;
+        var prev = Operating;
+        if (prev != null && prev != c)
+        {
+            prev.Firing = false;
+            prev.Operator = 255;
+            if (Online) try { CramNet.SendState(prev); } catch { }
+        }
         Operating = c;
         _yHeld = 0;
         c.Operator = LocalId;
@@ -572,6 +579,7 @@ public class CramMod : SelvetorModule
         {
             var c = Nearest();
             if (c == null) { Notify("No C-RAM - place one first"); return; }
+            if (c.Operator != 255 && c.Operator != LocalId) { Notify("Someone else is on this C-RAM"); return; }
             // Choosing this from the menu clears the re-entry lockout, so it works right after
             // getting off.
             _noEnterUntil = 0;
