@@ -224,6 +224,17 @@ public class HeliTests
         Assert.Equal(0f, Play.At(g, "AC130_Explosion")[0]);
     }
 
+    // Flown into a wall faster than the crash speed, the machine crashes against it and comes down on this side.
+    [Fact]
+    public void FlyingIntoAWallCrashesItShortOfTheWall()
+    {
+        using var g = Seated();
+        TakeOff(g);
+        Run(g, "block 0 0 120 100 200 1", "input right stick 0 1", "wait 10");
+        var boom = Play.At(g, "AC130_Explosion");
+        Assert.True(boom[2] < 115f && boom[1] < 3f, "the wreck stops at the wall and falls in front of it");
+    }
+
     [Fact]
     public void DespawnRemovesYourHelicopterAndSaysWhenThereIsNone()
     {

@@ -448,7 +448,7 @@ internal class Heli
                 if (Ignore(hit.collider) || hit.distance <= 0f) continue;
                 // Speed here includes vertical speed, so a fast dive into a wall also counts as a
                 // crash.
-                if (Vel.magnitude > CrashSpeed) { StartCrash(); break; }
+                if (Vel.magnitude > CrashSpeed) StartCrash();
                 Vector3 n2 = new Vector3(hit.normal.x, 0, hit.normal.z).normalized;
                 // The normal is flattened to the horizontal, and only the part of the motion going
                 // into the surface is removed, so the helicopter slides along walls. Only the
