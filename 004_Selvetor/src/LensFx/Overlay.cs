@@ -548,6 +548,8 @@ internal static class Overlay
     private static void Scan(Vector3 from)
     {
         _nextScan = Time.time + ScanEvery;
+        var old = new List<Source>(_sources);
+        var oldSun = _sun;
         _sources.Clear();
         _sun = null;
         var near = new List<Light>();
@@ -556,13 +558,13 @@ internal static class Overlay
             if (l == null || !l.isActiveAndEnabled) continue;
             if (l.type == LightType.Directional)
             {
-                if (_sun == null || l.intensity > _sun.L.intensity) _sun = new Source { L = l, Seen = 1f };
+                if (_sun == null || l.intensity > _sun.L.intensity) _sun = new Source { L = l, Seen = oldSun != null && oldSun.L == l ? oldSun.Seen : 1f };
             }
             else if (l.type == LightType.Point || l.type == LightType.Spot) near.Add(l);
         }
         // Nearest first by squared distance; only MaxLights are kept.
         near.Sort((a, b) => (a.transform.position - from).sqrMagnitude.CompareTo((b.transform.position - from).sqrMagnitude));
-        for (int i = 0; i < near.Count && i < MaxLights; i++) _sources.Add(new Source { L = near[i] });
+        for (int i = 0; i < near.Count && i < MaxLights; i++) _sources.Add(new Source { L = near[i], Seen = old.Find(s => s.L == near[i])?.Seen ?? 0f });
     }
 
     private static void CheckSight(Vector3 from)
