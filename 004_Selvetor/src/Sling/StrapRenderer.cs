@@ -97,6 +97,7 @@ internal class StrapRenderer
         _go = null;
         if (_mesh != null) UnityEngine.Object.Destroy(_mesh);
         _mesh = null;
+        _mat = null;
         _hardware.Destroy();
     }
 
