@@ -18,7 +18,7 @@ public class MiscModsTests
     }
 
     // Weather Sync: the lobby host's Quest Day Night weather and lightning reach the joiner (over its own weather);
-    // the joiner's own lightning goes nowhere.
+    // the joiner's own lightning goes nowhere, and its own weather comes back once the host has been silent 3 s.
     [Fact]
     public void LobbyHostsWeatherAndLightningReachTheJoiner()
     {
@@ -37,6 +37,8 @@ public class MiscModsTests
             joiner.Do("lightning 1 1 1");
             Play.Both(host, joiner, 3);
             Assert.DoesNotContain("lightning at 1, 1", host.Output);
+            joiner.Do("wait 4");
+            Assert.Contains("[Host] weather 0.1 0.1 ", joiner.Do("weather"));
         }
     }
 

@@ -121,7 +121,11 @@ public class WeatherSyncMod : Selvetor.SelvetorModule
             _strikes.Clear();
             // Three seconds here, but HostShowing gives up after 1.5, so a replay can take back
             // the weather before a joiner stops counting as showing the host.
-            if (_remote && UnityEngine.Time.unscaledTime - _remoteAt > 3f) _remote = false;
+            if (_remote && UnityEngine.Time.unscaledTime - _remoteAt > 3f)
+            {
+                _remote = false;
+                if (!Replaying) _release();
+            }
             return;
         }
         // We have become host or left the lobby. Hand the weather back once.
