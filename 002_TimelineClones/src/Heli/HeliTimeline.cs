@@ -188,8 +188,8 @@ namespace Heli {
                         _ghosts.Remove(kv.Key);
                     }
                     // If Sample fails, the live heli holds the first frame before the track starts
-                    // and the last frame otherwise, so it keeps being driven.
-                    if (!Sample(kv.Value, time, out var f)) f = time <= kv.Value[0].Time ? kv.Value[0] : kv.Value[kv.Value.Count - 1];
+                    // and otherwise the last frame at or before the time, so it keeps being driven.
+                    if (!Sample(kv.Value, time, out var f)) f = time <= kv.Value[0].Time ? kv.Value[0] : kv.Value[kv.Value.FindLastIndex(x => x.Time <= time)];
                     live.ReplayPos = f.Pos;
                     live.ReplayRot = f.Rot;
                     live.Rpm       = f.Rpm;
