@@ -91,6 +91,17 @@ public class GunJamRecorder : ObjectRecorder
         var latest = new Dictionary<ushort, byte>();
         foreach (var e in _events)
             if (e.Time <= time) latest[e.Gun] = e.Type;
+        // A gun shown earlier with no event at or before the playhead goes back to clean.
+        foreach (var g in new List<ushort>(_shown.Keys))
+        {
+            if (latest.ContainsKey(g)) continue;
+            _shown.Remove(g);
+            if (_stuck.TryGetValue(g, out var old))
+            {
+                foreach (var o in old) if (o != null) GameObject.Destroy(o);
+                old.Clear();
+            }
+        }
         foreach (var kv in latest)
         {
             // An unseen gun reads as 0, so a first event whose type is 0 is never applied.

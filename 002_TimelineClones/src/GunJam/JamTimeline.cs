@@ -81,6 +81,12 @@ namespace GunJam {
             var want = new Dictionary<ushort, byte>();
             foreach (var e in _events)
                 if (e.Time <= time) want[e.Gun] = e.Type;
+            // A gun shown earlier with no event at or before now goes back to clean.
+            foreach (var g in new List<ushort>(_shown.Keys)) {
+                if (want.ContainsKey(g)) continue;
+                _shown.Remove(g);
+                if (_stuck.TryGetValue(g, out var old)) { foreach (var o in old) if (o != null) GameObject.Destroy(o); old.Clear(); }
+            }
             foreach (var kv in want) {
                 // A gun not yet shown reads as 0. Apply runs only when the state changes.
                 _shown.TryGetValue(kv.Key, out byte cur);
