@@ -423,7 +423,7 @@ namespace Sling
                     SlingRope.HandGrab other = grab == _left ? _right : _left;
                     // The two end points are pinned to the lugs and cannot be grabbed. Both hands
                     // never hold the same point.
-                    if (i > 0 && i < Points - 1 && other.Index != i) grab.Index = i;
+                    if (i > 0 && i < Points - 1 && other.Index != i) { grab.Index = i; _pinTarget[i] = p; }
                 }
             }
             else if (grip < GripOff || holding)
