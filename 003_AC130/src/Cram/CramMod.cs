@@ -322,6 +322,13 @@ public class CramMod : SelvetorModule
     {
         var rm = BoneLib.Player.RigManager;
         if (rm == null || c.Root == null) return;
+        var prev = Operating;
+        if (prev != null && prev != c)
+        {
+            prev.Firing = false;
+            prev.Operator = 255;
+            if (Online) try { CramNet.SendState(prev); } catch { }
+        }
         Operating = c;
         _yHeld = 0f;
         c.Operator = LocalId;
