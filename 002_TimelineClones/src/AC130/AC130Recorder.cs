@@ -10,7 +10,7 @@ namespace AC130;
 // SLZ components.
 public class AC130Recorder : ObjectRecorder
 {
-    public override byte SerializeableID => 235;
+    public override byte SerializeableID => PlaneTimeline.RecorderId;
     public override string GetName() => "AC-130";
 
     private struct ChuteFrame { public float Time; public Vector3 Pos; public float Yaw, Roll, Open; }

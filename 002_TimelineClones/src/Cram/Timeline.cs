@@ -72,7 +72,7 @@ public class CramRecorder : Timeline.WorldRecording.Recorders.ObjectRecorder
     private float _lastCapture = float.MinValue;
     private bool _hidden;
 
-    public override byte SerializeableID => 237;
+    public override byte SerializeableID => CramTimeline.RecorderId;
     public override string GetName() => "C-RAM";
     public override void OnInitializedRecording(UnityEngine.Object obj) { _tracks.Clear(); }
 

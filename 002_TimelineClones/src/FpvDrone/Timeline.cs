@@ -84,7 +84,7 @@ public class DroneRecorder : Timeline.WorldRecording.Recorders.ObjectRecorder
     private float _lastPlayback = float.MinValue;
     private byte _visualType = 255;
 
-    public override byte SerializeableID => 231;
+    public override byte SerializeableID => DroneTimeline.RecorderId;
     public override string GetName() => "FPV Drone";
     public override void OnInitializedRecording(UnityEngine.Object obj) { _frames.Clear(); _booms.Clear(); }
 

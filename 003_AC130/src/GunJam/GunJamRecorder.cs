@@ -40,7 +40,7 @@ namespace GunJam
             public byte Type;
         }
 
-        public override byte SerializeableID => 233;
+        public override byte SerializeableID => JamTimeline.RecorderId;
 
         public override string GetName() => "Gun Jams";
 

@@ -44,7 +44,7 @@ namespace Heli
         /// Timeline uses this byte to pick the recorder type when loading. It must differ from
         /// every other registered recorder id, including the jam recorder's 233.
         /// </summary>
-        public override byte SerializeableID => (byte)236;
+        public override byte SerializeableID => HeliTimeline.RecorderId;
 
         public override string GetName() => "Helicopter";
 

@@ -127,7 +127,7 @@ internal static class RagdollTimeline
 // plays them back onto the clone's avatar.
 public class RagdollRecorder : ObjectRecorder
 {
-    public override byte SerializeableID => 234;
+    public override byte SerializeableID => RagdollTimeline.RecorderId;
     public override string GetName() => "Ragdoll Drags";
 
     private readonly Dictionary<ushort, Track> _tracks = new();
