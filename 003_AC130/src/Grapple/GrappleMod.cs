@@ -305,17 +305,17 @@ namespace Grapple
                 {
                     float slide = SlideSpeed.Value * dt;
 
-                    bool rightSlide = TriggerSlide.Value && _leftHold.Active
-                                      && Controls.Left.Trigger;
-                    bool leftSlide = TriggerSlide.Value && _rightHold.Active
-                                     && Controls.Right.Trigger;
+                    bool leftSlide = TriggerSlide.Value && _leftHold.Active
+                                     && Controls.Left.Trigger;
+                    bool rightSlide = TriggerSlide.Value && _rightHold.Active
+                                      && Controls.Right.Trigger;
                     // The hook hand's trigger slides only while that hand isn't itself gripping.
                     bool hookSlide = inp.Trigger && !HoldFor(_gHand).Active;
 
                     // Single | evaluates every operand. With the waist clipped, any slide input
                     // lengthens all holds together, so the player rappels as one body.
                     if (_waist.Active && (Controls.Left.StickClick | hookSlide
-                                          | rightSlide | leftSlide))
+                                          | leftSlide | rightSlide))
                     {
                         ChangeLimit(_waist, slide);
                         ChangeLimit(_leftHold, slide);
@@ -323,10 +323,8 @@ namespace Grapple
                     }
                     else
                     {
-                        // The names are crossed: rightSlide comes from the left hand's trigger and
-                        // lengthens the left hold, and leftSlide does the same for the right.
-                        if (rightSlide) ChangeLimit(_leftHold, slide);
-                        if (leftSlide) ChangeLimit(_rightHold, slide);
+                        if (leftSlide) ChangeLimit(_leftHold, slide);
+                        if (rightSlide) ChangeLimit(_rightHold, slide);
                     }
                 }
 
