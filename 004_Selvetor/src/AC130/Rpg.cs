@@ -463,11 +463,11 @@ namespace AC130
             // The mesh and materials are built once and shared by every launcher built later.
             if (_mesh != null) return;
             // one mesh, one submesh per material
-            using (var gz = new System.IO.Compression.DeflateStream(
+            using (var deflate = new System.IO.Compression.DeflateStream(
                        new System.IO.MemoryStream(Resource("stinger.bin")), System.IO.Compression.CompressionMode.Decompress))
             using (var mem = new System.IO.MemoryStream())
             {
-                gz.CopyTo(mem);
+                deflate.CopyTo(mem);
                 mem.Position = 0;
 
                 using (var r = new System.IO.BinaryReader(mem))

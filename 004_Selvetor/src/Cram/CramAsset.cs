@@ -32,10 +32,10 @@ namespace Cram
             if (Parts.TryGetValue("Floor", out var f) && f.Mesh != null) return;
             Parts.Clear();
             byte[] raw = Resource("cram.bin");
-            // Raw deflate stream without a gzip header, despite the variable name.
-            using var gz = new DeflateStream(new MemoryStream(raw), CompressionMode.Decompress);
+            // Raw deflate stream without a gzip header.
+            using var deflate = new DeflateStream(new MemoryStream(raw), CompressionMode.Decompress);
             var ms = new MemoryStream();
-            gz.CopyTo(ms);
+            deflate.CopyTo(ms);
             ms.Position = 0;
             using var d = new BinaryReader(ms);
             // ReadChars decodes UTF-8 by default, so this check and the name reads assume
