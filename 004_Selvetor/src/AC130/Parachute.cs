@@ -105,8 +105,8 @@ namespace AC130
             float alt = Mathf.Clamp01(-look.y * 1.6f);   // looking down dives: less glide, faster fall
             float glide = GlideSpeed * Mathf.Max(0.1f, AC130Mod.ChuteGlide.Value);
             float fall = Mathf.Max(0.1f, AC130Mod.ChuteFall.Value);
-            // CloseTime is reused here as a number: a full dive keeps 55% of the glide speed.
-            var target = dir * (glide * (1f - CloseTime * alt))
+            // A full dive keeps 55% of the glide speed.
+            var target = dir * (glide * (1f - 0.45f * alt))
                          + Vector3.down * (Mathf.Lerp(SlowFall, FastFall, alt) * fall);
 
             // _open goes 0 to 1 over OpenTime; smoothstep gives 0.5 at half open and a flat start
@@ -151,8 +151,7 @@ namespace AC130
             _state = State.Open;
             Pose(Player.Head, 0f);
             _model.SetOpen(0.01f);
-            // The third number reuses CloseTime as a value.
-            PlaneAudio.PlayAt(PlaneAudio.Launch(), HarnessPos + Vector3.up * 3f, 0.9f, CloseTime, 4f);
+            PlaneAudio.PlayAt(PlaneAudio.Launch(), HarnessPos + Vector3.up * 3f, 0.9f, 0.45f, 4f);
             // Wind loop rides on the model root.
             _wind = _model.Root.GetComponent<AudioSource>() ?? _model.Root.AddComponent<AudioSource>();
             _wind.clip = PlaneAudio.Wind();
@@ -200,8 +199,7 @@ namespace AC130
 
         static void Pose(Transform head, float dt)
         {
-            // CloseTime doubles as the 0.45 m drop below the head.
-            HarnessPos = head.position + Vector3.down * CloseTime;    // worn slightly low
+            HarnessPos = head.position + Vector3.down * 0.45f;    // worn slightly low
             float h = head.eulerAngles.y;
             float prev = _yaw;
             // Turns at most 70 degrees per second; the tiny extra lets a zero dt still move

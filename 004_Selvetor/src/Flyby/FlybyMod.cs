@@ -14,8 +14,7 @@ public class FlybyMod : SelvetorModule
     public override string Name => "Bullet Flyby";
 
     /// <summary>
-    /// Upper limit, in metres, for how far along the path the head may be; also the upper bound on
-    /// a muzzle velocity that is accepted.
+    /// Upper limit, in metres, for how far along the path the head may be.
     /// </summary>
     private const float MaxRange = 3000f;
     private const int Voices = 12;
@@ -295,7 +294,7 @@ public class FlybyMod : SelvetorModule
         {
             float v = gun.muzzleVelocity;
             // Values outside 50..3000 are treated as unset.
-            if (v > 50f && v < MaxRange) return v;
+            if (v > 50f && v < 3000f) return v;
         }
         catch { }
         // Fall back to a typical speed for the gun's class.
