@@ -804,9 +804,9 @@ namespace FpvDrone
         private static Quaternion RightHandPose()
         {
             // A tracked XR pose is preferred. The BoneLib controller is the fallback.
-            if (HeadSteer.Tracked(UnityEngine.XR.XRNode.RightHand, out Quaternion quest))
+            if (HeadSteer.Tracked(UnityEngine.XR.XRNode.RightHand, out Quaternion tracked))
             {
-                return quest;
+                return tracked;
             }
             try
             {

@@ -20,8 +20,7 @@ internal class FpvGoggles
 	internal const int OsdW = 320;
 	internal const int OsdH = 240;
 	/// <summary>
-	/// The static frames are half the OSD size; the centre mark and horizon also use these as the
-	/// OSD centre (160,120).
+	/// The static frames are half the OSD size.
 	/// </summary>
 	private const int StaticW = 160;
 	private const int StaticH = 120;
@@ -224,7 +223,7 @@ internal class FpvGoggles
 			PixelFont.FillRect(_osd, OsdW, OsdH, 276 + i * 9, 50 - i * 4, 6, 6 + i * 4, Green);
 
 		// Fixed centre mark.
-		int cx = StaticW, cy = StaticH;
+		int cx = OsdW / 2, cy = OsdH / 2;
 		PixelFont.FillRect(_osd, OsdW, OsdH, cx - 10, cy, 7, 2, White);
 		PixelFont.FillRect(_osd, OsdW, OsdH, cx + 4, cy, 7, 2, White);
 		PixelFont.FillRect(_osd, OsdW, OsdH, cx, cy - 1, 2, 4, White);
@@ -275,8 +274,8 @@ internal class FpvGoggles
 		for (int x = -46; x <= 46; x += 2)
 		{
 			if (x > -16 && x < 16) continue;     // centre gap
-			int sx = StaticW + Mathf.RoundToInt(x * cos);
-			int sy = StaticH + Mathf.RoundToInt(dip + x * sin);
+			int sx = OsdW / 2 + Mathf.RoundToInt(x * cos);
+			int sy = OsdH / 2 + Mathf.RoundToInt(dip + x * sin);
 			PixelFont.FillRect(_osd, OsdW, OsdH, sx, sy, 2, 2, Amber);
 		}
 	}

@@ -31,7 +31,7 @@ internal static class MissileLook
     private struct Piece { public Mesh Mesh; public Material[] Mats; public Vector3 Pos, Scale; public Quaternion Rot; }
 
     // Length along the missile's axis and half its thickest cross-section, as copied.
-    internal static float Length = 0.9f, Radius = 0.05f;
+    internal static float Length = MissileModel.DefaultLength, Radius = MissileModel.DefaultRadius;
 
     internal static bool Loading => _loading;
     internal static bool Ready
@@ -41,8 +41,8 @@ internal static class MissileLook
             // An empty list means nothing copied yet or the last copy failed, so callers keep the
             // built-in look.
             if (_pieces.Count == 0) return false;
-            foreach (var key in _pieces)
-                if (key.Mesh == null) { _pieces.Clear(); return false; }   // a scene change wiped the meshes
+            foreach (var piece in _pieces)
+                if (piece.Mesh == null) { _pieces.Clear(); return false; }   // a scene change wiped the meshes
             return true;
         }
     }
@@ -115,7 +115,7 @@ internal static class MissileLook
         if (list.Count == 0) return;
 
         // the bounds of all parts; their longest side is the missile's axis
-        Bounds b = default; bool first = false;
+        Bounds b = default; bool hasBounds = false;
         foreach (var part in list)
         {
             var mb = part.mesh.bounds;
@@ -126,7 +126,7 @@ internal static class MissileLook
                 var corner = mb.center + Vector3.Scale(mb.extents,
                     new Vector3((n & 1) == 0 ? -1 : 1, (n & 2) == 0 ? -1 : 1, (n & 4) == 0 ? -1 : 1));
                 var c = part.m.MultiplyPoint3x4(corner);
-                if (!first) { b = new Bounds(c, Vector3.zero); first = true; }
+                if (!hasBounds) { b = new Bounds(c, Vector3.zero); hasBounds = true; }
                 else b.Encapsulate(c);
             }
         }
@@ -220,16 +220,16 @@ internal static class MissileLook
         parent.SetParent(root, false);
         // A half turn about y puts the nose at -z.
         if (flip) parent.localRotation = global::UnityEngine.Quaternion.Euler(0f, 180f, 0f);
-        foreach (var key in _pieces)
+        foreach (var piece in _pieces)
         {
             var go = new GameObject("Part");
             go.transform.SetParent(parent, false);
-            go.transform.localPosition = key.Pos;
-            go.transform.localRotation = key.Rot;
-            go.transform.localScale = key.Scale;
-            go.AddComponent<MeshFilter>().sharedMesh = key.Mesh;
+            go.transform.localPosition = piece.Pos;
+            go.transform.localRotation = piece.Rot;
+            go.transform.localScale = piece.Scale;
+            go.AddComponent<MeshFilter>().sharedMesh = piece.Mesh;
             var mr = go.AddComponent<MeshRenderer>();
-            mr.sharedMaterials = key.Mats;
+            mr.sharedMaterials = piece.Mats;
             // Copies cast no shadows, whatever the crate's renderers did.
             mr.shadowCastingMode = ShadowCastingMode.Off;
         }

@@ -53,8 +53,8 @@ internal static class MissileModel
 		Part(root, PrimitiveType.Cube, new Vector3(0f, 0f, -0.28f), new Vector3(0.26f, 0.006f, 0.11f), Quaternion.identity, _fin);
 		Part(root, PrimitiveType.Cube, new Vector3(0f, 0f, -0.28f), new Vector3(0.006f, 0.26f, 0.11f), Quaternion.identity, _fin);
 		// smaller crossed fins further forward
-		Part(root, PrimitiveType.Cube, new Vector3(0f, 0f, 0.13f), new Vector3(0.15f, 0.005f, DefaultRadius), Quaternion.identity, _fin);
-		Part(root, PrimitiveType.Cube, new Vector3(0f, 0f, 0.13f), new Vector3(0.005f, 0.15f, DefaultRadius), Quaternion.identity, _fin);
+		Part(root, PrimitiveType.Cube, new Vector3(0f, 0f, 0.13f), new Vector3(0.15f, 0.005f, 0.05f), Quaternion.identity, _fin);
+		Part(root, PrimitiveType.Cube, new Vector3(0f, 0f, 0.13f), new Vector3(0.005f, 0.15f, 0.05f), Quaternion.identity, _fin);
 	}
 
 	private static void AddExhaust(Transform root, float length)
@@ -81,7 +81,7 @@ internal static class MissileModel
 		trail.time = 1.6f;
 		trail.startWidth = 0.12f;
 		// The trail widens from 0.12 m to 0.9 m over its 1.6 seconds.
-		trail.endWidth = DefaultLength;
+		trail.endWidth = 0.9f;
 		trail.minVertexDistance = 0.6f;
 		_smoke ??= Unlit(Color.white);
 		trail.sharedMaterial = _smoke;

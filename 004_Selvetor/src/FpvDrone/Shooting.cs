@@ -27,31 +27,31 @@ internal static class Shooting
 
             var origin = gun.firePointTransform.position;
             var dir = gun.firePointTransform.forward;
-            var wall = Range;
-            // The two drone tests keep the nearest hit in wall, so the blocking ray stops just
+            var nearest = Range;
+            // The two drone tests keep the nearest hit distance, so the blocking ray stops just
             // short of the drone that was hit.
-            var mine = 0;              // 0 nothing, 1 our drone, 2 another player's
+            var hitKind = 0;              // 0 nothing, 1 our drone, 2 another player's
             byte owner = 0, id = 0;
 
             // Our own drone is tested first; a remote drone only wins when it is strictly nearer.
             if (DroneMod.TryGetLocalDrone(out var drone) && RayHitsSphere(origin, dir, drone.Go.transform.position,
-                HitRadius(drone.Type, drone.Size), out var d) && d < wall)
-            { wall = d; mine = 1; }
+                HitRadius(drone.Type, drone.Size), out var d) && d < nearest)
+            { nearest = d; hitKind = 1; }
 
-            if (DroneMod.FusionLoaded && RemoteDrones.TryHit(origin, dir, wall, out owner, out id, out var dr) && dr < wall)
-            { wall = dr; mine = 2; }
+            if (DroneMod.FusionLoaded && RemoteDrones.TryHit(origin, dir, nearest, out owner, out id, out var dr) && dr < nearest)
+            { nearest = dr; hitKind = 2; }
 
-            if (mine == 0) return;
+            if (hitKind == 0) return;
 
             // Something solid nearer along the same ray, other than our drone itself or the
             // gun, blocks the shot. The ray starts 5 cm out of the muzzle and stops 25 cm
             // short of the drone.
-            if (Physics.Raycast(origin + dir * 0.05f, dir, out var hit, Mathf.Max(wall - 0.25f, 0.01f), ~4, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin + dir * 0.05f, dir, out var hit, Mathf.Max(nearest - 0.25f, 0.01f), ~4, QueryTriggerInteraction.Ignore))
             {
-                // drone is only set when mine is 1, so it is read only in that case.
-                if (!(mine == 1 && hit.collider == drone.Collider) && !IsPartOf(hit.collider, gun)) return;
+                // drone is only set when hitKind is 1, so it is read only in that case.
+                if (!(hitKind == 1 && hit.collider == drone.Collider) && !IsPartOf(hit.collider, gun)) return;
             }
-            if (mine == 1) DroneMod.OnLocalDroneShot();
+            if (hitKind == 1) DroneMod.OnLocalDroneShot();
             else DroneMod.SendShotHit(owner, id);
         }
         catch (System.Exception e)
