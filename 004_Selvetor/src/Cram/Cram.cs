@@ -149,9 +149,9 @@ namespace Cram
             _ring.transform.SetParent(Root.transform, false);
             // Lifted 2 cm so the disc doesn't z-fight with the floor mesh.
             _ring.transform.localPosition = OperatorSpot + Vector3.up * 0.02f;
-            // Unity's cylinder is 1 unit across, so 2.2 gives a 1.1 radius, the same as
-            // SpotRadius. Height 0.01 makes it a flat disc.
-            _ring.transform.localScale = new Vector3(1f * 2.2f, 0.01f, 1f * 2.2f);
+            // Unity's cylinder is 1 unit across, so twice SpotRadius gives the ring that radius.
+            // Height 0.01 makes it a flat disc.
+            _ring.transform.localScale = new Vector3(SpotRadius * 2f, 0.01f, SpotRadius * 2f);
             _ringMat = Glow(new Color(0.2f, 1f, 0.35f, 0.45f));
             var rr = _ring.GetComponent<MeshRenderer>();
             rr.sharedMaterial = _ringMat;
@@ -347,7 +347,7 @@ namespace Cram
                 UnityEngine.Random.Range(-0.35f, 0.35f),
                 UnityEngine.Random.Range(-0.35f, 0.35f), 0) * _muzzle.forward;
             Vector3 from = _muzzle.position;
-            float dist = 1800f;
+            float dist = CramMod.Range;
             if (mine)
             {
                 // Only the operator's own client resolves hits; CramMod.Hit returns how far the
