@@ -110,12 +110,12 @@ internal class VerletRope
             _resting[i] = false;
             // A cast along the point's whole move, not just the point: a fast link would
             // otherwise pass through thin geometry between two frames.
-            if (Physics.Linecast(_prev[i], P[i], out RaycastHit hot, ~4, QueryTriggerInteraction.Ignore)
-                && !_ignore.IsPlayer(hot.collider))
+            if (Physics.Linecast(_prev[i], P[i], out RaycastHit hit, ~4, QueryTriggerInteraction.Ignore)
+                && !_ignore.IsPlayer(hit.collider))
             {
                 // The point sits Radius off the surface, and resetting its previous position
                 // removes its velocity into the hit.
-                P[i] = hot.point + hot.normal * Radius;
+                P[i] = hit.point + hit.normal * Radius;
                 _prev[i] = P[i];
                 // A point in contact with something is marked resting.
                 _resting[i] = true;
