@@ -12,7 +12,6 @@ using SceneManager = UnityEngine.SceneManagement.SceneManager;
 using LoadSceneMode = UnityEngine.SceneManagement.LoadSceneMode;
 using Scene = UnityEngine.SceneManagement.Scene;
 using MelonCoroutines = MelonLoader.MelonCoroutines;
-using RoutedFlyby = Flyby.FlybyMod;
 
 namespace AC130
 {
@@ -76,7 +75,7 @@ namespace AC130
             // Runs on a miss too, with a null collider.
             Hurt.Cannon(origin, dir, end, h.collider);
             Tracer(origin, end);
-            RoutedFlyby.Shot(origin, dir, Vector3.Distance(origin, end), 1000f, Flyby.Kind.Heavy);
+            Flyby.FlybyMod.Shot(origin, dir, Vector3.Distance(origin, end), 1000f, Flyby.Kind.Heavy);
         }
 
         // Layer-filtered cast that ignores any collider belonging to a plane model.
