@@ -80,8 +80,8 @@ internal static class Exfil
         bool ok = _phase != Phase.None && !_follow && _plane != null && _plane.Root != null;
         pos = ok ? _plane!.Pos : Vector3.zero;
         rot = ok ? _plane!.Rot : Quaternion.identity;
-        // Index 15 is the rope's free end (N - 1).
-        end = ok ? (Vector3)_rope[15] : Vector3.zero;
+        // The last index is the rope's free end.
+        end = ok ? (Vector3)_rope[N - 1] : Vector3.zero;
         return ok;
     }
 
@@ -223,7 +223,7 @@ internal static class Exfil
         // Decide once the rope end reaches the target, the plane has passed it, or time is up.
         Sling.V3 me = Target();
         Sling.V3 toMe = me - _pos; toMe.y = 0f;
-        bool swallowed = Sling.V3.Distance(_rope[15], me) < 9f;         // rope end reached the player/anchor
+        bool swallowed = Sling.V3.Distance(_rope[N - 1], me) < 9f;         // rope end reached the player/anchor
         // Target is more than 8 m behind the plane along its heading and within 60 m horizontally.
         bool passed = Sling.V3.Dot(toMe, _heading) < -8f && toMe.Magnitude < 60f;
         // 2.5 s past the pickup time, which is 2.5 s before impact.

@@ -6,7 +6,7 @@ using UnityEngine.Audio;
 
 namespace Nuke;
 
-// Looping siren, telephone ring, detonation boom, grenade clicks, ear ringing.
+// Looping siren, falling whistle, detonation boom, grenade clicks, ear ringing.
 // Procedural audio clips, built once on first use.
 internal static class NukeAudio
 {
@@ -142,7 +142,7 @@ internal static class NukeAudio
         return d;
     }
 
-    // Telephone: one loud ring that glides down, whisker of noise for charm.
+    // Falling bomb: one loud whistle that glides down, whisker of noise for charm.
     // 4.2 s long.
     private static float[] WhistleData()
     {

@@ -142,8 +142,8 @@ internal static class NukeFx
         if (!spawnPack) return;
         try
         {
-            if (NukeLook.HasPack("BaBaCorp.MiscExplosiveDevices.Spawnable.ExplosionTimedNuke"))
-                HelperMethods.SpawnCrate("BaBaCorp.MiscExplosiveDevices.Spawnable.ExplosionTimedNuke", gz, Quaternion.identity, Vector3.one, true, null, null);
+            if (NukeLook.HasPack(NukeLook.BlastBarcode))
+                HelperMethods.SpawnCrate(NukeLook.BlastBarcode, gz, Quaternion.identity, Vector3.one, true, null, null);
             else AC130.Explosions.Spawn(true, gz);
         }
         catch (Exception e) { NukeMod.Log.Warning("Pack explosion: " + e.Message); }
@@ -196,7 +196,7 @@ internal static class NukeFx
                 var dp = (t - 0.1f) / 1.6f;
                 var ds = 3.6f * s * V3.Sqrt(dp);
                 _dome.position = _gz;
-                _dome.localScale = (Vector3)new V3(ds, ds, ds);
+                _dome.localScale = new Vector3(ds, ds, ds);
                 _domeMat.SetColor("_Color", new Color(1f, 0.90f, 0.75f, 0.25f * (1f - dp)));
             }
         }
@@ -211,7 +211,7 @@ internal static class NukeFx
             if (a < 0.01f) { UnityEngine.Object.Destroy(_ring.gameObject); _ring = null; }
             else
             {
-                _ring.localScale = (Vector3)new V3(r, 1f, r);
+                _ring.localScale = new Vector3(r, 1f, r);
                 _ringMat.SetColor("_Color", new Color(1f, 0.8f, 0.6f, a));
             }
         }
@@ -407,7 +407,7 @@ internal static class NukeFx
             // LookRotation. Roll adds a per-puff spin so the repeats don't line up.
             var look = d.SqrMagnitude > 1e-4f ? Quaternion.LookRotation((Vector3)d) : Quaternion.identity;
             p.T.SetPositionAndRotation((Vector3)at, look * p.Roll);
-            p.T.localScale = (Vector3)new V3(size, size, size);
+            p.T.localScale = new Vector3(size, size, size);
             // One shared material. The color goes through the property block so puffs don't each
             // get a material instance.
             _mpb.SetColor(_colorId, new Color(c.x, c.y, c.z, a2));

@@ -129,14 +129,14 @@ namespace Nuke
             }
 
             // The left hand if it's empty, otherwise the right one if that's free.
-            bool left = Player.LeftHand != null && Player.LeftHand.m_CurrentAttachedGO == null;
+            bool leftFree = Player.LeftHand != null && Player.LeftHand.m_CurrentAttachedGO == null;
             bool rightFree = Player.RightHand != null && Player.RightHand.m_CurrentAttachedGO == null;
             // Falls back to the left hand when both hands hold something, so the phone always
             // appears.
-            bool isLeft = left || !rightFree;
+            bool isLeft = leftFree || !rightFree;
 
             Phone.Show(isLeft);
-            NukeLook.Want();   // screen faces you
+            NukeLook.Want();   // loads the bomb's look ahead of the launch
             _stage = Stage.Ready;
             _stageStart = Time.time;
             _buttonHeld = true;   // the press that brought out the phone doesn't count

@@ -19,7 +19,7 @@ internal static class NukeVoice
     // The clip to play: the user's file when there is one, otherwise the built-in
     // segment in nuke_voice.wav.
     internal static AudioClip Clip
-        => _user != null ? _user : Selvetor.Sounds.Get("nuke_voice.wav");
+        => _user != null ? _user : Selvetor.Sounds.Get(Selvetor.Sounds.NukeVoice);
 
     internal static string Folder
         => Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "IxvaVel", "NukeVoice");
@@ -77,7 +77,7 @@ internal static class NukeVoice
         _nextLook = Time.unscaledTime + 5f;
 
         // Load the built-in line ahead of the first launch.
-        Selvetor.Sounds.Get("nuke_voice.wav");
+        Selvetor.Sounds.Get(Selvetor.Sounds.NukeVoice);
 
         try
         {
