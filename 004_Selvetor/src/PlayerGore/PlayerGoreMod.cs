@@ -161,7 +161,7 @@ namespace PlayerGore
             {
                 _peakSpeed = speed;
                 _peakVelocity = v;
-                _peakUntil = Time.time + SnapReach;
+                _peakUntil = Time.time + 0.15f;
                 return;
             }
 
@@ -1217,20 +1217,20 @@ namespace PlayerGore
                 // From the head bone on, away from the neck.
                 var neck = anim.GetBoneTransform(HumanBodyBones.Neck);
                 var up = neck != null ? a - neck.position : Vector3.up;
-                b = a + (up.sqrMagnitude > .00001f ? up.normalized : Vector3.up) * (SnapWindow * size);
+                b = a + (up.sqrMagnitude > .00001f ? up.normalized : Vector3.up) * (0.2f * size);
                 return true;
             }
 
             // Parts 3, 5, 7 and 9 end at the next part's bone. The others end at EndOf, pushed 0.1
             // × size past it.
-            var hand = part == 3 || part == 5 ||
-                       part == 7 || part == 9;
-            var next = hand
+            var upper = part == 3 || part == 5 ||
+                        part == 7 || part == 9;
+            var next = upper
                 ? anim.GetBoneTransform(TimelineClones.RagdollDrag.Bones[part + 1])
                 : anim.GetBoneTransform(TimelineClones.GoreKit.EndOf[part]);
             if (next == null) return false;
             b = next.position;
-            if (!hand)
+            if (!upper)
             {
                 var far = b;
                 b = far + (far - a).normalized * (0.1f * size);
@@ -1280,7 +1280,7 @@ namespace PlayerGore
             // The torso is 0.14 × size around hips to chest and 0.13 × size around chest to neck,
             // with Chest falling back to Spine. If either is nearer than the best part, the point
             // is on the torso.
-            if (hips != null && chest != null && Vector3.Distance(point, OnSegment(point, hips.position, chest.position)) - GrabReach * size < best) return -1;
+            if (hips != null && chest != null && Vector3.Distance(point, OnSegment(point, hips.position, chest.position)) - .14f * size < best) return -1;
             if (chest != null && neck != null && Vector3.Distance(point, OnSegment(point, chest.position, neck.position)) - .13f * size < best) return -1;
             return part;
         }
@@ -1459,7 +1459,7 @@ namespace PlayerGore
             }
             h.SnapPressed = pressed;
             // A grip below 0.35 drops the twist.
-            if (grip < BladeCooldown) h.SnapOn = false;
+            if (grip < .35f) h.SnapOn = false;
             if (!h.SnapOn) return;
             var turn = TimelineClones.CloneBreak.InRig(hand.transform.rotation);
             var now = Time.time;
