@@ -494,13 +494,13 @@ public class TacLightMod : SelvetorModule
             // With the far materials the spot is pushed back to FarDepth so that the ZTest Greater
             // pass lands on real surfaces. Otherwise it sits at 60% of the eye distance, kept
             // between 0.5 and 8 m.
-            float down    = Art.Far ? Art.FarDepth : Math.Clamp(dist * 0.6f, 0.5f, 8f);
-            // Doubling down·tan(widen) keeps the spot's apparent angle the same whatever distance
+            float spotDist = Art.Far ? Art.FarDepth : Math.Clamp(dist * 0.6f, 0.5f, 8f);
+            // Doubling spotDist·tan(widen) keeps the spot's apparent angle the same whatever distance
             // it is drawn at. The disc mesh is 1 unit across, so this value is the full width. The
             // angle is capped at 1.3 rad so the tangent stays finite.
-            float reach2  = down * MathF.Tan(Math.Min(widen, 1.3f)) * 2f;
-            _spot.SetPositionAndRotation(eye + ray * down, Quaternion.LookRotation(ray, camUp));
-            _spot.localScale = new Vector3(reach2, reach2, 1f);
+            float spotWidth = spotDist * MathF.Tan(Math.Min(widen, 1.3f)) * 2f;
+            _spot.SetPositionAndRotation(eye + ray * spotDist, Quaternion.LookRotation(ray, camUp));
+            _spot.localScale = new Vector3(spotWidth, spotWidth, 1f);
 
             // Stronger the darker the map, weaker when nothing was hit, and fading the
             // farther the beam runs.
@@ -523,8 +523,8 @@ public class TacLightMod : SelvetorModule
             float ux = up.x,      uy = up.y,      uz = up.z;
             float lx = lens.x,    ly = lens.y,    lz = lens.z;
             float cx = eye.x,     cy = eye.y,     cz = eye.z;
-            float cr = camRight.x, cru = camRight.y, crz = camRight.z;
-            float u  = camUp.x,   uu = camUp.y,    uz2 = camUp.z;
+            float rx = camRight.x, ry = camRight.y, rz = camRight.z;
+            float vx = camUp.x,   vy = camUp.y,    vz = camUp.z;
             float slope  = MathF.Tan(beam * 0.5f * Mathf.Deg2Rad);
             // Clamped so a stalled frame moves the motes by a frame's worth rather than in
             // one jump.
@@ -582,9 +582,9 @@ public class TacLightMod : SelvetorModule
                     // QuadTris.
                     float right = k is 0 or 2 ? -s : s;
                     float upS   = k < 2 ? -s : s;
-                    _dv[v + k] = new Vector3(_mx[i] + cr * right + u * upS,
-                                             _my[i] + cru * right + uu * upS,
-                                             _mz[i] + crz * right + uz2 * upS);
+                    _dv[v + k] = new Vector3(_mx[i] + rx * right + vx * upS,
+                                             _my[i] + ry * right + vy * upS,
+                                             _mz[i] + rz * right + vz * upS);
                     _dc[v + k] = new Color32(bri, bri, bri, 255);
                 }
             }
@@ -604,10 +604,10 @@ public class TacLightMod : SelvetorModule
             Vector3 across = Vector3.Cross(forward, eye - from).normalized;
 
             // Wider toward the far end so it still reads at range.
-            float width = (to - eye).magnitude;
+            float eyeDist = (to - eye).magnitude;
             // The width grows with the distance from eye to end point: 10 m gives a far half-width
             // of 0.0078 m.
-            float near = 0.0008f, far = 0.0008f + 0.0007f * width;
+            float near = 0.0008f, far = 0.0008f + 0.0007f * eyeDist;
             _lv[0] = from - across * near; _lv[1] = from + across * near;
             _lv[2] = to - across * far; _lv[3] = to + across * far;
 
@@ -623,7 +623,7 @@ public class TacLightMod : SelvetorModule
             Vector3 third    = Vector3.Cross(lateral, faceView);
             // A pad of 0 on a miss collapses the dot and its halo to a single point, so nothing
             // shows. On a hit at 10 m the pad is 0.033 m.
-            float pad  = hit ? 0.008f + 0.0025f * width : 0f;
+            float pad  = hit ? 0.008f + 0.0025f * eyeDist : 0f;
             // The dot, and its halo four and a half times its size.
             float half = pad * 4.5f;
             // The dot is lifted 1 cm toward the eye so it sits in front of the surface it marks.
