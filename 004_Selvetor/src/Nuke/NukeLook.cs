@@ -70,7 +70,7 @@ internal static class NukeLook
     static void Copy(GameObject go)
     {
         _pieces.Clear();
-        var metallic = new HashSet<IntPtr>();
+        var lowerLods = new HashSet<IntPtr>();
 
         foreach (var lod in go.GetComponentsInChildren<LODGroup>(true))
         {
@@ -79,13 +79,13 @@ internal static class NukeLook
             // level are collected here so that each part is copied only once.
             for (int l = 1; l < all.Length; l++)
                 foreach (var renderer in all[l].renderers)
-                    if (renderer != null) metallic.Add(renderer.Pointer);
+                    if (renderer != null) lowerLods.Add(renderer.Pointer);
         }
         var root = go.transform.worldToLocalMatrix;
         var found = new List<(Mesh Mesh, Il2CppReferenceArray<Material> Materials, Matrix4x4 Local)>();
         foreach (var renderer in go.GetComponentsInChildren<MeshRenderer>(true))
         {
-            if (renderer == null || !renderer.enabled || metallic.Contains(renderer.Pointer)) continue;
+            if (renderer == null || !renderer.enabled || lowerLods.Contains(renderer.Pointer)) continue;
             var filter = renderer.GetComponent<MeshFilter>();
             if (filter == null || filter.sharedMesh == null) continue;
             // Placement is taken relative to the prefab root, so wherever the loaded prefab sits
@@ -124,14 +124,14 @@ internal static class NukeLook
         foreach (var (mesh, materials, local) in found)
         {
             var trimmed = measure * local;
-            var bearing = (Vector3)trimmed.GetColumn(2);
-            var flat = (Vector3)trimmed.GetColumn(1);
+            var forward = (Vector3)trimmed.GetColumn(2);
+            var up = (Vector3)trimmed.GetColumn(1);
             // A part whose transform collapsed an axis cannot be placed and is left out.
-            if (bearing.sqrMagnitude < 1e-10f || flat.sqrMagnitude < 1e-10f) continue;
+            if (forward.sqrMagnitude < 1e-10f || up.sqrMagnitude < 1e-10f) continue;
             // Column 3 holds the position, columns 2 and 1 give the facing and up, and the column
             // lengths give the scale. Any shear in the matrix is not kept.
-            _pieces.Add((mesh, materials, (Vector3)trimmed.GetColumn(3), Quaternion.LookRotation(bearing, flat),
-                new Vector3(((Vector3)trimmed.GetColumn(0)).magnitude, flat.magnitude, bearing.magnitude)));
+            _pieces.Add((mesh, materials, (Vector3)trimmed.GetColumn(3), Quaternion.LookRotation(forward, up),
+                new Vector3(((Vector3)trimmed.GetColumn(0)).magnitude, up.magnitude, forward.magnitude)));
         }
         NukeMod.Log.Msg($"Timed Nuke look copied from Misc Explosive Devices ({_pieces.Count} parts)");
     }

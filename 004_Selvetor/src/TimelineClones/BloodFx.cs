@@ -239,10 +239,10 @@ internal static class BloodFx
         }
         var normal = hit.normal;
         var along = Vector3.ProjectOnPlane(travel, normal);
-        float speed = along.magnitude;
-        // Travel is a unit vector, so speed is the sine of the angle to the normal. A
+        float slant = along.magnitude;
+        // Travel is a unit vector, so slant is the sine of the angle to the normal. A
         // straight-down drop onto a floor stays round.
-        bool streak = speed > 0.55f;
+        bool streak = slant > 0.55f;
         if (streak) variant = 2;
         // Splats on a rigidbody follow it. Everything else goes under the root.
         t.SetParent(hit.collider.attachedRigidbody != null ? hit.collider.transform : _root, true);
@@ -250,13 +250,13 @@ internal static class BloodFx
         _poolRenderers[i].sharedMaterial = _splatMats[variant];
         // Raised 4 mm so the quad doesn't flicker against the surface.
         t.position = hit.point + normal * 0.004f;
-        var dir = speed > 0.05f ? along.normalized : Vector3.ProjectOnPlane(Random.onUnitSphere, normal).normalized;
+        var dir = slant > 0.05f ? along.normalized : Vector3.ProjectOnPlane(Random.onUnitSphere, normal).normalized;
         // These fallbacks cover a random direction or an up vector that lies along the normal.
         if (dir.sqrMagnitude < 0.01f) dir = Vector3.ProjectOnPlane(Vector3.up, normal).normalized;
         if (dir.sqrMagnitude < 0.01f) dir = Vector3.forward;
         // Forward points into the surface, so the quad's visible face looks out along the normal.
         t.rotation = Quaternion.LookRotation(-normal, dir);
-        float stretch = streak ? Mathf.Lerp(1.6f, 3f, speed) : 1f;
+        float stretch = streak ? Mathf.Lerp(1.6f, 3f, slant) : 1f;
         // Divide by the parent's x scale so world size stays as given. For example, a parent
         // scaled 2 gets a local scale of size times 0.5. This assumes uniform scale.
         var ls = t.parent != null ? t.parent.lossyScale : Vector3.one;
