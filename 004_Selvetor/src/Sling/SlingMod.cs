@@ -32,7 +32,7 @@ namespace Sling
         // Key cache per gun instance
         private static readonly Dictionary<int, string> _keys = new Dictionary<int, string>();
 
-        private static readonly Vector3[] _snap = new Vector3[24];
+        private static readonly Vector3[] _snap = new Vector3[SlingRope.Points];
 
         private static MelonPreferences_Category _prefs;
         internal static MelonPreferences_Entry<bool> Enabled;
@@ -187,7 +187,7 @@ namespace Sling
             _nextNet = Time.time + 1f / 15f;
 
             // Resample the strap to 12 evenly spaced points
-            int n = 12;
+            int n = RemoteSlings.MaxPoints;
             // Picks 12 of the count points spread from first to last, so both ends are always
             // sent. With count 24, i=6 maps to round(6*23/11) = round(12.55) = snapshot index 13.
             for (int i = 0; i < n; i++)
@@ -196,7 +196,7 @@ namespace Sling
             _sentActive = true;
         }
 
-        private static readonly UnityEngine.Vector3[] _netPts = new UnityEngine.Vector3[12];
+        private static readonly UnityEngine.Vector3[] _netPts = new UnityEngine.Vector3[RemoteSlings.MaxPoints];
 
         private static void SendNet(bool active, int n, bool reliable)
         {

@@ -281,12 +281,12 @@ namespace Sling
                 // rear lug gives round(23 × 0.3 / 0.9) = round(7.67) = 8. The clamp to 3..PadTo
                 // (20) keeps at least three segments on the front leg and puts the pad on the rear
                 // leg.
-                _bodyIndex = Mathf.Clamp(Mathf.RoundToInt(23f * toBody / Mathf.Max(toBody + awayFromIt, 0.0001f)), 3, PadTo);
+                _bodyIndex = Mathf.Clamp(Mathf.RoundToInt((Points - 1) * toBody / Mathf.Max(toBody + awayFromIt, 0.0001f)), 3, PadTo);
                 for (int i = 0; i < Points; i++)
                 {
                     // Both divisors are non-zero because _bodyIndex is clamped to 3..20. The point
                     // at i == _bodyIndex lands exactly on the body anchor.
-                    V3 p = i <= _bodyIndex ? V3.Lerp(front, body, (float)i / _bodyIndex) : V3.Lerp(body, rear, (float)(i - _bodyIndex) / (23 - _bodyIndex));
+                    V3 p = i <= _bodyIndex ? V3.Lerp(front, body, (float)i / _bodyIndex) : V3.Lerp(body, rear, (float)(i - _bodyIndex) / (Points - 1 - _bodyIndex));
                     _pos[i] = _prev[i] = p;
                 }
             }
@@ -374,7 +374,7 @@ namespace Sling
             float maxForce = mass * gravity * 8f;
             V3 body = (V3)BodyPoint;
             // Segments on the rear side of the body point; together with _bodyIndex they make 23.
-            int back = 23 - _bodyIndex;
+            int back = Points - 1 - _bodyIndex;
             PullEnd(rb, (V3)_gunRoot.TransformPoint((UVector3)_frontLocal), body, _bodyIndex * _segLen, _bodyIndex * _maxSeg, k, c, maxForce);
             PullEnd(rb, (V3)_gunRoot.TransformPoint((UVector3)_rearLocal), body, back * _segLen, back * _maxSeg, k, c, maxForce);
         }
@@ -546,7 +546,7 @@ namespace Sling
             float bestD = float.MaxValue;
             // Searches only points 3..20, the same range Lay allows for _bodyIndex, so each leg
             // keeps at least three segments.
-            for (int i = 3; i < 21; i++)
+            for (int i = 3; i <= PadTo; i++)
             {
                 float d = V3.SqrDistance(_pos[i], p);
                 if (d < bestD) { bestD = d; best = i; }
@@ -908,9 +908,9 @@ namespace Sling
             float w = SlingMod.WidthCm.Value / 100f * _scale;
             const float TextureLength = 4f;                  // the pattern repeats every this many strap widths
             float uvLength = w * TextureLength, uvPadLength = w * PadWide * TextureLength;
-            const float u0 = 0.015625f, u1 = 0.484375f;       // strap: left half of the texture
+            const float u0 = SlingTextures.WebU0, u1 = SlingTextures.WebU1;       // strap: left half of the texture
             const float edge = (u1 - u0) * 0.06f;
-            const float p0 = 0.515625f, p1 = 0.984375f, pCenter = (p0 + p1) * 0.5f;   // pad: right half of the texture
+            const float p0 = SlingTextures.PadU0, p1 = SlingTextures.PadU1, pCenter = (p0 + p1) * 0.5f;   // pad: right half of the texture
             const float pEdge = (p1 - p0) * 0.05f;
             var uvs = new UVector2[MeshVerts];
             for (int i = 0; i < Points; i++)
@@ -936,7 +936,7 @@ namespace Sling
 
             // 24 indices (8 triangles) per strap segment and 30 indices (10 triangles) per pad
             // segment.
-            var tris = new int[24 * (Points - 1) + 30 * PadFrom];
+            var tris = new int[24 * (Points - 1) + 30 * (PadPoints - 1)];
             int n = 0;
             for (int i = 0; i < Points - 1; i++)
             {
@@ -951,7 +951,7 @@ namespace Sling
                 tris[n++] = a + 7; tris[n++] = b + 6; tris[n++] = b + 7;
             }
 
-            for (int i = 0; i < PadFrom; i++)
+            for (int i = 0; i < PadPoints - 1; i++)
             {
                 int a = StrapVerts + i * 9, b = a + 9;
                 tris[n++] = a + 0; tris[n++] = b + 0; tris[n++] = a + 1;
