@@ -257,7 +257,7 @@ internal static class FaceBlur
 
 				float facePixel = Math.Abs(acrossAmt);
 				bool eyes = veilAmt > 0f && facePixel > 0.2f && facePixel < 0.5f && hillAmt > 0.08f && hillAmt < 0.33f;
-				bool mouth = veilAmt > 0f && facePixel < MinDistance && hillAmt > -0.56f && hillAmt < -0.34f;
+				bool mouth = veilAmt > 0f && facePixel < 0.3f && hillAmt > -0.56f && hillAmt < -0.34f;
 
 				// Anything high on the head or on its back half is hair. This is tested before
 				// eyes and mouth, so it wins over them.
@@ -269,7 +269,7 @@ internal static class FaceBlur
 				else               { r = 190; g = 146; bl = 120; } // skin
 
 				// Shading runs from 0.6 to 1, brighter toward the front and the top.
-				float seen = 0.6f + 0.4f * Math.Clamp(veilAmt * 0.6f + hillAmt * MinDistance + MinDistance, 0f, 1f);
+				float seen = 0.6f + 0.4f * Math.Clamp(veilAmt * 0.6f + hillAmt * 0.3f + 0.3f, 0f, 1f);
 				r  = (int)(r  * seen) + noise - 7;
 				g  = (int)(g  * seen) + noise - 7;
 				bl = (int)(bl * seen) + noise - 7;
@@ -378,7 +378,7 @@ internal static class FaceBlur
 				f.RightArm = anim.GetBoneTransform(HumanBodyBones.RightUpperArm);
 				// This is the height relative to 1.76, clamped to 0.3..4. A height of 1.5 gives
 				// 0.852, and a height at or below 0.3 counts as 1.
-				f.Scale = Mathf.Clamp(a.height > MinDistance ? a.height / 1.76f : 1f, MinDistance, 4f);
+				f.Scale = Mathf.Clamp(a.height > 0.3f ? a.height / 1.76f : 1f, 0.3f, 4f);
 				break;
 			}
 		}

@@ -88,7 +88,7 @@ internal static class Overlay
         float near = Mathf.Max(Relief, cam.nearClipPlane * 1.5f);
         // The size must cover the whole view at that depth. With near 0.06 it is (0.3 + 0.03)·2 =
         // 0.66, about 80° either side of centre.
-        float size = (near * 5 + StreakWidth) * 2;
+        float size = (near * 5 + 0.03f) * 2;
 
         if (_dirt == null) _dirt = DirtMap();
         if (_quad is null) _quad = Quad();
@@ -340,10 +340,8 @@ internal static class Overlay
     {
         if (_bytes == null)
         {
-            _bytes = new byte[TexSize];
-            // The table is indexed 0 to 255, so TexSize, which sets its length, must stay at least
-            // 256.
-            for (int i = 0; i < TexSize; i++) _bytes[i] = (byte)(255f * NightVision.Intensifier.Shade(i / 255f) + 0.5f);
+            _bytes = new byte[256];
+            for (int i = 0; i < 256; i++) _bytes[i] = (byte)(255f * NightVision.Intensifier.Shade(i / 255f) + 0.5f);
         }
         return _bytes[(int)(Clamp01(linear) * 255f + 0.5f)];
     }
@@ -370,13 +368,12 @@ internal static class Overlay
     private static float[] DirtMap()
     {
         var rng = new System.Random(8123);
-        // The size is fixed at 256×256 and must match TexSize, since UpdateGrime indexes it by
-        // TexSize·TexSize.
-        var d = new float[256 * 256];
+        // UpdateGrime indexes it by TexSize·TexSize.
+        var d = new float[TexSize * TexSize];
         float R() => (float)rng.NextDouble();
         void Add(int x, int y, float v)
         {
-            if (x >= 0 && y >= 0 && x < 256 && y < 256) d[y * 256 + x] += v;
+            if (x >= 0 && y >= 0 && x < TexSize && y < TexSize) d[y * TexSize + x] += v;
         }
         void Soft(float cx, float cy, float rx, float ry, float angle, float amount)
         {
@@ -392,24 +389,24 @@ internal static class Overlay
                 }
         }
         for (int i = 0; i < 26; i++) // dust: small patches of soft condensation
-            Soft(R() * 256f, R() * 256f, 12 + R() * 42, 6 + R() * 18, R() * 6.28f, 0.05f + R() * 0.11f);
+            Soft(R() * TexSize, R() * TexSize, 12 + R() * 42, 6 + R() * 18, R() * 6.28f, 0.05f + R() * 0.11f);
         for (int n = 0; n < 3; n++) // scratches: nested arcs
         {
-            float sx = R() * 256f, sy = R() * 256f;
+            float sx = R() * TexSize, sy = R() * TexSize;
             for (float reach = 3f; reach < 22f; reach += 2.3f)
-                for (float a = 0; a < 3.6f; a += FlareDepth / reach)
+                for (float a = 0; a < 3.6f; a += 1.2f / reach)
                     Add((int)(sx + MathF.Cos(a + 2.5f) * reach * 0.8f), (int)(sy + MathF.Sin(a + 2.5f) * reach), 0.13f);
         }
-        for (int light = 0; light < MaxLights; light++) // small grease rings
+        for (int ring = 0; ring < 16; ring++) // small grease rings
         {
-            float lx = R() * 256f, ly = R() * 256f, radius = 2 + R() * 7;
+            float lx = R() * TexSize, ly = R() * TexSize, radius = 2 + R() * 7;
             for (float r = 0; r < 6.28f; r += 0.7f / radius)
                 Add((int)(lx + MathF.Cos(r) * radius), (int)(ly + MathF.Sin(r) * radius), 0.3f);
         }
         // streaks: curved ribbons of grease, twelve of them
         for (int n = 0; n < 12; n++)
         {
-            float px = R() * 256f, py = R() * 256f;
+            float px = R() * TexSize, py = R() * TexSize;
             float head = R() * 6.28f, len = 25 + R() * 90, bend = (R() - 0.5f) * 0.012f;
             for (float s = 0; s < len; s++)
             {
@@ -423,15 +420,15 @@ internal static class Overlay
         for (int i = 0; i < 900; i++)
         {
             float r = 0.6f + R() * R() * 2.6f;
-            Soft(R() * 256f, R() * 256f, r, r, 0, 0.5f + R() * 0.5f);
+            Soft(R() * TexSize, R() * TexSize, r, r, 0, 0.5f + R() * 0.5f);
         }
-        for (int y = 0; y < 256; y++)
-            for (int x = 0; x < 256; x++)
+        for (int y = 0; y < TexSize; y++)
+            for (int x = 0; x < TexSize; x++)
             {
                 float vx = x / 255f * 2 - 1, vy = y / 255f * 2 - 1;
                 // Scales dirt from 0.6 at the centre to 1.2 at the edges. Sums may exceed 1 and
                 // are clamped only when baked.
-                d[y * 256 + x] *= 0.6f + 0.6f * Clamp01(vx * vx + vy * vy);
+                d[y * TexSize + x] *= 0.6f + 0.6f * Clamp01(vx * vx + vy * vy);
             }
         return d;
     }
