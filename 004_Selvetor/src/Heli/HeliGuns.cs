@@ -192,7 +192,7 @@ internal static class HeliGuns
         // does not stop the remaining rounds.
         if (tracer) { try { Cram.Tracers.Fire(from, dir, hit ? hitInfo.distance : Range); } catch { } }
         if (!hit) return;
-        if (damage) { try { Hurt.Bullet(dir, hitInfo.point, hitInfo.collider, Refill); } catch { } }
+        if (damage) { try { Hurt.Bullet(dir, hitInfo.point, hitInfo.collider, 0.22f); } catch { } }
         // The counter is shared by every gun, so impact effects appear on every fourth hit across
         // all of them.
         if (++_impacts % 4 == 0) { try { ImpactFx.Hit(hitInfo); } catch { } }

@@ -566,13 +566,13 @@ internal class HeliHandle
         // Pivot minus palm points from the grip through the pivot, so at rest this is -_rest, the
         // same direction Aim fires along.
         var to = _heli.T.InverseTransformDirection(_heli.World(Pivot) - Palm(_reacher)).normalized;
-        // Yaw is the horizontal angle away from -_rest about the heli's up, clamped to the same
-        // ±60 as GunYaw. A palm straight above or below the pivot gives no horizontal part, and
+        // Yaw is the horizontal angle away from -_rest about the heli's up, clamped to ±GunYaw.
+        // A palm straight above or below the pivot gives no horizontal part, and
         // the angle comes out 0.
-        float yaw = Mathf.Clamp(Vector3.SignedAngle(-_rest, new Vector3(to.x, 0, to.z), Vector3.up), -60f, 60f);
-        // Pitch comes from the height of the unit direction, clamped to GunPitch's ±35. For
+        float yaw = Mathf.Clamp(Vector3.SignedAngle(-_rest, new Vector3(to.x, 0, to.z), Vector3.up), -GunYaw, GunYaw);
+        // Pitch comes from the height of the unit direction, clamped to ±GunPitch. For
         // example, to.y = 0.5 gives 30°.
-        float pitch = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(to.y, -1f, 1f)) * Mathf.Rad2Deg, -35f, 35f);
+        float pitch = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(to.y, -1f, 1f)) * Mathf.Rad2Deg, -GunPitch, GunPitch);
         var direction = Quaternion.AngleAxis(yaw, Vector3.up) * -_rest;
         // The pitch is applied about the horizontal axis across the yawed direction, and the turn
         // then maps the rest direction onto the result.

@@ -508,7 +508,7 @@ namespace Heli
             // Ids count 1..127 and wrap to 0. A Little Bird sets the top bit (id 5 becomes 133),
             // so the two models never share an id from this counter.
             _nextId = (byte)((_nextId + 1) & 127);
-            byte id = model == Heli.Model.LittleBird ? (byte)(_nextId | 128) : _nextId;   // little bird ids live in the top half
+            byte id = model == Heli.Model.LittleBird ? (byte)(_nextId | Heli.LittleBirdBit) : _nextId;   // little bird ids live in the top half
 
             Heli h;
             try { h = Heli.Create(Heli.Kind.Local, LocalId, id, at, yaw); }
