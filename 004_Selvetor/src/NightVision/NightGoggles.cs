@@ -518,7 +518,7 @@ namespace NightVision
             Pod(c, 0.0225f, 0.130f, 16, body, rubber, glass, glow);
 
             // Housing around the pod.
-            body.Block(c + new Vector3(0f, 0.002f, 0.064f), new Vector3(0.054f, 0.050f, HingeY), 0.008f);
+            body.Block(c + new Vector3(0f, 0.002f, 0.064f), new Vector3(0.054f, 0.050f, 0.058f), 0.008f);
 
             Battery(c + new Vector3(0.022f, 0.036f, 0.068f), 0.044f, 0.0098f, body, rubber);
 
@@ -543,16 +543,14 @@ namespace NightVision
 
                 // Housing around the pod, and its arm in toward the bridge.
                 body.Block(c + new Vector3(0f, 0.002f, 0.060f), new Vector3(0.040f, 0.042f, 0.034f), 0.008f);
-                // HingeY and HingeZ also serve as plain dimensions in these models. Changing the
-                // hinge point reshapes the housings, arms and spacings too.
-                body.Block(c + new Vector3(-s * 0.032f * 0.3f, 0.021f, HingeY),
-                    new Vector3(HingeZ, 0.012f, 0.024f), 0.003f);
+                body.Block(c + new Vector3(-s * 0.032f * 0.3f, 0.021f, 0.058f),
+                    new Vector3(0.03f, 0.012f, 0.024f), 0.003f);
             }
 
             // Bridge between the pods.
-            body.Block(at + new Vector3(0f, 0.031f, HingeY), new Vector3(0.050f, 0.019f, 0.040f), 0.006f);
+            body.Block(at + new Vector3(0f, 0.031f, 0.058f), new Vector3(0.050f, 0.019f, 0.040f), 0.006f);
 
-            Battery(at + new Vector3(0.024f, 0.048f, HingeY), 0.048f, 0.0092f, body, rubber);
+            Battery(at + new Vector3(0.024f, 0.048f, 0.058f), 0.048f, 0.0092f, body, rubber);
 
             Knob(at + new Vector3(-0.015f, 0.040f, 0.074f), rubber);
 
@@ -577,7 +575,7 @@ namespace NightVision
                 Objective(at + new Vector3(k * 0.0205f, 0f, 0f), 0.082f,
                     0.128f, 0.0162f, 12, body, rubber, glass);
 
-                var pivot = at + new Vector3(k * HingeY, 0f, 0.075f);
+                var pivot = at + new Vector3(k * 0.058f, 0f, 0.075f);
                 // A positive angle about Y turns +Z toward +X. So k = 1 angles the right objective
                 // right and k = -1 angles the left one left, and both turn outward.
                 var tilt = Quaternion.AngleAxis(k * 30f, Vector3.up);
@@ -588,7 +586,7 @@ namespace NightVision
                 glass.Tilt(pivot, tilt);
                 // The outer objectives sit at x = ±0.058, outside the inner pair at ±0.0205. They
                 // pivot just behind their back end, at z = 0.075.
-                Objective(at + new Vector3(k * HingeY, 0f, 0f), 0.076f,
+                Objective(at + new Vector3(k * 0.058f, 0f, 0f), 0.076f,
                     0.124f, 0.0162f, 12, body, rubber, glass);
                 body.Straight();
                 rubber.Straight();
@@ -600,7 +598,7 @@ namespace NightVision
 
             Emitter(at + new Vector3(0f, 0.016f, 0.087f), body, glass);
 
-            var standoff = at + new Vector3(HingeZ, 0.025f, 0.050f);
+            var standoff = at + new Vector3(0.03f, 0.025f, 0.050f);
 
             // A negative rotation about X tilts the +Z strut upward by 65 degrees. Its two-pair
             // profile leaves both ends open.
