@@ -354,7 +354,7 @@ internal class Heli
         Rpm = Mathf.MoveTowards(Rpm, EngineOn && !Crashing ? 1 : 0, dt / (EngineOn && !Crashing ? 6f : 9f));
         // Lift is zero below 0.85 Rpm and full at 1. For example, Rpm 0.925 gives lift 0.5.
         float lift = Crashing ? 0 : Mathf.Clamp01((Rpm - 0.85f) / 0.15f);
-        const float g = 9.8100004f;
+        const float g = 9.81f;
 
         if (Crashing) CrashStep(dt);
         else

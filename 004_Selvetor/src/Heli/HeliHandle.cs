@@ -599,10 +599,10 @@ internal class HeliHandle
         var n = Turn * _rest;
         // These are tilt angles in degrees relative to rest. With full = 17°, a tilt of 8.5° reads
         // 0.5, and anything past 17° reads ±1.
-        var pitch = (Mathf.Atan2(n.x, n.y) - Mathf.Atan2(_rest.x, _rest.y)) * Mathf.Rad2Deg;
-        var yaw = (Mathf.Atan2(n.z, n.y) - Mathf.Atan2(_rest.z, _rest.y)) * Mathf.Rad2Deg;
+        var sideTilt = (Mathf.Atan2(n.x, n.y) - Mathf.Atan2(_rest.x, _rest.y)) * Mathf.Rad2Deg;
+        var foreTilt = (Mathf.Atan2(n.z, n.y) - Mathf.Atan2(_rest.z, _rest.y)) * Mathf.Rad2Deg;
         float full = StickSwing - 3f;     // just inside the joints' own limits
-        return new Vector2(Mathf.Clamp(pitch / full, -1f, 1f), Mathf.Clamp(yaw / full, -1f, 1f));
+        return new Vector2(Mathf.Clamp(sideTilt / full, -1f, 1f), Mathf.Clamp(foreTilt / full, -1f, 1f));
     }
 
     internal float Collective()

@@ -493,10 +493,9 @@ internal static class LittleBirdModel
         // DontUnloadUnusedAsset keeps these shared materials alive through
         // Resources.UnloadUnusedAssets, since only the static set holds them.
         var m = new Material(LitShader()) { hideFlags = HideFlags.DontUnloadUnusedAsset, enableInstancing = true };
-        var sharedMaterial = m;
-        if (sharedMaterial.HasProperty("_BaseColor")) sharedMaterial.SetColor("_BaseColor", c);
-        if (sharedMaterial.HasProperty("_Metallic")) sharedMaterial.SetFloat("_Metallic", metallic);
-        if (sharedMaterial.HasProperty("_Smoothness")) sharedMaterial.SetFloat("_Smoothness", smooth);
+        if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", c);
+        if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", metallic);
+        if (m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", smooth);
         return m;
     }
 
@@ -505,23 +504,21 @@ internal static class LittleBirdModel
         // The base colour is 30% of the emission colour, so the screen glows more than it
         // reflects.
         var m = Lit(c * 0.3f, 0f, 0.8f);
-        var sharedMaterial = m;
         m.EnableKeyword("_EMISSION");
-        if (sharedMaterial.HasProperty("_EmissionColor")) sharedMaterial.SetColor("_EmissionColor", c);
+        if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", c);
         return m;
     }
 
     private static Material GlassMat()
     {
         var m = Lit(new Color(0.12f, 0.15f, 0.17f, 0.30f), .1f, 0.95f);
-        var sharedMaterial = m;
-        if (sharedMaterial.HasProperty("_Surface")) sharedMaterial.SetFloat("_Surface", 1f);
-        if (sharedMaterial.HasProperty("_Blend")) sharedMaterial.SetFloat("_Blend", 0f);
-        sharedMaterial.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
-        sharedMaterial.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
-        sharedMaterial.SetFloat("_ZWrite", 0f);
+        if (m.HasProperty("_Surface")) m.SetFloat("_Surface", 1f);
+        if (m.HasProperty("_Blend")) m.SetFloat("_Blend", 0f);
+        m.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+        m.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
+        m.SetFloat("_ZWrite", 0f);
         // With culling off, both faces are drawn, so the glass also shows from inside the cabin.
-        if (sharedMaterial.HasProperty("_Cull")) sharedMaterial.SetFloat("_Cull", (float)CullMode.Off);
+        if (m.HasProperty("_Cull")) m.SetFloat("_Cull", (float)CullMode.Off);
         // Setting _Surface from code does not switch the shader variant. The keyword and render
         // queue have to be set by hand for the transparency to take effect.
         m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");

@@ -48,14 +48,14 @@ namespace NightVision
             for (int i = 0; i < maps.Length; i++)
             {
                 LightmapData m = maps[i];
-                Texture2D dir = m?.lightmapColor;
-                if (dir == null) continue;
+                Texture2D real = m?.lightmapColor;
+                if (real == null) continue;
                 any = true;
-                if (_real.ContainsKey(dir.GetInstanceID())) continue;   // one of ours already
+                if (_real.ContainsKey(real.GetInstanceID())) continue;   // one of ours already
 
                 Texture2D flat = NewStandIn();
                 _standIns.Add(flat);
-                _real[flat.GetInstanceID()] = dir;       // keyed by the stand-in, so the real one can be given back
+                _real[flat.GetInstanceID()] = real;       // keyed by the stand-in, so the real one can be given back
                 m.lightmapColor = flat;
                 changed = true;
             }
