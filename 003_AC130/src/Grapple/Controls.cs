@@ -41,7 +41,7 @@ namespace Grapple
                     if (d.TryGetFeatureValue(CommonUsages.primary2DAxis, out v)) h.Stick = v;
                     float t;
                     // The analog value counts as pressed above 0.6; the digital button can also
-                    // set it on line 455.
+                    // set it.
                     if (d.TryGetFeatureValue(CommonUsages.trigger, out t)) h.Trigger = t > 0.6f;
                     bool b;
                     if (d.TryGetFeatureValue(CommonUsages.triggerButton, out b)) h.Trigger |= b;

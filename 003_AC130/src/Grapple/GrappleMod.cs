@@ -96,7 +96,7 @@ namespace Grapple
 
         // ---- Friends' ropes ------------------------
         private static readonly Vector3[] _drawPts = new Vector3[26];
-        private static readonly Vector3[] _netPts = new Vector3[12];
+        private static readonly Vector3[] _netPts = new Vector3[RemoteRopes.MaxPoints];
         private static float _nextNet;
         private static bool _sentActive;
 
@@ -253,11 +253,10 @@ namespace Grapple
 
             // Fire on the trigger going down, with a short cooldown.
             bool trigger = input.Trigger;
-            // The cooldown check reuses ClimbReach, so a second shot needs at least 0.2s after the
-            // last fire or retract. _triggerWasDown is updated before the early returns, so a
-            // press that can't fire still counts as held.
+            // A second shot needs at least 0.2s after the last fire or retract. _triggerWasDown is
+            // updated before the early returns, so a press that can't fire still counts as held.
             bool firePressed = trigger && !_triggerWasDown
-                && Time.time - _lastTrigger > ClimbReach;
+                && Time.time - _lastTrigger > 0.2f;
             _triggerWasDown = trigger;
             if (!firePressed) return;
             if (_gHand.m_CurrentAttachedGO != null) return;
@@ -390,9 +389,9 @@ namespace Grapple
             // Worked example: a hit 5m from the palm with RopeLength 20 and Range 80 gives max(6,
             // 20) = 20, clamped to between 1.5 and 90, so 20m. The +1 leaves slack beyond the
             // straight distance.
-            float go = Mathf.Clamp(Mathf.Max(Vector3.Distance(h, hit.point) + 1f, RopeLength.Value),
-                                   1.5f, Range.Value + 10f);
-            _vrope.Build(hit.point, h, go, new RigManagerFilter { Rig = Player.RigManager });
+            float ropeLength = Mathf.Clamp(Mathf.Max(Vector3.Distance(h, hit.point) + 1f, RopeLength.Value),
+                                           1.5f, Range.Value + 10f);
+            _vrope.Build(hit.point, h, ropeLength, new RigManagerFilter { Rig = Player.RigManager });
             _ropeCols.Build(PlayerColliders());
             _state = State.Attached;
             _sfx.PlayOneShot(GrappleAudio.Impact);
@@ -487,9 +486,9 @@ namespace Grapple
                         // Grabbing at the waist moves the waist's rope into the hand. The waist's
                         // rope is read first because DropHold clears it, and the hand is pinned at
                         // the palm position.
-                        ClimbRope undo = _waist.Rope;
+                        ClimbRope waistRope = _waist.Rope;
                         DropHold(_waist);
-                        AttachHand(hold, hand, h, undo);
+                        AttachHand(hold, hand, h, waistRope);
                     }
                     else if (near) AttachHand(hold, hand, nearPoint, nearRope);
                     if (hold.Active) marker.gameObject.SetActive(false);

@@ -26,7 +26,7 @@ internal class RopeRenderer
 	private Mesh _mesh;
 	private Il2CppStructArray<Vector3> _verts, _normals;
 	private Il2CppStructArray<Vector2> _uvs;
-	private readonly Vector3[] _smooth = new Vector3[40];
+	private readonly Vector3[] _smooth = new Vector3[MaxRings];
 
 	internal void Create(string name)
 	{
@@ -134,7 +134,7 @@ internal class RopeRenderer
 
 		// Parallel-transport the frame along the curve so the tube never spins.
 		float v = 0f;
-		var binorm = Vector3.up;
+		var prevNormal = Vector3.up;
 		// Rings past n repeat the last smoothed point, so the unused tail of the mesh collapses to
 		// zero-length tube at the rope's end.
 		for (int i = 0; i < MaxRings; i++)
@@ -149,13 +149,13 @@ internal class RopeRenderer
 
 			// Orthonormal frame around the tangent, falling back to a fixed axis
 			// where the previous normal runs along the tangent.
-			var normal = Vector3.Cross(tangent, Vector3.Cross(binorm, tangent));
+			var normal = Vector3.Cross(tangent, Vector3.Cross(prevNormal, tangent));
 			if (normal.sqrMagnitude < 1e-8f)
 				normal = Vector3.Cross(tangent, Vector3.right);
 			normal.Normalize();
 			// The previous ring's normal seeds the next frame, which is what stops the
 			// cross-section from twisting between rings.
-			binorm = normal;
+			prevNormal = normal;
 			var bi = Vector3.Cross(tangent, normal);
 
 			if (i > 0 && i < n)
