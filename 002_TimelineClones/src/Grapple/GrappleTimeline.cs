@@ -16,8 +16,8 @@ namespace Grapple {
         static GrappleRopeRecorder _current;
 
         internal static void Register() {
-            System.Collections.Generic.Dictionary<byte, Type> reg = typeof(Timeline.Serialization.Registry.SerializableRegistry).GetField("recorderTypeRegistry", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.GetValue((object)null) as System.Collections.Generic.Dictionary<byte, System.Type>;
-            if (reg != null) reg[232] = typeof(GrappleRopeRecorder);
+            System.Collections.Generic.Dictionary<byte, Type> reg = typeof(Timeline.Serialization.Registry.SerializableRegistry).GetField("recorderTypeRegistry", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.GetValue(null) as System.Collections.Generic.Dictionary<byte, System.Type>;
+            if (reg != null) reg[RecorderId] = typeof(GrappleRopeRecorder);
         }
 
         internal static void Tick(bool ropeActive) {

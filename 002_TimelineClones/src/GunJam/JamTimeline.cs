@@ -18,8 +18,8 @@ namespace GunJam {
         static GunJamRecorder _current;
 
         internal static void Register() {
-            System.Collections.Generic.Dictionary<byte, Type> reg = typeof(Timeline.Serialization.Registry.SerializableRegistry).GetField("recorderTypeRegistry", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.GetValue((object)null) as System.Collections.Generic.Dictionary<byte, System.Type>;
-            if (reg != null) reg[233] = typeof(GunJamRecorder);
+            System.Collections.Generic.Dictionary<byte, Type> reg = typeof(Timeline.Serialization.Registry.SerializableRegistry).GetField("recorderTypeRegistry", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.GetValue(null) as System.Collections.Generic.Dictionary<byte, System.Type>;
+            if (reg != null) reg[RecorderId] = typeof(GunJamRecorder);
         }
 
         /// <summary>

@@ -27,8 +27,8 @@ namespace Heli {
         internal static void Register() {
             // The registry is a non-public static field, reached by reflection. If it is not
             // found, reg is null and nothing is registered.
-            System.Collections.Generic.Dictionary<byte, Type> reg = typeof(Timeline.Serialization.Registry.SerializableRegistry).GetField("recorderTypeRegistry", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue((object)null) as System.Collections.Generic.Dictionary<byte, System.Type>;
-            if (reg != null) reg[236] = typeof(HeliRecorder);
+            System.Collections.Generic.Dictionary<byte, Type> reg = typeof(Timeline.Serialization.Registry.SerializableRegistry).GetField("recorderTypeRegistry", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as System.Collections.Generic.Dictionary<byte, System.Type>;
+            if (reg != null) reg[RecorderId] = typeof(HeliRecorder);
         }
 
         // Once per recording, as soon as anything is flying, a recorder is added
