@@ -32,9 +32,9 @@ internal static class WeatherNet
 
 public class WeatherData : LabFusion.Network.Serialization.INetSerializable
 {
-    public float[] P = new float[12];
+    public float[] P = new float[WeatherSyncMod.Size];
 
-    public int? GetSize() => 48;
+    public int? GetSize() => WeatherSyncMod.Size * 4;
 
     public void Serialize(LabFusion.Network.Serialization.INetSerializer s)
     {

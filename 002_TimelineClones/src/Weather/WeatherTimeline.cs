@@ -78,7 +78,7 @@ public class WeatherRecorder : ObjectRecorder
     private readonly List<(float t, float x, float z, int seed)> _strikes
         = new List<(float, float, float, int)>();
     private float _lastCapture = float.MinValue;
-    private readonly float[] _now = new float[12];
+    private readonly float[] _now = new float[WeatherSyncMod.Size];
     private float _lastPlay = float.MaxValue;
     public override byte SerializeableID => WeatherTimeline.RecorderId;
     public override string GetName()
@@ -103,7 +103,7 @@ public class WeatherRecorder : ObjectRecorder
         _lastCapture = time;
         // A new array is needed per sample because the list keeps the reference; reusing one
         // buffer would make every entry alias the same values.
-        var now = new float[12];
+        var now = new float[WeatherSyncMod.Size];
         WeatherSyncMod.Read(now);
         _t.Add(time);
         _s.Add(now);
@@ -184,7 +184,7 @@ public class WeatherRecorder : ObjectRecorder
     {
         // This must match WriteToStream: 8 bytes for the two counts, 4 + 48 per sample and 16 per
         // strike.
-        return base.GetSize() + 8 + _t.Count * (4 + 12 * 4) + _strikes.Count * 16;
+        return base.GetSize() + 8 + _t.Count * (4 + WeatherSyncMod.Size * 4) + _strikes.Count * 16;
     }
     public override void WriteToStream(BinaryStream st)
     {
@@ -219,7 +219,7 @@ public class WeatherRecorder : ObjectRecorder
         for (int i = 0; i < n; i++)
         {
             _t.Add(st.ReadSingle());
-            var a = new float[12];
+            var a = new float[WeatherSyncMod.Size];
             // The reader assumes exactly 12 values per sample, the length Capture allocates.
             for (int j = 0; j < a.Length; j++)
             {
