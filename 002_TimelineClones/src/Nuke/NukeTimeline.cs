@@ -192,10 +192,9 @@ public class NukeRecorder : ObjectRecorder
         _end.Clear();
         _rot.Clear();
         _on.Clear();
-        Vector3 at;float radius,at2;
         // If a launch is already armed when recording starts, the id is set one behind so the
         // first Capture still logs it. Otherwise the current id counts as already seen.
-        _lastLaunch = NukeMod.LaunchId - (NukeMod.Armed(out at, out radius, out at2) ? 1 : 0);
+        _lastLaunch = NukeMod.LaunchId - (NukeMod.Armed(out _, out _, out _) ? 1 : 0);
     }
     public override void Capture(float time)
     {

@@ -109,13 +109,13 @@ namespace TimelineClones
                 var d = voice.time - Timeline.WorldRecording.WorldPlayer.playHead;
                 // True while the pitch is already off the time scale, that is, while a nudge is
                 // running; the nudge then continues until the drift falls under the lower bound.
-                var matched = global::UnityEngine.Mathf.Abs(voice.pitch - speed) > 0.005f;
+                var nudging = global::UnityEngine.Mathf.Abs(voice.pitch - speed) > 0.005f;
                 var target = speed;
-                if (global::UnityEngine.Mathf.Abs(d) > (matched ? NudgeUntil : NudgeFrom))
+                if (global::UnityEngine.Mathf.Abs(d) > (nudging ? NudgeUntil : NudgeFrom))
                 {
                     // Clip ahead of the playhead plays 3% slower, clip behind plays 3% faster; at
                     // time scale 1 that gives pitch 0.97 or 1.03.
-                    target = speed * (d > 0f ? 0.97f : 1.03f);
+                    target = speed * (d > 0f ? 1f - Nudge : 1f + Nudge);
                 }
                 // Writes only on a real change, so a pitch that is already correct is left alone.
                 if (global::UnityEngine.Mathf.Abs(voice.pitch - target) > 0.001f) voice.pitch = target;
