@@ -66,20 +66,20 @@ namespace AC130
         private static void Build()
         {
             // upper and lower skins; cells get a sine membrane buckle that is zero at ridge/skirt/cell borders
-            float Top(float go) => Thick * (1.25f * Mathf.Sqrt(go) * (1f - go) + 0.08f * (1f - go));
-            float Bottom(float ho) => -Thick * (0.35f * Mathf.Sqrt(ho) * (1f - ho) + 0.12f * (1f - ho));
-            Vector3 Surface(float id, float iff, bool top)
+            float Top(float f) => Thick * (1.25f * Mathf.Sqrt(f) * (1f - f) + 0.08f * (1f - f));
+            float Bottom(float f) => -Thick * (0.35f * Mathf.Sqrt(f) * (1f - f) + 0.12f * (1f - f));
+            Vector3 Surface(float across, float along, bool top)
             {
-                // The first factor is the position within one cell, 0..1 from id in -1..1, so the
+                // The first factor is the position within one cell, 0..1 from across in -1..1, so the
                 // sine is zero at every cell border. The last factor zeroes the buckle at ridge
                 // and skirt.
-                float buckle = Mathf.Sin((id * 0.5f + 0.5f) * Cells % 1f * Mathf.PI) * 0.07f * (top ? 1f : -1f) * Mathf.Sin(iff * Mathf.PI);
-                float off = (top ? Top(iff) : Bottom(iff)) + buckle;
-                // Span/2 of arc length over ArcRadius gives the bend angle; at id = 1 it is 3.8 /
+                float buckle = Mathf.Sin((across * 0.5f + 0.5f) * Cells % 1f * Mathf.PI) * 0.07f * (top ? 1f : -1f) * Mathf.Sin(along * Mathf.PI);
+                float off = (top ? Top(along) : Bottom(along)) + buckle;
+                // Span/2 of arc length over ArcRadius gives the bend angle; at across = 1 it is 3.8 /
                 // 6.8 ≈ 0.56 rad, about 32 degrees.
-                float angle = id * (0.5f * Span) / ArcRadius;
+                float angle = across * (0.5f * Span) / ArcRadius;
                 float r = ArcRadius + off;
-                float chordZ = Chord * (0.5f - iff);
+                float chordZ = Chord * (0.5f - along);
                 // Subtracting ArcRadius puts the centre of the ridge at Height plus the skin
                 // offset.
                 return new Vector3(Mathf.Sin(angle) * r, Height + Mathf.Cos(angle) * r - ArcRadius, chordZ);
@@ -98,17 +98,17 @@ namespace AC130
                 int start = v.Count;
                 for (int r = 0; r <= SpanSeg; r++)
                 {
-                    // id runs from -1 at one span end to 1 at the other.
-                    float id = r / (float)SpanSeg * 2f - 1f;
+                    // across runs from -1 at one span end to 1 at the other.
+                    float across = r / (float)SpanSeg * 2f - 1f;
                     for (int c = 0; c <= ChordSeg; c++)
                     {
-                        float iff = c / (float)ChordSeg;
+                        float along = c / (float)ChordSeg;
                         // The blend keeps 0, 0.5 and 1 fixed and crowds vertices toward the ridge
                         // and skirt, where the skins curve most.
-                        iff = iff * iff * (3f - 2f * iff) * 0.6f + iff * 0.4f;  // smoothstep blend toward linear
-                        v.Add(Surface(id, iff, up));
+                        along = along * along * (3f - 2f * along) * 0.6f + along * 0.4f;  // smoothstep blend toward linear
+                        v.Add(Surface(across, along, up));
                         // tiles per cell across the span so the weave repeats match the geometry
-                        uv.Add(new Vector2(r / (float)SpanSeg * Cells * 0.5f, iff));
+                        uv.Add(new Vector2(r / (float)SpanSeg * Cells * 0.5f, along));
                     }
                 }
                 int width = ChordSeg + 1;
@@ -131,41 +131,40 @@ namespace AC130
                 int start = v.Count;
                 for (int c = 0; c <= ChordSeg; c++)
                 {
-                    float iff = c / (float)ChordSeg;
+                    float along = c / (float)ChordSeg;
                     // Each chord step adds a top and a bottom vertex, so the band vertices
                     // interleave top, bottom.
-                    v.Add(Surface(side, iff, true));    uv.Add(new Vector2(0.02f, iff));
-                    v.Add(Surface(side, iff, false));   uv.Add(new Vector2(0.02f, iff));
+                    v.Add(Surface(side, along, true));    uv.Add(new Vector2(0.02f, along));
+                    v.Add(Surface(side, along, false));   uv.Add(new Vector2(0.02f, along));
                 }
                 for (int c = 0; c < ChordSeg; c++)
                 {
-                    // In a top/bottom pair at column c, a is top and tt is bottom; bt and bb are
+                    // In a top/bottom pair at column c, t0 is top and b0 is bottom; t1 and b1 are
                     // the pair at c + 1.
-                    int a = start + c * 2, tt = a + 1, bt = a + 2, bb = a + 3;
+                    int t0 = start + c * 2, b0 = t0 + 1, t1 = t0 + 2, b1 = t0 + 3;
                     // The two ends get opposite windings so both closures face outward.
-                    if (s == 0) { canopyTris.Add(a); canopyTris.Add(tt); canopyTris.Add(bt); canopyTris.Add(tt); canopyTris.Add(bb); canopyTris.Add(bt); }
-                    else { canopyTris.Add(a); canopyTris.Add(bt); canopyTris.Add(tt); canopyTris.Add(tt); canopyTris.Add(bt); canopyTris.Add(bb); }
+                    if (s == 0) { canopyTris.Add(t0); canopyTris.Add(b0); canopyTris.Add(t1); canopyTris.Add(b0); canopyTris.Add(b1); canopyTris.Add(t1); }
+                    else { canopyTris.Add(t0); canopyTris.Add(t1); canopyTris.Add(b0); canopyTris.Add(b0); canopyTris.Add(t1); canopyTris.Add(b1); }
                 }
             }
 
             // risers -> two links -> strands down to the root
             Vector3[] links = { new Vector3(-0.22f, 0.65f, -0.05f), new Vector3(0.22f, 0.65f, -0.05f) };
-            // Ten risers with an odd divisor, so id is never 0 and each riser goes cleanly to the
+            // Ten risers with an odd divisor, so across is never 0 and each riser goes cleanly to the
             // left or right link.
             for (int r = 0; r <= 9; r++)
             {
-                float id = r / (float)9 * 2f - 1f;
-                Vector3 link = id < 0f ? links[0] : links[1];
-                foreach (float iff in new[] { 0.08f, 0.4f, 0.75f })
-                    Strand(v, uv, cordTris, Surface(id, iff, false), link, 0.012f);
+                float across = r / (float)9 * 2f - 1f;
+                Vector3 link = across < 0f ? links[0] : links[1];
+                foreach (float along in new[] { 0.08f, 0.4f, 0.75f })
+                    Strand(v, uv, cordTris, Surface(across, along, false), link, 0.012f);
             }
             Strand(v, uv, cordTris, links[0], new Vector3(-0.2f, 0.05f, 0f), 0.035f);
             Strand(v, uv, cordTris, links[1], new Vector3(0.2f, 0.05f, 0f), 0.035f);
 
             // 16-bit indices hold up to 65535 vertices. The mesh has 1110 skin, 60 closure and 256
             // strand vertices, 1426 in all.
-            var mesh = new Mesh { name = "AC130_Parachute", indexFormat = IndexFormat.UInt16, hideFlags = HideFlags.DontUnloadUnusedAsset };
-            _mesh = mesh;
+            _mesh = new Mesh { name = "AC130_Parachute", indexFormat = IndexFormat.UInt16, hideFlags = HideFlags.DontUnloadUnusedAsset };
             _mesh.vertices = v.ToArray();
             _mesh.uv = uv.ToArray();
             _mesh.subMeshCount = 2;

@@ -311,8 +311,7 @@ internal static class Thermal
         if (_hot != null) return _hot;
         // This flag keeps Unity from unloading the material while it is unreferenced. The same
         // holds for the other created assets.
-        var m = new Material(Unlit()) { hideFlags = HideFlags.DontUnloadUnusedAsset, name = "AC130_Hot" };
-        _hot = m;
+        _hot = new Material(Unlit()) { hideFlags = HideFlags.DontUnloadUnusedAsset, name = "AC130_Hot" };
         SetHotColor();
         return _hot;
     }
