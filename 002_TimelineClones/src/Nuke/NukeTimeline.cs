@@ -254,8 +254,8 @@ public class NukeRecorder : ObjectRecorder
         _lastPlay = time;
         for (int i = 0; i < _nukes.Count; i++)
         {
-            var (at, pos, radius) = _nukes[i];
-            float left = at - time;
+            var (blastTime, pos, radius) = _nukes[i];
+            float left = blastTime - time;
             // For a nuke stored at 15 s, time 12 is countdown (left 3), time 15.5 detonates once
             // (left -0.5), and time 17 shows nothing. Scrubbing past does not replay the blast.
             if (left > 0f && left <= 6f)
@@ -356,9 +356,9 @@ public class NukeRecorder : ObjectRecorder
     {
         base.WriteToStream(stream);
         stream.WriteInt32(_nukes.Count);
-        foreach (var (at, nuke, radius) in _nukes)
+        foreach (var (blastTime, nuke, radius) in _nukes)
         {
-            stream.WriteSingle(at);
+            stream.WriteSingle(blastTime);
             stream.WriteVector3(nuke);
             stream.WriteSingle(radius);
         }
@@ -383,9 +383,9 @@ public class NukeRecorder : ObjectRecorder
         int count = stream.ReadInt32();
         for (int i = 0; i < count; i++)
         {
-            float at = stream.ReadSingle();
+            float blastTime = stream.ReadSingle();
             var nuke = stream.ReadVector3();
-            _nukes.Add((at, nuke, stream.ReadSingle()));
+            _nukes.Add((blastTime, nuke, stream.ReadSingle()));
         }
         _t.Clear();
         _pos.Clear();
