@@ -21,10 +21,10 @@ internal static class JamNet
         if (GunExtender.Cache.Get(gun) is not { } entity) return;
 
         byte index = 0;
-        var rig = entity.GetExtender<GunExtender>();
-        if (rig?.Components != null)
-            for (int i = 0; i < rig.Components.Length; i++)
-                if (rig.Components[i] == gun) { index = (byte)i; break; }
+        var extender = entity.GetExtender<GunExtender>();
+        if (extender?.Components != null)
+            for (int i = 0; i < extender.Components.Length; i++)
+                if (extender.Components[i] == gun) { index = (byte)i; break; }
 
         SafeRelay.Send<JamMessage, JamData>(
             new JamData

@@ -156,8 +156,8 @@ public class RagdollRecorder : ObjectRecorder
         public float DeadAt = -1f;
     }
     private float _lastCapture = -3.4e38f;
-    private readonly Transform?[] _bones = new Transform?[B];
-    private const int B = 11; // RagdollDrag.Bones.Length, the drive order
+    private readonly Transform?[] _bones = new Transform?[BoneCount];
+    private const int BoneCount = 11; // RagdollDrag.Bones.Length, the drive order
 
     public override byte SerializeableID => RagdollTimeline.RecorderId;
 
@@ -189,7 +189,7 @@ public class RagdollRecorder : ObjectRecorder
             tr.Times.Add(time);
             tr.HipPos.Add(d.T[0].position);
             tr.Rots.Add(d.T[0].rotation);
-            for (int k = 1; k < B; k++)
+            for (int k = 1; k < BoneCount; k++)
                 tr.Rots.Add(d.T[k] != null ? d.T[k].localRotation : Quaternion.identity);
         }
     }
@@ -220,7 +220,7 @@ public class RagdollRecorder : ObjectRecorder
             var avatar = r?.currentPlaybackAvatar;
             var animator = avatar != null ? avatar.animator : null;
             if (animator == null) continue;
-            for (int k = 0; k < B; k++)
+            for (int k = 0; k < BoneCount; k++)
                 _bones[k] = animator.GetBoneTransform(RagdollDrag.Bones[k]);
             // Falls back to the spine when the second drive bone is missing on this avatar.
             if (_bones[1] == null)
@@ -234,10 +234,10 @@ public class RagdollRecorder : ObjectRecorder
             int m = Mathf.Min(n + 1, tr.Times.Count - 1);
             float t = m == n ? 0f : Mathf.InverseLerp(tr.Times[n], tr.Times[m], time);
             _bones[0]!.SetPositionAndRotation(Vector3.Lerp(tr.HipPos[n], tr.HipPos[m], t),
-                Quaternion.Slerp(tr.Rots[n * B], tr.Rots[m * B], t));
-            for (int k = 1; k < B; k++)
+                Quaternion.Slerp(tr.Rots[n * BoneCount], tr.Rots[m * BoneCount], t));
+            for (int k = 1; k < BoneCount; k++)
                 if (_bones[k] != null)
-                    _bones[k]!.localRotation = Quaternion.Slerp(tr.Rots[n * B + k], tr.Rots[m * B + k], t);
+                    _bones[k]!.localRotation = Quaternion.Slerp(tr.Rots[n * BoneCount + k], tr.Rots[m * BoneCount + k], t);
         }
     }
 
@@ -273,7 +273,7 @@ public class RagdollRecorder : ObjectRecorder
             {
                 s.WriteSingle(tr.Times[i]);
                 s.WriteVector3(tr.HipPos[i]);
-                for (int k = 0; k < B; k++) s.WriteQuaternion(tr.Rots[i * B + k]);
+                for (int k = 0; k < BoneCount; k++) s.WriteQuaternion(tr.Rots[i * BoneCount + k]);
             }
         }
     }
@@ -294,7 +294,7 @@ public class RagdollRecorder : ObjectRecorder
             {
                 tr.Times.Add(s.ReadSingle());
                 tr.HipPos.Add(s.ReadVector3());
-                for (int k = 0; k < B; k++) tr.Rots.Add(s.ReadQuaternion());
+                for (int k = 0; k < BoneCount; k++) tr.Rots.Add(s.ReadQuaternion());
             }
             // Tracks without a stored death time are treated as dead from their first frame.
             if (old && tr.Times.Count > 0) tr.DeadAt = tr.Times[0];

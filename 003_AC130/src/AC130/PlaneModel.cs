@@ -98,7 +98,7 @@ internal class PlaneModel
     // material. Cylinders rotated onto their axis.
     private void BuildExtras()
     {
-        // Engine cylinders on the left side.
+        // Gun barrels on the left side, at the gunner's muzzles.
         Cyl(new Vector3(-2.45f, 2f, 3.5f), new Vector3(0.12f, 0.45f, 0.12f), Black,
             Quaternion.Euler(0, 0, 90));
         Cyl(new Vector3(-2.45f, 2f, 0.5f), new Vector3(0.2f, 0.45f, 0.2f), Black,

@@ -170,9 +170,9 @@ namespace QuestGraphics
 
             // ---- quality tier ----
             Try("Anti-aliasing", () =>
-                asset.msaaSampleCount = (int)(off
-                    ? (Msaa)_origMsaa
-                    : Parse(MsaaPref.Value, Msaa.X4)));
+                asset.msaaSampleCount = off
+                    ? _origMsaa
+                    : (int)Parse(MsaaPref.Value, Msaa.X4));
 
             Try("Render scale", () =>
                 asset.renderScale = off
