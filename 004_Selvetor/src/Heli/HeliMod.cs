@@ -289,10 +289,10 @@ namespace Heli
             _turnFrozen = freeze;
             try
             {
-                var camera = Player.ControllerRig;
-                if (camera == null) return;
-                if (freeze) { _snapDegrees = camera.degreesPerSnap; _snapPerFrame = camera.snapDegreesPerFrame; camera.degreesPerSnap = 0f; camera.snapDegreesPerFrame = 0; }
-                else { camera.degreesPerSnap = _snapDegrees; camera.snapDegreesPerFrame = _snapPerFrame; }
+                var controllerRig = Player.ControllerRig;
+                if (controllerRig == null) return;
+                if (freeze) { _snapDegrees = controllerRig.degreesPerSnap; _snapPerFrame = controllerRig.snapDegreesPerFrame; controllerRig.degreesPerSnap = 0f; controllerRig.snapDegreesPerFrame = 0; }
+                else { controllerRig.degreesPerSnap = _snapDegrees; controllerRig.snapDegreesPerFrame = _snapPerFrame; }
             }
             catch { }
         }

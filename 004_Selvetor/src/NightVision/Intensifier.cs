@@ -441,7 +441,7 @@ internal static class Intensifier
         _distance = Mathf.Max(_pip ? PipRelief : EyeRelief, cam.nearClipPlane * 1.5f);
         // At 6 cm relief this is (0.3 + 0.03)·2 = 0.66 m across, about 5.5 times the distance each
         // side of the view axis, so it covers the whole field of view.
-        var size = (_distance * 5f + PipRelief) * 2f;
+        var size = (_distance * 5f + 0.03f) * 2f;
 
         if (_quad == null) _quad = NewQuad("IxvaVel_NightVision_Quad", 1f);
 

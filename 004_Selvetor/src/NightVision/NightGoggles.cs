@@ -111,7 +111,7 @@ namespace NightVision
         {
             var avatar = rig != null ? rig.avatar : null;
 
-            var camera = rig != null && rig.physicsRig != null ? rig.physicsRig.m_head : null;
+            var rigHead = rig != null && rig.physicsRig != null ? rig.physicsRig.m_head : null;
 
             // Returns null without an avatar, even when the rig head exists.
             if (avatar == null) return null;
@@ -120,18 +120,18 @@ namespace NightVision
             var head = a != null && a.isHuman ? a.GetBoneTransform(HumanBodyBones.Head) : null;
 
             if (head != null)
-                return Wear(avatar, a, head, camera != null ? camera.rotation : GuessFace(a, head), model);
+                return Wear(avatar, a, head, rigHead != null ? rigHead.rotation : GuessFace(a, head), model);
 
             // No humanoid head bone: fall back to the rig's head.
-            if (camera == null) return null;
+            if (rigHead == null) return null;
 
             var scale = Size(avatar);
 
             // This path uses layer 0 and a fixed offset: at scale 1, 5 cm up and 5 cm forward of
             // the rig head.
-            return Make(camera,
-                camera.position + (camera.up * (0.05f * scale)) + (camera.forward * (0.05f * scale)),
-                camera.rotation, scale, 0, model);
+            return Make(rigHead,
+                rigHead.position + (rigHead.up * (0.05f * scale)) + (rigHead.forward * (0.05f * scale)),
+                rigHead.rotation, scale, 0, model);
         }
 
         /// <summary>Worn by a remote avatar: <paramref name="faceInHead"/> is the face
@@ -666,9 +666,9 @@ namespace NightVision
                     var r0 = zr[k + 1];
                     var z1 = zr[k + 2];
                     var r1 = zr[k + 3];
-                    var dt = z1 - z0;
-                    var dn = r1 - r0;
-                    var len = Mathf.Sqrt((dt * dt) + (dn * dn));
+                    var dz = z1 - z0;
+                    var dr = r1 - r0;
+                    var len = Mathf.Sqrt((dz * dz) + (dr * dr));
 
                     if (len < 1e-6f) continue; // a degenerate step
 
@@ -677,11 +677,11 @@ namespace NightVision
                         var ni = Round(j, seg);
                         var nj = Round(j + 1, seg);
 
-                        // The normal is perpendicular to the profile step. A constant radius (dn =
-                        // 0) gives the radial direction; a flat step (dt = 0) gives -Z when the
+                        // The normal is perpendicular to the profile step. A constant radius (dr =
+                        // 0) gives the radial direction; a flat step (dz = 0) gives -Z when the
                         // radius grows and +Z when it shrinks.
-                        var na = (ni * dt - Vector3.forward * dn) / len;
-                        var nb = (nj * dt - Vector3.forward * dn) / len;
+                        var na = (ni * dz - Vector3.forward * dr) / len;
+                        var nb = (nj * dz - Vector3.forward * dr) / len;
 
                         Quad(c + ni * r0 + Vector3.forward * z0,
                              c + nj * r0 + Vector3.forward * z0,
