@@ -156,12 +156,12 @@ internal static class FaceBlur
 
 		Vector3 toward = f.Center - eye;
 		float distance = toward.magnitude;
-		float times = RadiusOf176 * f.Scale * Mathf.Clamp(LensFxMod.FaceSize.Value, 0.5f, 3f);
+		float radius = RadiusOf176 * f.Scale * Mathf.Clamp(LensFxMod.FaceSize.Value, 0.5f, 3f);
 
 		_cam.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(toward / distance, Vector3.up));
 		// The angle just fits the patch radius at the head. A radius of 0.21 at distance 2 gives
 		// 2·atan(0.105) ≈ 12°.
-		_cam.fieldOfView = 2f * Mathf.Atan(times / distance) * Mathf.Rad2Deg;
+		_cam.fieldOfView = 2f * Mathf.Atan(radius / distance) * Mathf.Rad2Deg;
 
 		// From just behind the quad's own plane, so the quad itself isn't in the picture.
 		_cam.nearClipPlane = Mathf.Max(0.02f, distance - f.Offset + 0.02f);
@@ -214,16 +214,16 @@ internal static class FaceBlur
 		Vector3 up = Vector3.Cross(toHead, right);
 
 		// And the head's own: up off the neck, across from shoulder to shoulder, and where it faces.
-		Vector3 ear = f.Neck != null ? (f.Head.position - f.Neck.position).normalized : f.Head.up;
+		Vector3 headUp = f.Neck != null ? (f.Head.position - f.Neck.position).normalized : f.Head.up;
 		Vector3 across = f.LeftArm != null && f.RightArm != null ? f.RightArm.position - f.LeftArm.position : f.Head.right;
 		// Flattening against the head's up keeps the three head axes at right angles, so the
 		// facing axis from the cross product is a true unit vector.
-		across = Vector3.ProjectOnPlane(across, ear).normalized;
-		Vector3 facing = Vector3.Cross(across, ear);
+		across = Vector3.ProjectOnPlane(across, headUp).normalized;
+		Vector3 facing = Vector3.Cross(across, headUp);
 
-		float acrossRight = Vector3.Dot(right, across), hillRight = Vector3.Dot(up, across), sightRight = Vector3.Dot(toHead, across);
-		float acrossUp = Vector3.Dot(right, ear), hillUp = Vector3.Dot(up, ear), sightUp = Vector3.Dot(toHead, ear);
-		float acrossAt = Vector3.Dot(right, facing), hillAt = Vector3.Dot(up, facing), sightAt = Vector3.Dot(toHead, facing);
+		float acrossRight = Vector3.Dot(right, across), upRight = Vector3.Dot(up, across), sightRight = Vector3.Dot(toHead, across);
+		float acrossUp = Vector3.Dot(right, headUp), upUp = Vector3.Dot(up, headUp), sightUp = Vector3.Dot(toHead, headUp);
+		float acrossAt = Vector3.Dot(right, facing), upAt = Vector3.Dot(up, facing), sightAt = Vector3.Dot(toHead, facing);
 
 		int s = (int)(Time.time * 10);
 
@@ -248,31 +248,31 @@ internal static class FaceBlur
 			{
 				// This is the depth of a unit sphere at that pixel. The visible point lies toward
 				// the viewer, hence the minus along the sight.
-				float inToHead = (float)Math.Sqrt(onHead);
+				float depth = (float)Math.Sqrt(onHead);
 				// These are the dot products of that sphere point with the head's own axes:
 				// across, up and facing.
-				float acrossAmt = a * acrossRight + b * hillRight - inToHead * sightRight;
-				float hillAmt = a * acrossUp + b * hillUp - inToHead * sightUp;
-				float veilAmt = a * acrossAt + b * hillAt - inToHead * sightAt;
+				float acrossAmt = a * acrossRight + b * upRight - depth * sightRight;
+				float upAmt = a * acrossUp + b * upUp - depth * sightUp;
+				float facingAmt = a * acrossAt + b * upAt - depth * sightAt;
 
-				float facePixel = Math.Abs(acrossAmt);
-				bool eyes = veilAmt > 0f && facePixel > 0.2f && facePixel < 0.5f && hillAmt > 0.08f && hillAmt < 0.33f;
-				bool mouth = veilAmt > 0f && facePixel < 0.3f && hillAmt > -0.56f && hillAmt < -0.34f;
+				float sideAmt = Math.Abs(acrossAmt);
+				bool eyes = facingAmt > 0f && sideAmt > 0.2f && sideAmt < 0.5f && upAmt > 0.08f && upAmt < 0.33f;
+				bool mouth = facingAmt > 0f && sideAmt < 0.3f && upAmt > -0.56f && upAmt < -0.34f;
 
 				// Anything high on the head or on its back half is hair. This is tested before
 				// eyes and mouth, so it wins over them.
-				bool entered = hillAmt > 0.45f || veilAmt < -0.25f;
+				bool hair = upAmt > 0.45f || facingAmt < -0.25f;
 
-				if (entered)       { r = 38;  g = 28;  bl = 22;  } // hair and the back of the head
+				if (hair)          { r = 38;  g = 28;  bl = 22;  } // hair and the back of the head
 				else if (eyes)     { r = 44;  g = 34;  bl = 32;  }
 				else if (mouth)    { r = 132; g = 72;  bl = 64;  }
 				else               { r = 190; g = 146; bl = 120; } // skin
 
 				// Shading runs from 0.6 to 1, brighter toward the front and the top.
-				float seen = 0.6f + 0.4f * Math.Clamp(veilAmt * 0.6f + hillAmt * 0.3f + 0.3f, 0f, 1f);
-				r  = (int)(r  * seen) + noise - 7;
-				g  = (int)(g  * seen) + noise - 7;
-				bl = (int)(bl * seen) + noise - 7;
+				float shade = 0.6f + 0.4f * Math.Clamp(facingAmt * 0.6f + upAmt * 0.3f + 0.3f, 0f, 1f);
+				r  = (int)(r  * shade) + noise - 7;
+				g  = (int)(g  * shade) + noise - 7;
+				bl = (int)(bl * shade) + noise - 7;
 			}
 
 			int i = y * Pixels + x;
