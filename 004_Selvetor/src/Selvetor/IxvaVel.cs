@@ -146,8 +146,8 @@ namespace Selvetor
                     // keys, because Run stages it as "module:" plus its Name. Such a skip is
                     // silent.
                     if (m.Name != melon && CrashGuard.IsOff("module:" + m.Name)) continue;
-                    // MelonLoader brackets the logger name, so each line is tagged as "[Selvetor
-                    // BW] [Name]".
+                    // MelonLoader brackets the logger name, so each line is tagged as "[IxvaVel]
+                    // [Name]".
                     m.LoggerInstance = new MelonLoader.MelonLogger.Instance("IxvaVel] [" + m.Name);
                     // Every module shares this one Harmony instance.
                     m.HarmonyInstance = HarmonyInstance;
