@@ -322,13 +322,7 @@ public class CramMod : SelvetorModule
     {
         var rm = BoneLib.Player.RigManager;
         if (rm == null || c.Root == null) return;
-        var prev = Operating;
-        if (prev != null && prev != c)
-        {
-            prev.Firing = false;
-            prev.Operator = 255;
-            if (Online) try { CramNet.SendState(prev); } catch { }
-        }
+        if (Operating != null && Operating != c) Free(Operating);
         Operating = c;
         _yHeld = 0f;
         c.Operator = LocalId;
@@ -342,6 +336,14 @@ public class CramMod : SelvetorModule
         Notify("On the C-RAM: aim with your right controller, RIGHT TRIGGER to fire. A = gun camera on/off. Hold Y to get off.");
     }
 
+    // Nobody on the turret and not firing, and the lobby told so.
+    private static void Free(Cram c)
+    {
+        c.Firing = false;
+        c.Operator = 255;
+        if (Online) try { CramNet.SendState(c); } catch { }
+    }
+
     private static void GetOff()
     {
         var c = Operating;
@@ -353,9 +355,7 @@ public class CramMod : SelvetorModule
         _yHeld = 0f;
         if (c == null) return;
 
-        c.Firing = false;
-        c.Operator = 255;
-        if (Online) try { CramNet.SendState(c); } catch { }
+        Free(c);
 
         var rm = BoneLib.Player.RigManager;
         if (c.Root != null && rm != null)

@@ -283,13 +283,7 @@ public class CramMod : SelvetorModule
         FreezeTurning(true);
         var rm = Player.RigManager;
         if (rm == null || c.Root == null) return;
-        var prev = Operating;
-        if (prev != null && prev != c)
-        {
-            prev.Firing = false;
-            prev.Operator = 255;
-            if (Online) try { CramNet.SendState(prev); } catch { }
-        }
+        if (Operating != null && Operating != c) Free(Operating);
         Operating = c;
         _yHeld = 0;
         c.Operator = LocalId;
@@ -313,13 +307,19 @@ public class CramMod : SelvetorModule
         _noEnterUntil = Time.time + 3f;
         _yHeld = 0;
         if (c == null) return;
-        c.Firing = false;
-        c.Operator = 255;
-        if (Online) try { CramNet.SendState(c); } catch { }
+        Free(c);
         var rm = Player.RigManager;
         if (c.Root != null && rm != null)
             rm.Teleport(c.World(Cram.OperatorSpot + new Vector3(0, 0, -1.8f)), c.T.forward, false);
         Notify("Off the C-RAM");
+    }
+
+    // Nobody on the turret and not firing, and the lobby told so.
+    static void Free(Cram c)
+    {
+        c.Firing = false;
+        c.Operator = 255;
+        if (Online) try { CramNet.SendState(c); } catch { }
     }
 
     static void HoldOnSpot()
