@@ -62,9 +62,9 @@ internal static class NukeTimeline
 public class NukeRecorder : ObjectRecorder
 {
     /// <summary>
-    /// Each throw stores its blast time (throw time plus fuse), where it lands and the fuse length.
+    /// Each throw stores its blast time (throw time plus fuse), where it lands and the blast radius.
     /// </summary>
-    private readonly List<(float T, UnityEngine.Vector3 Spot, float Fuse)> _nukes = [];
+    private readonly List<(float T, UnityEngine.Vector3 Spot, float Radius)> _nukes = [];
     private readonly List<float> _t = [];
     private readonly List<Vector3> _pos = [];
     private readonly List<Vector3> _end = [];
@@ -99,10 +99,10 @@ public class NukeRecorder : ObjectRecorder
 
     public override void Capture(float time)
     {
-        if (NukeMod.LaunchId != _lastLaunch && NukeMod.Armed(out var spot, out var fuse, out _))
+        if (NukeMod.LaunchId != _lastLaunch && NukeMod.Armed(out var spot, out var fuse, out var radius))
         {
             _lastLaunch = NukeMod.LaunchId;
-            _nukes.Add((time + fuse, spot, fuse));
+            _nukes.Add((time + fuse, spot, radius));
         }
         // Hand pose is sampled at CaptureRate only; throws above are checked every frame so none
         // are missed.
@@ -142,7 +142,7 @@ public class NukeRecorder : ObjectRecorder
 
         for (int i = 0; i < _nukes.Count; i++)
         {
-            var (blast, spot, fuse) = _nukes[i];
+            var (blast, spot, radius) = _nukes[i];
             float left = blast - time;
             // Countdown during the last 6 seconds, blast shown for 1.5 seconds after, and moving
             // back before the countdown clears the armed state so it replays.
@@ -159,7 +159,7 @@ public class NukeRecorder : ObjectRecorder
                 if (_blown.Add(i))
                 {
                     _armedFor = -1;
-                    NukeFx.Detonate(spot, fuse, !NukeMod.Online);
+                    NukeFx.Detonate(spot, radius, !NukeMod.Online);
                 }
             }
             else if (left > 6f)
@@ -222,11 +222,11 @@ public class NukeRecorder : ObjectRecorder
     {
         base.WriteToStream(stream);
         stream.WriteInt32(_nukes.Count);
-        foreach (var (blast, spot, fuse) in _nukes)
+        foreach (var (blast, spot, radius) in _nukes)
         {
             stream.WriteSingle(blast);
             stream.WriteVector3(spot);
-            stream.WriteSingle(fuse);
+            stream.WriteSingle(radius);
         }
         stream.WriteInt32(_t.Count);
         for (int i = 0; i < _t.Count; i++)
